@@ -1,0 +1,37 @@
+using System;
+
+namespace AlvoMex.Shared
+{
+    /// <summary>
+    /// These are the kinds of object that similar-selection groups by.
+    /// </summary>
+    internal enum SimilarShapeFamily
+    {
+        Text,
+        Shape,
+        Image,
+        Svg,
+        Line,
+        Group,
+        Table,
+        Chart,
+        Placeholder
+    }
+
+    /// <summary>
+    /// These signals combine as bit flags. Each value must stay a distinct power of two.
+    /// </summary>
+    [Flags]
+    internal enum SimilarShapeSignal
+    {
+        None = 0,
+        ShapeType = 1 << 0,
+        Structure = 1 << 1,
+        TextRole = 1 << 2,
+        Style = 1 << 3,
+        Size = 1 << 4,
+        AspectRatio = 1 << 5,
+        Stroke = 1 << 6,
+        Position = 1 << 7
+    }
+}

@@ -1,0 +1,8 @@
+namespace AlvoMex.Presentation;
+
+public enum PresentationFeatureMaturity
+{
+    Production,
+    Experimental,
+    TestOnly
+}

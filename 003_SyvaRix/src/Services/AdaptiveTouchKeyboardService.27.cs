@@ -1,0 +1,26 @@
+using System;
+using System.Windows.Forms;
+
+namespace SyvaRix.Services;
+
+internal sealed class AdaptiveTouchKeyboardService
+{
+    private readonly PowerPointService _ppt;
+
+    private dynamic GetSelectedTextRange()
+    {
+        dynamic selection = _ppt.Application.ActiveWindow.Selection;
+        dynamic type = Convert.ToInt32(selection.Type);
+        if (type == 3) return selection.TextRange;
+        if (type == 2)
+        {
+            dynamic shapeRange = selection.ShapeRange;
+            if (Convert.ToInt32(shapeRange.Count) == 1)
+            {
+                dynamic shape = shapeRange.Item(1);
+                if (Convert.ToInt32(shape.HasTextFrame) == -1) return shape.TextFrame.TextRange;
+            }
+        }
+        throw new InvalidOperationException("当前选择不包含可编辑文本");
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace SyvaRix.Services;
+
+public sealed class AnimationTimelineShapeSelectionRequest
+{
+    public List<int> ShapeIds { get; set; } = new();
+}

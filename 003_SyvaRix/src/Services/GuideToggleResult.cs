@@ -1,0 +1,8 @@
+namespace SyvaRix.Services;
+
+public sealed class GuideToggleResult
+{
+    public bool Success { get; set; }
+
+    public bool Enabled { get; set; }
+}

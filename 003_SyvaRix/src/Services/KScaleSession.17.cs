@@ -1,0 +1,13 @@
+using System.Collections.Concurrent;
+using SyvaRix.Interop;
+
+namespace SyvaRix.Services;
+
+public sealed partial class KScaleSession
+{
+    private sealed record TextScaleTarget(object Shape, double FontSize);
+
+    private sealed partial class ShapeSnapshot
+    {
+    }
+}

@@ -1,0 +1,100 @@
+using System.Drawing;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Runtime.InteropServices;
+using SyvaRix.Models;
+
+namespace SyvaRix.Services;
+
+public sealed partial class PowerPointService
+{
+    private static bool TryConfigureGradient(dynamic fill, GradientFillDefinition definition)
+    {
+        try
+        {
+            fill.Visible = -1;
+            if (string.Equals(definition.Type, "radial", StringComparison.OrdinalIgnoreCase))
+            {
+                const int msoGradientFromCenter = 7;
+                const int gradientVariant = 1;
+                fill.OneColorGradient(msoGradientFromCenter, gradientVariant, 0.5f);
+            }
+            else
+            {
+                const int msoGradientHorizontal = 1;
+                const int gradientVariant = 1;
+                fill.TwoColorGradient(msoGradientHorizontal, gradientVariant);
+            }
+
+            dynamic stops = fill.GradientStops;
+            int count = Convert.ToInt32(stops.Count);
+            for (int index = count; index >= 1; index--)
+            {
+                try
+                {
+                    stops.Delete(index);
+                }
+                catch
+                {
+                }
+            }
+
+            foreach (GradientColorStop stop in definition.Stops.OrderBy(stop => stop.Position))
+            {
+                int color = stop.Color.R | (stop.Color.G << 8) | (stop.Color.B << 16);
+                float position = Clamp(stop.Position, 0f, 1f);
+                float transparency = 1f - Clamp(stop.Opacity, 0f, 1f);
+                try
+                {
+                    stops.Insert(color, position, transparency);
+                }
+                catch
+                {
+                    stops.Insert(color, position);
+                    try
+                    {
+                        stops.Item(Convert.ToInt32(stops.Count)).Transparency = transparency;
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+
+            if (!string.Equals(definition.Type, "radial", StringComparison.OrdinalIgnoreCase))
+            {
+                try
+                {
+                    fill.GradientAngle = ((definition.Angle % 360) + 360) % 360;
+                }
+                catch
+                {
+                }
+            }
+
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    private static int? MapThemeFillSlot(string? slotKey)
+    {
+        return (slotKey ?? string.Empty).Trim().ToLowerInvariant() switch
+        {
+            "accent1" => 5,
+            "accent2" => 6,
+            "accent3" => 7,
+            "accent4" => 8,
+            "accent5" => 9,
+            "accent6" => msoThemeAccent6,
+            "dark1" => 1,
+            "light1" => 2,
+            "dark2" => 3,
+            "light2" => 4,
+            _ => null
+        };
+    }
+}

@@ -1,0 +1,88 @@
+using System;
+
+namespace SyvaRix.Services;
+
+public sealed partial class PowerPointService
+{
+    public GuideToggleResult ToggleGuides()
+    {
+        if (!Connect(false))
+        {
+            return new GuideToggleResult();
+        }
+
+        try
+        {
+            dynamic slideShow = Application;
+            var guides = Convert.ToInt32(Application.DisplayGuides) != -1;
+            slideShow.DisplayGuides = guides ? -1 : 0;
+            return new GuideToggleResult
+            {
+                Success = true,
+                Enabled = guides
+            };
+        }
+        catch
+        {
+            return new GuideToggleResult();
+        }
+    }
+
+    public bool FlipSelectionHorizontal()
+    {
+        return FlipSelection(0); // msoFlipHorizontal
+    }
+
+    public bool FlipSelectionVertical()
+    {
+        return FlipSelection(1); // msoFlipVertical
+    }
+
+    private bool FlipSelection(int flipCommand)
+    {
+        try
+        {
+            if (!Connect(false) || IsTextEditing())
+            {
+                return false;
+            }
+
+            dynamic selection = Application.ActiveWindow.Selection;
+            if (Convert.ToInt32(selection.Type) != 2)
+            {
+                return false;
+            }
+
+            dynamic shapes = selection.ShapeRange;
+            if (Convert.ToInt32(shapes.Count) <= 0)
+            {
+                return false;
+            }
+
+            shapes.Flip(flipCommand);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    private bool SetMasterView(bool master)
+    {
+        if (!Connect(false))
+        {
+            return false;
+        }
+
+        try
+        {
+            dynamic window = Application.ActiveWindow;
+            return SetMasterView(window, master);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+}

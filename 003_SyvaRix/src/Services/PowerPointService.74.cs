@@ -1,0 +1,61 @@
+using System;
+
+namespace SyvaRix.Services;
+
+public sealed partial class PowerPointService
+{
+    private object? GetThemeReferenceDesign(dynamic presentation, dynamic slides, bool preferActiveSlide)
+    {
+        if (preferActiveSlide)
+        {
+            dynamic? activeWindow = null;
+            try
+            {
+                activeWindow = Application.ActiveWindow.View.Slide;
+                if (activeWindow != null)
+                {
+                    return activeWindow.Design;
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                ReleaseComReference(activeWindow);
+            }
+        }
+
+        dynamic? sampleSlide = null;
+        try
+        {
+            if (slides != null && Convert.ToInt32(slides.Count) > 0)
+            {
+                sampleSlide = slides.Item(1);
+                return sampleSlide.Design;
+            }
+        }
+        catch
+        {
+        }
+        finally
+        {
+            ReleaseComReference(sampleSlide);
+        }
+
+        dynamic? presentationDesigns = null;
+        try
+        {
+            presentationDesigns = presentation.Designs;
+            return Convert.ToInt32(presentationDesigns.Count) > 0 ? presentationDesigns.Item(1) : null;
+        }
+        catch
+        {
+            return null;
+        }
+        finally
+        {
+            ReleaseComReference(presentationDesigns);
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+
+namespace SyvaRix.Services;
+
+public sealed partial class PowerPointService
+{
+    public int GetSelectionObjectCount()
+    {
+        try
+        {
+            if (!Connect(false))
+            {
+                return 0;
+            }
+
+            dynamic selection = Application.ActiveWindow.Selection;
+            dynamic typeInt = Convert.ToInt32(selection.Type);
+            if (typeInt == 3)
+            {
+                return 1;
+            }
+
+            if (typeInt != 2)
+            {
+                return 0;
+            }
+
+            return Math.Max(0, Convert.ToInt32(selection.ShapeRange.Count));
+        }
+        catch
+        {
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+#nullable enable
+
+namespace SyvaRix.Services;
+
+public sealed record SimilarSelectResult(
+    SimilarSelectMode Mode,
+    int Count,
+    bool FoundSimilar);
