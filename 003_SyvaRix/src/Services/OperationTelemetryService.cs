@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SyvaRix.Models;
 using SyvaRix.Session;
+using Timer = System.Threading.Timer;
 
 namespace SyvaRix.Services;
 

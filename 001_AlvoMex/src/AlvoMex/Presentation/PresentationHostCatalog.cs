@@ -213,14 +213,14 @@ namespace AlvoMex.Presentation
         }
 
         /// <summary>
-        /// Stable is always enabled. Any maturity value this method does not recognize is disabled.
+        /// Production is always enabled. Any maturity value this method does not recognize is disabled.
         /// </summary>
         public static bool IsMaturityEnabled(
             PresentationFeatureMaturity maturity,
             bool includeExperimental,
             bool includeTestOnly)
         {
-            if (maturity == PresentationFeatureMaturity.Stable) return true;
+            if (maturity == PresentationFeatureMaturity.Production) return true;
             if (maturity == PresentationFeatureMaturity.Experimental) return includeExperimental;
             if (maturity == PresentationFeatureMaturity.TestOnly) return includeTestOnly;
             return false;

@@ -50,6 +50,8 @@ namespace AlvoMex.Shortcuts
             E("format.themePalette", "颜色", "显示/隐藏快捷主题填充色板", 71, policy: ShortcutTextInputPolicy.CanvasOnly),
             E("efficiency.similarSelect", "效率", "相似选中", 70, policy: ShortcutTextInputPolicy.CanvasOnly),
             E("efficiency.imageStamp", "效率", "页面快照", 80, policy: ShortcutTextInputPolicy.CanvasOnly),
+            E("efficiency.copyOriginalImage", "效率", "复制原图", 191, policy: ShortcutTextInputPolicy.CanvasOnly),
+            E("efficiency.copyBackgroundImage", "效率", "提取背景原图", Shift | 191, policy: ShortcutTextInputPolicy.CanvasOnly),
             E("format.themeFill.accent1", "颜色", "着色 1", 49, policy: ShortcutTextInputPolicy.CanvasOnly),
             E("format.themeFill.accent2", "颜色", "着色 2", 50, policy: ShortcutTextInputPolicy.CanvasOnly),
             E("format.themeFill.accent3", "颜色", "着色 3", 51, policy: ShortcutTextInputPolicy.CanvasOnly),

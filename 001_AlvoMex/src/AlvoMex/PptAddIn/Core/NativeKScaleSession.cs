@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using PowerPointApplication = Microsoft.Office.Interop.PowerPoint.Application;
+using Timer = System.Windows.Forms.Timer;
 
 namespace AlvoMex.PptAddIn.Core
 {

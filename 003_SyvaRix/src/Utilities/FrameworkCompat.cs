@@ -1,0 +1,16 @@
+using System.Diagnostics;
+
+// Members of newer .NET that .NET Framework 4.8 and Mono lack and the Polyfill package does not add.
+// They are C# 14 extension members, so the calls in the project's files stay as they were written.
+internal static class FrameworkCompat
+{
+    extension(double)
+    {
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+
+    extension(Environment)
+    {
+        public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
+    }
+}

@@ -1,0 +1,50 @@
+using AlvoMex.Shortcuts;
+using Xunit;
+
+namespace SyvaRix.Tests.Shortcuts;
+
+public class ShortcutSharedConfigTests
+{
+    [Fact]
+    public void A_saved_file_loads_with_case_insensitive_bindings_without_theme_palettes_and_unbinds_scale_k()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(path,
+            "{\"schemaVersion\":1,\"shortcutLayerEnabled\":false,\"altTakeoverEnabled\":true," +
+            "\"shortcutEnabled\":{\"align.left\":false,\"format.themePalette\":true}," +
+            "\"shortcutKeys\":{\"scale.k\":75,\"Align.Right\":68,\"format.themeFill.accent1\":49,\"format.themeFillCycle.dark1\":55}}");
+        try
+        {
+            var config = ShortcutSharedConfigStore.LoadVersioned(path);
+
+            Assert.NotNull(config);
+            Assert.False(config!.ShortcutLayerEnabled);
+            Assert.False(config.ShortcutEnabled["ALIGN.LEFT"]);
+            Assert.Equal(68, config.ShortcutKeys["align.right"]);
+            Assert.Equal(0, config.ShortcutKeys["scale.k"]);
+            Assert.False(config.ShortcutEnabled.ContainsKey("format.themePalette"));
+            Assert.Equal(new[] { "Align.Right", "scale.k" }, config.ShortcutKeys.Keys.OrderBy(k => k, StringComparer.Ordinal));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Theory]
+    [InlineData("{\"schemaVersion\":2}")]
+    [InlineData("not json")]
+    public void Another_schema_or_a_broken_file_loads_as_nothing(string content)
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(path, content);
+        try
+        {
+            Assert.Null(ShortcutSharedConfigStore.LoadVersioned(path));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+}
