@@ -251,6 +251,11 @@ internal sealed class AlvoMexInstallationTransaction : IDisposable
 
     private static string GetCurrentUserLockSuffix()
     {
+        // Mono does not implement WindowsIdentity.User; there the user name stands for the SID.
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            return Environment.UserName;
+        }
         using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
         {
             if (identity == null || identity.User == null || string.IsNullOrWhiteSpace(identity.User.Value))
