@@ -20,7 +20,7 @@ internal sealed class SessionLifetimeMonitor : IDisposable
     private static readonly object ProcessTreeCacheSync = new();
     private static long _processTreeCachedAtMilliseconds;
     private static IReadOnlyDictionary<int, int> _cachedProcessParents = new Dictionary<int, int>();
-    private static readonly nint InvalidHandleValue = new(-1);
+    private static readonly nint InvalidHandleValue = -1;
     private readonly int _shellProcessId = Environment.ProcessId;
     private readonly SynchronizationContext _uiContext;
     private readonly Action _inactive;

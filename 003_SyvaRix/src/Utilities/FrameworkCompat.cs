@@ -13,4 +13,12 @@ internal static class FrameworkCompat
     {
         public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
     }
+
+    // On .NET Framework nint does not take IntPtr's members (newer runtimes make them one type).
+    extension(nint value)
+    {
+        public static nint Zero => 0;
+
+        public long ToInt64() => value;
+    }
 }
