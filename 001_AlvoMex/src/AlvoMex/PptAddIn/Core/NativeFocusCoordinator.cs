@@ -58,7 +58,7 @@ namespace AlvoMex.PptAddIn.Core
         /// </summary>
         private void Run(ProbeRequest request)
         {
-            try { request.Result = probe() ? InputProbeState.Active : InputProbeState.Command; }
+            try { request.Result = probe() ? InputProbeState.Active : InputProbeState.Inactive; }
             catch { request.Result = InputProbeState.Unavailable; }
             finally
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using AlvoMex.PptAddIn.Native;
 
 namespace AlvoMex.PptAddIn.Core
 {

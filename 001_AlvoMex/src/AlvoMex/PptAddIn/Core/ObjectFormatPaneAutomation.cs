@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Automation;
+using Condition = System.Windows.Automation.Condition;
 
 namespace AlvoMex.PptAddIn.Core
 {

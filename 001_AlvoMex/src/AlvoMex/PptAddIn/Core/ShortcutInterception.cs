@@ -128,11 +128,11 @@ namespace AlvoMex.PptAddIn.Core
             AltTakeoverEnabled = true;
             foreach (var entry in ShortcutCatalog.Entries)
             {
-                // Catalog entries that allow text editing map to TextSafe. Every other entry is
-                // CanvasOnly.
+                // Catalog entries that allow text editing map to TextEditingAllowed. Every other
+                // entry is CanvasOnly.
                 Add(entry.Id, (Keys)entry.DefaultKeyData, entry.RepeatWhileHeld, entry.RepeatIntervalMs,
                     entry.TextInputPolicy == ShortcutTextInputPolicy.TextEditingAllowed
-                        ? ShortcutInputScope.TextSafe
+                        ? ShortcutInputScope.TextEditingAllowed
                         : ShortcutInputScope.CanvasOnly);
             }
         }

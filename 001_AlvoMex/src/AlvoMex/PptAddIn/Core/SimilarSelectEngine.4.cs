@@ -7,8 +7,6 @@ namespace AlvoMex.PptAddIn.Core
 {
     internal sealed partial class SimilarSelectEngine
     {
-        private int sampleSlideId;
-        private int sampleShapeId;
         /// <summary>
         /// Returns the shape to compare against, or null when nothing is selected, the shape has no
         /// usable id or name, or any COM call fails. When the previous reference is still selected
