@@ -12,13 +12,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AlvoMex.Shared;
-using SyvaRix.Core;
 using SyvaRix.Services;
 using SyvaRix.Session;
 using SyvaRix.Utilities;
-using SyvaRix.Work;
-using SyvaRix.Work.Processors;
-using SyvaRix.Work.Readiness;
 
 namespace SyvaRix.Forms;
 

@@ -8,7 +8,7 @@ namespace SyvaRix.Utilities
     /// Win32 helpers for locating the presentation host's windows and checking for a text caret in
     /// them.
     /// </summary>
-    internal static class Win32
+    internal static partial class Win32
     {
         /// <summary>
         /// GetAncestor flag that walks up to the top-level root window.
@@ -47,7 +47,7 @@ namespace SyvaRix.Utilities
         private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr parameter);
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern bool GetWindowRect(IntPtr window, out Rect rect);
+        internal static extern bool GetWindowRect(IntPtr window, out Rect rect);
 
         /// <summary>
         /// A zero handle counts as not minimized and is never passed to the API.
@@ -347,7 +347,7 @@ namespace SyvaRix.Utilities
             public Rect CaretRect;
         }
 
-        private struct Rect
+        internal struct Rect
         {
             public int Left;
             public int Top;
