@@ -1,0 +1,208 @@
+// Stand-in for PowerPoint's Slide, SlideRange, Shapes and Tags: the slide's shapes in z-order (back to front).
+namespace Microsoft.Office.Interop.PowerPoint.InMemory;
+
+public sealed class PptSlide : Slide
+{
+    private PptDesign design;
+    private PptTags tags;
+
+    internal PptSlide(PptPresentation presentation, int slideId, PptDesign design)
+    {
+        Presentation = presentation;
+        SlideID = slideId;
+        this.design = design;
+        Name = "Slide" + slideId;
+        Shapes = new PptShapes(this);
+        TimeLine = new PptTimeLine(this);
+    }
+
+    public PptPresentation Presentation { get; }
+    public PptPresentation Parent => Presentation;
+    public PptApplication Application => Presentation.Application;
+    public int SlideID { get; }
+    public int SlideIndex => Presentation.Slides.IndexOf(this);
+    public int SlideNumber => SlideIndex;
+    public string Name { get; set; }
+    public PptShapes Shapes { get; }
+    public PptTimeLine TimeLine { get; }
+    public PptTags Tags => tags ??= new PptTags(Presentation.Changed);
+
+    /// <summary>Setting the design moves the slide to that design's master.</summary>
+    public PptDesign Design
+    {
+        get => design;
+        set
+        {
+            design = value ?? throw Variant.Fail("A design is required.");
+            Presentation.Changed();
+        }
+    }
+
+    public PptMaster Master => design.SlideMaster;
+
+    public void Select()
+    {
+        var window = Application.ActiveWindow ?? throw Variant.Fail("No window is open.");
+        window.View.GotoSlide(SlideIndex);
+    }
+
+    public void Delete()
+    {
+        var window = Application.ActiveWindow;
+        bool wasShown = window?.View.Slide == this;
+        int index = SlideIndex;
+        Presentation.Slides.Remove(this);
+        if (wasShown && Presentation.Slides.Count > 0)
+        {
+            window.View.GotoSlide(Math.Min(index, Presentation.Slides.Count));
+        }
+    }
+
+    /// <summary>Copies the slide with its shapes, tags and main sequence into a new slide right after it.</summary>
+    public PptSlideRange Duplicate()
+    {
+        var copy = new PptSlide(Presentation, Presentation.NewSlideId(), design);
+        var map = new Dictionary<PptShape, PptShape>();
+        foreach (var shape in Shapes.Ordered)
+        {
+            copy.Shapes.AddExisting(shape.Clone(copy, null, map));
+        }
+        Tags.CopyTo(copy.Tags);
+        TimeLine.MainSequence.CopyTo(copy.TimeLine.MainSequence, map);
+        Presentation.Slides.Insert(SlideIndex, copy);
+        return new PptSlideRange(new[] { copy });
+    }
+
+    /// <summary>Renders the slide at the given pixel size (the slide's size in points when omitted).</summary>
+    public void Export(string FileName, string FilterName, int ScaleWidth = 0, int ScaleHeight = 0)
+    {
+        int width = ScaleWidth > 0 ? ScaleWidth : (int)Math.Round(Presentation.PageSetup.SlideWidth);
+        int height = ScaleHeight > 0 ? ScaleHeight : (int)Math.Round(Presentation.PageSetup.SlideHeight);
+        SlideRenderer.ExportSlide(this, FileName, FilterName, width, height);
+    }
+}
+
+public sealed class PptSlideRange : ComCollection<PptSlide>
+{
+    private readonly List<PptSlide> items;
+    internal PptSlideRange(IEnumerable<PptSlide> slides) => items = slides.ToList();
+    protected override IList<PptSlide> Items => items;
+    public int SlideID => items.Count == 1 ? items[0].SlideID : throw Variant.Fail("The range holds more than one slide.");
+    public int SlideIndex => items.Count == 1 ? items[0].SlideIndex : throw Variant.Fail("The range holds more than one slide.");
+}
+
+public sealed class PptShapes : ComCollection<PptShape>
+{
+    private readonly List<PptShape> items = new();
+
+    internal PptShapes(PptSlide slide) => Slide = slide;
+
+    public PptSlide Slide { get; }
+    public PptSlide Parent => Slide;
+    protected override IList<PptShape> Items => items;
+    protected override string NameOf(PptShape item) => item.Name;
+    internal IReadOnlyList<PptShape> Ordered => items;
+
+    /// <summary>An autoshape (MsoAutoShapeType) on top of the slide's shapes.</summary>
+    public PptShape AddShape(object Type, object Left, object Top, object Width, object Height) =>
+        Add(new PptShape(Slide, Slide.Presentation.NewShapeId(), (int)Microsoft.Office.Core.MsoShapeType.msoAutoShape, Variant.Int(Type)),
+            Left, Top, Width, Height);
+
+    /// <summary>A text box (orientation 1 = horizontal) on top of the slide's shapes.</summary>
+    public PptShape AddTextbox(object Orientation, object Left, object Top, object Width, object Height) =>
+        Add(new PptShape(Slide, Slide.Presentation.NewShapeId(), (int)Microsoft.Office.Core.MsoShapeType.msoTextBox, 1), Left, Top, Width, Height);
+
+    /// <summary>A picture from a file; a size of -1 or omitted takes the image's own size in points (96 dpi).</summary>
+    public PptShape AddPicture(string FileName, object LinkToFile, object SaveWithDocument, object Left, object Top, object Width = null, object Height = null)
+    {
+        var shape = new PptShape(Slide, Slide.Presentation.NewShapeId(), (int)Microsoft.Office.Core.MsoShapeType.msoPicture, 1);
+        shape.Picture = System.IO.File.ReadAllBytes(FileName);
+        using (var image = SlideRenderer.LoadImage(shape.Picture))
+        {
+            float naturalWidth = image.Width * 72f / 96f;
+            float naturalHeight = image.Height * 72f / 96f;
+            Width = Width == null || Variant.Float(Width) < 0 ? naturalWidth : Width;
+            Height = Height == null || Variant.Float(Height) < 0 ? naturalHeight : Height;
+        }
+        shape.LockAspectRatio = -1;
+        return Add(shape, Left, Top, Width, Height);
+    }
+
+    /// <summary>The named (or 1-based indexed) shapes as one range.</summary>
+    public PptShapeRange Range(object Index = null)
+    {
+        if (Index == null)
+        {
+            return new PptShapeRange(items);
+        }
+        var keys = Index is System.Collections.IEnumerable list and not string ? list.Cast<object>() : new[] { Index };
+        return new PptShapeRange(keys.Select(Item));
+    }
+
+    private PptShape Add(PptShape shape, object left, object top, object width, object height)
+    {
+        shape.SetBounds(Variant.Float(left), Variant.Float(top), Variant.Float(width), Variant.Float(height));
+        AddExisting(shape);
+        return shape;
+    }
+
+    internal void AddExisting(PptShape shape)
+    {
+        items.Add(shape);
+        Slide.Presentation.Changed();
+    }
+
+    internal void Remove(PptShape shape)
+    {
+        items.Remove(shape);
+        Slide.Presentation.Changed();
+    }
+
+    internal int IndexOf(PptShape shape) => items.IndexOf(shape);
+
+    internal void Move(PptShape shape, int index)
+    {
+        items.Remove(shape);
+        items.Insert(Math.Max(0, Math.Min(items.Count, index)), shape);
+        Slide.Presentation.Changed();
+    }
+}
+
+/// <summary>Name/value tags; names are kept upper-case as PowerPoint does, and a missing tag reads as "".</summary>
+public sealed class PptTags
+{
+    private readonly List<KeyValuePair<string, string>> items = new();
+    private readonly Action changed;
+
+    internal PptTags(Action changed) => this.changed = changed;
+
+    public int Count => items.Count;
+
+    public void Add(string Name, string Value)
+    {
+        Delete(Name);
+        items.Add(new KeyValuePair<string, string>(Name.ToUpperInvariant(), Value ?? string.Empty));
+        changed();
+    }
+
+    public string Item(string Name) => items.FirstOrDefault(tag => tag.Key == Name.ToUpperInvariant()).Value ?? string.Empty;
+    [System.Runtime.CompilerServices.IndexerName("_Default")]
+    public string this[string Name] => Item(Name);
+    public string Name(int Index) => items[Index - 1].Key;
+    public string Value(int Index) => items[Index - 1].Value;
+    public void Delete(string Name)
+    {
+        if (items.RemoveAll(tag => tag.Key == Name.ToUpperInvariant()) > 0)
+        {
+            changed();
+        }
+    }
+
+    internal void CopyTo(PptTags target)
+    {
+        foreach (var tag in items)
+        {
+            target.Add(tag.Key, tag.Value);
+        }
+    }
+}

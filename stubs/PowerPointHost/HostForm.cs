@@ -1,0 +1,180 @@
+// Stand-in for PowerPoint's main window: draws the shown slide, keeps the selection from clicks
+// (Shift adds, double-click edits text, PageUp/PageDown change slide) and connects the add-in.
+using System.Drawing;
+using System.Windows.Forms;
+using Extensibility;
+using Microsoft.Office.Interop.PowerPoint.InMemory;
+
+namespace PowerPointHost;
+
+internal sealed class HostForm : Form
+{
+    private const int Margin = 20;
+    private readonly PptApplication application;
+    private readonly string statePath;
+    private readonly IDTExtensibility2 addIn;
+    private readonly System.Windows.Forms.Timer saveTimer = new() { Interval = 50 };
+
+    public HostForm(PptApplication application, string statePath, IDTExtensibility2 addIn)
+    {
+        this.application = application;
+        this.statePath = statePath;
+        this.addIn = addIn;
+        Text = application.ActivePresentation.Name + " - PowerPoint";
+        ClientSize = new Size(1000, 600);
+        BackColor = Color.FromArgb(230, 230, 230);
+        DoubleBuffered = true;
+        KeyPreview = true;
+        saveTimer.Tick += (sender, args) => SaveState();
+        application.PresentationChanged += (sender, args) => OnPresentationChanged();
+    }
+
+    protected override void OnLoad(EventArgs e)
+    {
+        base.OnLoad(e);
+        application.HWND = Handle.ToInt32();
+        SaveState();
+        if (addIn != null)
+        {
+            Array custom = Array.Empty<object>();
+            addIn.OnConnection(application, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            addIn.OnStartupComplete(ref custom);
+        }
+    }
+
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        if (addIn != null)
+        {
+            Array custom = Array.Empty<object>();
+            addIn.OnBeginShutdown(ref custom);
+            addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+        }
+        SaveState();
+        base.OnFormClosing(e);
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        base.OnPaint(e);
+        var slide = application.ActiveWindow.View.Slide;
+        if (slide == null)
+        {
+            return;
+        }
+        var page = application.ActivePresentation.PageSetup;
+        var (scale, origin) = Fit(page.SlideWidth, page.SlideHeight);
+        var state = e.Graphics.Save();
+        e.Graphics.TranslateTransform(origin.X, origin.Y);
+        e.Graphics.ScaleTransform(scale, scale);
+        e.Graphics.FillRectangle(Brushes.White, 0, 0, page.SlideWidth, page.SlideHeight);
+        SlideRenderer.Draw(e.Graphics, slide);
+        using (var pen = new Pen(Color.FromArgb(0, 120, 215), 1.5f / scale) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
+        {
+            foreach (PptShape shape in SelectedShapes())
+            {
+                e.Graphics.DrawRectangle(pen, (float)shape.Left, (float)shape.Top, (float)shape.Width, (float)shape.Height);
+            }
+        }
+        e.Graphics.Restore(state);
+        TextRenderer.DrawText(e.Graphics, "Slide " + slide.SlideIndex + " / " + application.ActivePresentation.Slides.Count, Font,
+            new Point(Margin, ClientSize.Height - Margin + 2), Color.DimGray);
+    }
+
+    protected override void OnMouseDown(MouseEventArgs e)
+    {
+        base.OnMouseDown(e);
+        var hit = HitTest(e.Location);
+        if (hit == null)
+        {
+            application.ActiveWindow.Selection.Unselect();
+        }
+        else if (e.Clicks > 1 && hit.HasTextFrame != 0)
+        {
+            hit.TextFrame.TextRange.Select();
+        }
+        else
+        {
+            hit.Select((ModifierKeys & Keys.Shift) != 0 ? 0 : -1);
+        }
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        var view = application.ActiveWindow.View;
+        int index = view.Slide?.SlideIndex ?? 0, count = application.ActivePresentation.Slides.Count;
+        if (e.KeyCode == Keys.PageDown && index < count)
+        {
+            view.GotoSlide(index + 1);
+        }
+        else if (e.KeyCode == Keys.PageUp && index > 1)
+        {
+            view.GotoSlide(index - 1);
+        }
+        else if (e.KeyCode == Keys.Escape)
+        {
+            application.ActiveWindow.Selection.Unselect();
+        }
+    }
+
+    protected override void OnResize(EventArgs e)
+    {
+        base.OnResize(e);
+        Invalidate();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            saveTimer.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+
+    private void OnPresentationChanged()
+    {
+        if (InvokeRequired)
+        {
+            BeginInvoke(new Action(OnPresentationChanged));
+            return;
+        }
+        Invalidate();
+        saveTimer.Stop();
+        saveTimer.Start();
+    }
+
+    private void SaveState()
+    {
+        saveTimer.Stop();
+        if (statePath != null)
+        {
+            PresentationFile.Save(application.ActivePresentation, application.ActiveWindow, statePath);
+        }
+    }
+
+    private IEnumerable<object> SelectedShapes()
+    {
+        var selection = application.ActiveWindow.Selection;
+        return selection.Type == 0 ? Enumerable.Empty<object>() : selection.ShapeRange.Cast<object>();
+    }
+
+    /// <summary>The front-most shape under the point; a click inside a group picks the group.</summary>
+    private PptShape HitTest(Point point)
+    {
+        var page = application.ActivePresentation.PageSetup;
+        var (scale, origin) = Fit(page.SlideWidth, page.SlideHeight);
+        float x = (point.X - origin.X) / scale, y = (point.Y - origin.Y) / scale;
+        return application.ActiveWindow.View.Slide?.Shapes.Cast<PptShape>().Reverse().FirstOrDefault(shape =>
+            x >= (float)shape.Left && x <= (float)shape.Left + (float)shape.Width &&
+            y >= (float)shape.Top && y <= (float)shape.Top + (float)shape.Height);
+    }
+
+    private (float Scale, PointF Origin) Fit(float slideWidth, float slideHeight)
+    {
+        float scale = Math.Min((ClientSize.Width - 2f * Margin) / slideWidth, (ClientSize.Height - 2f * Margin) / slideHeight);
+        scale = Math.Max(0.05f, scale);
+        return (scale, new PointF((ClientSize.Width - slideWidth * scale) / 2f, (ClientSize.Height - slideHeight * scale) / 2f));
+    }
+}
