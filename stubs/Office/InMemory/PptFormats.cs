@@ -44,18 +44,19 @@ public sealed class PptColorFormat : ColorFormat
         }
     }
 
-    public float Brightness
+    public object Brightness
     {
         get => brightness;
         set
         {
-            brightness = Math.Max(-1f, Math.Min(1f, value));
+            brightness = Math.Max(-1f, Math.Min(1f, Variant.Float(value)));
             shape?.Changed();
         }
     }
 
     internal PptColorFormat CopyFor(PptShape owner) => new(owner, rgb) { themeColor = themeColor, brightness = brightness };
 
+    float ColorFormat.Brightness { get => brightness; set => Brightness = value; }
     MsoThemeColorIndex ColorFormat.ObjectThemeColor { get => (MsoThemeColorIndex)themeColor; set => ObjectThemeColor = (int)value; }
 }
 
@@ -132,10 +133,10 @@ public sealed class PptGradientStops : ComCollection<PptGradientStop>
     protected override IList<PptGradientStop> Items => items;
 
     /// <summary>Adds a stop in position order.</summary>
-    public void Insert(int RGB, float Position, float Transparency = 0f, int Index = -1)
+    public void Insert(object RGB, object Position, object Transparency = null, int Index = -1)
     {
-        var stop = new PptGradientStop(shape, RGB, Position, Transparency);
-        int at = Index > 0 ? Math.Min(items.Count, Index - 1) : items.Count(existing => existing.Position <= Position);
+        var stop = new PptGradientStop(shape, Variant.Int(RGB), Variant.Float(Position), Transparency == null ? 0f : Variant.Float(Transparency));
+        int at = Index > 0 ? Math.Min(items.Count, Index - 1) : items.Count(existing => Variant.Float(existing.Position) <= stop.PositionValue);
         items.Insert(at, stop);
         shape?.Changed();
     }
@@ -156,7 +157,7 @@ public sealed class PptGradientStops : ComCollection<PptGradientStop>
     internal PptGradientStops CopyFor(PptShape owner)
     {
         var copy = new PptGradientStops(owner);
-        copy.items.AddRange(items.Select(stop => new PptGradientStop(owner, stop.Color.RGB, stop.Position, stop.Transparency)));
+        copy.items.AddRange(items.Select(stop => new PptGradientStop(owner, stop.Color.RGB, stop.PositionValue, stop.TransparencyValue)));
         return copy;
     }
 }
@@ -171,8 +172,10 @@ public sealed class PptGradientStop
     }
 
     public PptColorFormat Color { get; }
-    public float Position { get; set; }
-    public float Transparency { get; set; }
+    public object Position { get; set; }
+    public object Transparency { get; set; }
+    internal float PositionValue => Variant.Float(Position);
+    internal float TransparencyValue => Variant.Float(Transparency);
 }
 
 public sealed class PptLineFormat

@@ -180,10 +180,10 @@ public sealed class PptShape : Shape
     }
 
     /// <summary>Renders the shape alone; the size defaults to its size in pixels at 96 dpi.</summary>
-    public void Export(string PathName, object Filter, int ScaleWidth = 0, int ScaleHeight = 0)
+    public void Export(string PathName, object Filter, object ScaleWidth = null, object ScaleHeight = null)
     {
-        int pixelWidth = ScaleWidth > 0 ? ScaleWidth : Math.Max(1, (int)Math.Round((float)Width * 96f / 72f));
-        int pixelHeight = ScaleHeight > 0 ? ScaleHeight : Math.Max(1, (int)Math.Round((float)Height * 96f / 72f));
+        int pixelWidth = ScaleWidth != null && Variant.Int(ScaleWidth) > 0 ? Variant.Int(ScaleWidth) : Math.Max(1, (int)Math.Round((float)Width * 96f / 72f));
+        int pixelHeight = ScaleHeight != null && Variant.Int(ScaleHeight) > 0 ? Variant.Int(ScaleHeight) : Math.Max(1, (int)Math.Round((float)Height * 96f / 72f));
         SlideRenderer.ExportShape(this, PathName, Convert.ToString(Filter), pixelWidth, pixelHeight);
     }
 

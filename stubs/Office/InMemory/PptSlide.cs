@@ -74,10 +74,10 @@ public sealed class PptSlide : Slide
     }
 
     /// <summary>Renders the slide at the given pixel size (the slide's size in points when omitted).</summary>
-    public void Export(string FileName, string FilterName, int ScaleWidth = 0, int ScaleHeight = 0)
+    public void Export(string FileName, string FilterName, object ScaleWidth = null, object ScaleHeight = null)
     {
-        int width = ScaleWidth > 0 ? ScaleWidth : (int)Math.Round(Presentation.PageSetup.SlideWidth);
-        int height = ScaleHeight > 0 ? ScaleHeight : (int)Math.Round(Presentation.PageSetup.SlideHeight);
+        int width = ScaleWidth != null && Variant.Int(ScaleWidth) > 0 ? Variant.Int(ScaleWidth) : (int)Math.Round(Presentation.PageSetup.SlideWidth);
+        int height = ScaleHeight != null && Variant.Int(ScaleHeight) > 0 ? Variant.Int(ScaleHeight) : (int)Math.Round(Presentation.PageSetup.SlideHeight);
         SlideRenderer.ExportSlide(this, FileName, FilterName, width, height);
     }
 }

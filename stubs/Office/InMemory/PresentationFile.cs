@@ -210,10 +210,10 @@ public static class PresentationFile
             LockAspectRatio = Variant.Tri(shape.LockAspectRatio) != 0,
             Fill = filled && themeColor == 0 && fill.Type != 3 ? Hex(fill.ForeColor.RGB) : null,
             FillTheme = filled && themeColor > 0 && fill.Type != 3 ? themeColor : null,
-            FillBrightness = fill.ForeColor.Brightness,
+            FillBrightness = Variant.Float(fill.ForeColor.Brightness),
             FillTransparency = Variant.Float(fill.Transparency),
             Gradient = filled && fill.Type == 3
-                ? fill.GradientStops.Cast<PptGradientStop>().Select(stop => new GradientStopData { Color = Hex(stop.Color.RGB), Position = stop.Position, Transparency = stop.Transparency }).ToList()
+                ? fill.GradientStops.Cast<PptGradientStop>().Select(stop => new GradientStopData { Color = Hex(stop.Color.RGB), Position = stop.PositionValue, Transparency = stop.TransparencyValue }).ToList()
                 : null,
             GradientAngle = Variant.Float(fill.GradientAngle),
             Line = Variant.Tri(shape.Line.Visible) != 0 ? Hex(shape.Line.ForeColor.RGB) : null,

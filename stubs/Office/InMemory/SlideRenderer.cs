@@ -142,14 +142,14 @@ public static class SlideRenderer
         {
             return new SolidBrush(WithAlpha(fill.ForeColor.RGB, transparency));
         }
-        var stops = Enumerable.Range(1, fill.GradientStops.Count).Select(i => fill.GradientStops.Item(i)).OrderBy(stop => stop.Position).ToList();
+        var stops = Enumerable.Range(1, fill.GradientStops.Count).Select(i => fill.GradientStops.Item(i)).OrderBy(stop => stop.PositionValue).ToList();
         var brush = new LinearGradientBrush(bounds, Color.Black, Color.White, Variant.Float(fill.GradientAngle));
-        var positions = stops.Select(stop => Math.Max(0f, Math.Min(1f, stop.Position))).ToList();
+        var positions = stops.Select(stop => Math.Max(0f, Math.Min(1f, stop.PositionValue))).ToList();
         positions[0] = 0f;
         positions[positions.Count - 1] = 1f;
         brush.InterpolationColors = new ColorBlend(stops.Count)
         {
-            Colors = stops.Select(stop => WithAlpha(stop.Color.RGB, Math.Max(transparency, stop.Transparency))).ToArray(),
+            Colors = stops.Select(stop => WithAlpha(stop.Color.RGB, Math.Max(transparency, stop.TransparencyValue))).ToArray(),
             Positions = positions.ToArray()
         };
         return brush;
