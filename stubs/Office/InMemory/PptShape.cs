@@ -102,7 +102,21 @@ public sealed class PptShape : Shape
     public PptTags Tags => tags ??= new PptTags(Changed);
     public PptGroupShapes GroupItems => IsGroup ? new PptGroupShapes(children) : throw Variant.Fail("This member can only be accessed for a group.");
     /// <summary>A picture shape's image file bytes.</summary>
-    public byte[] Picture { get; internal set; }
+    public byte[] Picture => PictureGeometry?.Bytes;
+    public PptPictureFormat PictureFormat => PictureGeometry != null ? new PptPictureFormat(this) : throw Variant.Fail("This shape is not a picture.");
+    internal PictureGeometry PictureGeometry { get; set; }
+    internal System.Drawing.RectangleF Bounds => new((float)Left, (float)Top, (float)Width, (float)Height);
+
+    /// <summary>Where the whole image lies on the slide (beyond the frame where it is cropped).</summary>
+    internal System.Drawing.RectangleF PictureBounds
+    {
+        get
+        {
+            var frame = Bounds;
+            float centerX = frame.Left + frame.Width / 2 + PictureGeometry.OffsetX, centerY = frame.Top + frame.Height / 2 + PictureGeometry.OffsetY;
+            return new(centerX - PictureGeometry.Width / 2, centerY - PictureGeometry.Height / 2, PictureGeometry.Width, PictureGeometry.Height);
+        }
+    }
     internal PptText Text { get; private set; }
     internal bool IsGroup => Type == (int)MsoShapeType.msoGroup;
     internal IReadOnlyList<PptShape> Children => children;
@@ -211,7 +225,7 @@ public sealed class PptShape : Shape
         {
             left = left, top = top, width = width, height = height,
             LockAspectRatio = LockAspectRatio, Rotation = Rotation, Visible = Visible, Locked = Locked,
-            HorizontalFlip = HorizontalFlip, VerticalFlip = VerticalFlip, Picture = Picture, ParentGroup = parentGroup
+            HorizontalFlip = HorizontalFlip, VerticalFlip = VerticalFlip, PictureGeometry = PictureGeometry?.Copy(), ParentGroup = parentGroup
         };
         copy.name = name == null ? null : BaseName(name) + " " + (copy.Id - 1);
         copy.Fill = Fill.CopyFor(copy);
@@ -271,6 +285,13 @@ public sealed class PptShape : Shape
         top = originY + (top - originY) * sy;
         width *= sx;
         height *= sy;
+        if (PictureGeometry != null)
+        {
+            PictureGeometry.Width *= sx;
+            PictureGeometry.Height *= sy;
+            PictureGeometry.OffsetX *= sx;
+            PictureGeometry.OffsetY *= sy;
+        }
         children.ForEach(child => child.Scale(sx, sy, originX, originY));
     }
 

@@ -116,16 +116,14 @@ public sealed class PptShapes : ComCollection<PptShape>
     public PptShape AddPicture(string FileName, object LinkToFile, object SaveWithDocument, object Left, object Top, object Width = null, object Height = null)
     {
         var shape = new PptShape(Slide, Slide.Presentation.NewShapeId(), (int)Microsoft.Office.Core.MsoShapeType.msoPicture, 1);
-        shape.Picture = System.IO.File.ReadAllBytes(FileName);
-        using (var image = SlideRenderer.LoadImage(shape.Picture))
-        {
-            float naturalWidth = image.Width * 72f / 96f;
-            float naturalHeight = image.Height * 72f / 96f;
-            Width = Width == null || Variant.Float(Width) < 0 ? naturalWidth : Width;
-            Height = Height == null || Variant.Float(Height) < 0 ? naturalHeight : Height;
-        }
+        var picture = new PictureGeometry(System.IO.File.ReadAllBytes(FileName), 0f, 0f);
+        float width = Width == null || Variant.Float(Width) < 0 ? picture.OriginalWidth : Variant.Float(Width);
+        float height = Height == null || Variant.Float(Height) < 0 ? picture.OriginalHeight : Variant.Float(Height);
+        picture.Width = width;
+        picture.Height = height;
+        shape.PictureGeometry = picture;
         shape.LockAspectRatio = -1;
-        return Add(shape, Left, Top, Width, Height);
+        return Add(shape, Left, Top, width, height);
     }
 
     /// <summary>The named (or 1-based indexed) shapes as one range.</summary>

@@ -131,7 +131,11 @@ public static class PresentationFile
         shape.LockAspectRatio = data.LockAspectRatio ? -1 : 0;
         if (data.Picture != null)
         {
-            shape.Picture = Convert.FromBase64String(data.Picture);
+            shape.PictureGeometry = new PictureGeometry(Convert.FromBase64String(data.Picture), data.PictureWidth ?? data.Width, data.PictureHeight ?? data.Height)
+            {
+                OffsetX = data.PictureOffsetX,
+                OffsetY = data.PictureOffsetY
+            };
         }
         if (data.Adjustments != null)
         {
@@ -226,6 +230,10 @@ public static class PresentationFile
             Alignment = Variant.Int(shape.Text.Paragraph.Alignment),
             WordWrap = Variant.Tri(shape.Text.WordWrap) != 0,
             Picture = shape.Picture != null ? Convert.ToBase64String(shape.Picture) : null,
+            PictureWidth = shape.PictureGeometry?.Width,
+            PictureHeight = shape.PictureGeometry?.Height,
+            PictureOffsetX = shape.PictureGeometry?.OffsetX ?? 0f,
+            PictureOffsetY = shape.PictureGeometry?.OffsetY ?? 0f,
             Adjustments = shape.Adjustments.Count > 0 ? Enumerable.Range(1, shape.Adjustments.Count).Select(shape.Adjustments.Item).ToArray() : null,
             Tags = shape.Tags.Count > 0 ? Enumerable.Range(1, shape.Tags.Count).ToDictionary(shape.Tags.Name, shape.Tags.Value) : null,
             Children = shape.IsGroup ? shape.Children.Select(WriteShape).ToList() : null
@@ -288,6 +296,10 @@ public static class PresentationFile
         public int Alignment { get; set; } = 1;
         public bool WordWrap { get; set; } = true;
         public string Picture { get; set; }
+        public float? PictureWidth { get; set; }
+        public float? PictureHeight { get; set; }
+        public float PictureOffsetX { get; set; }
+        public float PictureOffsetY { get; set; }
         public float[] Adjustments { get; set; }
         public Dictionary<string, string> Tags { get; set; }
         public List<ShapeData> Children { get; set; }

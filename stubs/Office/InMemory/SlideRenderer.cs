@@ -75,10 +75,13 @@ public static class SlideRenderer
             graphics.RotateTransform(rotation);
             graphics.TranslateTransform(-(bounds.X + bounds.Width / 2), -(bounds.Y + bounds.Height / 2));
         }
-        if (shape.Picture != null)
+        if (shape.PictureGeometry != null)
         {
             using var image = LoadImage(shape.Picture);
-            graphics.DrawImage(image, bounds);
+            var clip = graphics.Clip;
+            graphics.SetClip(bounds);
+            graphics.DrawImage(image, shape.PictureBounds);
+            graphics.Clip = clip;
         }
         else
         {
