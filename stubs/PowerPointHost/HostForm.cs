@@ -1,5 +1,6 @@
-// Stand-in for PowerPoint's main window: draws the shown slide, keeps the selection from clicks
-// (Shift adds, double-click edits text, PageUp/PageDown change slide) and connects the add-in.
+// Stand-in for PowerPoint's main window: draws the shown slide (or the running slide show's), keeps the
+// selection from clicks (Shift adds, double-click edits text, PageUp/PageDown change slide, Escape clears
+// or ends the show) and connects the add-in.
 using System.Drawing;
 using System.Windows.Forms;
 using Extensibility;
@@ -57,7 +58,8 @@ internal sealed class HostForm : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
-        var slide = application.ActiveWindow.View.Slide;
+        var show = application.SlideShowWindows.Count > 0 ? application.SlideShowWindows.Item(1).View : null;
+        var slide = show?.Slide ?? application.ActiveWindow.View.Slide;
         if (slide == null)
         {
             return;
@@ -67,8 +69,12 @@ internal sealed class HostForm : Form
         var state = e.Graphics.Save();
         e.Graphics.TranslateTransform(origin.X, origin.Y);
         e.Graphics.ScaleTransform(scale, scale);
-        e.Graphics.FillRectangle(Brushes.White, 0, 0, page.SlideWidth, page.SlideHeight);
-        SlideRenderer.Draw(e.Graphics, slide);
+        bool blackScreen = show != null && Convert.ToInt32(show.State) == 3;
+        e.Graphics.FillRectangle(blackScreen ? Brushes.Black : Brushes.White, 0, 0, page.SlideWidth, page.SlideHeight);
+        if (!blackScreen)
+        {
+            SlideRenderer.Draw(e.Graphics, slide);
+        }
         using (var pen = new Pen(Color.FromArgb(0, 120, 215), 1.5f / scale) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
         {
             foreach (PptShape shape in SelectedShapes())
@@ -111,6 +117,10 @@ internal sealed class HostForm : Form
         else if (e.KeyCode == Keys.PageUp && index > 1)
         {
             view.GotoSlide(index - 1);
+        }
+        else if (e.KeyCode == Keys.Escape && application.SlideShowWindows.Count > 0)
+        {
+            application.SlideShowWindows.Item(1).View.Exit();
         }
         else if (e.KeyCode == Keys.Escape)
         {

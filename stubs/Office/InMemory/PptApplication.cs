@@ -14,6 +14,7 @@ public sealed class PptApplication : Application
         Presentations = new PptPresentations(this, presentations);
         Windows = new PptWindows(windows);
         CommandBars = new PptCommandBars(this);
+        SlideShowWindows = new PptSlideShowWindows(SlideShowWindowList);
     }
 
     public string Name => "Microsoft PowerPoint";
@@ -27,6 +28,8 @@ public sealed class PptApplication : Application
     public PptPresentations Presentations { get; }
     public PptWindows Windows { get; }
     public PptCommandBars CommandBars { get; }
+    public PptSlideShowWindows SlideShowWindows { get; }
+    internal List<PptSlideShowWindow> SlideShowWindowList { get; } = new();
     public PptDocumentWindow ActiveWindow { get; internal set; }
     public PptPresentation ActivePresentation => ActiveWindow?.Presentation ?? throw Variant.Fail("No presentation is open.");
     public int UndoEntries { get; private set; }
@@ -123,6 +126,9 @@ public sealed class PptCommandBars : ComCollection<PptCommandBar>, Microsoft.Off
                 break;
             case "ObjectFormatDialog":
                 Item("Format Object").Visible = true;
+                break;
+            case "AnimationPreview":
+                // Previewing plays the slide's animations on screen and leaves nothing changed.
                 break;
             case "SelectionPane":
                 Item("Selection").Visible = !Item("Selection").Visible;

@@ -29,6 +29,7 @@ public sealed class PptPresentation : Presentation
     public PptSlides Slides { get; }
     public PptDesigns Designs { get; }
     public PptMaster SlideMaster => designs[0].SlideMaster;
+    public PptSlideShowSettings SlideShowSettings => new(this);
 
     internal int NewSlideId() => nextSlideId++;
 

@@ -11,6 +11,7 @@ public sealed class PptShape : Shape
     private string name;
     private int autoShapeType;
     private PptTags tags;
+    private readonly PptPlaceholderFormat placeholder = new();
 
     internal PptShape(PptSlide slide, int id, int type, int autoShapeType)
     {
@@ -90,6 +91,8 @@ public sealed class PptShape : Shape
     public int VerticalFlip { get; private set; }
 
     public int HasTextFrame => Type is 1 or 14 or 17 ? -1 : 0;
+    /// <summary>PpPlaceholderType of a placeholder (1 title, 2 body, 3 centre title, …); other shapes throw.</summary>
+    public PptPlaceholderFormat PlaceholderFormat => Type == (int)MsoShapeType.msoPlaceholder ? placeholder : throw Variant.Fail("This shape is not a placeholder.");
     public int HasTable => 0;
     public int HasChart => 0;
     public int HasSmartArt => 0;
@@ -234,6 +237,7 @@ public sealed class PptShape : Shape
         copy.Text = Text.CopyFor(copy);
         copy.Adjustments.CopyFrom(Adjustments);
         tags?.CopyTo(copy.Tags);
+        copy.placeholder.Type = placeholder.Type;
         copy.children.AddRange(children.Select(child => child.Clone(slide, copy, map)));
         map[this] = copy;
         return copy;
@@ -324,6 +328,11 @@ public sealed class PptShape : Shape
     void Shape.ZOrder(MsoZOrderCmd ZOrderCmd) => ZOrder((int)ZOrderCmd);
     ShapeRange Shape.Duplicate() => Duplicate();
     void Shape.Select(MsoTriState Replace) => Select((int)Replace);
+}
+
+public sealed class PptPlaceholderFormat
+{
+    public int Type { get; set; } = 2;
 }
 
 public sealed class PptShapeRange : ComCollection<PptShape>, ShapeRange

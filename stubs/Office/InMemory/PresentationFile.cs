@@ -127,6 +127,10 @@ public static class PresentationFile
             shape.Name = data.Name;
         }
         shape.Rotation = data.Rotation;
+        if (type == (int)MsoShapeType.msoPlaceholder)
+        {
+            shape.PlaceholderFormat.Type = data.PlaceholderType ?? 2;
+        }
         shape.Visible = data.Visible ? -1 : 0;
         shape.LockAspectRatio = data.LockAspectRatio ? -1 : 0;
         if (data.Picture != null)
@@ -210,6 +214,7 @@ public static class PresentationFile
             Width = (float)shape.Width,
             Height = (float)shape.Height,
             Rotation = Variant.Float(shape.Rotation),
+            PlaceholderType = shape.Type == (int)MsoShapeType.msoPlaceholder ? shape.PlaceholderFormat.Type : null,
             Visible = Variant.Tri(shape.Visible) != 0,
             LockAspectRatio = Variant.Tri(shape.LockAspectRatio) != 0,
             Fill = filled && themeColor == 0 && fill.Type != 3 ? Hex(fill.ForeColor.RGB) : null,
@@ -278,6 +283,7 @@ public static class PresentationFile
         public float Width { get; set; }
         public float Height { get; set; }
         public float Rotation { get; set; }
+        public int? PlaceholderType { get; set; }
         public bool Visible { get; set; } = true;
         public bool LockAspectRatio { get; set; }
         public string Fill { get; set; }
