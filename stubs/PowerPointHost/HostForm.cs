@@ -91,7 +91,11 @@ internal sealed class HostForm : Form
     {
         base.OnMouseDown(e);
         var hit = HitTest(e.Location);
-        if (hit == null)
+        if (application.ActiveWindow.PendingTool != null)
+        {
+            UsePendingTool(e.Location, hit);
+        }
+        else if (hit == null)
         {
             application.ActiveWindow.Selection.Unselect();
         }
@@ -164,6 +168,47 @@ internal sealed class HostForm : Form
         }
     }
 
+    /// <summary>As PowerPoint does on a click: a drawing tool inserts its default-sized shape there and
+    /// selects it; an eyedropper gives the selected shapes the colour of the shape clicked.</summary>
+    private void UsePendingTool(Point point, PptShape hit)
+    {
+        var window = application.ActiveWindow;
+        string tool = window.PendingTool;
+        window.PendingTool = null;
+        var shapes = window.View.Slide?.Shapes;
+        var (x, y) = ToSlide(point);
+        PptShape added = tool switch
+        {
+            "ShapeRectangle" => shapes?.AddShape(1, x, y, 72, 72),
+            "ShapeOval" => shapes?.AddShape(9, x, y, 72, 72),
+            "ShapeStraightConnector" or "ShapeStraightConnectorArrow" => shapes?.AddLine(x, y, x + 72, y),
+            "TextBoxInsertHorizontal" => shapes?.AddTextbox(1, x, y, 72, 28),
+            _ => null
+        };
+        if (added != null)
+        {
+            added.Select(-1);
+            return;
+        }
+        if (hit == null || window.Selection.Type == 0)
+        {
+            return;
+        }
+        int rgb = hit.Fill.ForeColor.RGB;
+        foreach (PptShape shape in window.Selection.ShapeRange)
+        {
+            if (tool == "EyedropperFillText" && shape.HasTextFrame != 0)
+            {
+                shape.TextFrame.TextRange.Font.Color.RGB = rgb;
+            }
+            else
+            {
+                shape.Fill.Visible = -1;
+                shape.Fill.ForeColor.RGB = rgb;
+            }
+        }
+    }
+
     private IEnumerable<object> SelectedShapes()
     {
         var selection = application.ActiveWindow.Selection;
@@ -173,12 +218,17 @@ internal sealed class HostForm : Form
     /// <summary>The front-most shape under the point; a click inside a group picks the group.</summary>
     private PptShape HitTest(Point point)
     {
-        var page = application.ActivePresentation.PageSetup;
-        var (scale, origin) = Fit(page.SlideWidth, page.SlideHeight);
-        float x = (point.X - origin.X) / scale, y = (point.Y - origin.Y) / scale;
+        var (x, y) = ToSlide(point);
         return application.ActiveWindow.View.Slide?.Shapes.Cast<PptShape>().Reverse().FirstOrDefault(shape =>
             x >= (float)shape.Left && x <= (float)shape.Left + (float)shape.Width &&
             y >= (float)shape.Top && y <= (float)shape.Top + (float)shape.Height);
+    }
+
+    private (float X, float Y) ToSlide(Point point)
+    {
+        var page = application.ActivePresentation.PageSetup;
+        var (scale, origin) = Fit(page.SlideWidth, page.SlideHeight);
+        return ((point.X - origin.X) / scale, (point.Y - origin.Y) / scale);
     }
 
     private (float Scale, PointF Origin) Fit(float slideWidth, float slideHeight)

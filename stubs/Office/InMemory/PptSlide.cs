@@ -112,6 +112,11 @@ public sealed class PptShapes : ComCollection<PptShape>
     public PptShape AddTextbox(object Orientation, object Left, object Top, object Width, object Height) =>
         Add(new PptShape(Slide, Slide.Presentation.NewShapeId(), (int)Microsoft.Office.Core.MsoShapeType.msoTextBox, 1), Left, Top, Width, Height);
 
+    /// <summary>A straight line from (BeginX, BeginY) to (EndX, EndY).</summary>
+    public PptShape AddLine(object BeginX, object BeginY, object EndX, object EndY) =>
+        Add(new PptShape(Slide, Slide.Presentation.NewShapeId(), (int)Microsoft.Office.Core.MsoShapeType.msoLine, -2),
+            BeginX, BeginY, Variant.Float(EndX) - Variant.Float(BeginX), Variant.Float(EndY) - Variant.Float(BeginY));
+
     /// <summary>A picture from a file; a size of -1 or omitted takes the image's own size in points (96 dpi).</summary>
     public PptShape AddPicture(string FileName, object LinkToFile, object SaveWithDocument, object Left, object Top, object Width = null, object Height = null)
     {

@@ -23,8 +23,8 @@ public sealed class PptDocumentWindow : DocumentWindow
     public PptPane ActivePane { get; }
     public PptSelection Selection { get; }
     public int HWND => Presentation.Application.HWND;
-    /// <summary>The drawing tool or eyedropper started by ExecuteMso and waiting for the canvas.</summary>
-    public string PendingTool { get; internal set; }
+    /// <summary>The drawing tool or eyedropper started by ExecuteMso and waiting for a click on the canvas.</summary>
+    public string PendingTool { get; set; }
 
     public object ViewType
     {

@@ -208,7 +208,7 @@ public static class PresentationFile
         {
             Id = shape.Id,
             Name = shape.Name,
-            Type = Kinds.First(kind => kind.Value.Type == shape.Type && (shape.Type != (int)MsoShapeType.msoAutoShape || kind.Value.AutoShape == (int)shape.AutoShapeType)).Key,
+            Type = Kinds.FirstOrDefault(kind => kind.Value.Type == shape.Type && (shape.Type != (int)MsoShapeType.msoAutoShape || kind.Value.AutoShape == (int)shape.AutoShapeType)).Key ?? "rectangle",
             Left = (float)shape.Left,
             Top = (float)shape.Top,
             Width = (float)shape.Width,
