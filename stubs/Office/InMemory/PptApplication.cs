@@ -8,6 +8,8 @@ public sealed class PptApplication : Application
 {
     private readonly List<PptPresentation> presentations = new();
     private readonly List<PptDocumentWindow> windows = new();
+    private readonly Stack<string> undo = new();
+    private readonly Stack<string> redo = new();
 
     public PptApplication()
     {
@@ -32,7 +34,6 @@ public sealed class PptApplication : Application
     internal List<PptSlideShowWindow> SlideShowWindowList { get; } = new();
     public PptDocumentWindow ActiveWindow { get; internal set; }
     public PptPresentation ActivePresentation => ActiveWindow?.Presentation ?? throw Variant.Fail("No presentation is open.");
-    public int UndoEntries { get; private set; }
     internal PptShape PickedUpFormat { get; set; }
 
     public event EApplication_WindowSelectionChangeEventHandler WindowSelectionChange;
@@ -40,7 +41,37 @@ public sealed class PptApplication : Application
     /// <summary>Raised after any change to a presentation's content, selection or view.</summary>
     public event EventHandler PresentationChanged;
 
-    public void StartNewUndoEntry() => UndoEntries++;
+    /// <summary>Closes the current undo entry: Undo returns to the state as it is now.</summary>
+    public void StartNewUndoEntry()
+    {
+        if (ActiveWindow == null)
+        {
+            return;
+        }
+        string state = PresentationFile.Write(ActiveWindow.Presentation, ActiveWindow);
+        if (undo.Count == 0 || undo.Peek() != state)
+        {
+            undo.Push(state);
+            redo.Clear();
+        }
+    }
+
+    /// <summary>Undo (or Redo): the presentation goes back to the state its last non-empty undo entry began with.</summary>
+    internal void StepHistory(bool back)
+    {
+        var (from, to) = back ? (undo, redo) : (redo, undo);
+        string current = ActiveWindow == null ? null : PresentationFile.Write(ActiveWindow.Presentation, ActiveWindow);
+        while (from.Count > 0 && from.Peek() == current)
+        {
+            from.Pop();
+        }
+        if (current == null || from.Count == 0)
+        {
+            throw new ArgumentException("There is nothing to " + (back ? "undo." : "redo."));
+        }
+        to.Push(current);
+        PresentationFile.Read(ActiveWindow.Presentation, ActiveWindow, from.Pop());
+    }
 
     internal PptPresentation Open(PptPresentation presentation, bool withWindow)
     {
@@ -126,6 +157,10 @@ public sealed class PptCommandBars : ComCollection<PptCommandBar>, Microsoft.Off
                 break;
             case "ObjectFormatDialog":
                 Item("Format Object").Visible = true;
+                break;
+            case "Undo":
+            case "Redo":
+                application.StepHistory(idMso == "Undo");
                 break;
             case "AnimationPreview":
                 // Previewing plays the slide's animations on screen and leaves nothing changed.

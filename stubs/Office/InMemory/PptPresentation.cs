@@ -89,6 +89,8 @@ public sealed class PptSlides : ComCollection<PptSlide>
         items.Remove(slide);
         presentation.Changed();
     }
+
+    internal void Clear() => items.Clear();
 }
 
 public sealed class PptDesigns : ComCollection<PptDesign>

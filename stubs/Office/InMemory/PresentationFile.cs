@@ -30,9 +30,22 @@ public static class PresentationFile
     /// <summary>Opens the described presentation in a new window of the application, which becomes the active window.</summary>
     public static PptPresentation Open(PptApplication application, string path)
     {
-        var data = JsonSerializer.Deserialize<PresentationData>(File.ReadAllText(path), Options);
         var presentation = application.Presentations.Add();
-        presentation.Name = data.Name ?? Path.GetFileNameWithoutExtension(path);
+        presentation.Name = Path.GetFileNameWithoutExtension(path);
+        Read(presentation, application.ActiveWindow, File.ReadAllText(path));
+        return presentation;
+    }
+
+    public static void Save(PptPresentation presentation, PptDocumentWindow window, string path) =>
+        File.WriteAllText(path, Write(presentation, window));
+
+    /// <summary>Replaces the presentation's content, and the window's slide and selection, with the described ones.</summary>
+    internal static void Read(PptPresentation presentation, PptDocumentWindow window, string json)
+    {
+        var data = JsonSerializer.Deserialize<PresentationData>(json, Options);
+        window.ClearSelection();
+        presentation.Slides.Clear();
+        presentation.Name = data.Name ?? presentation.Name;
         presentation.PageSetup.SlideWidth = data.SlideWidth;
         presentation.PageSetup.SlideHeight = data.SlideHeight;
         var scheme = presentation.SlideMaster.Theme.ThemeColorScheme;
@@ -64,7 +77,6 @@ public static class PresentationFile
             }
         }
         presentation.SetNextIds(data.Slides.Select(slide => slide.Id).DefaultIfEmpty(255).Max() + 1, shapesById.Keys.DefaultIfEmpty(1).Max() + 1);
-        var window = application.ActiveWindow;
         window.ViewType = data.ViewType;
         if (presentation.Slides.Count > 0)
         {
@@ -78,10 +90,9 @@ public static class PresentationFile
         {
             shapesById[data.TextSelection.Value].TextFrame.TextRange.Select();
         }
-        return presentation;
     }
 
-    public static void Save(PptPresentation presentation, PptDocumentWindow window, string path)
+    internal static string Write(PptPresentation presentation, PptDocumentWindow window)
     {
         var scheme = presentation.SlideMaster.Theme.ThemeColorScheme;
         var data = new PresentationData
@@ -113,7 +124,7 @@ public static class PresentationFile
                 }).ToList()
             }).ToList()
         };
-        File.WriteAllText(path, JsonSerializer.Serialize(data, Options));
+        return JsonSerializer.Serialize(data, Options);
     }
 
     private static PptShape ReadShape(PptSlide slide, PptShape group, ShapeData data, Dictionary<int, PptShape> shapesById)
