@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Web.WebView2.Core;
 using System.Drawing;
 using System.Text.Json;
 using System.Text.Json.Serialization;

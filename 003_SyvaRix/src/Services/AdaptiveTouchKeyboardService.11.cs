@@ -42,7 +42,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         {
             dynamic slideShowWindows = _ppt.Application.SlideShowWindows;
             dynamic activeWindow = Convert.ToInt32(slideShowWindows.Count) > 0 ? slideShowWindows.Item(1) : _ppt.Application.ActiveWindow;
-            windowHandle = new nint(Convert.ToInt64(activeWindow.HWND));
+            windowHandle = (nint)Convert.ToInt64(activeWindow.HWND);
             return windowHandle != nint.Zero && Win32.GetWindowRect(windowHandle, out bounds);
         }
         catch { return false; }

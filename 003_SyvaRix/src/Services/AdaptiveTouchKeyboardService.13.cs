@@ -7,7 +7,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
     private string AdjustFontSize(int direction)
         {
             dynamic range = GetSelectedTextRange();
-            var size = Convert.ToSingle(range.Font.Size);
+            float size = Convert.ToSingle(range.Font.Size);
             if (size <= 0)
             {
                 size = 18;

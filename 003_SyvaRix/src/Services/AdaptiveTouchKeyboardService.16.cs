@@ -1,7 +1,6 @@
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Threading.Channels;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using QRCoder;
 using SyvaRix.Models;

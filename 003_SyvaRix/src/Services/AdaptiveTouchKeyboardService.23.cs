@@ -20,8 +20,8 @@ namespace SyvaRix.Services
 
             dynamic active = app.ActivePresentation;
             dynamic window = app.ActiveWindow;
-            dynamic count = Convert.ToInt32(active.Slides.Count);
-            dynamic current = Convert.ToInt32(window.View.Slide.SlideIndex);
+            int count = Convert.ToInt32(active.Slides.Count);
+            int current = Convert.ToInt32(window.View.Slide.SlideIndex);
             dynamic target = Math.Clamp(current + direction, 1, Math.Max(1, count));
             window.View.GotoSlide(target);
             return $"第 {target} / {count} 页";

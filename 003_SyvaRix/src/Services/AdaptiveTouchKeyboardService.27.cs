@@ -3,10 +3,8 @@ using System.Windows.Forms;
 
 namespace SyvaRix.Services;
 
-internal sealed class AdaptiveTouchKeyboardService
+internal sealed partial class AdaptiveTouchKeyboardService
 {
-    private readonly PowerPointService _ppt;
-
     private dynamic GetSelectedTextRange()
     {
         dynamic selection = _ppt.Application.ActiveWindow.Selection;

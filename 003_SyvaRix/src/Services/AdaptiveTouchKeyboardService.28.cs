@@ -82,8 +82,8 @@ internal sealed partial class AdaptiveTouchKeyboardService
             _selectionItems,
             _activeSelectionShapeId,
             _selectionItemsTruncated,
-            objectMovement: context is "textBox" or "shape" or "image" ? _currentObjectMoveState : null,
-            objectProperties: context is "text" or "textBox" or "shape" or "image" ? _currentObjectProperties : null,
-            revision: Interlocked.Increment(ref _revision));
+            ObjectMove: context is "textBox" or "shape" or "image" ? _currentObjectMoveState : null,
+            ObjectProperties: context is "text" or "textBox" or "shape" or "image" ? _currentObjectProperties : null,
+            Revision: Interlocked.Increment(ref _revision));
     }
 }

@@ -26,7 +26,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
                 dynamic view = slideShowWindow.View;
                 dynamic show = slideShowWindow.Presentation;
                 int slideCount = Convert.ToInt32(show.Slides.Count);
-                int idx = Math.Clamp(Convert.ToInt32(view.CurrentShowPosition), 1, Math.Max(1, slideCount));
+                int idx = Math.Clamp((int)Convert.ToInt32(view.CurrentShowPosition), 1, Math.Max(1, slideCount));
                 return State("slideshow", "正在放映", "pages", "旋转翻页", true, true, idx, slideCount, 100, 0, "已自动切换到放映控制");
             }
             dynamic presentation = app.ActivePresentation;
@@ -46,7 +46,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
             int zoomEdit = 100;
             try
             {
-                zoomEdit = Math.Clamp(Convert.ToInt32(window.View.Zoom), 10, 400);
+                zoomEdit = Math.Clamp((int)Convert.ToInt32(window.View.Zoom), 10, 400);
             }
             catch { }
             dynamic selection = window.Selection;

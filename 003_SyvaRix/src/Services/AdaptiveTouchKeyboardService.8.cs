@@ -45,7 +45,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         dynamic windows = ppt.SlideShowWindows;
         if (Convert.ToInt32(windows.Count) < 1) return "请先开始放映";
         dynamic window = windows.Item(1);
-        var hwnd = new nint(Convert.ToInt64(window.HWND));
+        var hwnd = (nint)Convert.ToInt64(window.HWND);
         if (!Win32.ActivateWindow(hwnd)) return "无法激活放映画面";
         SendKeys.SendWait(keys);
         return message;

@@ -2,8 +2,6 @@ using System;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
-using AlvoMex.Transfer;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace SyvaRix.Services;
 

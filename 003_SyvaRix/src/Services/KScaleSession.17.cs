@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using SyvaRix.Interop;
 
 namespace SyvaRix.Services;
 

@@ -2,9 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
-using AlvoMex.Transfer.Models;
-using AlvoMex.Transfer.Win;
-using SyvaRix.Framework;
 using SyvaRix.Models;
 
 namespace SyvaRix.Services

@@ -64,7 +64,7 @@ namespace SyvaRix.Services
 
         private sealed partial class ShapeSnapshot
         {
-            public required object Shape { get; init; }
+            public required dynamic Shape { get; init; }
             public double Left { get; init; }
             public double Top { get; init; }
             public double Width { get; init; }

@@ -75,7 +75,7 @@ namespace SyvaRix.Services
 
             foreach (var item in selected.Take(selected.Count - 1))
             {
-                if (TryApplyUniformSize(item, referenceWidth, referenceHeight, result.Mode, out var aspectRatioUnlockedApplied, out var sizeApplied))
+                if (TryApplyUniformSize(item, referenceWidth, referenceHeight, result.Mode, out bool aspectRatioUnlockedApplied, out bool sizeApplied))
                 {
                     if (aspectRatioUnlockedApplied)
                     {

@@ -23,7 +23,7 @@ public sealed partial class PowerPointService
             var targets = new List<PptOcrTarget>();
             var seen = new HashSet<string>(StringComparer.Ordinal);
 
-            if (scope == OcrScope.CurrentSlide)
+            if (scope == OcrScope.SelectedPictures)
             {
                 dynamic slide = GetActiveSlide();
                 if (slide == null)

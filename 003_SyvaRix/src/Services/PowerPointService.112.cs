@@ -28,7 +28,7 @@ namespace SyvaRix.Services
             try
             {
                 if (!Connect(false) || Application == null) { error = "未连接到 PowerPoint"; return false; }
-                var presentation = FindPresentation(target.PresentationFullName, target.PresentationName);
+                dynamic presentation = FindPresentation(target.PresentationFullName, target.PresentationName);
                 if (presentation == null) { error = "原文稿已关闭"; return false; }
                 try { slide = presentation.Slides.FindBySlideID(target.SlideId); }
                 catch { error = "原图片所在页面已不存在"; return false; }

@@ -1,5 +1,4 @@
 using SyvaRix.Models;
-using SyvaRix.Ocr;
 
 namespace SyvaRix.Services;
 

@@ -58,7 +58,7 @@ public sealed partial class PowerPointService
 
             var inserted = slide.Shapes.AddPicture(imagePath, 0, -1, source.Left, source.Top, Math.Max(1, source.Width), Math.Max(1, source.Height));
             try { inserted.Name = UniqueShapeName(slide, "通用扣图"); } catch { }
-            RestoreZOrder(inserted, Math.Max(1, zIndex + 1));
+            MoveShapeNearOriginalZOrder(inserted, Math.Max(1, zIndex + 1));
             try { inserted.Select(0); } catch { }
             result.Success = true;
             result.InsertedName = (string)TryGetShapeName(inserted);

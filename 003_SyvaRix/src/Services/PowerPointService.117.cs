@@ -79,7 +79,7 @@ public sealed partial class PowerPointService
 
             int position = Math.Max(1, source.ZOrderPosition + 1);
             foreach (dynamic shape in inserted)
-                RestoreZOrder(shape, position);
+                MoveShapeNearOriginalZOrder(shape, position);
             result.InsertedTextBlocks = inserted.Count;
             return result;
         }

@@ -7,9 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using SyvaRix.Controls;
-using SyvaRix.Forms;
-using SyvaRix.Interop;
 using SyvaRix.Models;
 
 namespace SyvaRix.Services;
@@ -19,7 +16,7 @@ public sealed partial class PowerPointService
     public AnimationTimelineMutationResult TransformAnimationTimelineEffects(AnimationTimelineBatchTransformRequest request)
     {
         var result = new AnimationTimelineMutationResult();
-        if (!Connect(showMissingMessage: false))
+        if (!Connect(createIfMissing: false))
         {
             result.Error = "未连接到当前 PowerPoint 演示文稿";
             return result;

@@ -7,7 +7,7 @@ using Size = System.Drawing.Size;
 
 namespace SyvaRix.Services;
 
-public sealed class PowerPointService
+public sealed partial class PowerPointService
 {
     private static bool TryReadPictureCropGeometry(dynamic crop, out PictureCropGeometry geometry)
     {

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Drawing;
 using SyvaRix.Models;
-using SyvaRix.Win32;
 using DrawingColor = System.Drawing.Color;
 using Rectangle = System.Drawing.Rectangle;
 using RectangleF = System.Drawing.RectangleF;

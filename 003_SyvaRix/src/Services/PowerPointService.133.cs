@@ -30,7 +30,7 @@ public sealed partial class PowerPointService
     }
 
     private bool TryExportShapeAsPng(dynamic shape, string path)
-        => TryExportShapeAsPng(shape, path, out _);
+        => TryExportShapeAsPng(shape, path, out string _);
 
     private bool TryExportShapeAsPng(
         dynamic shape,
@@ -63,7 +63,7 @@ public sealed partial class PowerPointService
         // 二次：按对象尺寸的两倍像素指定宽高导出。
         try
         {
-            if (TryGetShapeBounds(shape, out _, out _, out double widthPoint, out double heightPoint))
+            if (TryGetShapeBounds(shape, out double _, out double _, out double widthPoint, out double heightPoint))
             {
                 int widthPixel = Math.Max(1, (int)Math.Round(widthPoint * 2.0));
                 int heightPixel = Math.Max(1, (int)Math.Round(heightPoint * 2.0));

@@ -11,7 +11,6 @@ namespace SyvaRix.Services
     public sealed partial class PowerPointService
     {
 
-        private const int AnimationTimelineLayerShapeLimit = 300;
 
         private static void MoveShapeNearOriginalZOrder(dynamic shape, int? originalZ)
         {
@@ -106,8 +105,6 @@ namespace SyvaRix.Services
             }
         }
 
-        private const int msoLinkedPicture = 11;
-        private const long MaximumOriginalPictureBytes = 160L * 1024 * 1024;
 
         internal static bool TryReadEmbeddedPictureFromOpenXmlPackage(
             string presentationPath,

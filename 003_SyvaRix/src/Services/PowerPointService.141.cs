@@ -1,5 +1,4 @@
 using SyvaRix.Models;
-using SyvaRix.Native;
 
 namespace SyvaRix.Services;
 

@@ -1,10 +1,8 @@
-using SyvaRix.Diagnostics;
 using SyvaRix.Models;
-using SyvaRix.Rendering;
 
 namespace SyvaRix.Services;
 
-public sealed class PowerPointService
+public sealed partial class PowerPointService
 {
     static double GetFontSize(dynamic textRange, double fallback)
     {

@@ -2,7 +2,7 @@ using SyvaRix.Models;
 
 namespace SyvaRix.Services;
 
-public sealed class PowerPointService
+public sealed partial class PowerPointService
 {
     private static void CopyTextRangeStyle(dynamic sourceRange, dynamic targetRange)
     {

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using System.Xml.Serialization;
 using System.Drawing.Imaging;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace SyvaRix.Services;
 

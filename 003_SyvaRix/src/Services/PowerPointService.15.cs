@@ -9,7 +9,7 @@ public sealed partial class PowerPointService
         AnimationTimelineEffectSelectionRequest request)
     {
         var result = new AnimationTimelineCommandResult();
-        if (!Connect(includeActiveSelection: false))
+        if (!Connect(createIfMissing: false))
         {
             result.Error = "未连接到当前 PowerPoint 演示文稿";
             return result;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using SyvaRix.Models;
-using SyvaRix.UI;
 
 namespace SyvaRix.Services;
 
@@ -67,7 +66,7 @@ public sealed partial class PowerPointService
         ISet<string> protectedFonts,
         PresentationFontReplaceResult result)
     {
-        var currentNames = ReadFontNames(font);
+        string[] currentNames = ReadFontNames(font);
         if (currentNames.Any(protectedFonts.Contains))
         {
             result.ProtectedRuns++;

@@ -94,7 +94,7 @@ public sealed partial class PowerPointService
         }
     }
 
-    private static int ReadInt(Func<dynamic> reader, int fallback)
+    private static int ReadInt(Func<dynamic> reader, int fallback = 0)
     {
         try
         {
@@ -107,7 +107,7 @@ public sealed partial class PowerPointService
     }
 
 
-    private static double ReadDouble(Func<dynamic> reader, double fallback)
+    private static double ReadDouble(Func<dynamic> reader, double fallback = 0)
     {
         try
         {

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.Json;
 using System.IO.Compression;
 
-using SyvaRix.App;
 namespace SyvaRix.Services;
 
 public sealed partial class PowerPointService
@@ -16,7 +15,7 @@ public sealed partial class PowerPointService
     public AnimationTimelineLayerPaneState GetAdaptiveTouchSelectionPane()
     {
         var result = new AnimationTimelineLayerPaneState();
-        if (!Connect(force: false))
+        if (!Connect(createIfMissing: false))
         {
             result.Error = "未连接到当前 PowerPoint 演示文稿";
             return result;

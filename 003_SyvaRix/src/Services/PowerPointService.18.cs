@@ -8,7 +8,7 @@ public sealed partial class PowerPointService
     public AnimationTimelineLayerPaneState GetAnimationTimelineLayerPane()
     {
         var result = new AnimationTimelineLayerPaneState();
-        if (!Connect(showMessage: false))
+        if (!Connect(createIfMissing: false))
         {
             result.Error = "未连接到当前 PowerPoint 演示文稿";
             return result;

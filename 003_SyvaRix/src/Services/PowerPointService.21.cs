@@ -21,7 +21,7 @@ namespace SyvaRix.Services
             try
             {
                 var replacedExistingPreview = _animationTimelinePreviewSlideId > 0;
-                CleanupAnimationTimelineEffectPreview(doEvents: true);
+                CleanupAnimationTimelineEffectPreview(restoreSourceSelection: true);
                 CleanupStaleAnimationTimelinePreviewSlides(replacedExistingPreview);
 
                 dynamic sourceSlide = Application.ActiveWindow.View.Slide;
@@ -107,7 +107,7 @@ namespace SyvaRix.Services
                     "PowerPoint 当前版本不支持在编辑界面预览所选动画");
                 if (!command.Success)
                 {
-                    CleanupAnimationTimelineEffectPreview(doEvents: true);
+                    CleanupAnimationTimelineEffectPreview(restoreSourceSelection: true);
                     return command;
                 }
 
@@ -118,7 +118,7 @@ namespace SyvaRix.Services
             }
             catch (Exception ex)
             {
-                CleanupAnimationTimelineEffectPreview(doEvents: true);
+                CleanupAnimationTimelineEffectPreview(restoreSourceSelection: true);
                 return new AnimationTimelineCommandResult { Error = "所选动画预览失败：" + ex.Message };
             }
         }

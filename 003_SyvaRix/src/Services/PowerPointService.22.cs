@@ -5,7 +5,6 @@ namespace SyvaRix.Services;
 
 public sealed partial class PowerPointService
 {
-    private int _animationTimelinePreviewSlideId;
 
     public AnimationTimelineCommandResult PreviewAnimationTimelineSlide()
     {
@@ -17,7 +16,7 @@ public sealed partial class PowerPointService
         try
         {
             var hadSlidePreview = _animationTimelinePreviewSlideId > 0;
-            CleanupAnimationTimelineEffectPreview(restoreCurrentSlide: true);
+            CleanupAnimationTimelineEffectPreview(restoreSourceSelection: true);
             CleanupStaleAnimationTimelinePreviewSlides(hadSlidePreview);
 
             dynamic application = Application!;

@@ -11,7 +11,6 @@ namespace SyvaRix.Services;
 
 public sealed partial class PowerPointService
 {
-    private const int AnimationTimelineBatchSelectionLimit = 100;
     private void ReadSelectedTimelineShape(AnimationTimelineState state)
     {
         try

@@ -15,15 +15,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using System.Windows.Forms;
-using AlvoMex.Transfer;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using QRCoder;
 namespace SyvaRix.Services
 {
 	public sealed partial class PowerPointService
 	{
-		private const string AnimationTimelinePreviewSlideTag = "AlvoMex.AnimationTimelinePreview";
 
 		private static bool TryReadAnimationTimelinePreviewSourceSlideId(dynamic slide, out int sourceSlideId)
 		{

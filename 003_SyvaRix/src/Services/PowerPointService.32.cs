@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace SyvaRix.Services;
 
-public sealed class PowerPointService
+public sealed partial class PowerPointService
 {
     private static int ReadIntProperty(dynamic source, string name, int fallback)
     {

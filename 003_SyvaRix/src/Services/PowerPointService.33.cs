@@ -7,7 +7,6 @@ namespace SyvaRix.Services;
 
 public sealed partial class PowerPointService
 {
-    private readonly PresentationHostProfile _host;
 
     private static double ReadDoubleProperty(object source, string name, double fallback)
     {
@@ -137,7 +136,7 @@ public sealed partial class PowerPointService
         };
     }
 
-    public object? Application { get; private set; }
+    public dynamic? Application { get; private set; }
     public PresentationHostKind HostKind => _host.Kind;
 
     public AlignMode CurrentAlignMode { get; set; }

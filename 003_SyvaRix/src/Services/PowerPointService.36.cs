@@ -19,7 +19,7 @@ public sealed partial class PowerPointService
             dynamic powerPoint = app;
             var hwnd = Convert.ToInt64(powerPoint.HWND);
             if (hwnd != 0)
-                return NormalizeWindowHandle(new nint(hwnd));
+                return NormalizeWindowHandle((nint)hwnd);
         }
         catch
         {

@@ -6,7 +6,6 @@ namespace SyvaRix.Services
 {
     public sealed partial class PowerPointService
     {
-        public PresentationHostKind HostKind { get; }
 
         public IntPtr GetApplicationWindowHandle(bool connect = true)
         {

@@ -61,14 +61,14 @@ public sealed partial class PowerPointService
 					}
 
 					int selectionType = selection.Type;
-					return CacheTextEditingState(selectionType == 3 ? TextEditingState.TextCaretOrText : TextEditingState.NotEditing);
+					return CacheTextEditingState(selectionType == 3 ? TextEditingState.Editing : TextEditingState.NotEditing);
 				} catch {
 					return GetCaretFallbackState(cache: true);
 				}
 	}
 
 	private TextEditingState GetCaretFallbackState(bool cache) {
-		TextEditingState state = Win32.HasForegroundCaret(HostKind, false) ? TextEditingState.TextCaretOrText : TextEditingState.Unknown;
+		TextEditingState state = Win32.HasForegroundCaret(HostKind, false) ? TextEditingState.Editing : TextEditingState.Unknown;
 		return cache ? CacheTextEditingState(state) : state;
 	}
 

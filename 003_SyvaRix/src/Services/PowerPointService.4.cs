@@ -9,7 +9,7 @@ public sealed partial class PowerPointService
     public AnimationTimelineMutationResult CopySelectedAnimations(AnimationTimelineEffectSelectionRequest request)
     {
         var result = new AnimationTimelineMutationResult();
-        if (!Connect(createBlankWhenMissing: false)) { result.Error = "未连接到当前 PowerPoint 演示文稿"; return result; }
+        if (!Connect(createIfMissing: false)) { result.Error = "未连接到当前 PowerPoint 演示文稿"; return result; }
 
         try
         {

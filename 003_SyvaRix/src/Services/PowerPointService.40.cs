@@ -2,7 +2,7 @@ using System;
 
 namespace SyvaRix.Services;
 
-public sealed class PowerPointService
+public sealed partial class PowerPointService
 {
     private static bool ClearShapeFill(dynamic shape)
     {

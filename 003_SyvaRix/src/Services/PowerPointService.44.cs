@@ -18,7 +18,7 @@ public sealed partial class PowerPointService
 
         try
         {
-            if (!Connect(createIfNeeded: false))
+            if (!Connect(createIfMissing: false))
             {
                 return false;
             }
@@ -48,7 +48,7 @@ public sealed partial class PowerPointService
     {
         try
         {
-            if (!Connect(createIfNeeded: false))
+            if (!Connect(createIfMissing: false))
             {
                 return (960, 540);
             }
@@ -65,7 +65,7 @@ public sealed partial class PowerPointService
 
     public bool ExecuteNativeDrawingTool(string tool)
     {
-        if (!Connect(createIfNeeded: false))
+        if (!Connect(createIfMissing: false))
         {
             return false;
         }

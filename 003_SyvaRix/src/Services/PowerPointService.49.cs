@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Security.Principal;
 using System.Web;
-using SyvaRix.Licensing;
 
 namespace SyvaRix.Services;
 

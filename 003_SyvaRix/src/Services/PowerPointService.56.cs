@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using SyvaRix.Models;
-using SyvaRix.Rendering;
 
 namespace SyvaRix.Services;
 

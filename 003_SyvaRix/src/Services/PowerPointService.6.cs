@@ -2,7 +2,6 @@
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
-using AlvoMex.Transfer;
 using DrawingColor = System.Drawing.Color;
 using DrawingSize = System.Drawing.Size;
 
@@ -10,7 +9,6 @@ namespace SyvaRix.Services;
 
 public sealed partial class PowerPointService
 {
-    private const int AnimationReplaceMutationLimit = 400;
 
     private static List<AnimationReplacementTarget> BuildAnimationReplacementPlan(
         dynamic sequence,

@@ -81,7 +81,7 @@ public sealed partial class PowerPointService
     {
         try
         {
-            if (!Connect(allowLaunch: false))
+            if (!Connect(createIfMissing: false))
             {
                 return false;
             }
@@ -101,7 +101,7 @@ public sealed partial class PowerPointService
         if (steps <= 0) return 0;
         try
         {
-            if (!Connect(allowLaunch: false)) return 0;
+            if (!Connect(createIfMissing: false)) return 0;
         }
         catch { return 0; }
         var executed = 0;
@@ -123,7 +123,7 @@ public sealed partial class PowerPointService
         if (steps <= 0) return 0;
         try
         {
-            if (!Connect(allowLaunch: false)) return 0;
+            if (!Connect(createIfMissing: false)) return 0;
         }
         catch { return 0; }
         var executed = 0;

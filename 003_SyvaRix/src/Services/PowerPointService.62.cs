@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using AlvoMex.Interfaces;
 using AlvoMex.Presentation;
 using SyvaRix.Models;
 

@@ -6,8 +6,6 @@ using System.Threading.Channels;
 using System.Net.Http;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using QRCoder;
 
 namespace SyvaRix.Services

@@ -10,7 +10,7 @@ public sealed partial class PowerPointService
         var result = new List<GradientFillDefinition>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
 
-        if (!Connect(createNew: false))
+        if (!Connect(createIfMissing: false))
         {
             return result;
         }

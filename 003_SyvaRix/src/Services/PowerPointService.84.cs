@@ -1,4 +1,3 @@
-using SyvaRix.Infrastructure;
 using SyvaRix.Models;
 
 namespace SyvaRix.Services;

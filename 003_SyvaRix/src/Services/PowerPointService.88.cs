@@ -14,7 +14,7 @@ public sealed partial class PowerPointService
             try
             {
                 shape = shapes[shapeIndex];
-                if ((int)shape.Type == MsoGroup)
+                if ((int)shape.Type == msoGroup)
                 {
                     dynamic? groupItems = null;
                     try

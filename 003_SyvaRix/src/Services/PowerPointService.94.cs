@@ -58,7 +58,7 @@ namespace SyvaRix.Services
 
             try
             {
-                if (!Connect(launchIfNeeded: false))
+                if (!Connect(createIfMissing: false))
                     return defaults;
 
                 scheme = GetActiveThemeFontScheme();

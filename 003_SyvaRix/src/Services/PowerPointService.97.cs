@@ -1,7 +1,6 @@
 #nullable disable
 using System;
 using System.Collections.Generic;
-using SyvaRix.Core;
 
 namespace SyvaRix.Services
 {

@@ -71,7 +71,7 @@ public sealed partial class PowerPointService
         {
         }
 
-        if (!applied && TryShapeHasText(shape))
+        if (!applied && TryHasText(shape))
         {
             result.FailedObjects++;
         }

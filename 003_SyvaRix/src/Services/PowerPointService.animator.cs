@@ -8,9 +8,6 @@ public sealed partial class PowerPointService
     private const int FirstMotionPathEffectType = 86;
     private const int LastMotionPathEffectType = 149;
 
-    private bool _animationClipboardTruncated;
-    private readonly List<AnimationEffectTemplate> _animationClipboard = [];
-    private string _animationClipboardSource = "";
 
     private static int ReadAnimationDirection(dynamic effect)
     {

@@ -74,7 +74,7 @@ public sealed partial class PowerPointService
     private const string OcrBlockTag = "TORBETRA_OCR_BLOCK";
     private const string OcrRoleTag = "TORBETRA_OCR_ROLE";
     private const string OcrBatchTag = "TORBETRA_OCR_BATCH";
-    private TextEditingState? _lastTextEditingState;
+    private TextEditingState _lastTextEditingState;
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool OpenClipboard(IntPtr newOwner);

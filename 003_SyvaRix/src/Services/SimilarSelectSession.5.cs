@@ -6,9 +6,9 @@ using System.Text.Json;
 
 namespace SyvaRix.Services
 {
-    public sealed class SimilarSelectSession
+    public sealed partial class SimilarSelectSession
     {
-        private sealed class FeatureModel
+        private sealed partial class FeatureModel
         {
             private static int? ReadTextColor(dynamic shape)
             {

@@ -7,9 +7,6 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Windows.Forms;
-using AlvoMex.Transfer;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using QRCoder;
 using SyvaRix.Services;
 
