@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Threading.Channels;
 
 // Members of newer .NET that .NET Framework 4.8 and Mono lack and the Polyfill package does not add.
 // They are C# 14 extension members, so the calls in the project's files stay as they were written.
@@ -20,5 +22,19 @@ internal static class FrameworkCompat
         public static nint Zero => 0;
 
         public long ToInt64() => value;
+    }
+
+    extension<T>(ChannelReader<T> reader)
+    {
+        public async IAsyncEnumerable<T> ReadAllAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            while (await reader.WaitToReadAsync(cancellationToken).ConfigureAwait(false))
+            {
+                while (reader.TryRead(out var item))
+                {
+                    yield return item;
+                }
+            }
+        }
     }
 }
