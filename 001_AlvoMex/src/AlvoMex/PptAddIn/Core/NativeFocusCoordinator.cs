@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
+using AlvoMex.PptAddIn.Native;
 
 namespace AlvoMex.PptAddIn.Core
 {

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.PowerPoint;
 using PowerPointApplication = Microsoft.Office.Interop.PowerPoint.Application;
 using Timer = System.Windows.Forms.Timer;
+using AlvoMex.PptAddIn.Native;
 
 namespace AlvoMex.PptAddIn.Core
 {

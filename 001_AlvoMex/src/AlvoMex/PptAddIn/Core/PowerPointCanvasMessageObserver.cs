@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using AlvoMex.PptAddIn.Native;
 
 namespace AlvoMex.PptAddIn.Core {
     /// <summary>

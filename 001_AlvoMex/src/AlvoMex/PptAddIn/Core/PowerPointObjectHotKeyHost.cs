@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using AlvoMex.PptAddIn.Native;
 
 namespace AlvoMex.PptAddIn.Core
 {
