@@ -47,7 +47,7 @@ namespace SyvaRix.Utilities
         private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr parameter);
 
         [DllImport("user32.dll", SetLastError = true)]
-        internal static extern bool GetWindowRect(IntPtr window, out Rect rect);
+        private static extern bool GetWindowRect(IntPtr window, out Rect rect);
 
         /// <summary>
         /// A zero handle counts as not minimized and is never passed to the API.
@@ -347,7 +347,7 @@ namespace SyvaRix.Utilities
             public Rect CaretRect;
         }
 
-        internal struct Rect
+        private struct Rect
         {
             public int Left;
             public int Top;
