@@ -225,8 +225,8 @@ public sealed partial class MainForm : DisplayAwareForm
         {
             var result = await _backgroundRemoval.ProcessAsync(
                     sourcePath,
-                    aspectRatio: 1,
-                    count: 1,
+                    index: 1,
+                    total: 1,
                     _pauseCancellationTokenSource.Token)
                 .ConfigureAwait(true);
             SyncBackgroundRemovalUsage(result.RemainingToday);

@@ -6,7 +6,6 @@ using System.Text.Json.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using QRCoder;
-using SyvaRix.Publish;
 using SyvaRix.Services;
 using SyvaRix.Utilities;
 

@@ -87,7 +87,7 @@ public sealed partial class MainForm : DisplayAwareForm
     private VerifiedInstallerUpdateService _verifiedInstallerUpdateValue;
     private readonly UserPanelStateService _userPanel;
     private MouseWheelHookService _wheelHookValue;
-    private readonly YunfanAddInBridgeClient _addInBridge;
+    private readonly TorbetraAddInBridgeClient _addInBridge;
     private ShellShortcutBridgeServer _shellShortcutBridgeValue;
     private ShortcutToastForm _shortcutToastValue;
     private ScreenColorPickerForm _screenColorPickerValue;

@@ -309,7 +309,7 @@ internal sealed class VersionUpdateService
 
     private static int[] NumericParts(string? value)
     {
-        return Regex.Matches(value ?? string.Empty, "\\d+")
+        return Regex.Matches(value ?? string.Empty, "\\d+").Cast<Match>()
             .Select(match => int.TryParse(match.Value, out var number) ? number : 0)
             .Take(6)
             .ToArray();
@@ -362,7 +362,7 @@ internal sealed class VersionUpdateService
         {
             throw new InvalidOperationException("版本清单超过允许的大小。");
         }
-        await using var stream = await content.ReadAsStreamAsync(cancellationToken);
+        using var stream = await content.ReadAsStreamAsync(cancellationToken);
         using var output = new MemoryStream();
         var buffer = new byte[8192];
         while (true)

@@ -37,4 +37,42 @@ internal static class FrameworkCompat
             }
         }
     }
+
+    // mainform: argument checks, string.Create with a format provider, TrimEntries and the login box's cue text.
+    extension(ArgumentNullException)
+    {
+        public static void ThrowIfNull(object? argument, [CallerArgumentExpression(nameof(argument))] string? paramName = null)
+        {
+            if (argument is null)
+            {
+                throw new ArgumentNullException(paramName);
+            }
+        }
+    }
+
+    extension(string)
+    {
+        public static string Create(IFormatProvider provider, FormattableString text) => text.ToString(provider);
+    }
+
+    extension(StringSplitOptions)
+    {
+        public static StringSplitOptions TrimEntries => (StringSplitOptions)2;
+    }
+
+    // Mono's TextBox has no cue banner: the text is kept and not drawn.
+    extension(TextBox box)
+    {
+        public string PlaceholderText
+        {
+            get => PlaceholderTexts.TryGetValue(box, out var text) ? text.Value : string.Empty;
+            set
+            {
+                PlaceholderTexts.Remove(box);
+                PlaceholderTexts.Add(box, new StrongBox<string>(value ?? string.Empty));
+            }
+        }
+    }
+
+    private static readonly ConditionalWeakTable<TextBox, StrongBox<string>> PlaceholderTexts = new();
 }

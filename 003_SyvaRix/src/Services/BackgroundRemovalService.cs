@@ -1,0 +1,115 @@
+using SyvaRix.Models;
+
+namespace SyvaRix.Services;
+
+internal sealed record BackgroundRemovalClientState(
+    bool Available,
+    bool Busy,
+    bool AuthorizationInProgress,
+    string Status,
+    string LastError,
+    int Total,
+    int Processed,
+    int Inserted,
+    int? RemainingToday);
+
+internal sealed record BackgroundRemovalResult(
+    bool Success,
+    string Error,
+    string ResultPath,
+    int? RemainingToday,
+    bool ShouldUseNativeFallback);
+
+// The cloud cut-out for pictures: it needs a signed-in account. The cloud service has no address in
+// this build, so each request fails with ShouldUseNativeFallback, and MainForm then starts
+// PowerPoint's own background removal for a single picture.
+internal sealed class BackgroundRemovalService
+{
+    private readonly object _sync = new();
+    private readonly AppSettings _settings;
+    private readonly Action _stateChanged;
+    private BackgroundRemovalClientState _state = new(false, false, false, string.Empty, string.Empty, 0, 0, 0, null);
+
+    public BackgroundRemovalService(AppSettings settings, Action stateChanged)
+    {
+        _settings = settings;
+        _stateChanged = stateChanged;
+        Directory.CreateDirectory(TempDirectory);
+    }
+
+    public string TempDirectory { get; } = Path.Combine(Path.GetTempPath(), "AlvoMex", "background-removal");
+
+    public BackgroundRemovalClientState GetClientState()
+    {
+        lock (_sync)
+        {
+            return _state with { Available = _settings.BralefenAccount.SignedIn };
+        }
+    }
+
+    public static void TryDelete(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            return;
+        }
+        try
+        {
+            File.Delete(path);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
+    public void BeginSelection() => Update(state => state with { Busy = true, Status = "正在读取选中的图片", LastError = string.Empty, Total = 0, Processed = 0, Inserted = 0 });
+
+    public void Begin(int total) => Update(state => state with { Busy = true, Status = $"正在扣图 0/{total}", LastError = string.Empty, Total = total, Processed = 0, Inserted = 0 });
+
+    public void ReportProgress(int processed, int total) => Update(state => state with { Status = $"正在扣图 {processed}/{total}", Processed = processed, Total = total });
+
+    public void ReportInsertion(int index, int total) => Update(state => state with { Status = $"正在插入扣图结果 {index}/{total}", Processed = index, Total = total });
+
+    public void ReportError(string error) => Update(state => state with { Busy = false, Status = error, LastError = error });
+
+    public void Complete(int total, int inserted, string error) =>
+        Update(state => state with
+        {
+            Busy = false,
+            Total = total,
+            Inserted = inserted,
+            Status = string.IsNullOrWhiteSpace(error) ? $"已完成扣图 {inserted}/{total}" : error,
+            LastError = error ?? string.Empty
+        });
+
+    public void CompleteNativeFallback() => Update(state => state with { Busy = false, Status = "已改用 PowerPoint 原生删除背景", LastError = string.Empty });
+
+    public void CompleteWorkspaceSync() => Update(state => state with { Busy = false, Status = "扣图结果已载入图片处理", LastError = string.Empty });
+
+    public Task<BackgroundRemovalResult> ProcessAsync(string sourcePath, int index, int total, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        ReportProgress(index, total);
+        return Task.FromResult(new BackgroundRemovalResult(false, "云端扣图服务暂不可用", string.Empty, null, true));
+    }
+
+    public async Task ProcessFileAsync(string sourcePath, bool removeAfterSuccess, bool repeat)
+    {
+        Begin(1);
+        var result = await ProcessAsync(sourcePath, 1, 1, CancellationToken.None).ConfigureAwait(true);
+        if (result.Success && removeAfterSuccess)
+        {
+            TryDelete(sourcePath);
+        }
+        Complete(1, result.Success ? 1 : 0, result.Error);
+    }
+
+    private void Update(Func<BackgroundRemovalClientState, BackgroundRemovalClientState> change)
+    {
+        lock (_sync)
+        {
+            _state = change(_state);
+        }
+        _stateChanged();
+    }
+}
