@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.Reflection;
 using System.Text.Json;
 using AlvoMex.PptAddIn.Core;
+using SyvaRix.Models;
 using SyvaRix.Services;
 
 namespace AlvoMex.PptAddIn.Bridge
@@ -39,6 +41,66 @@ namespace AlvoMex.PptAddIn.Bridge
             operations = new Dictionary<string, Func<JsonElement, object>>(StringComparer.Ordinal)
             {
                 { "setBoundlessTaskPaneVisibility", SetBoundlessTaskPaneVisibility },
+                { "capturePicturePlacement", a => Service.CapturePicturePlacement() },
+                { "exportSelectedShapesAsImages", a => Service.ExportSelectedShapesAsImages(Read<string>(a, "directory")) },
+                { "exportSelectedPictureAsImage", a => Service.ExportSelectedPictureAsImage(Read<string>(a, "directory")) },
+                { "exportCurrentSlidePicturesAsImages", a => Service.ExportCurrentSlidePicturesAsImages(Read<string>(a, "directory")) },
+                { "insertOrReplacePicture", a => Service.InsertOrReplacePicture(Read<string>(a, "imagePath"), Read<PptPicturePlacement>(a, "placement")) },
+                { "insertPictureOnCurrentSlide", a => Service.InsertPictureOnCurrentSlide(Read<string>(a, "imagePath")) },
+                { "exportSelectedShapesForBackgroundRemoval", a => Service.ExportSelectedShapesForBackgroundRemoval(Read<string>(a, "directory")) },
+                { "insertBackgroundRemovalResult", a => Service.InsertBackgroundRemovalResult(Read<PptBackgroundRemovalSource>(a, "source"), Read<string>(a, "resultPath")) },
+                { "tryStartNativeBackgroundRemoval", a => Service.TryStartNativeBackgroundRemoval() },
+                { "scanOcrTargets", a => Service.ScanOcrTargets((OcrScope)Read<int>(a, "scope")) },
+                { "exportOcrTarget", a => Service.ExportOcrTarget(Read<PptOcrTarget>(a, "target"), Read<string>(a, "directory")) },
+                { "insertOcrTextBoxesForSource", a => Service.InsertOcrTextBoxesForSource(Read<PptOcrImageSource>(a, "source"), Read<List<PptOcrTextPlacement>>(a, "placements")) },
+                { "getThemeFontDefaults", a => Service.GetThemeFontDefaults() },
+                { "getThemeColors", a => Service.GetThemeColors() },
+                { "readSelectedObjectColor", a => Service.ReadSelectedObjectColor() },
+                { "scanFonts", a => Service.ScanFonts() },
+                { "scanFontUsage", a => Service.ScanFontUsage() },
+                { "applyThemeColors", a => Service.ApplyThemeColors(Read<Dictionary<int, int>>(a, "themeColorMap"), Read<bool>(a, "replaceSameRgb"), Read<bool>(a, "unifyPresentation"), Read<bool>(a, "deleteUnusedMasters")) },
+                { "applyFontPresetToSelection", a => Service.ApplyFontPresetToSelection(Read<string>(a, "zhFont"), Read<string>(a, "enFont"), Read<HashSet<string>>(a, "protectedFonts")) },
+                { "applyFontPresetToDocument", a => Service.ApplyFontPresetToDocument(Read<string>(a, "zhFont"), Read<string>(a, "enFont"), Read<HashSet<string>>(a, "protectedFonts")) },
+                { "applyFontPresetToCurrentSlide", a => Service.ApplyFontPresetToCurrentSlide(Read<string>(a, "zhFont"), Read<string>(a, "enFont"), Read<HashSet<string>>(a, "protectedFonts")) },
+                { "applyThemeFontsToPresentation", a => Service.ApplyThemeFontsToPresentation(Read<PresentationFontReplaceRequest>(a, "request")) },
+                { "uniformSize", a => Service.UniformSize(Read<string>(a, "mode")) },
+                { "cropSelectedShapesToSlide", a => Service.CropSelectedShapesToSlide() },
+                { "copyCurrentSlideSnapshotToClipboard", a => Service.CopyCurrentSlideSnapshotToClipboard() },
+                { "swapObjects", a => { Service.SwapObjects(); return true; } },
+                { "splitSelectedTextBoxes", a => Service.SplitSelectedTextBoxes((TextSplitMode)Read<int>(a, "mode")) },
+                { "hideSelection", a => Service.HideSelection() },
+                { "showAllOnCurrentSlide", a => Service.ShowAllOnCurrentSlide() },
+                { "isTextEditing", a => Service.IsTextEditing() },
+                { "selectTextBoxesFromSelection", a => Service.SelectTextBoxesFromSelection() },
+                { "applyThemeFillToSelection", a => Service.ApplyThemeFillToSelection(Read<string>(a, "slotKey"), Read<bool>(a, "cycleBrightness"), Read<bool>(a, "contextAware")) },
+                { "applyThemeTextColorToSelection", a => Service.ApplyThemeTextColorToSelection(Read<string>(a, "slotKey")) },
+                { "applyRgbColorToSelection", a => Service.ApplyRgbColorToSelection(Color.FromArgb(Read<int>(a, "color")), Read<float>(a, "opacity"), Read<bool>(a, "contextAware")) },
+                { "applyRgbTextColorToSelection", a => Service.ApplyRgbTextColorToSelection(Color.FromArgb(Read<int>(a, "color")), Read<float>(a, "opacity")) },
+                { "hasEyedropperTargetSelection", a => Service.HasEyedropperTargetSelection() },
+                { "startNewUndoEntry", a => Service.StartNewUndoEntry() },
+                { "executeNativeDrawingTool", a => Service.ExecuteNativeDrawingTool(Read<string>(a, "tool")) },
+                { "getAnimationTimeline", a => Service.GetAnimationTimeline() },
+                { "updateAnimationTimelineEffect", a => Service.UpdateAnimationTimelineEffect(Read<AnimationTimelineEffectUpdate>(a, "request")) },
+                { "reorderAnimationTimelineEffect", a => Service.ReorderAnimationTimelineEffect(Read<AnimationTimelineReorderRequest>(a, "request")) },
+                { "arrangeAnimationTimelineEffects", a => Service.ArrangeAnimationTimelineEffects(Read<AnimationTimelineBatchTimingRequest>(a, "request")) },
+                { "transformAnimationTimelineEffects", a => Service.TransformAnimationTimelineEffects(Read<AnimationTimelineBatchTransformRequest>(a, "request")) },
+                { "deleteAnimationTimelineEffects", a => Service.DeleteAnimationTimelineEffects(Read<AnimationTimelineEffectSelectionRequest>(a, "request")) },
+                { "autoArrangeAnimationTimelineLayers", a => Service.AutoArrangeAnimationTimelineLayers(Read<AnimationTimelineEffectSelectionRequest>(a, "request")) },
+                { "renameAnimationTimelineShape", a => Service.RenameAnimationTimelineShape(Read<AnimationTimelineRenameRequest>(a, "request")) },
+                { "selectAnimationTimelineShape", a => Service.SelectAnimationTimelineShape(Read<int>(a, "shapeId")) },
+                { "selectAnimationTimelineShapes", a => Service.SelectAnimationTimelineShapes(Read<AnimationTimelineShapeSelectionRequest>(a, "request")) },
+                { "getAnimationTimelineLayerPane", a => Service.GetAnimationTimelineLayerPane() },
+                { "selectAnimationTimelineLayerShapes", a => Service.SelectAnimationTimelineLayerShapes(Read<AnimationTimelineShapeSelectionRequest>(a, "request")) },
+                { "reorderAnimationTimelineLayers", a => Service.ReorderAnimationTimelineLayers(Read<AnimationTimelineLayerReorderRequest>(a, "request")) },
+                { "batchRenameAnimationTimelineLayers", a => Service.BatchRenameAnimationTimelineLayers(Read<AnimationTimelineLayerBatchRenameRequest>(a, "request")) },
+                { "previewAnimationTimelineEffect", a => Service.PreviewAnimationTimelineEffect(Read<int>(a, "effectIndex")) },
+                { "previewAnimationTimelineSlide", a => Service.PreviewAnimationTimelineSlide() },
+                { "openNativeAnimationPane", a => Service.OpenNativeAnimationPane() },
+                { "scanDocumentAnimationLibrary", a => Service.ScanDocumentAnimationLibrary() },
+                { "copySelectedAnimations", a => Service.CopySelectedAnimations(Read<AnimationTimelineEffectSelectionRequest>(a, "request")) },
+                { "pasteCopiedAnimations", a => Service.PasteCopiedAnimations(Read<AnimationTimelineEffectSelectionRequest>(a, "request")) },
+                { "applyAnimationPreset", a => Service.ApplyAnimationPreset(Read<AnimationLibraryPreset>(a, "preset"), Read<string>(a, "applyMode")) },
+                { "openAnimationSamplePresentation", a => Service.OpenAnimationSamplePresentation(Read<string>(a, "path")) },
             };
         }
 

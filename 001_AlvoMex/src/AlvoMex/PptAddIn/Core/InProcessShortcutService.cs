@@ -177,7 +177,15 @@ namespace AlvoMex.PptAddIn.Core
         public void Dispose()
         {
             hotKeys.SetCommandCaptureEnabled(false);
-            hotKeys.Dispose();
+            try
+            {
+                hotKeys.Dispose();
+            }
+            catch (InvalidCastException)
+            {
+                // Mono's X11 driver cannot destroy a window that no Control owns; the hotkeys and
+                // hooks are already released by then, and the window goes with its thread.
+            }
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace AlvoMex.PptAddIn.Core
         {
             this.hotKeyPressed = hotKeyPressed;
             this.supportedForegroundObserved = supportedForegroundObserved;
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = string.Empty });
             ownerThreadId = NativeMethods.GetCurrentThreadId();
             // The delegate is kept in a field so it stays alive while native code holds the hook
             // callback.

@@ -1,0 +1,255 @@
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using AlvoMex.PptAddIn;
+using AlvoMex.PptAddIn.Bridge;
+using AlvoMex.Presentation;
+using Extensibility;
+using Microsoft.Office.Interop.PowerPoint.InMemory;
+using SyvaRix.Services;
+using Xunit;
+using Control = System.Windows.Forms.Control;
+
+namespace SyvaRix.Tests.AddIn;
+
+// The add-in connected to the Office stand-in's Application on a UI thread of its own, as PowerPoint
+// connects it; the tests are the shell's side of the pipe AlvoMex.PptAddIn.v1.<this process>.
+public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
+{
+    private readonly ConnectedAddIn addIn;
+
+    public AddInBridgeTests(ConnectedAddIn addIn)
+    {
+        this.addIn = addIn;
+        addIn.OpenPresentation();
+    }
+
+    [Fact]
+    public void Ping_names_the_service_and_the_runtime_and_carries_the_host_identity()
+    {
+        using var reply = JsonDocument.Parse(addIn.Send("ping"));
+        var root = reply.RootElement;
+
+        Assert.True(root.GetProperty("ok").GetBoolean());
+        Assert.Equal("AlvoMex.PptAddIn", root.GetProperty("service").GetString());
+        Assert.Equal(3, root.GetProperty("version").GetInt32());
+        Assert.Equal(ConnectedAddIn.Pid, root.GetProperty("runtime").GetProperty("processId").GetInt32());
+        Assert.Equal("powerpoint", root.GetProperty("hostKind").GetString());
+        Assert.Equal(ConnectedAddIn.Pid, root.GetProperty("processId").GetInt32());
+    }
+
+    [Fact]
+    public void GetState_reads_the_selection_on_the_slide_shown()
+    {
+        using var reply = JsonDocument.Parse(addIn.Send("getState"));
+        var state = reply.RootElement.GetProperty("state");
+
+        Assert.True(state.GetProperty("ready").GetBoolean());
+        Assert.Equal(2, state.GetProperty("selectionType").GetInt32());
+        Assert.Equal(2, state.GetProperty("selectionCount").GetInt32());
+        Assert.Equal(256, state.GetProperty("slideId").GetInt32());
+        Assert.False(state.GetProperty("textSelectionCommandTarget").GetBoolean());
+    }
+
+    [Fact]
+    public void Execute_align_left_moves_the_selection_to_its_leftmost_edge()
+    {
+        Assert.Equal("{\"ok\":true,\"hostKind\":\"powerpoint\",\"processId\":" + ConnectedAddIn.Pid + "}", addIn.Send("execute:align.left"));
+
+        Assert.Equal(100f, addIn.Left(3));
+        Assert.Equal(100f, addIn.Left(2));
+    }
+
+    [Fact]
+    public void SimilarSelect_same_size_selects_the_shapes_sized_like_the_first_selected()
+    {
+        using var reply = JsonDocument.Parse(addIn.Send("similarSelect:sameSize"));
+        var root = reply.RootElement;
+
+        Assert.True(root.GetProperty("ok").GetBoolean());
+        Assert.True(root.GetProperty("foundSimilar").GetBoolean());
+        Assert.Equal("sameSize", root.GetProperty("mode").GetString());
+        Assert.Equal(new[] { 2, 4 }, addIn.SelectedIds());
+    }
+
+    [Fact]
+    public void UniformSize_gives_the_selection_the_size_of_the_shape_selected_last()
+    {
+        var result = addIn.Request<UniformSizeResult>("uniformSize", new { mode = "both" });
+
+        Assert.Equal(2, result.SelectedObjects);
+        Assert.Equal(1, result.UpdatedObjects);
+        Assert.Equal(new[] { 80f, 40f }, addIn.Size(2));
+    }
+
+    [Fact]
+    public void SwapObjects_exchanges_the_places_of_the_two_selected_shapes()
+    {
+        Assert.True(addIn.Request<bool>("swapObjects", new { }));
+
+        Assert.Equal(400f, addIn.Left(2));
+        Assert.Equal(100f, addIn.Left(3));
+    }
+
+    [Fact]
+    public void GetThemeColors_reads_the_theme_slots_with_number_keys()
+    {
+        var colors = addIn.Request<Dictionary<int, int>>("getThemeColors", new { });
+
+        Assert.Equal(12, colors.Count);
+        Assert.Equal(0xC47244, colors[5]);
+        Assert.Equal(0x47AD70, colors[10]);
+    }
+
+    [Fact]
+    public void GetAnimationTimeline_lists_the_slide_effects_in_order()
+    {
+        var timeline = addIn.Request<AnimationTimelineState>("getAnimationTimeline", new { });
+
+        Assert.True(timeline.Success, timeline.Error);
+        Assert.Equal(256, timeline.SlideId);
+        Assert.Equal(new[] { 2, 4 }, timeline.Items.Select(item => item.ShapeId));
+        Assert.Equal(new[] { 0.5, 1.0 }, timeline.Items.Select(item => item.Duration));
+    }
+
+    [Theory]
+    [InlineData("bogus", "unknown_command")]
+    [InlineData("shortcut:no.such:on", "unknown_shortcut")]
+    [InlineData("bind:align.left:-5", "bad_key")]
+    [InlineData("execute:no.such.command", "execute_failed")]
+    [InlineData("{\"protocolVersion\":1,\"type\":\"presentationCommand\",\"payload\":{\"hostKind\":\"powerpoint\",\"hostProcessId\":1,\"command\":\"ping\"}}", "host_identity_mismatch")]
+    public void Requests_the_add_in_cannot_serve_are_answered_with_their_error(string request, string error)
+    {
+        using var reply = JsonDocument.Parse(addIn.Send(request));
+
+        Assert.False(reply.RootElement.GetProperty("ok").GetBoolean());
+        Assert.Equal(error, reply.RootElement.GetProperty("error").GetString());
+    }
+}
+
+/// <summary>One add-in for the class: PowerPoint connects an add-in once per process.</summary>
+public sealed class ConnectedAddIn : IDisposable
+{
+    internal static readonly int Pid = System.Diagnostics.Process.GetCurrentProcess().Id;
+    private readonly Thread uiThread;
+    private PptApplication application;
+    private Connect connect;
+    private Control invoker;
+    private Exception startFailure;
+
+    public ConnectedAddIn()
+    {
+        var presentationPath = WritePresentation();
+        using var ready = new ManualResetEventSlim();
+        uiThread = new Thread(() =>
+        {
+            try
+            {
+                application = new PptApplication();
+                PresentationFile.Open(application, presentationPath);
+                connect = new Connect();
+                Array custom = new object[0];
+                connect.OnConnection(application, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+                invoker = new Control();
+                invoker.CreateControl();
+            }
+            catch (Exception ex)
+            {
+                startFailure = ex;
+            }
+            ready.Set();
+            if (startFailure == null) System.Windows.Forms.Application.Run();
+        });
+        uiThread.SetApartmentState(ApartmentState.STA);
+        uiThread.IsBackground = true;
+        uiThread.Start();
+        ready.Wait();
+        File.Delete(presentationPath);
+        if (startFailure != null) throw new InvalidOperationException("The add-in did not connect.", startFailure);
+    }
+
+    /// <summary>Opens the test presentation afresh; its window becomes PowerPoint's active one.</summary>
+    internal void OpenPresentation()
+    {
+        var path = WritePresentation();
+        OnUi(() => PresentationFile.Open(application, path));
+        File.Delete(path);
+    }
+
+    private static string WritePresentation()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(path, Presentation);
+        return path;
+    }
+
+    internal string Send(string request)
+    {
+        using var client = new NamedPipeClientStream(".", BraleFenBridgeServer.PipeName, PipeDirection.InOut);
+        client.Connect(5000);
+        using var writer = new StreamWriter(client, new UTF8Encoding(false), 4096, true) { AutoFlush = true };
+        using var reader = new StreamReader(client, Encoding.UTF8, false, 4096, true);
+        writer.WriteLine(request);
+        return reader.ReadLine();
+    }
+
+    /// <summary>One powerPointRequest as the shell's PowerPointRpcProtocol writes and reads it.</summary>
+    internal T Request<T>(string operation, object arguments)
+    {
+        var correlationId = Guid.NewGuid().ToString("N");
+        var reply = Send(PowerPointRpcProtocol.CreateRequest(operation, correlationId, arguments, PresentationHostKind.PowerPoint, Pid));
+        Assert.True(
+            PowerPointRpcProtocol.TryReadResult<T>(reply, correlationId, PresentationHostKind.PowerPoint, Pid, out var result, out var error),
+            operation + " failed: " + error + " " + reply);
+        return result;
+    }
+
+    internal T OnUi<T>(Func<T> read) => (T)invoker.Invoke(read);
+
+    internal float Left(int shapeId) => OnUi(() => (float)Shape(shapeId).Left);
+
+    internal float[] Size(int shapeId) => OnUi(() => new[] { (float)Shape(shapeId).Width, (float)Shape(shapeId).Height });
+
+    internal int[] SelectedIds() => OnUi(() =>
+    {
+        dynamic range = ((dynamic)application).ActiveWindow.Selection.ShapeRange;
+        var ids = new List<int>();
+        for (int i = 1; i <= (int)range.Count; i++) ids.Add((int)range.Item(i).Id);
+        ids.Sort();
+        return ids.ToArray();
+    });
+
+    private dynamic Shape(int shapeId)
+    {
+        dynamic shapes = ((dynamic)application).ActivePresentation.Slides.Item(1).Shapes;
+        for (int i = 1; i <= (int)shapes.Count; i++)
+        {
+            if ((int)shapes.Item(i).Id == shapeId) return shapes.Item(i);
+        }
+        throw new ArgumentException("no shape " + shapeId);
+    }
+
+    public void Dispose()
+    {
+        if (invoker == null) return;
+        invoker.Invoke(new Action(() =>
+        {
+            Array custom = new object[0];
+            connect.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            System.Windows.Forms.Application.ExitThread();
+        }));
+        uiThread.Join(1000);
+    }
+
+    // Shapes 2 and 4 share a size, 3 is smaller; 2 and 3 are selected, 2 first.
+    private const string Presentation = @"{
+  ""name"": ""bridge"", ""slideWidth"": 960, ""slideHeight"": 540, ""activeSlide"": 1,
+  ""themeColors"": [""#000000"", ""#FFFFFF"", ""#44546A"", ""#E7E6E6"", ""#4472C4"", ""#ED7D31"", ""#A5A5A5"", ""#FFC000"", ""#5B9BD5"", ""#70AD47"", ""#0563C1"", ""#954F72""],
+  ""selection"": [2, 3],
+  ""slides"": [ { ""id"": 256, ""name"": ""Slide1"", ""shapes"": [
+{ ""id"": 2, ""name"": ""Rectangle 1"", ""type"": ""rectangle"", ""left"": 100, ""top"": 50, ""width"": 200, ""height"": 100, ""fill"": ""#4472C4"" },
+{ ""id"": 3, ""name"": ""Rectangle 2"", ""type"": ""rectangle"", ""left"": 400, ""top"": 220, ""width"": 80, ""height"": 40, ""fill"": ""#ED7D31"" },
+{ ""id"": 4, ""name"": ""Rectangle 3"", ""type"": ""rectangle"", ""left"": 600, ""top"": 300, ""width"": 200, ""height"": 100, ""fill"": ""#70AD47"" } ],
+""animations"": [ { ""shape"": 2, ""effect"": 10, ""trigger"": 1, ""duration"": 0.5 }, { ""shape"": 4, ""effect"": 10, ""trigger"": 3, ""delay"": 0.25, ""duration"": 1 } ] } ]
+}";
+}
