@@ -10,11 +10,11 @@ public sealed partial class PowerPointService
             or >= '\uFE30' and <= '\uFE4F'
             or >= '\uFF00' and <= '\uFFEF';
 
-    // Writes the Chinese font on CJK runs and the English font on the others; protected runs stay.
+    // Writes the Chinese font on CJK runs and the English font on the others; protected runs stay as
+    // they are. False when there was no text to walk; a failing range throws to the caller.
     private bool ApplyFontToTextRange(dynamic textRange, string zhFont, string enFont, ISet<string> protectedFonts, FontApplyResult result)
     {
         string text = Convert.ToString(textRange.Text) ?? string.Empty;
-        var applied = false;
         var index = 1;
         while (index <= text.Length)
         {
@@ -28,11 +28,10 @@ public sealed partial class PowerPointService
             var useCjkFont = IsCjk(character);
             var length = CountFontRunLength(textRange, text, index, useCjkFont, protectedFonts);
             ApplyFontsToRange(textRange.Characters(index, length).Font, useCjkFont ? zhFont : string.Empty, useCjkFont ? string.Empty : enFont);
-            applied = true;
             index += length;
         }
 
-        return applied;
+        return text.Length > 0;
     }
 
     private void ProcessFontShape(
