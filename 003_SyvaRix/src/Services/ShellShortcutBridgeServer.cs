@@ -106,7 +106,7 @@ namespace SyvaRix.Services
             {
                 var rawState = request["textEditingState:".Length..].Trim();
                 var textState = rawState.Equals("editing", StringComparison.OrdinalIgnoreCase)
-                    ? TextEditingState.EditingText
+                    ? TextEditingState.Editing
                     : rawState.Equals("notEditing", StringComparison.OrdinalIgnoreCase)
                         ? TextEditingState.NotEditing
                         : TextEditingState.Unknown;
