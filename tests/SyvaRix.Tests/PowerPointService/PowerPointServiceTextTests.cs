@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SyvaRix.Tests.PowerPointService;
 
-// Text split, theme fill and the font scan and replacement through PowerPointService on the stand-in.
+// Text split, theme fill, the fill eyedropper and the font scan and replacement through PowerPointService on the stand-in.
 public class PowerPointServiceTextTests
 {
     private static string TextBox(int id, string name, string text, string font = "Calibri", int fontSize = 18, bool bold = false) =>
@@ -47,6 +47,18 @@ public class PowerPointServiceTextTests
         var fill = deck.Shape("A").Fill;
         Assert.Equal(6, (int)fill.ForeColor.ObjectThemeColor);
         Assert.Equal(deck.App.ActivePresentation.SlideMaster.Theme.ThemeColorScheme.Colors(6).RGB, fill.ForeColor.RGB);
+    }
+
+    [Theory]
+    [InlineData("rectangle", true)]
+    [InlineData("line", false)]
+    public void The_fill_eyedropper_starts_only_for_a_selection_that_can_take_a_fill(string type, bool starts)
+    {
+        var deck = new StandInDeck(StandInDeck.Slide1(
+            $"{{\"id\":2,\"name\":\"A\",\"type\":\"{type}\",\"left\":100,\"top\":50,\"width\":80,\"height\":40,\"line\":\"#000000\"}}"), "[2]");
+
+        Assert.Equal(starts, deck.Service.ExecuteNativeDrawingTool("eyedropper"));
+        Assert.Equal(starts ? "EyedropperFill" : null, deck.App.ActiveWindow.PendingTool);
     }
 
     [Fact]
