@@ -60,16 +60,31 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
         Assert.Equal(100f, addIn.Left(2));
     }
 
-    [Fact]
-    public void SimilarSelect_same_size_selects_the_shapes_sized_like_the_first_selected()
+    [Theory]
+    [InlineData("sameSize", "sameSize", new[] { 2, 4 })]
+    [InlineData("auto", "sameSize", new[] { 2, 4 })]
+    [InlineData("sameType", "sameType", new[] { 2, 3, 4 })]
+    public void SimilarSelect_selects_the_shapes_like_the_first_selected(string requested, string mode, int[] selected)
     {
-        using var reply = JsonDocument.Parse(addIn.Send("similarSelect:sameSize"));
+        using var reply = JsonDocument.Parse(addIn.Send("similarSelect:" + requested));
         var root = reply.RootElement;
 
         Assert.True(root.GetProperty("ok").GetBoolean());
         Assert.True(root.GetProperty("foundSimilar").GetBoolean());
-        Assert.Equal("sameSize", root.GetProperty("mode").GetString());
-        Assert.Equal(new[] { 2, 4 }, addIn.SelectedIds());
+        Assert.Equal(mode, root.GetProperty("mode").GetString());
+        Assert.Equal(selected, addIn.SelectedIds());
+    }
+
+    [Fact]
+    public void Shortcut_switches_and_bindings_change_the_live_shortcut_table()
+    {
+        int Enabled() => JsonDocument.Parse(addIn.Send("shortcutStatus")).RootElement.GetProperty("shortcutStatus").GetProperty("enabledShortcutCount").GetInt32();
+        var before = Enabled();
+
+        Assert.Contains("\"ok\":true", addIn.Send("shortcut:align.left:off"));
+        Assert.Equal(before - 1, Enabled());
+        Assert.Contains("\"ok\":true", addIn.Send("shortcut:align.left:on"));
+        Assert.Equal(before, Enabled());
     }
 
     [Fact]
