@@ -76,6 +76,25 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
     }
 
     [Fact]
+    public void The_rectangle_tool_turns_the_rectangle_drawn_next_into_a_zero_radius_rounded_rectangle()
+    {
+        Assert.Contains("\"ok\":true", addIn.Send("execute:tool.rectangle"));
+
+        var (type, radius) = addIn.OnUi(() =>
+        {
+            // What PowerPoint does when the user draws with the tool: a rectangle is added and selected.
+            dynamic window = addIn.Application.ActiveWindow;
+            Assert.Equal("ShapeRectangle", (string)window.PendingTool);
+            dynamic drawn = window.View.Slide.Shapes.AddShape(1, 300, 300, 72, 72);
+            drawn.Select(-1);
+            return ((int)drawn.AutoShapeType, (float)drawn.Adjustments.Item(1));
+        });
+
+        Assert.Equal(5, type);
+        Assert.Equal(0f, radius);
+    }
+
+    [Fact]
     public void Shortcut_switches_and_bindings_change_the_live_shortcut_table()
     {
         int Enabled() => JsonDocument.Parse(addIn.Send("shortcutStatus")).RootElement.GetProperty("shortcutStatus").GetProperty("enabledShortcutCount").GetInt32();
@@ -148,6 +167,8 @@ public sealed class ConnectedAddIn : IDisposable
     internal static readonly int Pid = System.Diagnostics.Process.GetCurrentProcess().Id;
     private readonly Thread uiThread;
     private PptApplication application;
+
+    internal PptApplication Application => application;
     private Connect connect;
     private Control invoker;
     private Exception startFailure;
