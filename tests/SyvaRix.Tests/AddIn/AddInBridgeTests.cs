@@ -215,7 +215,7 @@ public sealed class ConnectedAddIn : IDisposable
     private static string WritePresentation()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
-        File.WriteAllText(path, Presentation);
+        File.WriteAllText(path, PresentationJson);
         return path;
     }
 
@@ -278,7 +278,7 @@ public sealed class ConnectedAddIn : IDisposable
     }
 
     // Shapes 2 and 4 share a size, 3 is smaller; 2 and 3 are selected, 2 first.
-    private const string Presentation = @"{
+    internal const string PresentationJson = @"{
   ""name"": ""bridge"", ""slideWidth"": 960, ""slideHeight"": 540, ""activeSlide"": 1,
   ""themeColors"": [""#000000"", ""#FFFFFF"", ""#44546A"", ""#E7E6E6"", ""#4472C4"", ""#ED7D31"", ""#A5A5A5"", ""#FFC000"", ""#5B9BD5"", ""#70AD47"", ""#0563C1"", ""#954F72""],
   ""selection"": [2, 3],
