@@ -146,6 +146,22 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
         Assert.Equal(new[] { 0.5, 1.0 }, timeline.Items.Select(item => item.Duration));
     }
 
+    [Fact]
+    public void Operation_arguments_are_read_as_the_shell_writes_them()
+    {
+        var fill = addIn.Request<ThemeFillResult>("applyRgbColorToSelection", new { color = System.Drawing.Color.Red.ToArgb(), opacity = 1f, contextAware = true });
+        var update = addIn.Request<AnimationTimelineMutationResult>("updateAnimationTimelineEffect", new
+        {
+            request = new AnimationTimelineEffectUpdate { EffectIndex = 2, Trigger = 3, Delay = 0.5, Duration = 2 }
+        });
+
+        Assert.Equal(2, fill.UpdatedObjects);
+        Assert.Equal(0x0000FF, addIn.OnUi(() => (int)addIn.Shape(3).Fill.ForeColor.RGB));
+        Assert.True(update.Success, update.Error);
+        var effect = addIn.Request<AnimationTimelineState>("getAnimationTimeline", new { }).Items[1];
+        Assert.Equal(new[] { 0.5, 2.0 }, new[] { effect.Delay, effect.Duration });
+    }
+
     [Theory]
     [InlineData("bogus", "unknown_command")]
     [InlineData("shortcut:no.such:on", "unknown_shortcut")]
@@ -255,7 +271,7 @@ public sealed class ConnectedAddIn : IDisposable
         return ids.ToArray();
     });
 
-    private dynamic Shape(int shapeId)
+    internal dynamic Shape(int shapeId)
     {
         dynamic shapes = ((dynamic)application).ActivePresentation.Slides.Item(1).Shapes;
         for (int i = 1; i <= (int)shapes.Count; i++)
