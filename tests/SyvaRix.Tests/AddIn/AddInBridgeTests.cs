@@ -9,6 +9,7 @@ using Microsoft.Office.Interop.PowerPoint.InMemory;
 using SyvaRix.Services;
 using Xunit;
 using Control = System.Windows.Forms.Control;
+using Keys = System.Windows.Forms.Keys;
 
 namespace SyvaRix.Tests.AddIn;
 
@@ -104,6 +105,17 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
         Assert.Equal(before - 1, Enabled());
         Assert.Contains("\"ok\":true", addIn.Send("shortcut:align.left:on"));
         Assert.Equal(before, Enabled());
+    }
+
+    [Fact]
+    public void A_hotkey_the_system_refuses_is_reported_as_a_registration_failure()
+    {
+        // The stand-in user32 registers no hotkey, as Windows does for a key another program holds.
+        using var status = JsonDocument.Parse(addIn.Send("shortcutStatus"));
+        var bindings = status.RootElement.GetProperty("shortcutStatus").GetProperty("objectHotKeyDiagnostics").GetProperty("bindings");
+
+        var alignLeft = bindings.EnumerateArray().Single(binding => binding.GetProperty("keyData").GetInt32() == (int)Keys.A);
+        Assert.Equal(-1, alignLeft.GetProperty("errorCode").GetInt32());
     }
 
     [Fact]

@@ -119,6 +119,7 @@ namespace AlvoMex.PptAddIn.Core
         {
             int now = Environment.TickCount;
             List<object> bindings = new List<object>();
+            HashSet<string> failed = new HashSet<string>(hotKeys.LastRegistrationFailureKeys.Split('|'), StringComparer.Ordinal);
             Dictionary<string, object> status = new Dictionary<string, object>(StringComparer.Ordinal);
             lock (sync)
             {
@@ -127,7 +128,7 @@ namespace AlvoMex.PptAddIn.Core
                     bindings.Add(new Dictionary<string, object>
                     {
                         { "keyData", (int)keyData },
-                        { "errorCode", hotKeys.IsRegistered(keyData) ? 0 : RegistrationFailedErrorCode }
+                        { "errorCode", failed.Contains(keyData.ToString()) ? RegistrationFailedErrorCode : 0 }
                     });
                 }
                 status["enabled"] = config.Enabled;
