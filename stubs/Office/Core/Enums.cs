@@ -54,6 +54,7 @@ public enum MsoShapeType
     msoLine = 9,
     msoPicture = 13,
     msoPlaceholder = 14,
+    msoMedia = 16,
     msoTextBox = 17,
     msoTable = 19
 }

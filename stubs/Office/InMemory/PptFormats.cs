@@ -22,7 +22,7 @@ public sealed class PptColorFormat : ColorFormat
     {
         get
         {
-            var theme = shape?.Slide.Design.SlideMaster.Theme.ThemeColorScheme;
+            var theme = shape?.Slide.Master.Theme.ThemeColorScheme;
             return themeColor > 0 && theme != null ? ColorMath.WithBrightness(theme.Colors(ColorMath.SchemeSlot(themeColor)).RGB, brightness) : rgb;
         }
         set

@@ -9,6 +9,8 @@ public sealed class PptPresentation : Presentation
     private readonly List<PptDesign> designs = new();
     private int nextSlideId = 256;
     private int nextShapeId = 2;
+    private PptMaster notesMaster;
+    private PptMaster handoutMaster;
 
     internal PptPresentation(PptApplication application, string name)
     {
@@ -29,6 +31,8 @@ public sealed class PptPresentation : Presentation
     public PptSlides Slides { get; }
     public PptDesigns Designs { get; }
     public PptMaster SlideMaster => designs[0].SlideMaster;
+    public PptMaster NotesMaster => notesMaster ??= new PptMaster(this, designs[0], "Notes Master");
+    public PptMaster HandoutMaster => handoutMaster ??= new PptMaster(this, designs[0], "Handout Master");
     public PptSlideShowSettings SlideShowSettings => new(this);
 
     internal int NewSlideId() => nextSlideId++;
@@ -111,7 +115,7 @@ public sealed class PptDesign
     {
         this.presentation = presentation;
         Name = name;
-        SlideMaster = new PptMaster(presentation, this);
+        SlideMaster = new PptMaster(presentation, this, "Office Theme");
     }
 
     public string Name { get; set; }
@@ -131,16 +135,47 @@ public sealed class PptDesign
     }
 }
 
+/// <summary>A slide master (or the notes or handout master): its theme, its own shapes and its layouts.</summary>
 public sealed class PptMaster
 {
-    internal PptMaster(PptPresentation presentation, PptDesign design)
+    private readonly PptSlide canvas;
+
+    internal PptMaster(PptPresentation presentation, PptDesign design, string name)
     {
         Design = design;
+        Name = name;
         Theme = new PptTheme(presentation);
+        canvas = new PptSlide(presentation, 0, design, this);
+        CustomLayouts = new PptCustomLayouts(design == null ? new List<PptCustomLayout>() : new List<PptCustomLayout> { new(presentation, design, "Blank") });
     }
 
     public PptDesign Design { get; }
+    public string Name { get; }
     public PptTheme Theme { get; }
+    public PptShapes Shapes => canvas.Shapes;
+    public PptCustomLayouts CustomLayouts { get; }
+}
+
+public sealed class PptCustomLayouts : ComCollection<PptCustomLayout>
+{
+    private readonly List<PptCustomLayout> items;
+    internal PptCustomLayouts(List<PptCustomLayout> items) => this.items = items;
+    protected override IList<PptCustomLayout> Items => items;
+    protected override string NameOf(PptCustomLayout item) => item.Name;
+}
+
+public sealed class PptCustomLayout
+{
+    private readonly PptSlide canvas;
+
+    internal PptCustomLayout(PptPresentation presentation, PptDesign design, string name)
+    {
+        Name = name;
+        canvas = new PptSlide(presentation, 0, design);
+    }
+
+    public string Name { get; set; }
+    public PptShapes Shapes => canvas.Shapes;
 }
 
 public sealed class PptTheme

@@ -104,6 +104,8 @@ public sealed class PptShape : Shape
     public PptAdjustments Adjustments { get; }
     public PptTags Tags => tags ??= new PptTags(Changed);
     public PptGroupShapes GroupItems => IsGroup ? new PptGroupShapes(children) : throw Variant.Fail("This member can only be accessed for a group.");
+    /// <summary>A media shape's file.</summary>
+    public string MediaPath { get; internal set; }
     /// <summary>A picture shape's image file bytes.</summary>
     public byte[] Picture => PictureGeometry?.Bytes;
     public PptPictureFormat PictureFormat => PictureGeometry != null ? new PptPictureFormat(this) : throw Variant.Fail("This shape is not a picture.");
@@ -228,7 +230,7 @@ public sealed class PptShape : Shape
         {
             left = left, top = top, width = width, height = height,
             LockAspectRatio = LockAspectRatio, Rotation = Rotation, Visible = Visible, Locked = Locked,
-            HorizontalFlip = HorizontalFlip, VerticalFlip = VerticalFlip, PictureGeometry = PictureGeometry?.Copy(), ParentGroup = parentGroup
+            HorizontalFlip = HorizontalFlip, VerticalFlip = VerticalFlip, MediaPath = MediaPath, PictureGeometry = PictureGeometry?.Copy(), ParentGroup = parentGroup
         };
         copy.name = name == null ? null : BaseName(name) + " " + (copy.Id - 1);
         copy.Fill = Fill.CopyFor(copy);

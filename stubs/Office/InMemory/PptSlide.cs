@@ -5,12 +5,16 @@ public sealed class PptSlide : Slide
 {
     private PptDesign design;
     private PptTags tags;
+    private readonly PptMaster master;
+    private PptSlide notesPage;
 
-    internal PptSlide(PptPresentation presentation, int slideId, PptDesign design)
+    /// <summary>A slide; with a master given, the shape canvas of that master (slide id 0, in no slide list).</summary>
+    internal PptSlide(PptPresentation presentation, int slideId, PptDesign design, PptMaster master = null)
     {
         Presentation = presentation;
         SlideID = slideId;
         this.design = design;
+        this.master = master;
         Name = "Slide" + slideId;
         Shapes = new PptShapes(this);
         TimeLine = new PptTimeLine(this);
@@ -38,7 +42,9 @@ public sealed class PptSlide : Slide
         }
     }
 
-    public PptMaster Master => design.SlideMaster;
+    public PptMaster Master => master ?? design.SlideMaster;
+    /// <summary>The slide's notes page: a page of its own shapes.</summary>
+    public PptSlide NotesPage => notesPage ??= new PptSlide(Presentation, 0, design, Presentation.NotesMaster);
 
     public void Select()
     {
@@ -111,6 +117,19 @@ public sealed class PptShapes : ComCollection<PptShape>
     /// <summary>A text box (orientation 1 = horizontal) on top of the slide's shapes.</summary>
     public PptShape AddTextbox(object Orientation, object Left, object Top, object Width, object Height) =>
         Add(new PptShape(Slide, Slide.Presentation.NewShapeId(), (int)Microsoft.Office.Core.MsoShapeType.msoTextBox, 1), Left, Top, Width, Height);
+
+    /// <summary>A movie or sound from a file; the shape keeps the file's path.</summary>
+    public PptShape AddMediaObject2(string FileName, object LinkToFile = null, object SaveWithDocument = null, object Left = null, object Top = null, object Width = null, object Height = null)
+    {
+        if (!System.IO.File.Exists(FileName))
+        {
+            throw Variant.Fail("The media file could not be found: " + FileName);
+        }
+        var shape = new PptShape(Slide, Slide.Presentation.NewShapeId(), (int)Microsoft.Office.Core.MsoShapeType.msoMedia, -2) { MediaPath = FileName };
+        shape.Fill.Visible = -1;
+        shape.Fill.ForeColor.RGB = 0;
+        return Add(shape, Left ?? 0f, Top ?? 0f, Width ?? 320f, Height ?? 180f);
+    }
 
     /// <summary>A straight line from (BeginX, BeginY) to (EndX, EndY).</summary>
     public PptShape AddLine(object BeginX, object BeginY, object EndX, object EndY) =>

@@ -12,7 +12,7 @@ internal sealed class PptText
     public PptText(PptShape shape)
     {
         Shape = shape;
-        Font = new PptFont(shape, shape.Slide.Design.SlideMaster.Theme.ThemeFontScheme.MinorFont.Item(1).Name);
+        Font = new PptFont(shape, shape.Slide.Master.Theme.ThemeFontScheme.MinorFont.Item(1).Name);
         AutoSize = shape.Type == (int)MsoShapeType.msoTextBox ? 1 : 0;
     }
 

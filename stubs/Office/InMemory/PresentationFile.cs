@@ -24,7 +24,8 @@ public static class PresentationFile
         ["placeholder"] = ((int)MsoShapeType.msoPlaceholder, (int)MsoAutoShapeType.msoShapeRectangle),
         ["line"] = ((int)MsoShapeType.msoLine, (int)MsoAutoShapeType.msoShapeMixed),
         ["picture"] = ((int)MsoShapeType.msoPicture, (int)MsoAutoShapeType.msoShapeMixed),
-        ["group"] = ((int)MsoShapeType.msoGroup, (int)MsoAutoShapeType.msoShapeMixed)
+        ["group"] = ((int)MsoShapeType.msoGroup, (int)MsoAutoShapeType.msoShapeMixed),
+        ["media"] = ((int)MsoShapeType.msoMedia, (int)MsoAutoShapeType.msoShapeMixed)
     };
 
     /// <summary>Opens the described presentation in a new window of the application, which becomes the active window.</summary>
@@ -138,6 +139,7 @@ public static class PresentationFile
             shape.Name = data.Name;
         }
         shape.Rotation = data.Rotation;
+        shape.MediaPath = data.Media;
         if (type == (int)MsoShapeType.msoPlaceholder)
         {
             shape.PlaceholderFormat.Type = data.PlaceholderType ?? 2;
@@ -246,6 +248,7 @@ public static class PresentationFile
             Alignment = Variant.Int(shape.Text.Paragraph.Alignment),
             WordWrap = Variant.Tri(shape.Text.WordWrap) != 0,
             Picture = shape.Picture != null ? Convert.ToBase64String(shape.Picture) : null,
+            Media = shape.MediaPath,
             PictureWidth = shape.PictureGeometry?.Width,
             PictureHeight = shape.PictureGeometry?.Height,
             PictureOffsetX = shape.PictureGeometry?.OffsetX ?? 0f,
@@ -313,6 +316,7 @@ public static class PresentationFile
         public int Alignment { get; set; } = 1;
         public bool WordWrap { get; set; } = true;
         public string Picture { get; set; }
+        public string Media { get; set; }
         public float? PictureWidth { get; set; }
         public float? PictureHeight { get; set; }
         public float PictureOffsetX { get; set; }
