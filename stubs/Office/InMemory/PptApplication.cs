@@ -162,6 +162,9 @@ public sealed class PptCommandBars : ComCollection<PptCommandBar>, Microsoft.Off
             case "Redo":
                 application.StepHistory(idMso == "Undo");
                 break;
+            case "ShapesIntersect":
+                Require(window).Selection.ShapeRange.MergeShapes(3);
+                break;
             case "AnimationPreview":
                 // Previewing plays the slide's animations on screen and leaves nothing changed.
                 break;

@@ -360,6 +360,34 @@ public sealed class PptShapeRange : ComCollection<PptShape>, ShapeRange
 
     public void Flip(object FlipCmd) => items.ForEach(shape => shape.Flip(FlipCmd));
 
+    /// <summary>Intersect (MsoMergeCmd 3): the shapes are replaced by one shape with the primary shape's format
+    /// covering the area they share. The stand-in computes it where that area is a rectangle, or one shape lying
+    /// inside all the others; other outlines it refuses.</summary>
+    public void MergeShapes(object MergeCmd, object PrimaryShape = null)
+    {
+        if (Variant.Int(MergeCmd) != 3 || items.Count < 2 || items.Any(shape => shape.Type != (int)MsoShapeType.msoAutoShape || Variant.Float(shape.Rotation) != 0f))
+        {
+            throw Variant.Fail("The stand-in merges only unrotated autoshapes by intersection.");
+        }
+        var primary = PrimaryShape as PptShape ?? items[0];
+        var area = items.Select(shape => shape.Bounds).Aggregate(System.Drawing.RectangleF.Intersect);
+        var curved = items.Where(shape => (int)shape.AutoShapeType != (int)MsoAutoShapeType.msoShapeRectangle).ToList();
+        if (area.Width <= 0 || area.Height <= 0 || curved.Count > 1 || (curved.Count == 1 && curved[0].Bounds != area))
+        {
+            throw Variant.Fail("The shapes' shared area can't be computed by the stand-in.");
+        }
+        var slide = primary.Slide;
+        var merged = primary.Clone(slide, null, new Dictionary<PptShape, PptShape>());
+        merged.AutoShapeType = curved.Count == 1 ? curved[0].AutoShapeType : (int)MsoAutoShapeType.msoShapeRectangle;
+        merged.SetBounds(area.X, area.Y, area.Width, area.Height);
+        items.ForEach(shape => shape.Delete());
+        slide.Shapes.AddExisting(merged);
+        if (slide.Application.ActiveWindow?.View.Slide == slide)
+        {
+            merged.Select(-1);
+        }
+    }
+
     public PptTextFrame TextFrame => Single().TextFrame;
     public PptTextFrame TextFrame2 => Single().TextFrame2;
     public PptFillFormat Fill => Single().Fill;
