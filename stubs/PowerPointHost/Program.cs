@@ -1,6 +1,6 @@
 // Stand-in for PowerPoint (the program): opens a presentation description, shows its active slide,
 // loads the add-in's start class as PowerPoint loads a COM add-in, and writes the presentation's state
-// after each change. Start it through a symlink named POWERPNT to mono so its process is named POWERPNT.
+// after each change. It runs under the copy of mono named POWERPNT that its build makes, so its process is named POWERPNT.
 using System.Reflection;
 using System.Windows.Forms;
 using Extensibility;
