@@ -119,6 +119,10 @@ public sealed class PptPresentations : ComCollection<PptPresentation>
         var presentation = new PptPresentation(application, "Presentation" + (items.Count + 1));
         return application.Open(presentation, WithWindow == null || Variant.Tri(WithWindow) != 0);
     }
+
+    /// <summary>Opens a presentation description (the stand-in's JSON format; it can't read .pptx files) in a new window.</summary>
+    public PptPresentation Open(string FileName, object ReadOnly = null, object Untitled = null, object WithWindow = null) =>
+        PresentationFile.Open(application, FileName);
 }
 
 public sealed class PptWindows : ComCollection<PptDocumentWindow>

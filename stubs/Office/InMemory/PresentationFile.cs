@@ -31,9 +31,10 @@ public static class PresentationFile
     /// <summary>Opens the described presentation in a new window of the application, which becomes the active window.</summary>
     public static PptPresentation Open(PptApplication application, string path)
     {
+        var data = Parse(File.ReadAllText(path));
         var presentation = application.Presentations.Add();
         presentation.Name = Path.GetFileNameWithoutExtension(path);
-        Read(presentation, application.ActiveWindow, File.ReadAllText(path));
+        Read(presentation, application.ActiveWindow, data);
         return presentation;
     }
 
@@ -41,9 +42,13 @@ public static class PresentationFile
         File.WriteAllText(path, Write(presentation, window));
 
     /// <summary>Replaces the presentation's content, and the window's slide and selection, with the described ones.</summary>
-    internal static void Read(PptPresentation presentation, PptDocumentWindow window, string json)
+    internal static void Read(PptPresentation presentation, PptDocumentWindow window, string json) => Read(presentation, window, Parse(json));
+
+    private static PresentationData Parse(string json) =>
+        JsonSerializer.Deserialize<PresentationData>(json, Options) ?? throw new InvalidDataException("The file holds no presentation description.");
+
+    private static void Read(PptPresentation presentation, PptDocumentWindow window, PresentationData data)
     {
-        var data = JsonSerializer.Deserialize<PresentationData>(json, Options);
         window.ClearSelection();
         presentation.Slides.Clear();
         presentation.Name = data.Name ?? presentation.Name;
