@@ -14,7 +14,9 @@ internal sealed class HostForm : Form
     private readonly PptApplication application;
     private readonly string statePath;
     private readonly IDTExtensibility2 addIn;
-    private readonly System.Windows.Forms.Timer saveTimer = new() { Interval = 50 };
+    private readonly System.Windows.Forms.Timer stateTimer = new() { Interval = 100 };
+    private string lastState;
+    private int checkQueued;
 
     public HostForm(PptApplication application, string statePath, IDTExtensibility2 addIn)
     {
@@ -26,7 +28,7 @@ internal sealed class HostForm : Form
         BackColor = Color.FromArgb(230, 230, 230);
         DoubleBuffered = true;
         KeyPreview = true;
-        saveTimer.Tick += (sender, args) => SaveState();
+        stateTimer.Tick += (sender, args) => CheckState();
         application.PresentationChanged += (sender, args) => OnPresentationChanged();
     }
 
@@ -34,7 +36,8 @@ internal sealed class HostForm : Form
     {
         base.OnLoad(e);
         application.HWND = Handle.ToInt32();
-        SaveState();
+        CheckState();
+        stateTimer.Start();
         if (addIn != null)
         {
             Array custom = Array.Empty<object>();
@@ -51,7 +54,8 @@ internal sealed class HostForm : Form
             addIn.OnBeginShutdown(ref custom);
             addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
         }
-        SaveState();
+        stateTimer.Stop();
+        CheckState();
         base.OnFormClosing(e);
     }
 
@@ -142,29 +146,38 @@ internal sealed class HostForm : Form
     {
         if (disposing)
         {
-            saveTimer.Dispose();
+            stateTimer.Dispose();
         }
         base.Dispose(disposing);
     }
 
+    /// <summary>Changes the model reports are checked at once, on the UI thread, one check for a burst of them.</summary>
     private void OnPresentationChanged()
     {
-        if (InvokeRequired)
+        if (IsHandleCreated && Interlocked.Exchange(ref checkQueued, 1) == 0)
         {
-            BeginInvoke(new Action(OnPresentationChanged));
-            return;
+            BeginInvoke(new Action(() =>
+            {
+                checkQueued = 0;
+                CheckState();
+            }));
         }
-        Invalidate();
-        saveTimer.Stop();
-        saveTimer.Start();
     }
 
-    private void SaveState()
+    /// <summary>Describes the presentation and compares it with the last description (the timer also catches
+    /// changes no event reports): a change repaints the window and is written to the state file.</summary>
+    private void CheckState()
     {
-        saveTimer.Stop();
+        string state = PresentationFile.Write(application.ActivePresentation, application.ActiveWindow);
+        if (state == lastState)
+        {
+            return;
+        }
+        lastState = state;
+        Invalidate();
         if (statePath != null)
         {
-            PresentationFile.Save(application.ActivePresentation, application.ActiveWindow, statePath);
+            File.WriteAllText(statePath, state);
         }
     }
 

@@ -98,7 +98,8 @@ public static class PresentationFile
         }
     }
 
-    internal static string Write(PptPresentation presentation, PptDocumentWindow window)
+    /// <summary>The presentation, and the window's slide and selection, in the JSON description.</summary>
+    public static string Write(PptPresentation presentation, PptDocumentWindow window)
     {
         var scheme = presentation.SlideMaster.Theme.ThemeColorScheme;
         var data = new PresentationData
