@@ -22,7 +22,6 @@ public sealed class PptPresentation : Presentation
     }
 
     public PptApplication Application { get; }
-    public PptPresentation Parent => this;
     public string Name { get; set; }
     /// <summary>The saved file's path; the bare name while the presentation was never saved.</summary>
     public string FullName => string.IsNullOrEmpty(Path) ? Name : System.IO.Path.Combine(Path, Name);

@@ -25,7 +25,6 @@ public sealed class PptSlide : Slide
     public PptApplication Application => Presentation.Application;
     public int SlideID { get; }
     public int SlideIndex => Presentation.Slides.IndexOf(this);
-    public int SlideNumber => SlideIndex;
     public string Name { get; set; }
     public PptShapes Shapes { get; }
     public PptTimeLine TimeLine { get; }
@@ -93,8 +92,6 @@ public sealed class PptSlideRange : ComCollection<PptSlide>
     private readonly List<PptSlide> items;
     internal PptSlideRange(IEnumerable<PptSlide> slides) => items = slides.ToList();
     protected override IList<PptSlide> Items => items;
-    public int SlideID => items.Count == 1 ? items[0].SlideID : throw Variant.Fail("The range holds more than one slide.");
-    public int SlideIndex => items.Count == 1 ? items[0].SlideIndex : throw Variant.Fail("The range holds more than one slide.");
 }
 
 public sealed class PptShapes : ComCollection<PptShape>

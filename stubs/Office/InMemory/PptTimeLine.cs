@@ -88,12 +88,9 @@ public sealed class PptEffect
     public int Paragraph { get; set; }
     public int TextRangeStart => 0;
     public int TextRangeLength => 0;
-    public string DisplayName => Shape.Name;
 
     public void Delete() => sequence.Remove(this);
     public void MoveTo(int toPos) => sequence.Move(this, toPos);
-    public void MoveBefore(PptEffect Effect) => sequence.Move(this, Effect.Index > Index ? Effect.Index - 1 : Effect.Index);
-    public void MoveAfter(PptEffect Effect) => sequence.Move(this, Effect.Index > Index ? Effect.Index : Effect.Index + 1);
 }
 
 public sealed class PptTiming

@@ -177,8 +177,6 @@ public sealed class PptSelection : Selection
         }
     }
 
-    public int HasChildShapeRange => window.SelectedShapes.Any(shape => shape.ParentGroup != null) ? -1 : 0;
-
     public PptSlideRange SlideRange =>
         window.View.Slide != null ? new PptSlideRange(new[] { window.View.Slide }) : throw Variant.Fail("No slide is shown.");
 

@@ -146,6 +146,14 @@ public static class PresentationFile
         }
         shape.Rotation = data.Rotation;
         shape.MediaPath = data.Media;
+        if (data.FlipH)
+        {
+            shape.Flip((int)MsoFlipCmd.msoFlipHorizontal);
+        }
+        if (data.FlipV)
+        {
+            shape.Flip((int)MsoFlipCmd.msoFlipVertical);
+        }
         if (type == (int)MsoShapeType.msoPlaceholder)
         {
             shape.PlaceholderFormat.Type = data.PlaceholderType ?? 2;
@@ -233,6 +241,8 @@ public static class PresentationFile
             Width = (float)shape.Width,
             Height = (float)shape.Height,
             Rotation = Variant.Float(shape.Rotation),
+            FlipH = shape.HorizontalFlip != 0,
+            FlipV = shape.VerticalFlip != 0,
             PlaceholderType = shape.Type == (int)MsoShapeType.msoPlaceholder ? shape.PlaceholderFormat.Type : null,
             Visible = Variant.Tri(shape.Visible) != 0,
             LockAspectRatio = Variant.Tri(shape.LockAspectRatio) != 0,
@@ -303,6 +313,8 @@ public static class PresentationFile
         public float Width { get; set; }
         public float Height { get; set; }
         public float Rotation { get; set; }
+        public bool FlipH { get; set; }
+        public bool FlipV { get; set; }
         public int? PlaceholderType { get; set; }
         public bool Visible { get; set; } = true;
         public bool LockAspectRatio { get; set; }

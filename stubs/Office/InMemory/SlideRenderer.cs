@@ -69,12 +69,14 @@ public static class SlideRenderer
         var bounds = new RectangleF((float)shape.Left, (float)shape.Top, (float)shape.Width, (float)shape.Height);
         var state = graphics.Save();
         float rotation = Variant.Float(shape.Rotation);
-        if (rotation != 0f)
-        {
-            graphics.TranslateTransform(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2);
-            graphics.RotateTransform(rotation);
-            graphics.TranslateTransform(-(bounds.X + bounds.Width / 2), -(bounds.Y + bounds.Height / 2));
-        }
+        graphics.TranslateTransform(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2);
+        graphics.RotateTransform(rotation);
+        graphics.TranslateTransform(-(bounds.X + bounds.Width / 2), -(bounds.Y + bounds.Height / 2));
+        var rotated = graphics.Save();
+        // A flip mirrors the outline and the picture; the text stays readable, as in PowerPoint.
+        graphics.TranslateTransform(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2);
+        graphics.ScaleTransform(shape.HorizontalFlip != 0 ? -1 : 1, shape.VerticalFlip != 0 ? -1 : 1);
+        graphics.TranslateTransform(-(bounds.X + bounds.Width / 2), -(bounds.Y + bounds.Height / 2));
         if (shape.PictureGeometry != null)
         {
             using var image = LoadImage(shape.Picture);
@@ -99,6 +101,7 @@ public static class SlideRenderer
                 graphics.DrawPath(pen, path);
             }
         }
+        graphics.Restore(rotated);
         if (shape.HasTextFrame != 0 && shape.Text.Value.Length > 0)
         {
             DrawText(graphics, shape, bounds);
