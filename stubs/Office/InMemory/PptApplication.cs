@@ -119,6 +119,10 @@ public sealed class PptPresentations : ComCollection<PptPresentation>
         var presentation = new PptPresentation(application, "Presentation" + (items.Count + 1));
         return application.Open(presentation, WithWindow == null || Variant.Tri(WithWindow) != 0);
     }
+
+    /// <summary>Opens a presentation description (the stand-in's JSON format; it can't read .pptx files) in a new window.</summary>
+    public PptPresentation Open(string FileName, object ReadOnly = null, object Untitled = null, object WithWindow = null) =>
+        PresentationFile.Open(application, FileName);
 }
 
 public sealed class PptWindows : ComCollection<PptDocumentWindow>
@@ -161,6 +165,9 @@ public sealed class PptCommandBars : ComCollection<PptCommandBar>, Microsoft.Off
             case "Undo":
             case "Redo":
                 application.StepHistory(idMso == "Undo");
+                break;
+            case "ShapesIntersect":
+                Require(window).Selection.ShapeRange.MergeShapes(3);
                 break;
             case "AnimationPreview":
                 // Previewing plays the slide's animations on screen and leaves nothing changed.
