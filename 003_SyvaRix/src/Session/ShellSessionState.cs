@@ -1,5 +1,3 @@
-using AlvoMex.Accessibility;
-using AlvoMex.Input;
 using AlvoMex.Presentation;
 using AlvoMex.Shared;
 using AlvoMex.Shortcuts;

@@ -8,7 +8,7 @@ namespace SyvaRix.Utilities
     /// Win32 helpers for locating the presentation host's windows and checking for a text caret in
     /// them.
     /// </summary>
-    internal static class Win32
+    internal static partial class Win32
     {
         /// <summary>
         /// GetAncestor flag that walks up to the top-level root window.
