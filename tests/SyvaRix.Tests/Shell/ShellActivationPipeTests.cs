@@ -5,6 +5,8 @@ using Xunit;
 namespace SyvaRix.Tests.Shell;
 
 // The add-in's watchdog and launcher talk to the running shell through the AlvoMex.Shell pipe.
+// The pipe is machine-wide, so a PowerPoint stand-in running beside the tests may activate too:
+// the tests look only for their own requests.
 public class ShellActivationPipeTests
 {
     [Fact]
@@ -13,7 +15,7 @@ public class ShellActivationPipeTests
         var activated = new TaskCompletionSource<SessionLaunchRequest>();
         var request = new SessionLaunchRequest("feature", "font", 4242, 65540, new Point(10, 20));
 
-        WithServer(r => activated.TrySetResult(r), _ => false, () =>
+        WithServer(r => { if (r.FeatureId == "font") activated.TrySetResult(r); }, _ => false, () =>
         {
             Assert.Contains("\"ok\":true", ShellActivationClient.Send("ping", 2000));
             Assert.True(ShellActivationClient.TryActivate(request, 2000));
@@ -31,7 +33,7 @@ public class ShellActivationPipeTests
         var activations = 0;
         var reply = string.Empty;
 
-        WithServer(_ => Interlocked.Increment(ref activations), _ => false, () => reply = ShellActivationClient.Send(message, 2000));
+        WithServer(r => { if (r.Surface == "settings") Interlocked.Increment(ref activations); }, _ => false, () => reply = ShellActivationClient.Send(message, 2000));
 
         Assert.Contains("\"ok\":false", reply);
         Assert.Contains(error, reply);
@@ -44,7 +46,7 @@ public class ShellActivationPipeTests
         var activations = 0;
         var command = new SessionLaunchRequest("command", "inputStateEditing", 4242, 0, new Point(1, 1));
 
-        WithServer(_ => Interlocked.Increment(ref activations), r => r.Surface == "command", () =>
+        WithServer(r => { if (r.Surface == "command") Interlocked.Increment(ref activations); }, r => r.Surface == "command", () =>
         {
             Assert.True(ShellActivationClient.TryActivate(command, 2000));
             Thread.Sleep(200);
