@@ -85,7 +85,7 @@ internal static class Program
             if (preview)
             {
                 Log("starting preview mode");
-                Application.Run(new MainForm(preview: true));
+                Application.Run(new MainForm(previewMode: true));
             }
             else
             {
@@ -129,7 +129,7 @@ internal static class Program
                     }
                     Application.Run(new SessionApplicationContext(
                         request,
-                        launchStartupProbe: startupProbe));
+                        startupProbe: startupProbe));
                     GC.KeepAlive(mutex);
                 }
                 finally

@@ -37,4 +37,20 @@ internal static class FrameworkCompat
             }
         }
     }
+
+    // Mono's WinForms has no per-monitor DPI awareness to switch on; the mode stays as it is.
+    extension(Application)
+    {
+        public static bool SetHighDpiMode(HighDpiMode highDpiMode) => false;
+    }
+}
+
+// The DPI modes of newer WinForms (Application.SetHighDpiMode's argument).
+internal enum HighDpiMode
+{
+    DpiUnaware,
+    SystemAware,
+    PerMonitor,
+    PerMonitorV2,
+    DpiUnawareGdiScaled
 }
