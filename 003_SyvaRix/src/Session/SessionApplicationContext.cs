@@ -673,7 +673,7 @@ internal sealed class SessionApplicationContext : ApplicationContext
         };
         _request = effective;
         UpdateRuntimeBinding(effective);
-        if (_session.State == ShellSessionState.None)
+        if (_session.State == ShellSessionState.Stopped)
         {
             _session.BeginTray();
         }

@@ -1,0 +1,36 @@
+using System.Diagnostics;
+using AlvoMex.Presentation;
+using Xunit;
+
+namespace SyvaRix.Tests.Shell;
+
+// The session's lifetime follows its host: SyvaRix.Utilities.Win32.IsPresentationProcessAlive reads the Toolhelp
+// snapshot (stubs/win32 lists /proc, a process started through a link named POWERPNT is POWERPNT).
+public class HostProcessTests
+{
+    [Fact]
+    public void Only_a_running_process_with_the_hosts_name_is_a_live_presentation_host()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "syvarix-host-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var link = Path.Combine(folder, "POWERPNT");
+        Process.Start("ln", $"-s /bin/sleep \"{link}\"")!.WaitForExit();
+        using var host = Process.Start(new ProcessStartInfo(link, "30") { UseShellExecute = false })!;
+        using var other = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false })!;
+        try
+        {
+            Assert.True(SyvaRix.Utilities.Win32.IsPresentationProcessAlive(host.Id, PresentationHostKind.PowerPoint));
+            Assert.False(SyvaRix.Utilities.Win32.IsPresentationProcessAlive(other.Id, PresentationHostKind.PowerPoint));
+            Assert.False(SyvaRix.Utilities.Win32.IsPresentationProcessAlive(0, PresentationHostKind.PowerPoint));
+
+            host.Kill();
+            host.WaitForExit();
+            Assert.False(SyvaRix.Utilities.Win32.IsPresentationProcessAlive(host.Id, PresentationHostKind.PowerPoint));
+        }
+        finally
+        {
+            other.Kill();
+            Directory.Delete(folder, true);
+        }
+    }
+}
