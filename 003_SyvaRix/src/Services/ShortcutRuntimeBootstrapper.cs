@@ -1,8 +1,7 @@
-using System.IO.Pipes;
-using System.Text;
 using AlvoMex.Presentation;
 using AlvoMex.Shortcuts;
 using SyvaRix.Session;
+using SyvaRix.Utilities;
 
 namespace SyvaRix.Services;
 
@@ -35,19 +34,6 @@ internal static class ShortcutRuntimeBootstrapper
             "{\"protocolVersion\":" + ShortcutConfigReloadProtocol.ProtocolVersion +
             ",\"type\":\"shortcutConfigReload\",\"schemaVersion\":" + ShortcutSharedConfigStore.CurrentSchemaVersion +
             ",\"correlationId\":\"" + Guid.NewGuid().ToString("N") + "\"}";
-        try
-        {
-            using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-            client.Connect(ReloadTimeoutMilliseconds);
-            using var reader = new StreamReader(client, Encoding.UTF8, false, 1024, true);
-            using var writer = new StreamWriter(client, new UTF8Encoding(false), 1024, true) { AutoFlush = true };
-            writer.WriteLine(request);
-            var read = reader.ReadLineAsync();
-            return read.Wait(ReloadTimeoutMilliseconds) ? read.Result ?? string.Empty : string.Empty;
-        }
-        catch
-        {
-            return string.Empty;
-        }
+        return OneLinePipe.Exchange(pipeName, request, ReloadTimeoutMilliseconds);
     }
 }
