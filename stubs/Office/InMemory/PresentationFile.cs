@@ -24,15 +24,17 @@ public static class PresentationFile
         ["placeholder"] = ((int)MsoShapeType.msoPlaceholder, (int)MsoAutoShapeType.msoShapeRectangle),
         ["line"] = ((int)MsoShapeType.msoLine, (int)MsoAutoShapeType.msoShapeMixed),
         ["picture"] = ((int)MsoShapeType.msoPicture, (int)MsoAutoShapeType.msoShapeMixed),
-        ["group"] = ((int)MsoShapeType.msoGroup, (int)MsoAutoShapeType.msoShapeMixed)
+        ["group"] = ((int)MsoShapeType.msoGroup, (int)MsoAutoShapeType.msoShapeMixed),
+        ["media"] = ((int)MsoShapeType.msoMedia, (int)MsoAutoShapeType.msoShapeMixed)
     };
 
     /// <summary>Opens the described presentation in a new window of the application, which becomes the active window.</summary>
     public static PptPresentation Open(PptApplication application, string path)
     {
+        var data = Parse(File.ReadAllText(path));
         var presentation = application.Presentations.Add();
         presentation.Name = Path.GetFileNameWithoutExtension(path);
-        Read(presentation, application.ActiveWindow, File.ReadAllText(path));
+        Read(presentation, application.ActiveWindow, data);
         return presentation;
     }
 
@@ -40,9 +42,13 @@ public static class PresentationFile
         File.WriteAllText(path, Write(presentation, window));
 
     /// <summary>Replaces the presentation's content, and the window's slide and selection, with the described ones.</summary>
-    internal static void Read(PptPresentation presentation, PptDocumentWindow window, string json)
+    internal static void Read(PptPresentation presentation, PptDocumentWindow window, string json) => Read(presentation, window, Parse(json));
+
+    private static PresentationData Parse(string json) =>
+        JsonSerializer.Deserialize<PresentationData>(json, Options) ?? throw new InvalidDataException("The file holds no presentation description.");
+
+    private static void Read(PptPresentation presentation, PptDocumentWindow window, PresentationData data)
     {
-        var data = JsonSerializer.Deserialize<PresentationData>(json, Options);
         window.ClearSelection();
         presentation.Slides.Clear();
         presentation.Name = data.Name ?? presentation.Name;
@@ -92,7 +98,8 @@ public static class PresentationFile
         }
     }
 
-    internal static string Write(PptPresentation presentation, PptDocumentWindow window)
+    /// <summary>The presentation, and the window's slide and selection, in the JSON description.</summary>
+    public static string Write(PptPresentation presentation, PptDocumentWindow window)
     {
         var scheme = presentation.SlideMaster.Theme.ThemeColorScheme;
         var data = new PresentationData
@@ -138,6 +145,15 @@ public static class PresentationFile
             shape.Name = data.Name;
         }
         shape.Rotation = data.Rotation;
+        shape.MediaPath = data.Media;
+        if (data.FlipH)
+        {
+            shape.Flip((int)MsoFlipCmd.msoFlipHorizontal);
+        }
+        if (data.FlipV)
+        {
+            shape.Flip((int)MsoFlipCmd.msoFlipVertical);
+        }
         if (type == (int)MsoShapeType.msoPlaceholder)
         {
             shape.PlaceholderFormat.Type = data.PlaceholderType ?? 2;
@@ -225,6 +241,8 @@ public static class PresentationFile
             Width = (float)shape.Width,
             Height = (float)shape.Height,
             Rotation = Variant.Float(shape.Rotation),
+            FlipH = shape.HorizontalFlip != 0,
+            FlipV = shape.VerticalFlip != 0,
             PlaceholderType = shape.Type == (int)MsoShapeType.msoPlaceholder ? shape.PlaceholderFormat.Type : null,
             Visible = Variant.Tri(shape.Visible) != 0,
             LockAspectRatio = Variant.Tri(shape.LockAspectRatio) != 0,
@@ -246,6 +264,7 @@ public static class PresentationFile
             Alignment = Variant.Int(shape.Text.Paragraph.Alignment),
             WordWrap = Variant.Tri(shape.Text.WordWrap) != 0,
             Picture = shape.Picture != null ? Convert.ToBase64String(shape.Picture) : null,
+            Media = shape.MediaPath,
             PictureWidth = shape.PictureGeometry?.Width,
             PictureHeight = shape.PictureGeometry?.Height,
             PictureOffsetX = shape.PictureGeometry?.OffsetX ?? 0f,
@@ -294,6 +313,8 @@ public static class PresentationFile
         public float Width { get; set; }
         public float Height { get; set; }
         public float Rotation { get; set; }
+        public bool FlipH { get; set; }
+        public bool FlipV { get; set; }
         public int? PlaceholderType { get; set; }
         public bool Visible { get; set; } = true;
         public bool LockAspectRatio { get; set; }
@@ -313,6 +334,7 @@ public static class PresentationFile
         public int Alignment { get; set; } = 1;
         public bool WordWrap { get; set; } = true;
         public string Picture { get; set; }
+        public string Media { get; set; }
         public float? PictureWidth { get; set; }
         public float? PictureHeight { get; set; }
         public float PictureOffsetX { get; set; }

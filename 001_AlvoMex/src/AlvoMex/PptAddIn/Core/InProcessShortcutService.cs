@@ -119,6 +119,7 @@ namespace AlvoMex.PptAddIn.Core
         {
             int now = Environment.TickCount;
             List<object> bindings = new List<object>();
+            HashSet<string> failed = new HashSet<string>(hotKeys.LastRegistrationFailureKeys.Split('|'), StringComparer.Ordinal);
             Dictionary<string, object> status = new Dictionary<string, object>(StringComparer.Ordinal);
             lock (sync)
             {
@@ -127,7 +128,7 @@ namespace AlvoMex.PptAddIn.Core
                     bindings.Add(new Dictionary<string, object>
                     {
                         { "keyData", (int)keyData },
-                        { "errorCode", hotKeys.IsRegistered(keyData) ? 0 : RegistrationFailedErrorCode }
+                        { "errorCode", failed.Contains(keyData.ToString()) ? RegistrationFailedErrorCode : 0 }
                     });
                 }
                 status["enabled"] = config.Enabled;
@@ -177,7 +178,15 @@ namespace AlvoMex.PptAddIn.Core
         public void Dispose()
         {
             hotKeys.SetCommandCaptureEnabled(false);
-            hotKeys.Dispose();
+            try
+            {
+                hotKeys.Dispose();
+            }
+            catch (InvalidCastException)
+            {
+                // Mono's X11 driver cannot destroy a window that no Control owns; the hotkeys and
+                // hooks are already released by then, and the window goes with its thread.
+            }
         }
 
         /// <summary>
