@@ -183,7 +183,7 @@ public sealed partial class MainForm : DisplayAwareForm
                 {
                     await Task.Delay(initialDelay.Value);
                 }
-                VersionUpdateInfo? info = await _versionUpdate.CheckAsync(VersionUpdateService.CurrentVersion, force);
+                VersionUpdateInfo? info = await _versionUpdate.CheckAsync(force, CancellationToken.None);
                 if (_isExiting || IsDisposed || _isPaused) return;
 
                 if (info == null)

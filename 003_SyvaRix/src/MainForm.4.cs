@@ -398,7 +398,7 @@ namespace SyvaRix
 
         private ThemeFontDefaults ApplyThemeFontDefaultsToSettings(bool save)
         {
-            var themeFonts = !_previewMode && _pptFeatures.Connect(promptOnFailure: false)
+            var themeFonts = !_previewMode && _pptFeatures.Connect(createIfMissing: false)
                 ? _pptFeatures.GetThemeFontDefaults()
                 : new ThemeFontDefaults();
             ApplyThemeFontDefaultsToSettings(themeFonts, save);

@@ -32,7 +32,7 @@ public sealed partial class MainForm : DisplayAwareForm
 
     private async Task ProcessPptBackgroundRemovalAsync()
     {
-        if (!EnsurePowerPointReady("通用扣图", activate: true))
+        if (!EnsurePowerPointReady("通用扣图", markReady: true))
         {
             _backgroundRemoval.ReportError("未连接到 PowerPoint");
             return;
@@ -203,7 +203,7 @@ public sealed partial class MainForm : DisplayAwareForm
             SetStatus("图文提取：已有任务正在运行");
             return;
         }
-        if (!EnsurePowerPointReady("图文提取", activate: true))
+        if (!EnsurePowerPointReady("图文提取", markReady: true))
         {
             _baiduOcr.ReportError("未连接到 PowerPoint");
             return;

@@ -494,7 +494,7 @@ public sealed partial class MainForm
                 OpenAnimationTimelinePanel();
                 break;
             case "font":
-                FontReplaceClick(showLibrary: false, selectionMode: false);
+                FontReplaceClick(ctrlKey: false, rightClick: false);
                 break;
             case "material":
                 OpenMaterialExpress();
@@ -652,7 +652,7 @@ public sealed partial class MainForm
         {
             return false;
         }
-        var modifiers = (ctrlKey ? ScaleWheelModifiers.Ctrl : ScaleWheelModifiers.None)
+        var modifiers = (ctrlKey ? ScaleWheelModifiers.Control : ScaleWheelModifiers.None)
             | (shiftKey ? ScaleWheelModifiers.Shift : ScaleWheelModifiers.None)
             | (altKey ? ScaleWheelModifiers.Alt : ScaleWheelModifiers.None);
         HandleScaleWheel(Math.Sign(direction), modifiers);

@@ -14,7 +14,7 @@ internal sealed record ImageEffectRenderResult(
     public bool Succeeded => !string.IsNullOrWhiteSpace(OutputPath);
 }
 
-internal sealed class ImageEffectsService
+internal sealed partial class ImageEffectsService
 {
     private readonly SemaphoreSlim _renderGate = new(1, 1);
     private readonly object _sync = new();
