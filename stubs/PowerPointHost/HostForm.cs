@@ -1,9 +1,10 @@
 // Stand-in for PowerPoint's main window: draws the shown slide (or the running slide show's), keeps the
 // selection from clicks (Shift adds, double-click edits text, PageUp/PageDown change slide, Escape clears
-// or ends the show) and connects the add-in.
+// or ends the show) and connects the add-in, then hands it the task-pane factory as Office does.
 using System.Drawing;
 using System.Windows.Forms;
 using Extensibility;
+using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint.InMemory;
 
 namespace PowerPointHost;
@@ -42,6 +43,7 @@ internal sealed class HostForm : Form
         {
             Array custom = Array.Empty<object>();
             addIn.OnConnection(application, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            (addIn as ICustomTaskPaneConsumer)?.CTPFactoryAvailable(new PptTaskPaneFactory());
             addIn.OnStartupComplete(ref custom);
         }
     }

@@ -23,3 +23,21 @@ public interface CommandBars
 {
     void ExecuteMso(string idMso);
 }
+
+/// <summary>Implemented by a COM add-in that hosts custom task panes; the host hands it the factory after connection.</summary>
+public interface ICustomTaskPaneConsumer
+{
+    void CTPFactoryAvailable(ICTPFactory CTPFactoryInst);
+}
+
+public interface ICTPFactory
+{
+    CustomTaskPane CreateCTP(string CTPAxID, string CTPTitle, object CTPParentWindow);
+}
+
+public interface CustomTaskPane
+{
+    object ContentControl { get; }
+    bool Visible { get; set; }
+    void Delete();
+}

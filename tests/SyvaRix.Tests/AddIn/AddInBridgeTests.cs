@@ -9,6 +9,7 @@ using Microsoft.Office.Interop.PowerPoint.InMemory;
 using SyvaRix.Services;
 using Xunit;
 using Control = System.Windows.Forms.Control;
+using Form = System.Windows.Forms.Form;
 using Keys = System.Windows.Forms.Keys;
 
 namespace SyvaRix.Tests.AddIn;
@@ -174,6 +175,30 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
         Assert.Equal(new[] { 0.5, 2.0 }, new[] { effect.Delay, effect.Duration });
     }
 
+    [Fact]
+    public void Behind_the_gate_the_task_pane_callback_shows_and_hides_the_pane_which_without_a_lease_is_then_deleted()
+    {
+        // The bridge refuses the pane (no beta lease); its callback in the add-in is called directly.
+        Form PaneWindow() => System.Windows.Forms.Application.OpenForms.Cast<Form>().SingleOrDefault(form => form.Text == "演示无界");
+        var (shown, hostsPane, hidden) = addIn.OnUi(() =>
+        {
+            var setVisible = (Action<bool>)Delegate.CreateDelegate(typeof(Action<bool>), addIn.Connect, "SetBoundlessTaskPaneVisibility");
+            setVisible(true);
+            var window = PaneWindow();
+            bool visible = window.Visible, hosts = window.Controls[0].Controls[0] is BoundlessTaskPaneControl;
+            setVisible(false);
+            return (visible, hosts, !window.Visible);
+        });
+
+        Assert.True(shown);
+        Assert.True(hostsPane);
+        Assert.True(hidden);
+        // Loaded, the pane found no lease and asked the add-in to remove it.
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (addIn.OnUi(() => PaneWindow() != null) && DateTime.UtcNow < deadline) Thread.Sleep(50);
+        Assert.Null(addIn.OnUi(PaneWindow));
+    }
+
     [Theory]
     [InlineData("bogus", "unknown_command")]
     [InlineData("shortcut:no.such:on", "unknown_shortcut")]
@@ -198,6 +223,7 @@ public sealed class ConnectedAddIn : IDisposable
 
     internal PptApplication Application => application;
     private Connect connect;
+    internal Connect Connect => connect;
     private Control invoker;
     private Exception startFailure;
 
@@ -214,6 +240,7 @@ public sealed class ConnectedAddIn : IDisposable
                 connect = new Connect();
                 Array custom = new object[0];
                 connect.OnConnection(application, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+                connect.CTPFactoryAvailable(new PptTaskPaneFactory());
                 invoker = new Control();
                 invoker.CreateControl();
             }

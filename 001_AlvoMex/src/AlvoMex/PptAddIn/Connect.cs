@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using AlvoMex.PptAddIn.Bridge;
 using AlvoMex.PptAddIn.Core;
 using Extensibility;
+using Microsoft.Office.Core;
 using Application = Microsoft.Office.Interop.PowerPoint.Application;
 
 namespace AlvoMex.PptAddIn
@@ -12,12 +13,13 @@ namespace AlvoMex.PptAddIn
     /// thread, it builds the add-in in dependency order: the UI-thread dispatcher, the command
     /// executor, the state and shortcut services, the task-pane entitlement gate, the bridge the
     /// shell talks to, and then the shell itself and its watchdog. Disconnection takes them down in
-    /// reverse.
+    /// reverse. As a task-pane consumer it receives Office's task-pane factory after connection and
+    /// creates the 演示无界 pane with it on first request.
     /// </summary>
     [ComVisible(true)]
     [ProgId("AlvoMex.PptAddIn")]
     [ClassInterface(ClassInterfaceType.None)]
-    public sealed class Connect : IDTExtensibility2
+    public sealed class Connect : IDTExtensibility2, ICustomTaskPaneConsumer
     {
         private OfficeStaDispatcher dispatcher;
         private PowerPointCommandExecutor executor;
@@ -26,6 +28,8 @@ namespace AlvoMex.PptAddIn
         private BoundlessExperimentalEntitlementGate entitlementGate;
         private BraleFenBridgeServer bridge;
         private ShellSessionWatchdog watchdog;
+        private ICTPFactory taskPaneFactory;
+        private CustomTaskPane boundlessTaskPane;
 
         public void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom)
         {
@@ -57,6 +61,8 @@ namespace AlvoMex.PptAddIn
             watchdog = null;
             bridge?.Dispose();
             bridge = null;
+            DeleteBoundlessTaskPane();
+            taskPaneFactory = null;
             entitlementGate = null;
             shortcutService?.Dispose();
             shortcutService = null;
@@ -79,14 +85,49 @@ namespace AlvoMex.PptAddIn
         {
         }
 
-        /// <summary>
-        /// Shows or hides the 演示无界 task pane. Only reached behind the entitlement gate. This build
-        /// has no task pane host (BoundlessTaskPaneControl is out of the build), so the request is
-        /// logged and nothing is shown.
-        /// </summary>
-        private static void SetBoundlessTaskPaneVisibility(bool visible)
+        public void CTPFactoryAvailable(ICTPFactory CTPFactoryInst)
         {
-            AddInLog.Write("boundless task pane " + (visible ? "show" : "hide") + " requested; no task pane host in this build.");
+            taskPaneFactory = CTPFactoryInst;
+        }
+
+        /// <summary>
+        /// Shows or hides the 演示无界 task pane, on PowerPoint's UI thread. Only reached behind the
+        /// entitlement gate. The first show creates the pane through Office's task-pane factory and
+        /// puts the pane's control into it; hiding keeps the pane and its conversation.
+        /// </summary>
+        private void SetBoundlessTaskPaneVisibility(bool visible)
+        {
+            if (boundlessTaskPane == null)
+            {
+                if (!visible)
+                {
+                    return;
+                }
+                if (taskPaneFactory == null)
+                {
+                    throw new InvalidOperationException("PowerPoint has not provided the task pane factory.");
+                }
+                boundlessTaskPane = taskPaneFactory.CreateCTP(BoundlessTaskPaneHost.ComProgId, "演示无界", Type.Missing);
+                var host = (BoundlessTaskPaneHost)boundlessTaskPane.ContentControl;
+                host.Controls.Add(new BoundlessTaskPaneControl(entitlementGate, DeleteBoundlessTaskPane));
+            }
+            boundlessTaskPane.Visible = visible;
+            AddInLog.Write("boundless task pane " + (visible ? "shown." : "hidden."));
+        }
+
+        /// <summary>
+        /// Tears the pane down: on disconnection, and when the pane reports that its entitlement
+        /// lease was revoked. The next show creates a new one.
+        /// </summary>
+        private void DeleteBoundlessTaskPane()
+        {
+            CustomTaskPane pane = boundlessTaskPane;
+            boundlessTaskPane = null;
+            if (pane != null)
+            {
+                pane.Delete();
+                AddInLog.Write("boundless task pane deleted.");
+            }
         }
     }
 }
