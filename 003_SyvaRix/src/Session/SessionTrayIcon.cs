@@ -25,6 +25,7 @@ internal sealed class SessionTrayIcon : IDisposable
         _menu.Items.Add(new ToolStripSeparator());
         _menu.Items.Add(new ToolStripMenuItem("重启演示云帆", null, (_, e) => RestartRequested?.Invoke(this, e)));
         _menu.Items.Add(new ToolStripMenuItem("退出", null, (_, e) => ExitRequested?.Invoke(this, e)));
+        BraleFenTrayMenu.Configure(_menu);
         SetAltTakeoverEnabled(AppSettings.Load().AltTakeoverEnabled);
         _icon = new NotifyIcon
         {

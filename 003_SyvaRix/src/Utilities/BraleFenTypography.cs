@@ -6,7 +6,7 @@ internal static class BraleFenTypography
     private const string PreferredFamily = "Microsoft YaHei UI";
     private static readonly Lazy<FontFamily> Family = new(ResolveFamily);
 
-    public static Font Create(float size, FontStyle style, GraphicsUnit unit) => new(Family.Value, size, style, unit);
+    public static Font Create(float size, FontStyle style = FontStyle.Regular, GraphicsUnit unit = GraphicsUnit.Point) => new(Family.Value, size, style, unit);
 
     private static FontFamily ResolveFamily()
     {

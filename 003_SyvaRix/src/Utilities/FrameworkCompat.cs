@@ -38,6 +38,12 @@ internal static class FrameworkCompat
         }
     }
 
+    // Mono's WinForms draws at 96 DPI and has no Control.DeviceDpi.
+    extension(Control control)
+    {
+        public int DeviceDpi => 96;
+    }
+
     // Mono's WinForms has no per-monitor DPI awareness to switch on; the mode stays as it is.
     extension(Application)
     {
