@@ -108,6 +108,31 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
     }
 
     [Fact]
+    public void The_shells_bridge_client_switches_the_shortcut_listener_and_reads_the_runtime_status()
+    {
+        var client = new TorbetraAddInBridgeClient(PresentationHostKind.PowerPoint, ConnectedAddIn.Pid);
+        try
+        {
+            Assert.True(client.Ping(2000));
+            Assert.True(client.SetShortcutListenerEnabled(false, 2000));
+            var off = client.GetShortcutStatus(2000);
+            Assert.True(client.SetShortcutListenerEnabled(true, 2000));
+            var on = client.GetShortcutStatus(2000);
+
+            Assert.True(off.Available);
+            Assert.False(off.Enabled);
+            Assert.True(on.Enabled);
+            Assert.Equal(ConnectedAddIn.Pid, on.PptProcessId);
+            Assert.True(on.ReliabilityPolicyVersion > 0);
+            Assert.NotEmpty(on.RegistrationDiagnostics.Results);
+        }
+        finally
+        {
+            client.SetShortcutListenerEnabled(true, 2000);
+        }
+    }
+
+    [Fact]
     public void A_hotkey_the_system_refuses_is_reported_as_a_registration_failure()
     {
         // The stand-in user32 registers no hotkey, as Windows does for a key another program holds.
