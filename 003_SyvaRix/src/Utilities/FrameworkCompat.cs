@@ -38,6 +38,17 @@ internal static class FrameworkCompat
         }
     }
 
+    extension(ObjectDisposedException)
+    {
+        public static void ThrowIf(bool condition, object instance)
+        {
+            if (condition)
+            {
+                throw new ObjectDisposedException(instance.GetType().FullName);
+            }
+        }
+    }
+
     // Mono's WinForms draws at 96 DPI and has no Control.DeviceDpi.
     extension(Control control)
     {
