@@ -9,6 +9,7 @@ using Microsoft.Office.Interop.PowerPoint.InMemory;
 using SyvaRix.Services;
 using Xunit;
 using Control = System.Windows.Forms.Control;
+using Form = System.Windows.Forms.Form;
 using Keys = System.Windows.Forms.Keys;
 
 namespace SyvaRix.Tests.AddIn;
@@ -108,6 +109,31 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
     }
 
     [Fact]
+    public void The_shells_bridge_client_switches_the_shortcut_listener_and_reads_the_runtime_status()
+    {
+        var client = new TorbetraAddInBridgeClient(PresentationHostKind.PowerPoint, ConnectedAddIn.Pid);
+        try
+        {
+            Assert.True(client.Ping(2000));
+            Assert.True(client.SetShortcutListenerEnabled(false, 2000));
+            var off = client.GetShortcutStatus(2000);
+            Assert.True(client.SetShortcutListenerEnabled(true, 2000));
+            var on = client.GetShortcutStatus(2000);
+
+            Assert.True(off.Available);
+            Assert.False(off.Enabled);
+            Assert.True(on.Enabled);
+            Assert.Equal(ConnectedAddIn.Pid, on.PptProcessId);
+            Assert.True(on.ReliabilityPolicyVersion > 0);
+            Assert.NotEmpty(on.RegistrationDiagnostics.Results);
+        }
+        finally
+        {
+            client.SetShortcutListenerEnabled(true, 2000);
+        }
+    }
+
+    [Fact]
     public void A_hotkey_the_system_refuses_is_reported_as_a_registration_failure()
     {
         // The stand-in user32 registers no hotkey, as Windows does for a key another program holds.
@@ -174,6 +200,30 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
         Assert.Equal(new[] { 0.5, 2.0 }, new[] { effect.Delay, effect.Duration });
     }
 
+    [Fact]
+    public void Behind_the_gate_the_task_pane_callback_shows_and_hides_the_pane_which_without_a_lease_is_then_deleted()
+    {
+        // The bridge refuses the pane (no beta lease); its callback in the add-in is called directly.
+        Form PaneWindow() => System.Windows.Forms.Application.OpenForms.Cast<Form>().SingleOrDefault(form => form.Text == "演示无界");
+        var (shown, hostsPane, hidden) = addIn.OnUi(() =>
+        {
+            var setVisible = (Action<bool>)Delegate.CreateDelegate(typeof(Action<bool>), addIn.Connect, "SetBoundlessTaskPaneVisibility");
+            setVisible(true);
+            var window = PaneWindow();
+            bool visible = window.Visible, hosts = window.Controls[0].Controls[0] is BoundlessTaskPaneControl;
+            setVisible(false);
+            return (visible, hosts, !window.Visible);
+        });
+
+        Assert.True(shown);
+        Assert.True(hostsPane);
+        Assert.True(hidden);
+        // Loaded, the pane found no lease and asked the add-in to remove it.
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (addIn.OnUi(() => PaneWindow() != null) && DateTime.UtcNow < deadline) Thread.Sleep(50);
+        Assert.Null(addIn.OnUi(PaneWindow));
+    }
+
     [Theory]
     [InlineData("bogus", "unknown_command")]
     [InlineData("shortcut:no.such:on", "unknown_shortcut")]
@@ -198,6 +248,7 @@ public sealed class ConnectedAddIn : IDisposable
 
     internal PptApplication Application => application;
     private Connect connect;
+    internal Connect Connect => connect;
     private Control invoker;
     private Exception startFailure;
 
@@ -214,6 +265,7 @@ public sealed class ConnectedAddIn : IDisposable
                 connect = new Connect();
                 Array custom = new object[0];
                 connect.OnConnection(application, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+                connect.CTPFactoryAvailable(new PptTaskPaneFactory());
                 invoker = new Control();
                 invoker.CreateControl();
             }
