@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Windows.Forms;
-using SyvaRix.Enhancements;
 
 namespace SyvaRix.Services;
 

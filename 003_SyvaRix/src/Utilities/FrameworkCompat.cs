@@ -93,6 +93,12 @@ internal static class FrameworkCompat
 
     private static readonly ConditionalWeakTable<TextBox, StrongBox<string>> PlaceholderTexts = new();
 
+    // The Polyfill package's StreamReader.ReadLineAsync(CancellationToken) returns a Task, where newer .NET returns a ValueTask.
+    extension<T>(Task<T> task)
+    {
+        public Task<T> AsTask() => task;
+    }
+
     // Mono's WinForms has no per-monitor DPI awareness to switch on; the mode stays as it is.
     extension(Application)
     {

@@ -1,0 +1,36 @@
+using AlvoMex.Presentation;
+using Xunit;
+using static SyvaRix.Tests.MainForm.WebSurfaceHarness;
+
+namespace SyvaRix.Tests.MainForm;
+
+[Collection(nameof(WebSurfaceCollection))]
+public sealed class MainFormSessionTests
+{
+    // The session opens the timeline panel; with no PowerPoint its page is told the timeline could not be
+    // read. The page then asks for the animation library and to rename a preset the library does not hold:
+    // the session panel switches to the library, gets its saved state and the refused rename.
+    [Fact]
+    public void TimelinePanelMessagesReachMainFormAndItsRepliesReachThePage()
+    {
+        RunOnUiThread(() =>
+        {
+            using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint);
+            form.OpenSessionSurface("timeline", IntPtr.Zero);
+            string? page = null;
+            Pump(() => (page = FindPage("timeline")) is not null && Scripts(page).Contains("setAnimationTimelineState("), "timeline state");
+
+            Post(page!, "1", "{\"type\":\"feature\",\"key\":\"timeline\",\"action\":\"animation-library-open\"}");
+            Pump(() => Scripts(page!).Contains("setSavedAnimationLibraryState("), "library state");
+            Post(page!, "2", "{\"type\":\"feature\",\"key\":\"animationLibrary\",\"action\":\"animation-library-rename\",\"id\":\"no-such-preset\",\"name\":\"Fade\"}");
+            Pump(() => Scripts(page!).Contains("applySavedAnimationLibraryMutation("), "rename reply");
+
+            var scripts = Scripts(page!);
+            Assert.Contains("\"Success\":false", scripts.Substring(scripts.IndexOf("setAnimationTimelineState(", StringComparison.Ordinal)));
+            Assert.Contains("window.SolveriaBridge.switchFeature(\"animationLibrary\")", scripts);
+            var rename = scripts.Substring(scripts.IndexOf("applySavedAnimationLibraryMutation(", StringComparison.Ordinal));
+            Assert.Contains("\"Success\":false", rename);
+            Assert.Contains(System.Text.Json.JsonSerializer.Serialize("动画库中没有找到这个动画"), rename);
+        });
+    }
+}
