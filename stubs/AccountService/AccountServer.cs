@@ -3,61 +3,29 @@
 // sign-in needs is returned as previewCode, which the shell shows only for a loopback service.
 // Every account is on the free tier, and no invitation code is accepted: beta access is never granted.
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using StandIns;
 
 namespace AccountServiceStandIn;
 
-public sealed class AccountServer : IDisposable
+public sealed class AccountServer : LoopbackHttpServer
 {
-    private readonly HttpListener _listener = new();
     private readonly object _sync = new();
     private readonly Dictionary<string, string> _pendingCodes = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _users = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _sessions = new(StringComparer.Ordinal);
 
     public AccountServer(int port = 0)
+        : base(port)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        BaseUrl = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(BaseUrl);
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
     }
-
-    public string BaseUrl { get; }
 
     public int DiagnosticsReceived { get; private set; }
 
-    public void Dispose() => _listener.Close();
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync().ConfigureAwait(false);
-            }
-            catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException)
-            {
-                return;
-            }
-            _ = Task.Run(() => Answer(context));
-        }
-    }
-
-    private void Answer(HttpListenerContext context)
+    protected override void Answer(HttpListenerContext context)
     {
         JsonObject reply;
         var status = 200;

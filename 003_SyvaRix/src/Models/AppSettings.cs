@@ -215,4 +215,7 @@ public sealed class WheelAppearanceSettings
 public sealed class ImageTextExtractSettings
 {
     public string LastScope { get; set; } = string.Empty;
+
+    // The OCR service's address; empty leaves image-text extraction unavailable.
+    public string ServiceUrl { get; set; } = string.Empty;
 }

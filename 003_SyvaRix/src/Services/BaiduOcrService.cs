@@ -1,19 +1,74 @@
+using System.Net.Http;
+using System.Text.Json;
+
 namespace SyvaRix.Services;
 
-// Progress and state of the image-text extraction that MainForm runs picture by picture.
-// Recognition needs the OCR service's credentials; none are configured in this build, so the
-// service reports itself as not configured and MainForm refuses to start an extraction.
+// The image-text extraction: recognition by the OCR service at the address the settings name
+// (ImageTextExtract.ServiceUrl; Baidu's general OCR interface: POST rest/2.0/ocr/v1/general with the
+// picture as base64 "image", answered with words_result), and the progress MainForm reports while it
+// runs picture by picture. Without an address the service is not configured and MainForm refuses to start.
 internal sealed class BaiduOcrService
 {
+    private static readonly HttpClient SharedHttp = new() { Timeout = TimeSpan.FromSeconds(30) };
     private readonly object _sync = new();
     private readonly Action _stateChanged;
-    private BaiduOcrClientState _state = new(false, false, "服务暂不可用", string.Empty, 0, 0, string.Empty, 0, 0, 0, 0, 0, false, []);
+    private readonly Uri? _serviceUri;
+    private BaiduOcrClientState _state;
     private bool _powerPointConnected;
 
-    public BaiduOcrService(Action stateChanged)
+    public BaiduOcrService(string? serviceUrl, Action stateChanged)
     {
         _stateChanged = stateChanged;
+        _serviceUri = Uri.TryCreate(serviceUrl, UriKind.Absolute, out var uri) ? uri : null;
+        _state = new(_serviceUri is not null, false, _serviceUri is null ? "服务暂不可用" : "就绪", string.Empty, 0, 0, string.Empty, 0, 0, 0, 0, 0, false, []);
         Directory.CreateDirectory(TempDirectory);
+    }
+
+    public async Task<BaiduOcrRecognitionResult> RecognizeAsync(string imagePath, CancellationToken cancellationToken)
+    {
+        if (_serviceUri is null)
+        {
+            return new BaiduOcrRecognitionResult(false, [], "服务暂不可用，请稍后重试", string.Empty, false, false);
+        }
+        try
+        {
+            var form = new FormUrlEncodedContent([new KeyValuePair<string, string>("image", Convert.ToBase64String(File.ReadAllBytes(imagePath)))]);
+            using var response = await SharedHttp.PostAsync(new Uri(_serviceUri, "rest/2.0/ocr/v1/general"), form, cancellationToken).ConfigureAwait(false);
+            var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            using var document = JsonDocument.Parse(text);
+            var root = document.RootElement;
+            var logId = root.TryGetProperty("log_id", out var log) ? log.ToString() : string.Empty;
+            if (root.TryGetProperty("error_code", out var code))
+            {
+                var message = root.TryGetProperty("error_msg", out var detail) ? detail.GetString() ?? string.Empty : string.Empty;
+                return new BaiduOcrRecognitionResult(false, [], "识别失败：" + message, logId, (int)response.StatusCode >= 500, false);
+            }
+            var blocks = root.TryGetProperty("words_result", out var words) && words.ValueKind == JsonValueKind.Array
+                ? words.EnumerateArray().Select(ReadBlock).ToArray()
+                : [];
+            return new BaiduOcrRecognitionResult(true, blocks, string.Empty, logId, false, false);
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            return new BaiduOcrRecognitionResult(false, [], "已取消", string.Empty, false, true);
+        }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException or IOException)
+        {
+            return new BaiduOcrRecognitionResult(false, [], "识别服务无响应：" + exception.Message, string.Empty, true, false);
+        }
+    }
+
+    private static BaiduOcrTextBlock ReadBlock(JsonElement item)
+    {
+        var location = item.GetProperty("location");
+        var confidence = item.TryGetProperty("probability", out var probability) && probability.TryGetProperty("average", out var average) ? average.GetDouble() : 1;
+        return new BaiduOcrTextBlock(
+            item.GetProperty("words").GetString() ?? string.Empty,
+            location.GetProperty("left").GetDouble(),
+            location.GetProperty("top").GetDouble(),
+            location.GetProperty("width").GetDouble(),
+            location.GetProperty("height").GetDouble(),
+            confidence);
     }
 
     public string TempDirectory { get; } = Path.Combine(Path.GetTempPath(), "AlvoMex", "ocr");
