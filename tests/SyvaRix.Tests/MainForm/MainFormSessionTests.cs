@@ -33,4 +33,20 @@ public sealed class MainFormSessionTests
             Assert.Contains(System.Text.Json.JsonSerializer.Serialize("动画库中没有找到这个动画"), rename);
         });
     }
+
+    // Dreamina is experimental: without a signed-in account whose beta grant the service confirmed,
+    // the session refuses to open it and says why.
+    [Fact]
+    public void AnExperimentalFeatureStaysClosedWithoutAVerifiedBetaGrant()
+    {
+        RunOnUiThread(() =>
+        {
+            using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint);
+            form.OpenSessionSurface("dreamina", IntPtr.Zero);
+            Pump(() => form.SessionScaleState.Status.Contains("测试资格验证失败"), "refusal");
+
+            Assert.Equal("会话功能：dreamina：测试资格验证失败：未登录", form.SessionScaleState.Status);
+            Assert.Null(FindPage("dreamina"));
+        });
+    }
 }
