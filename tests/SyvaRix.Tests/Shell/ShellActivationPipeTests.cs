@@ -7,8 +7,13 @@ namespace SyvaRix.Tests.Shell;
 // The add-in's watchdog and launcher talk to the running shell through the AlvoMex.Shell pipe.
 // The pipe is machine-wide, so a PowerPoint stand-in running beside the tests may activate too:
 // the tests look only for their own requests.
+[Collection(ShellActivationPipeTests.PipeCollection)]
 public class ShellActivationPipeTests
 {
+    // The classes that run a server on the one AlvoMex.Shell pipe run one after another, and apart from
+    // the other tests (Mono's WinForms loses a session's exit while other threads run message loops).
+    public const string PipeCollection = "AlvoMex.Shell pipe";
+
     [Fact]
     public void A_running_server_answers_ping_and_hands_activations_to_the_session()
     {
@@ -69,4 +74,9 @@ public class ShellActivationPipeTests
             SynchronizationContext.SetSynchronizationContext(previous);
         }
     }
+}
+
+[CollectionDefinition(ShellActivationPipeTests.PipeCollection, DisableParallelization = true)]
+public class ShellActivationPipeCollection
+{
 }
