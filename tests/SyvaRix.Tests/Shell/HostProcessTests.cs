@@ -12,10 +12,7 @@ public class HostProcessTests
     public void Only_a_running_process_with_the_hosts_name_is_a_live_presentation_host()
     {
         var folder = Path.Combine(Path.GetTempPath(), "syvarix-host-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        var link = Path.Combine(folder, "POWERPNT");
-        Process.Start("ln", $"-s /bin/sleep \"{link}\"")!.WaitForExit();
-        using var host = Process.Start(new ProcessStartInfo(link, "30") { UseShellExecute = false })!;
+        using var host = StartPowerPointStandIn(folder);
         using var other = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false })!;
         try
         {
@@ -32,5 +29,14 @@ public class HostProcessTests
             other.Kill();
             Directory.Delete(folder, true);
         }
+    }
+
+    /// <summary>A process named POWERPNT (sleep through a link of that name) living 30 s.</summary>
+    internal static Process StartPowerPointStandIn(string folder)
+    {
+        Directory.CreateDirectory(folder);
+        var link = Path.Combine(folder, "POWERPNT");
+        Process.Start("ln", $"-s /bin/sleep \"{link}\"")!.WaitForExit();
+        return Process.Start(new ProcessStartInfo(link, "30") { UseShellExecute = false })!;
     }
 }

@@ -12,10 +12,7 @@ public class SessionApplicationContextTests
     public void The_shell_started_for_a_host_answers_its_pipe_and_stays_in_the_tray_when_powerpoint_ends()
     {
         var folder = Path.Combine(Path.GetTempPath(), "syvarix-session-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        var link = Path.Combine(folder, "POWERPNT");
-        Process.Start("ln", $"-s /bin/sleep \"{link}\"")!.WaitForExit();
-        using var host = Process.Start(new ProcessStartInfo(link, "30") { UseShellExecute = false })!;
+        using var host = HostProcessTests.StartPowerPointStandIn(folder);
         var exe = Path.Combine(AppContext.BaseDirectory, "SyvaRix.exe");
         using var shell = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --surface tray --host powerpoint --host-pid {host.Id}") { UseShellExecute = false })!;
         try
