@@ -4,8 +4,8 @@ using Xunit;
 
 namespace SyvaRix.Tests.Shell;
 
-// The session's lifetime follows its host: SyvaRix.Utilities.Win32.IsPresentationProcessAlive reads the Toolhelp
-// snapshot (stubs/win32 lists /proc, a process started through a link named POWERPNT is POWERPNT).
+// The session's lifetime follows its host: SyvaRix.Utilities.Win32.IsPresentationProcessAlive reads the process name
+// (Mono takes it from the executable's own file, so the stand-in is a copy of sleep named POWERPNT).
 public class HostProcessTests
 {
     [Fact]
@@ -31,12 +31,12 @@ public class HostProcessTests
         }
     }
 
-    /// <summary>A process named POWERPNT (sleep through a link of that name) living 30 s.</summary>
+    /// <summary>A process named POWERPNT (a copy of sleep) living 30 s.</summary>
     internal static Process StartPowerPointStandIn(string folder)
     {
         Directory.CreateDirectory(folder);
-        var link = Path.Combine(folder, "POWERPNT");
-        Process.Start("ln", $"-s /bin/sleep \"{link}\"")!.WaitForExit();
-        return Process.Start(new ProcessStartInfo(link, "30") { UseShellExecute = false })!;
+        var copy = Path.Combine(folder, "POWERPNT");
+        Process.Start("cp", $"/bin/sleep \"{copy}\"")!.WaitForExit();
+        return Process.Start(new ProcessStartInfo(copy, "30") { UseShellExecute = false })!;
     }
 }
