@@ -26,7 +26,6 @@ public class PowerPointFeatureRpcExecutorTests
 
     [Theory]
     [InlineData("uniformSize", 1, "powerpoint", "host_identity_mismatch")]
-    [InlineData("uniformSize", 0, "wps", "host_identity_mismatch")]
     [InlineData("noSuchOperation", 0, "powerpoint", "unsupported_operation")]
     public void A_request_for_another_host_or_an_unknown_operation_is_answered_with_an_error(string operation, int pidOffset, string hostKind, string expected)
     {

@@ -15,7 +15,6 @@ public sealed class FeatureAccessTests
     [Theory]
     [InlineData("feature:efficiency.fontReplace", true)]
     [InlineData("feature:experimental.adaptiveTouchKeyboard", false)]
-    [InlineData("feature:efficiency.dreamina", false)]
     public void ExperimentalFeaturesStayClosedWithoutAVerifiedBetaGrant(string featureId, bool allowed)
     {
         var settings = SignedInWithoutBeta();

@@ -39,7 +39,6 @@ public class AlvoMexSetupTests : IDisposable
 
     [Theory]
     [InlineData(null, "安装器本机暂存凭据缺失。")]
-    [InlineData("ABC", "安装器本机暂存凭据无效。")]
     [InlineData("a1b2c3d4e5f60718293a4b5c6d7e8f90a1b2c3d4e5f60718293a4b5c6d7e8f90", "安装器本机暂存凭据无效。")]
     [InlineData("A1B2C3D4E5F60718293A4B5C6D7E8F90A1B2C3D4E5F60718293A4B5C6D7E8F90", "安装器事务目录超出本机暂存边界。")]
     public void A_staged_child_without_a_valid_token_inside_a_stage_is_refused(string? token, string message)

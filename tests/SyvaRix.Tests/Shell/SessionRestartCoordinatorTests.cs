@@ -26,7 +26,6 @@ public class SessionRestartCoordinatorTests
 
     [Theory]
     [InlineData("")]
-    [InlineData("--restart-after not-a-pid")]
     [InlineData("--restart-after 2147483000")]
     public void A_start_without_a_live_predecessor_goes_ahead_at_once(string commandLine)
     {

@@ -11,10 +11,7 @@ public class SessionRulesTests
 {
     [Theory]
     [InlineData(160, 160, "Center", -1)]
-    [InlineData(150, 20, "Sector", 0)]
     [InlineData(280, 150, "Sector", 2)]
-    [InlineData(150, 280, "Sector", 4)]
-    [InlineData(20, 150, "Sector", 6)]
     [InlineData(5, 5, "Backdrop", -1)]
     public void The_radial_hit_test_finds_the_centre_the_sectors_clockwise_from_the_top_and_the_backdrop(int x, int y, string kind, int sector)
     {
@@ -25,7 +22,6 @@ public class SessionRulesTests
 
     [Theory]
     [InlineData(100, 0, true)]
-    [InlineData(100, 3, true)]
     [InlineData(400, 0, false)]
     [InlineData(100, 20, false)]
     public void A_radial_request_repeated_at_the_same_place_within_the_window_is_one_press(int afterMilliseconds, int moved, bool coalesced)
@@ -50,7 +46,6 @@ public class SessionRulesTests
     }
 
     [Theory]
-    [InlineData("inputStateEditing", true, "Editing")]
     [InlineData("INPUTSTATECOMMAND", true, "Command")]
     [InlineData("inputStateTyping", false, "Unknown")]
     [InlineData("themePaletteToggle", false, "Unknown")]

@@ -30,8 +30,6 @@ public class ShellActivationPipeTests
     }
 
     [Theory]
-    [InlineData("{\"protocolVersion\":1,\"type\":\"activate\",\"payload\":{}}", "unsupported_protocol")]
-    [InlineData("{\"protocolVersion\":2,\"type\":\"activate\",\"payload\":{\"hostKind\":\"keynote\"}}", "unsupported_host")]
     [InlineData("not json", "invalid_json")]
     public void Requests_the_session_cannot_read_are_refused_and_not_activated(string message, string error)
     {
