@@ -14,7 +14,6 @@ internal sealed class BaiduOcrService
     private readonly Action _stateChanged;
     private readonly Uri? _serviceUri;
     private BaiduOcrClientState _state;
-    private bool _powerPointConnected;
 
     public BaiduOcrService(string? serviceUrl, Action stateChanged)
     {
@@ -85,7 +84,6 @@ internal sealed class BaiduOcrService
     {
         lock (_sync)
         {
-            _powerPointConnected = connected;
             if (!_state.Busy)
             {
                 _state = _state with { Status = !_state.Configured ? "服务暂不可用" : connected ? "已连接 PowerPoint" : "未连接到 PowerPoint" };

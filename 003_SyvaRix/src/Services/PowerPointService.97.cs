@@ -46,7 +46,7 @@ namespace SyvaRix.Services
             return string.Empty;
         }
 
-        private static bool IsUsableFontName(string name)
+        internal static bool IsUsableFontName(string name)
         {
             var text = (name ?? string.Empty).Trim();
             return text.Length > 0 && !text.StartsWith("+", StringComparison.Ordinal) &&

@@ -3,10 +3,8 @@ namespace SyvaRix.Settings;
 // Where the shell keeps its settings files, and the one way it writes them.
 internal static class AppSettingsStore
 {
-    public static string ConfigDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "AlvoMex",
-        "Config");
+    // The shell's settings.json sits beside shortcuts.v1.json: the shortcut store imports its legacy values from it.
+    public static string ConfigDirectory => AlvoMex.Shortcuts.ShortcutSharedConfigStore.ConfigDirectory;
 
     // Writes beside the target and then moves over it, so a reader never sees half a file.
     public static void WriteAtomic(string path, string text)
