@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
+using AlvoMex.Security;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -69,13 +69,9 @@ internal static class AlvoMexSetup {
             AlvoMexInstallerLocalStaging.TryDeleteOwnedPayloadDirectory(payloadDirectory);
         }
         string shell = Path.Combine(root, ShellDirectoryName, ShellExecutableName);
-        if (!File.Exists(shell)) {
-            // The shell's project builds a library, SyvaRix.dll, until its start is in the build.
-            shell = Path.ChangeExtension(shell, ".dll");
-        }
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RuntimeRegistryPath)) {
             key.SetValue("ShellExecutablePath", shell);
-            key.SetValue("ShellExecutableSha256", ComputeSha256(shell));
+            key.SetValue("ShellExecutableSha256", TrustedExecutableLaunchGate.ComputeFileSha256(shell));
             key.SetValue("ShellSignerThumbprint", ReadSignerThumbprint(shell));
         }
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AddInRegistryPath)) {
@@ -137,20 +133,10 @@ internal static class AlvoMexSetup {
         }
     }
 
-    private static string ComputeSha256(string path) {
-        using (FileStream stream = File.OpenRead(path))
-        using (SHA256 sha256 = SHA256.Create()) {
-            return BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", String.Empty);
-        }
-    }
-
     // The signer as the launch gate reads it; an unsigned file has none, and the value stays empty.
     private static string ReadSignerThumbprint(string path) {
         try {
-            using (X509Certificate signed = X509Certificate.CreateFromSignedFile(path))
-            using (X509Certificate2 certificate = new X509Certificate2(signed)) {
-                return certificate.Thumbprint ?? String.Empty;
-            }
+            return TrustedExecutableLaunchGate.ReadAuthenticodeSignerThumbprint(path);
         } catch (CryptographicException) {
             return String.Empty;
         }

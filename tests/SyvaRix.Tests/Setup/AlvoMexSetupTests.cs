@@ -92,8 +92,7 @@ public class AlvoMexSetupTests : IDisposable
         Assert.Equal(0, AlvoMexSetup.Main(new string[0]));
 
         var shell = Path.Combine(root, "App", "SyvaRix.exe");
-        shell = File.Exists(shell) ? shell : Path.ChangeExtension(shell, ".dll");
-        Assert.True(File.Exists(Path.Combine(root, "PptAddIn", Path.GetFileName(shell))));
+        Assert.True(File.Exists(Path.Combine(root, "PptAddIn", "SyvaRix.exe")));
         var runtime = ReadRegistryValues(@"Software\AlvoMex\Runtime");
         Assert.Equal(shell, runtime["ShellExecutablePath"]);
         Assert.Equal(Sha256(shell), runtime["ShellExecutableSha256"]);

@@ -286,7 +286,7 @@ namespace AlvoMex.Security
             }
         }
 
-        private static string ComputeFileSha256(string path)
+        internal static string ComputeFileSha256(string path)
         {
             using (var stream = new FileStream(
                 path,

@@ -40,14 +40,14 @@ namespace AlvoMex.PptAddIn.Bridge
  private static string ReadLineWithTimeout(StreamReader reader){Task<string> read=reader.ReadLineAsync();if(!read.Wait(RequestReadTimeoutMilliseconds)){throw new TimeoutException("Add-in bridge request timed out.");}return read.GetAwaiter().GetResult();}
  /// <summary>
  /// Grants access only to the current user's SID. CreateNewInstance lets this process recreate the
- /// instance on every loop pass, and the limit is 4 instances. Byte mode carries the one-line
- /// protocol; Mono supports no other. On Unix the pipe is a socket without Windows ACLs (Mono throws
+ /// instance on every loop pass, and the limit is 4 instances. On Unix Byte mode carries the one-line
+ /// protocol (Mono supports no other), and the pipe is a socket without Windows ACLs (Mono throws
  /// PlatformNotSupportedException for a PipeSecurity), so it is created without one there. There all
  /// instances share one listening socket that closes with the last instance, and a client connecting
  /// between two passes would be reset; an idle instance kept for the bridge's life holds it open.
  /// </summary>
  private static NamedPipeServerStream unixListenerKeeper;
- private static NamedPipeServerStream CreateServerPipe(){if(Environment.OSVersion.Platform==PlatformID.Unix){if(unixListenerKeeper==null){unixListenerKeeper=new NamedPipeServerStream(PipeName,PipeDirection.InOut,4,PipeTransmissionMode.Byte,PipeOptions.None,4096,4096);}return new NamedPipeServerStream(PipeName,PipeDirection.InOut,4,PipeTransmissionMode.Byte,PipeOptions.None,4096,4096);}PipeSecurity security=new PipeSecurity();SecurityIdentifier identity=WindowsIdentity.GetCurrent().User;if(identity==null){throw new InvalidOperationException("Cannot create the add-in pipe without a current user SID.");}security.AddAccessRule(new PipeAccessRule(identity,PipeAccessRights.ReadData|PipeAccessRights.WriteData|PipeAccessRights.ReadAttributes|PipeAccessRights.WriteAttributes|PipeAccessRights.ReadExtendedAttributes|PipeAccessRights.WriteExtendedAttributes|PipeAccessRights.CreateNewInstance|PipeAccessRights.ReadPermissions,AccessControlType.Allow));return new NamedPipeServerStream(PipeName,PipeDirection.InOut,4,PipeTransmissionMode.Byte,PipeOptions.None,4096,4096,security);}
+ private static NamedPipeServerStream CreateServerPipe(){if(Environment.OSVersion.Platform==PlatformID.Unix){if(unixListenerKeeper==null){unixListenerKeeper=new NamedPipeServerStream(PipeName,PipeDirection.InOut,4,PipeTransmissionMode.Byte,PipeOptions.None,4096,4096);}return new NamedPipeServerStream(PipeName,PipeDirection.InOut,4,PipeTransmissionMode.Byte,PipeOptions.None,4096,4096);}PipeSecurity security=new PipeSecurity();SecurityIdentifier identity=WindowsIdentity.GetCurrent().User;if(identity==null){throw new InvalidOperationException("Cannot create the add-in pipe without a current user SID.");}security.AddAccessRule(new PipeAccessRule(identity,PipeAccessRights.ReadData|PipeAccessRights.WriteData|PipeAccessRights.ReadAttributes|PipeAccessRights.WriteAttributes|PipeAccessRights.ReadExtendedAttributes|PipeAccessRights.WriteExtendedAttributes|PipeAccessRights.CreateNewInstance|PipeAccessRights.ReadPermissions,AccessControlType.Allow));return new NamedPipeServerStream(PipeName,PipeDirection.InOut,4,PipeTransmissionMode.Message,PipeOptions.None,4096,4096,security);}
  private string HandleRequest(string request){
   if(string.IsNullOrWhiteSpace(request)){return Error("empty");}
   if(request.TrimStart().StartsWith("{",StringComparison.Ordinal)){
