@@ -359,7 +359,7 @@ internal sealed class BralefenAccountService
     private async Task<JsonElement> PostJsonAsync(string path, object body, CancellationToken cancellationToken, string bearerToken = "")
     {
         _settings.BralefenAccount.Normalize();
-        var uri = new Uri(Uri.TryCreate(_settings.BralefenAccount.ApiBaseUrl, UriKind.Absolute, out var apiBase) ? apiBase : OfficialApiBaseUri, path.TrimStart('/'));
+        var uri = new Uri(IsLoopbackApi() ? new Uri(_settings.BralefenAccount.ApiBaseUrl) : OfficialApiBaseUri, path.TrimStart('/'));
         using var request = new HttpRequestMessage(HttpMethod.Post, uri);
         request.Headers.UserAgent.ParseAdd("AlvoMex/1.0");
         if (!string.IsNullOrWhiteSpace(bearerToken))
