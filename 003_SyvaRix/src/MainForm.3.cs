@@ -154,7 +154,7 @@ public sealed partial class MainForm : DisplayAwareForm
         if (openPage != DialogResult.Yes) return;
         try
         {
-            if (!Uri.TryCreate("https://updates.example/bralefen", UriKind.Absolute, out Uri? officialPageUri) ||
+            if (!Uri.TryCreate(ProductInfo.WebsiteUrl, UriKind.Absolute, out Uri? officialPageUri) ||
                 !string.Equals(officialPageUri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ||
                 !string.Equals(officialPageUri.IdnHost, "updates.example", StringComparison.OrdinalIgnoreCase) ||
                 !string.Equals(officialPageUri.AbsolutePath.TrimEnd('/'), "/bralefen", StringComparison.Ordinal))
@@ -246,7 +246,7 @@ public sealed partial class MainForm : DisplayAwareForm
             return;
         }
 
-        string url = string.IsNullOrWhiteSpace(info.Url) ? "https://updates.example/downloads/AlvoMexSetup.exe" : info.Url;
+        string url = string.IsNullOrWhiteSpace(info.Url) ? ProductInfo.InstallerDownloadUrl : info.Url;
         string channel = string.IsNullOrWhiteSpace(info.Channel) ? "beta" : info.Channel;
         string version = string.IsNullOrWhiteSpace(info.VersionText) ? "最新版本：" + info.LatestVersion : info.VersionText;
         string copy = string.IsNullOrWhiteSpace(info.Copy) ? "新版安装包已发布，建议下载覆盖安装。" : info.Copy;

@@ -20,6 +20,9 @@ public sealed class AppSettings
 
     public VersionUpdateState VersionUpdate { get; set; } = new();
 
+    // The update server's address (VersionUpdateService follows it only when it is a loopback address).
+    public string UpdateServerUrl { get; set; } = string.Empty;
+
     public WheelAppearanceSettings WheelAppearance { get; set; } = new();
 
     public ImageTextExtractSettings ImageTextExtract { get; set; } = new();
@@ -88,6 +91,7 @@ public sealed class AppSettings
         FeatureUsage = new Dictionary<string, FeatureUsageRecord>(FeatureUsage ?? [], StringComparer.OrdinalIgnoreCase);
         VersionUpdate ??= new VersionUpdateState();
         VersionUpdate.Normalize();
+        UpdateServerUrl = (UpdateServerUrl ?? string.Empty).Trim();
         WheelAppearance ??= new WheelAppearanceSettings();
         WheelAppearance.Normalize();
         ImageTextExtract ??= new ImageTextExtractSettings();

@@ -12,18 +12,18 @@ internal sealed record VerifiedInstallerDownloadResult(string InstallerPath, str
 internal sealed record VerifiedInstallerOffer(bool CanInstallInApp, string ManualInstallReason);
 
 // Downloads the installer named by the update manifest, checks its size, SHA-256 and publisher
-// signature, and starts it. Only an installer on the update host over HTTPS is accepted, and only a
-// running program that is itself signed by the pinned publisher installs in the app.
+// signature, starts it and removes the earlier downloads' cache folders. Only an installer on the update
+// server (VersionUpdateService.UpdateServer) over its scheme is accepted, and only a running program that is
+// itself signed by the pinned publisher installs in the app.
 internal sealed class VerifiedInstallerUpdateService
 {
-    private const string TrustedHost = "updates.example";
     private static readonly HttpClient SharedHttp = new() { Timeout = TimeSpan.FromMinutes(10) };
 
-    public static Uri GetTrustedInstallerUri(string url)
+    public static Uri GetTrustedInstallerUri(string url, Uri updateServer)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)
-            || uri.Scheme != Uri.UriSchemeHttps
-            || !string.Equals(uri.Host, TrustedHost, StringComparison.OrdinalIgnoreCase)
+            || uri.Scheme != updateServer.Scheme
+            || !string.Equals(uri.Host, updateServer.Host, StringComparison.OrdinalIgnoreCase)
             || !uri.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException("安装包地址不是受信任的更新地址");
@@ -39,7 +39,7 @@ internal sealed class VerifiedInstallerUpdateService
         }
         try
         {
-            GetTrustedInstallerUri(info.Url);
+            GetTrustedInstallerUri(info.Url, VersionUpdateService.Current.UpdateServer);
         }
         catch (InvalidOperationException exception)
         {
@@ -61,10 +61,10 @@ internal sealed class VerifiedInstallerUpdateService
         {
             throw new InvalidOperationException(offer.ManualInstallReason);
         }
-        var folder = Path.Combine(Path.GetTempPath(), "AlvoMex", "update", Guid.NewGuid().ToString("N"));
+        var folder = Path.Combine(AlvoMexUpdateCacheCleanup.CacheRoot, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         var installerPath = Path.Combine(folder, "AlvoMexSetup.exe");
-        using (var response = await SharedHttp.GetAsync(GetTrustedInstallerUri(info.Url), HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
+        using (var response = await SharedHttp.GetAsync(GetTrustedInstallerUri(info.Url, VersionUpdateService.Current.UpdateServer), HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
         {
             response.EnsureSuccessStatusCode();
             using var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
@@ -101,7 +101,9 @@ internal sealed class VerifiedInstallerUpdateService
             throw new InvalidOperationException("安装包发布者签名校验失败：" + signerReason);
         }
         Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = false, WorkingDirectory = folder });
-        return new VerifiedInstallerDownloadResult(installerPath, string.Empty);
+        return new VerifiedInstallerDownloadResult(
+            installerPath,
+            AlvoMexUpdateCacheCleanup.RemoveStaleFolders(AlvoMexUpdateCacheCleanup.CacheRoot, folder));
     }
 
     private static bool IsSha256(string? value) =>

@@ -51,7 +51,8 @@ internal sealed class VersionUpdateService
 
     private static VersionUpdateService CreateCurrent()
     {
-        var settings = new AppSettings { VersionUpdate = VersionUpdateStateStore.Load() };
+        var settings = AppSettings.Load();
+        settings.VersionUpdate = VersionUpdateStateStore.Load();
         return new VersionUpdateService(settings, () => VersionUpdateStateStore.Save(settings.VersionUpdate));
     }
     public VersionUpdateService(AppSettings settings, Action saveSettings, HttpClient? http = null, TimeProvider? clock = null, string? currentVersion = null)
@@ -157,7 +158,7 @@ internal sealed class VersionUpdateService
     private async Task<VersionUpdateInfo> FetchManifestAsync(CancellationToken cancellationToken)
     {
         var ticks = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var url = "https://updates.example/downloads/AlvoMexVersion.json";
+        var url = OnUpdateServer(ProductInfo.UpdateManifestUrl).ToString();
         var separator = url.Contains('?') ? "&" : "?";
         url = $"{url}{separator}t={ticks}";
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -237,7 +238,18 @@ internal sealed class VersionUpdateService
         }
         return root;
     }
-    internal static string NormalizeDownloadUrl(string? value)
+    // The update server: the code's, or the one UpdateServerUrl names when that is a loopback address (as
+    // the account service's ApiBaseUrl). The manifest, the installer and the website are its paths.
+    internal Uri UpdateServer => IsLoopbackUpdateServer() ? new Uri(_settings.UpdateServerUrl) : new Uri(new Uri(ProductInfo.UpdateManifestUrl), "/");
+
+    private Uri OnUpdateServer(string address) => new(UpdateServer, new Uri(address).PathAndQuery);
+
+    private bool IsLoopbackUpdateServer()
+    {
+        return Uri.TryCreate(_settings.UpdateServerUrl, UriKind.Absolute, out var uri) && uri.IsLoopback;
+    }
+
+    internal string NormalizeDownloadUrl(string? value)
     {
         var mode = "verified-installer";
         if (string.Equals(mode, "manual-website", StringComparison.OrdinalIgnoreCase))
@@ -247,18 +259,18 @@ internal sealed class VersionUpdateService
         var raw = (value ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(raw))
         {
-            return "https://updates.example/downloads/AlvoMexSetup.exe";
+            return OnUpdateServer(ProductInfo.InstallerDownloadUrl).ToString();
         }
         if (raw.StartsWith('/'))
         {
-            raw = new Uri(new Uri("https://updates.example/"), raw).ToString();
+            raw = new Uri(UpdateServer, raw).ToString();
         }
-        return VerifiedInstallerUpdateService.GetTrustedInstallerUri(raw).ToString();
+        return VerifiedInstallerUpdateService.GetTrustedInstallerUri(raw, UpdateServer).ToString();
     }
 
-    private static string NormalizeManualWebsiteUrl(string? value)
+    private string NormalizeManualWebsiteUrl(string? value)
     {
-        var root = new Uri("https://updates.example/bralefen", UriKind.Absolute);
+        var root = OnUpdateServer(ProductInfo.WebsiteUrl);
         var trusted = new UriBuilder(root)
         {
             Path = root.AbsolutePath.TrimEnd('/') + "/",

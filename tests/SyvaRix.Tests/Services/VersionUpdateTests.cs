@@ -26,6 +26,20 @@ public sealed class VersionUpdateTests
         Assert.Equal(string.Empty, update.LastError);
     }
 
+    [Theory]
+    [InlineData("http://127.0.0.1:8123/", "http://127.0.0.1:8123/downloads/")]
+    [InlineData("https://mirror.example/", "https://updates.example/downloads/")]
+    public async Task TheUpdateServerSettingIsFollowedOnlyForALoopbackAddress(string setting, string downloads)
+    {
+        var handler = new ManifestHandler("{\"latestVersion\":\"27.0.0\",\"downloadUrl\":\"/downloads/AlvoMexSetup.exe\"}");
+        var update = new VersionUpdateService(new AppSettings { UpdateServerUrl = setting }, () => { }, new HttpClient(handler));
+
+        var info = await update.CheckAsync(force: true);
+
+        Assert.StartsWith(downloads + "AlvoMexVersion.json?t=", handler.RequestedUri);
+        Assert.Equal(downloads + "AlvoMexSetup.exe", info?.Url);
+    }
+
     [Fact]
     public async Task AnInstallerOnAnotherHostIsRefusedAndTheCheckRemembersWhy()
     {
@@ -49,12 +63,17 @@ public sealed class VersionUpdateTests
         Assert.StartsWith("当前程序未通过正式发布者签名校验", offer.ManualInstallReason);
     }
 
-    // The update host's answer to the manifest request.
+    // The update server's answer to the manifest request.
     private sealed class ManifestHandler(string manifest) : HttpMessageHandler
     {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(request.RequestUri!.AbsolutePath == "/downloads/AlvoMexVersion.json"
+        public string RequestedUri { get; private set; } = string.Empty;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            RequestedUri = request.RequestUri!.ToString();
+            return Task.FromResult(request.RequestUri.AbsolutePath == "/downloads/AlvoMexVersion.json"
                 ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(manifest, Encoding.UTF8, "application/json") }
                 : new HttpResponseMessage(HttpStatusCode.NotFound));
+        }
     }
 }
