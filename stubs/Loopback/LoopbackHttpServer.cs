@@ -1,4 +1,4 @@
-// Shared by the server stand-ins (stubs/AccountService, stubs/BaiduOcr): an HTTP listener on 127.0.0.1 at
+// Shared by the server stand-ins (stubs/AccountService, stubs/BaiduOcr, stubs/UpdateServer): an HTTP listener on 127.0.0.1 at
 // the given port or a free one, handing each request to Answer on a worker thread.
 using System.Net;
 using System.Net.Sockets;
