@@ -13,8 +13,8 @@ internal sealed record VerifiedInstallerOffer(bool CanInstallInApp, string Manua
 
 // Downloads the installer named by the update manifest, checks its size, SHA-256 and publisher
 // signature, starts it and removes the earlier downloads' cache folders. Only an installer on the update
-// server (VersionUpdateService.UpdateServer) over its scheme is accepted, and only a running program that is
-// itself signed by the pinned publisher installs in the app.
+// server's host with its scheme (VersionUpdateService.UpdateServer) is accepted, and only a running program
+// that is itself signed by the pinned publisher installs in the app.
 internal sealed class VerifiedInstallerUpdateService
 {
     private static readonly HttpClient SharedHttp = new() { Timeout = TimeSpan.FromMinutes(10) };
