@@ -26,6 +26,8 @@ public sealed partial class PowerPointService
 
             var duplicateRange = shape.Duplicate();
             duplicateShape = duplicateRange.Item(1);
+            duplicateShape.Left = shape.Left;
+            duplicateShape.Top = shape.Top;
             visibleShape = slide.Shapes.AddShape(1, 0, 0, slideWidth, slideHeight);
             try
             {

@@ -84,4 +84,16 @@ public class PowerPointServiceLayoutTests
         Assert.Equal(new[] { "Inside", "Edge" }, deck.Shapes.Select(shape => shape.Name));
         Assert.Equal((900f, 60f), ((float)deck.Shape("Edge").Left, (float)deck.Shape("Edge").Width));
     }
+
+    [Fact]
+    public void Crop_to_slide_keeps_the_on_slide_part_of_a_shape_in_place()
+    {
+        var deck = new StandInDeck(StandInDeck.Slide1(StandInDeck.Box(2, "Edge", 860, 300, 200, 60)), "[2]");
+
+        var result = deck.Service.CropSelectedShapesToSlide();
+
+        Assert.Equal(1, result.CroppedObjects);
+        var kept = Assert.Single(deck.Shapes);
+        Assert.Equal((860f, 300f, 100f, 60f), ((float)kept.Left, (float)kept.Top, (float)kept.Width, (float)kept.Height));
+    }
 }
