@@ -57,9 +57,9 @@ public sealed class PresentationFontReplaceRequest
 
     public bool NearestWeight { get; set; }
 
-    // Empty targets are left as they are, so one chosen font is enough to run.
+    // All four theme fonts must be chosen before the whole presentation is replaced.
     public bool HasUsableTargets() =>
-        new[] { ZhTitle, ZhBody, EnTitle, EnBody }.Any(font => !string.IsNullOrWhiteSpace(font));
+        new[] { ZhTitle, ZhBody, EnTitle, EnBody }.All(font => !string.IsNullOrWhiteSpace(font));
 }
 
 public sealed class PresentationFontReplaceResult

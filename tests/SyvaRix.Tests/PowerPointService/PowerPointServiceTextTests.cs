@@ -74,6 +74,9 @@ public class PowerPointServiceTextTests
         Assert.Contains(usage, font => font.Name == "Arial" && font.Weight == 400);
         Assert.Contains(usage, font => font.Name == "Georgia" && font.Bold);
 
+        var refused = deck.Service.ApplyThemeFontsToPresentation(new PresentationFontReplaceRequest { ZhTitle = "SimHei", EnTitle = "Verdana", EnBody = "Tahoma" });
+        Assert.Equal((false, "Arial"), (refused.Success, (string)deck.Shape("Title 1").TextFrame.TextRange.Font.Name));
+
         var replaced = deck.Service.ApplyThemeFontsToPresentation(new PresentationFontReplaceRequest
         {
             ZhTitle = "SimHei",
