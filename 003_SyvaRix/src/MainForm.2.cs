@@ -104,6 +104,7 @@ public sealed partial class MainForm : DisplayAwareForm
             return;
         }
         SendAnimationTimelineCommand(result, "sampleOpen");
+        SendAnimationLibraryStatus(result.Success, result.Success ? result.Message : result.Error);
         SetStatus(result.Success ? result.Message : "动画示例：" + result.Error);
     }
 

@@ -120,7 +120,7 @@ public sealed class PptPresentations : ComCollection<PptPresentation>
         return application.Open(presentation, WithWindow == null || Variant.Tri(WithWindow) != 0);
     }
 
-    /// <summary>Opens a presentation description (the stand-in's JSON format; it can't read .pptx files) in a new window.</summary>
+    /// <summary>Opens a presentation description (the stand-in's JSON format) or a .pptx package in a new window.</summary>
     public PptPresentation Open(string FileName, object ReadOnly = null, object Untitled = null, object WithWindow = null) =>
         PresentationFile.Open(application, FileName);
 }

@@ -1,12 +1,13 @@
 // Stand-in for opening and saving a presentation: a small JSON description of slides, shapes, theme,
-// animations and the window's selection, read by the stand-in host and written back as its state.
+// animations and the window's selection, read by the stand-in host and written back as its state
+// (a .pptx package is read into the same description: PresentationFile.Package.cs).
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.PowerPoint.InMemory;
 
-public static class PresentationFile
+public static partial class PresentationFile
 {
     private static readonly JsonSerializerOptions Options = new()
     {
@@ -28,10 +29,10 @@ public static class PresentationFile
         ["media"] = ((int)MsoShapeType.msoMedia, (int)MsoAutoShapeType.msoShapeMixed)
     };
 
-    /// <summary>Opens the described presentation in a new window of the application, which becomes the active window.</summary>
+    /// <summary>Opens the described presentation (or a .pptx package) in a new window of the application, which becomes the active window.</summary>
     public static PptPresentation Open(PptApplication application, string path)
     {
-        var data = Parse(File.ReadAllText(path));
+        var data = IsPackage(path) ? ReadPackage(path) : Parse(File.ReadAllText(path));
         var presentation = application.Presentations.Add();
         presentation.Name = Path.GetFileNameWithoutExtension(path);
         Read(presentation, application.ActiveWindow, data);

@@ -8,8 +8,9 @@ namespace SyvaRix.Tests.MainForm;
 public sealed class MainFormSessionTests
 {
     // The session opens the timeline panel; with no PowerPoint its page is told the timeline could not be
-    // read. The page then asks for the animation library and to rename a preset the library does not hold:
-    // the session panel switches to the library, gets its saved state and the refused rename.
+    // read. The page then asks for the animation library, to rename a preset the library does not hold and
+    // to open the sample deck: the session panel switches to the library, gets its saved state, the refused
+    // rename and the sample's answer.
     [Fact]
     public void TimelinePanelMessagesReachMainFormAndItsRepliesReachThePage()
     {
@@ -24,6 +25,8 @@ public sealed class MainFormSessionTests
             Pump(() => Scripts(page!).Contains("setSavedAnimationLibraryState("), "library state");
             Post(page!, "2", "{\"type\":\"feature\",\"key\":\"animationLibrary\",\"action\":\"animation-library-rename\",\"id\":\"no-such-preset\",\"name\":\"Fade\"}");
             Pump(() => Scripts(page!).Contains("applySavedAnimationLibraryMutation("), "rename reply");
+            Post(page!, "3", "{\"type\":\"feature\",\"key\":\"animationLibrary\",\"action\":\"animation-sample-open\"}");
+            Pump(() => Scripts(page!).Contains("setAnimationLibraryStatus("), "sample reply");
 
             var scripts = Scripts(page!);
             Assert.Contains("\"Success\":false", scripts.Substring(scripts.IndexOf("setAnimationTimelineState(", StringComparison.Ordinal)));

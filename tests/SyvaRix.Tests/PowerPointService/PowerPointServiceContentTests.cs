@@ -3,9 +3,22 @@ using Xunit;
 
 namespace SyvaRix.Tests.PowerPointService;
 
-// Animation timeline, OCR targets and text boxes, and picture export through PowerPointService on the stand-in.
+// Animation timeline and library, OCR targets and text boxes, and picture export through PowerPointService on the stand-in.
 public class PowerPointServiceContentTests
 {
+    [Fact]
+    public void The_shipped_animation_sample_opens_beside_the_deck_and_the_library_scan_lists_its_effects()
+    {
+        var deck = new StandInDeck(StandInDeck.Slide1(StandInDeck.Box(2, "A", 100, 50, 80, 40)));
+
+        var opened = deck.Service.OpenAnimationSamplePresentation(Path.Combine(AppContext.BaseDirectory, "Assets", "Samples", "BraleFen-Animation-Library-Sample.pptx"));
+        var library = deck.Service.ScanDocumentAnimationLibrary();
+
+        Assert.True(opened.Success, opened.Error);
+        Assert.Equal((2, 3), (library.ScannedPresentationCount, library.TotalEffects));
+        Assert.Equal(new[] { "强调", "进入", "退出" }, library.Items.Select(item => item.Category).OrderBy(category => category, StringComparer.Ordinal));
+    }
+
     [Fact]
     public void Timeline_lays_effects_out_by_trigger_and_reorder_keeps_their_start_times()
     {
