@@ -1,12 +1,16 @@
+// Stand-in for material express (素材快递), the transfer program AlvoMex.Transfer.App, which is not in the
+// tree: nothing here says how material moves, so its window only names the account material would be sent
+// to and moves nothing.
 namespace AlvoMex.Transfer.App;
 
 internal sealed record MaterialExpressAccount(string SessionToken, string AccountId, string Email, string UserName);
 
-// Material express (素材快递): the window that receives material for the signed-in account. One window
-// at a time; Opened is raised when it shows, Closed when it closes.
+// One window at a time, showing the account of the latest Open; Opened is raised when it shows, Closed
+// when it closes.
 internal static class MaterialExpressFeature
 {
     private static Form? _window;
+    private static Label? _recipient;
 
     public static event EventHandler? Opened;
 
@@ -16,6 +20,7 @@ internal static class MaterialExpressFeature
     {
         if (_window is { IsDisposed: false })
         {
+            _recipient!.Text = RecipientText(account);
             _window.Activate();
             Opened?.Invoke(_window, EventArgs.Empty);
             return;
@@ -27,12 +32,13 @@ internal static class MaterialExpressFeature
             ClientSize = new Size(360, 240),
             ShowInTaskbar = true
         };
-        window.Controls.Add(new Label
+        var recipient = new Label
         {
             Dock = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleCenter,
-            Text = "素材将发送到：" + (string.IsNullOrWhiteSpace(account.UserName) ? account.Email : account.UserName)
-        });
+            Text = RecipientText(account)
+        };
+        window.Controls.Add(recipient);
         window.Shown += (_, _) => Opened?.Invoke(window, EventArgs.Empty);
         window.FormClosed += (_, _) =>
         {
@@ -40,8 +46,12 @@ internal static class MaterialExpressFeature
             Closed?.Invoke(window, EventArgs.Empty);
         };
         _window = window;
+        _recipient = recipient;
         window.Show();
     }
 
     public static void Close() => _window?.Close();
+
+    private static string RecipientText(MaterialExpressAccount account) =>
+        "素材将发送到：" + (string.IsNullOrWhiteSpace(account.UserName) ? account.Email : account.UserName);
 }
