@@ -1,4 +1,6 @@
+using AlvoMex.Presentation;
 using SyvaRix.Forms;
+using SyvaRix.Models;
 using Xunit;
 using static SyvaRix.Tests.MainForm.WebSurfaceHarness;
 
@@ -26,6 +28,27 @@ public sealed class FeaturePanelFormTests
             Assert.Equal(new[] { "{\"type\":\"feature\",\"key\":\"font\",\"action\":\"font-apply\"}" }, messages);
             Assert.Contains("window.SolveriaBridge.switchFeature(\"theme\")", Scripts(page));
             Assert.Equal(new[] { "font", "theme" }, ready);
+        });
+    }
+
+    // The build puts the pages beside SyvaRix.exe; the touch keyboard's panel (behind the beta gate from a
+    // shell start) and the settings window navigate to theirs.
+    [Fact]
+    public void ThePagesShipBesideTheShellAndTheWindowsNavigateToThem()
+    {
+        var pages = Path.Combine(AppContext.BaseDirectory, "Assets", "FigmaUi", "ppt-plugin");
+        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "SyvaRix.exe")));
+        Assert.All(new[] { "feature-panel.html", "adaptive-touch-keyboard.html", "settings-panel.html" }, page => Assert.True(File.Exists(Path.Combine(pages, page)), page));
+        RunOnUiThread(() =>
+        {
+            var ready = new List<string>();
+            var settingsReady = false;
+            using var form = new FeaturePanelForm("adaptiveTouchKeyboard", null, true, _ => { }, ready.Add, () => "zh-CN");
+            using var settings = new SettingsPanelForm(null, true, _ => { }, () => settingsReady = true, new AppSettings(), PresentationHostKind.PowerPoint);
+            settings.ShowSettings(0);
+            Pump(() => ready.Contains("adaptiveTouchKeyboard") && settingsReady, "pages ready");
+
+            Assert.StartsWith(new Uri(Path.Combine(pages, "adaptive-touch-keyboard.html")).AbsoluteUri + "?feature=adaptiveTouchKeyboard", File.ReadAllText(Path.Combine(FindPage("adaptiveTouchKeyboard")!, "source.txt")));
         });
     }
 }

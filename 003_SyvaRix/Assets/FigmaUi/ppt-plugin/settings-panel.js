@@ -75,7 +75,7 @@
     $('account-login').hidden = !!account.signedIn;
     $('account-login').disabled = account.loginAvailable === false;
     $('account-logout').hidden = !account.signedIn;
-    $('version-current').textContent = t('当前版本：', 'Version: ') + (account.versionText || P.query.get('version') || '');
+    $('version-current').textContent = account.versionText || t('当前版本：', 'Version: ') + (P.query.get('version') || '');
   }
 
   P.onUi(function (ui) {
