@@ -37,6 +37,14 @@ public class HostProcessTests
         Directory.CreateDirectory(folder);
         var copy = Path.Combine(folder, "POWERPNT");
         Process.Start("cp", $"/bin/sleep \"{copy}\"")!.WaitForExit();
-        return Process.Start(new ProcessStartInfo(copy, "30") { UseShellExecute = false })!;
+        var process = Process.Start(new ProcessStartInfo(copy, "30") { UseShellExecute = false })!;
+        // The child bears its new name only once it has exec'd the copy.
+        for (var i = 0; i < 100 && ReadComm(process.Id) != "POWERPNT"; i++) Thread.Sleep(20);
+        return process;
+    }
+
+    private static string ReadComm(int pid)
+    {
+        try { return File.ReadAllText($"/proc/{pid}/comm").Trim(); } catch (IOException) { return string.Empty; }
     }
 }
