@@ -1,5 +1,5 @@
 /* Stand-in for kernel32.dll (libkernel32.so): the Toolhelp process snapshot, CloseHandle and the
- * Global/Local memory calls the code declares.
+ * Global/Local memory calls the code declares (and GlobalSize, which the user32 stand-in's clipboard calls).
  * The snapshot is the real process list of this machine, read from /proc when it is taken: ids and
  * parent ids and thread counts from /proc/<pid>/stat, the executable name from /proc/<pid>/comm
  * (a process started through a symlink reports the symlink's name, e.g. POWERPNT).
@@ -236,11 +236,29 @@ BOOL CloseHandle(HANDLE handle)
     return TRUE;
 }
 
-/* Global memory is one fixed block: the handle is the block, and locking returns it. */
+/* Global memory is one fixed block: the handle is the block, and locking returns it. The block's
+ * size is kept in front of it, where GlobalSize reads it (the clipboard in user32 copies it). */
+typedef union
+{
+    SIZE_T bytes;
+    max_align_t alignment;
+} global_header;
+
 HGLOBAL GlobalAlloc(UINT flags, SIZE_T bytes)
 {
-    size_t size = bytes == 0 ? 1 : bytes;
-    return (flags & GMEM_ZEROINIT) != 0 ? calloc(1, size) : malloc(size);
+    size_t size = sizeof(global_header) + (bytes == 0 ? 1 : bytes);
+    global_header *header = (flags & GMEM_ZEROINIT) != 0 ? calloc(1, size) : malloc(size);
+    if (header == NULL)
+    {
+        return NULL;
+    }
+    header->bytes = bytes;
+    return header + 1;
+}
+
+SIZE_T GlobalSize(HGLOBAL memory)
+{
+    return memory == NULL ? 0 : ((global_header *)memory - 1)->bytes;
 }
 
 void *GlobalLock(HGLOBAL memory)
@@ -256,7 +274,10 @@ BOOL GlobalUnlock(HGLOBAL memory)
 
 HGLOBAL GlobalFree(HGLOBAL memory)
 {
-    free(memory);
+    if (memory != NULL)
+    {
+        free((global_header *)memory - 1);
+    }
     return NULL;
 }
 

@@ -1,9 +1,10 @@
 /* Stand-in for user32.dll (libuser32.so), the calls only the AlvoMex add-in declares
  * (AlvoMex.PptAddIn.Native.NativeMethods): window text, posted messages, hotkeys, input replay,
  * the thread mouse hook and child-window enumeration. There is no Windows desktop here: no window
- * has text or children, no message can be posted, no hotkey registered, no input injected and no
- * hook installed, so each call answers the way Windows answers when it fails. */
-#include "win32.h"
+ * has text or children, no message can be posted, no hotkey registered and no input injected, so
+ * those calls answer the way Windows answers when they fail. A mouse hook is accepted, as the
+ * WinEvent hooks are, and never called: no input reaches it. */
+#include "desktop.h"
 
 typedef intptr_t (*HOOKPROC)(int code, WPARAM wParam, LPARAM lParam);
 typedef BOOL (*CHILDENUMPROC)(HWND window, LPARAM parameter);
@@ -54,16 +55,14 @@ UINT SendInput(UINT count, void *inputs, int size)
 HANDLE SetWindowsHookExW(int hookId, HOOKPROC callback, HMODULE module, DWORD threadId)
 {
     (void)hookId;
-    (void)callback;
     (void)module;
     (void)threadId;
-    return NULL;
+    return callback == NULL ? NULL : (HANDLE)hook_add(HOOK_WINDOWS);
 }
 
 BOOL UnhookWindowsHookEx(HANDLE hook)
 {
-    (void)hook;
-    return FALSE;
+    return hook_remove((uintptr_t)hook, HOOK_WINDOWS);
 }
 
 LRESULT CallNextHookEx(HANDLE hook, int code, WPARAM wParam, LPARAM lParam)
