@@ -1,6 +1,7 @@
 // Stand-in for PowerPoint's main window: draws the shown slide (or the running slide show's), keeps the
 // selection from clicks (Shift adds, double-click edits text, PageUp/PageDown change slide, Escape clears
-// or ends the show) and connects the add-in, then hands it the task-pane factory as Office does.
+// or ends the show) and connects the add-in, then hands it the task-pane factory as Office does. It announces
+// itself to stubs/win32 as PowerPoint's frame window (FrameWindowRecord).
 using System.Drawing;
 using System.Windows.Forms;
 using Extensibility;
@@ -31,6 +32,7 @@ internal sealed class HostForm : Form
         KeyPreview = true;
         stateTimer.Tick += (sender, args) => CheckState();
         application.PresentationChanged += (sender, args) => OnPresentationChanged();
+        FrameWindowRecord.Announce(this);
     }
 
     protected override void OnLoad(EventArgs e)
