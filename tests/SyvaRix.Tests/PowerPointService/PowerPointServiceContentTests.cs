@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SyvaRix.Tests.PowerPointService;
 
-// Animation timeline, OCR targets and text boxes, and picture export through PowerPointService on the stand-in.
+// Animation timeline, OCR targets and text boxes, picture export and the page snapshot through PowerPointService on the stand-in.
 public class PowerPointServiceContentTests
 {
     [Fact]
@@ -83,5 +83,17 @@ public class PowerPointServiceContentTests
         {
             if (Directory.Exists(directory)) Directory.Delete(directory, true);
         }
+    }
+
+    // The snapshot goes onto the clipboard through the Windows clipboard calls (stubs/win32's clipboard here).
+    [Fact]
+    public void Page_snapshot_copies_the_slide_to_the_clipboard_at_3840_pixels_wide()
+    {
+        var deck = new StandInDeck(StandInDeck.Slide1(StandInDeck.Box(2, "Box", 10, 10, 100, 50)));
+
+        var result = deck.Service.CopyCurrentSlideSnapshotToClipboard();
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal((3840, 2160), (result.Width, result.Height));
     }
 }

@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using AlvoMex.Presentation;
 using SyvaRix.Session;
+using SyvaRix.Tests.AddIn;
 using Xunit;
 
 namespace SyvaRix.Tests.Shell;
@@ -31,6 +33,41 @@ public class SessionApplicationContextTests
             {
                 shell.Kill();
             }
+            Directory.Delete(folder, true);
+        }
+    }
+
+    // The PowerPoint stand-in announces its frame window to stubs/win32, so the add-in names it as the owner and
+    // the shell finds it PowerPoint's frame in the foreground. The shell logs to its own XDG_DATA_HOME.
+    [Fact]
+    public void The_add_ins_radial_command_opens_the_radial_over_the_PowerPoint_stand_ins_window()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "syvarix-radial-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        using var host = PowerPointHostRunTests.StartHost(Path.Combine(folder, "deck.json"), Path.Combine(folder, "state.json"));
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "SyvaRix.exe")}\" --surface tray --host powerpoint --host-pid {host.Id}") { UseShellExecute = false };
+        start.EnvironmentVariables["XDG_DATA_HOME"] = folder;
+        using var shell = Process.Start(start)!;
+        try
+        {
+            var pipe = PresentationHosts.GetInstancePipeName(PresentationHostKind.PowerPoint, host.Id);
+            Assert.Contains("\"ok\":true", PowerPointHostRunTests.SendWhenListening(pipe, "ping"));
+            Assert.True(Answers(), "the shell did not answer ping");
+
+            Assert.Contains("\"ok\":true", PowerPointHostRunTests.Send(pipe, "execute:ui.cursorRadialPanel"));
+            var log = Path.Combine(folder, "AlvoMex", "Logs", "session.log");
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!(File.Exists(log) && File.ReadAllText(log).Contains("state=Radial")) && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(200);
+            }
+            Assert.Contains("state=Radial", File.ReadAllText(log));
+        }
+        finally
+        {
+            if (!shell.HasExited) shell.Kill();
+            if (!host.HasExited) host.Kill();
+            host.WaitForExit(5000);
             Directory.Delete(folder, true);
         }
     }
