@@ -57,6 +57,10 @@ public sealed partial class MainForm
                     CreatedAtUtc = DateTime.UtcNow
                 });
                 _dreaminaTaskQueue.Enqueue(new DreaminaGenerationJob(taskId, request, placement));
+                // Only the first job replaces a selected picture; the later ones go to its place beside it.
+                placement = placement.SnapshotForInsert();
+                placement.ReplaceTarget = false;
+                placement.ReplacePictureFill = false;
             }
         }
         SetStatus($"即梦：已加入 {prompts.Length} 个生成任务");
