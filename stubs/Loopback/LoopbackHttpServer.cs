@@ -1,5 +1,5 @@
-// Shared by the server stand-ins (stubs/AccountService, stubs/BaiduOcr): an HTTP listener on 127.0.0.1 at
-// the given port or a free one, handing each request to Answer on a worker thread.
+// Shared by the server stand-ins (stubs/AccountService, stubs/BaiduOcr, stubs/BoundlessRuntime): an HTTP
+// listener on 127.0.0.1 at the given port or a free one, handing each request to Answer on a worker thread.
 using System.Net;
 using System.Net.Sockets;
 
@@ -26,7 +26,7 @@ public abstract class LoopbackHttpServer : IDisposable
 
     public string BaseUrl { get; }
 
-    public void Dispose() => _listener.Close();
+    public virtual void Dispose() => _listener.Close();
 
     protected abstract void Answer(HttpListenerContext context);
 
