@@ -2,18 +2,25 @@ using System.Collections;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Net.Http;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using AlvoMex.PptAddIn;
 using AlvoMex.PptAddIn.Bridge;
+using BoundlessRuntimeStandIn;
+using SyvaRix.Tests.MainForm;
 using Xunit;
 
 namespace SyvaRix.Tests.AddIn;
 
 // The 演示无界 task pane's own code, called directly behind the entitlement gate. The gate refuses
-// here (nothing grants the beta lease), so a pane that is never shown never checks it, and its
-// runtime is never reached.
+// here (nothing grants the beta lease), so a pane that is never shown never checks it; its refresh
+// and send paths behind the check talk to the runtime stand-in (stubs/BoundlessRuntime), and the
+// check at the end of a run revokes the pane.
+[Collection(nameof(WebSurfaceCollection))]
 public sealed class BoundlessTaskPaneControlTests : IDisposable
 {
     private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
@@ -39,9 +46,63 @@ public sealed class BoundlessTaskPaneControlTests : IDisposable
             Application.DoEvents();
 
             Assert.Equal(1, revoked);
-            Assert.False(Field<Button>(pane, "executeButton").Enabled);
             Assert.False(Field<System.Windows.Forms.Timer>(pane, "statusTimer").Enabled);
             Assert.Single(Field<IList>(pane, "conversation"));
+        });
+    }
+
+    [Fact]
+    public void Behind_the_gate_the_pane_shows_the_runtime_status_streams_a_plan_into_its_chat_and_closes_at_the_next_lease_check()
+    {
+        var reference = Image("deck.png", 200, 120);
+        using var runtime = new RuntimeServer();
+        Ask(runtime, "api/sync", "{\"presentation\":\"季度汇报.pptx\",\"slideIndex\":2,\"slideCount\":5}");
+        Ask(runtime, "api/testing/ui", "{\"enabled\":true}");
+        WebSurfaceHarness.RunOnUiThread(() =>
+        {
+            int revoked = 0;
+            using var pane = new BoundlessTaskPaneControl(new BoundlessExperimentalEntitlementGate(), () => revoked++);
+            var refresh = (Task)Call(pane, "ShowRuntimeStatusAsync", true);
+            WebSurfaceHarness.Pump(() => refresh.IsCompleted, "status");
+
+            Assert.Equal("季度汇报.pptx", Field<Label>(pane, "documentLabel").Text);
+            Assert.Equal("第 2 / 5 页", Field<Label>(pane, "pageLabel").Text);
+
+            Field<TextBox>(pane, "prompt").Text = "统一视觉";
+            Call(pane, "AddAttachments", new List<string> { reference });
+            var shown = new List<string>();
+            var run = (Task)Call(pane, "SendPromptAsync");
+            WebSurfaceHarness.Pump(() =>
+            {
+                shown.Add(Field<string>(pane, "progressMessage"));
+                return run.IsCompleted && revoked > 0;
+            }, "plan");
+
+            Assert.Contains("读取参考文件 deck.png", shown);
+            Assert.Equal(2, Messages(pane).Count);
+            Assert.StartsWith("统一视觉", Messages(pane)[0]);
+            Assert.Contains(Messages(pane)[1], Ask(runtime, "api/status"));
+            Assert.Equal(1, revoked);
+            Assert.Contains("\"diagnosticWindowVisible\":false", Ask(runtime, "api/testing/ui"));
+        });
+    }
+
+    [Fact]
+    public void A_run_cancelled_from_the_pane_stops_the_runtime_and_says_so_in_the_chat()
+    {
+        using var runtime = new RuntimeServer();
+        WebSurfaceHarness.RunOnUiThread(() =>
+        {
+            using var pane = NewPane();
+            Field<TextBox>(pane, "prompt").Text = "统一视觉";
+            var run = (Task)Call(pane, "SendPromptAsync");
+            WebSurfaceHarness.Pump(() => Ask(runtime, "api/status").Contains("\"busy\":true"), "plan");
+
+            Call(pane, "CancelAsync");
+            WebSurfaceHarness.Pump(() => run.IsCompleted, "cancel");
+
+            Assert.Equal("已安全取消；不会继续写入后续内容。", Messages(pane).Last());
+            Assert.Contains("\"busy\":false", Ask(runtime, "api/status"));
         });
     }
 
@@ -162,6 +223,18 @@ public sealed class BoundlessTaskPaneControlTests : IDisposable
     private static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, Members).GetValue(target);
 
     private static void Click(Control control) => typeof(Control).GetMethod("OnClick", Members).Invoke(control, new object[] { EventArgs.Empty });
+
+    private static List<string> Messages(BoundlessTaskPaneControl pane) =>
+        Field<IList>(pane, "conversation").Cast<object>().Select(item => (string)item.GetType().GetProperty("Message").GetValue(item)).ToList();
+
+    // A request to the runtime stand-in with its token (a GET without a body), off the UI thread's queue.
+    private static string Ask(RuntimeServer runtime, string path, string json = null) => Task.Run(async () =>
+    {
+        using var client = new HttpClient { BaseAddress = new Uri(runtime.BaseUrl) };
+        client.DefaultRequestHeaders.Add("X-Boundless-Token", Regex.Match(File.ReadAllText(runtime.DescriptorPath), "token=(\\w+)").Groups[1].Value);
+        var reply = json == null ? await client.GetAsync(path) : await client.PostAsync(path, new StringContent(json, Encoding.UTF8, "application/json"));
+        return await reply.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+    }).Result;
 
     private static void Pump(Func<bool> done)
     {

@@ -1550,7 +1550,14 @@ namespace AlvoMex.PptAddIn
             {
                 return;
             }
+            await SendPromptAsync();
+        }
 
+        /// <summary>
+        /// The run itself, behind ExecuteAsync's checks of the active run, the prompt and the lease.
+        /// </summary>
+        private async Task SendPromptAsync()
+        {
             string instruction = prompt.Text.Trim();
             // With preserveSettings on, a fixed constraint paragraph is appended to what is sent
             // to the runtime. The conversation bubble and the history entry still show only the
@@ -1740,6 +1747,14 @@ namespace AlvoMex.PptAddIn
                 await RevokeEntitlementAsync();
                 return;
             }
+            await ShowRuntimeStatusAsync(sync);
+        }
+
+        /// <summary>
+        /// The refresh itself, behind RefreshStatusAsync's lease check.
+        /// </summary>
+        private async Task ShowRuntimeStatusAsync(bool sync)
+        {
             if (refreshing || activeRun != null)
             {
                 return;
