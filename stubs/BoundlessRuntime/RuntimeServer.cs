@@ -120,18 +120,18 @@ public sealed class RuntimeServer : LoopbackHttpServer
     {
         var instruction = Text(body["instruction"]).Trim();
         var attachments = (body["attachments"] as JsonArray ?? new JsonArray()).Select(Text).Where(path => path.Length > 0).ToList();
-        var run = new CancellationTokenSource();
+        CancellationTokenSource? run = null;
         lock (_sync)
         {
             if (instruction.Length > 0 && _run == null)
             {
-                _run = run;
+                _run = run = new CancellationTokenSource();
                 _runStartedUtc = DateTime.UtcNow;
                 _reference.Clear();
                 _conversation.Add(Turn("你", instruction));
             }
         }
-        if (_run != run)
+        if (run == null)
         {
             Reply(context, instruction.Length == 0 ? 400 : 409, Error(instruction.Length == 0 ? "instruction_empty" : "busy"));
             return;
