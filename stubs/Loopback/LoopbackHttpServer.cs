@@ -1,5 +1,6 @@
-// Shared by the server stand-ins (stubs/AccountService, stubs/BaiduOcr, stubs/UpdateServer): an HTTP listener on 127.0.0.1 at
-// the given port or a free one, handing each request to Answer on a worker thread.
+// Shared by the server stand-ins (stubs/AccountService, stubs/BaiduOcr, stubs/UpdateServer,
+// stubs/BoundlessRuntime): an HTTP listener on 127.0.0.1 at the given port or a free one, handing each request
+// to Answer on a worker thread.
 using System.Net;
 using System.Net.Sockets;
 
@@ -26,7 +27,7 @@ public abstract class LoopbackHttpServer : IDisposable
 
     public string BaseUrl { get; }
 
-    public void Dispose() => _listener.Close();
+    public virtual void Dispose() => _listener.Close();
 
     protected abstract void Answer(HttpListenerContext context);
 
