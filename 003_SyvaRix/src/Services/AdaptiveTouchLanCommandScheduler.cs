@@ -75,7 +75,6 @@ internal sealed class AdaptiveTouchLanCommandScheduler : IAsyncDisposable
             throw new ArgumentException("Command is not a coalescible update.", nameof(command));
         }
 
-        var enqueueDispatch = false;
         lock (_sync)
         {
             if (!_accepting)
@@ -98,12 +97,12 @@ internal sealed class AdaptiveTouchLanCommandScheduler : IAsyncDisposable
             }
 
             _maximumObservedPendingUpdates = Math.Max(_maximumObservedPendingUpdates, _pendingUpdates.Count);
-            enqueueDispatch = _queuedUpdateKeys.Add(command.Command);
-        }
-
-        if (enqueueDispatch && !_dispatch.Writer.TryWrite(new UpdateDispatchItem(command.Command)))
-        {
-            throw new InvalidOperationException("Adaptive touch update dispatcher capacity invariant was exceeded.");
+            if (_queuedUpdateKeys.Add(command.Command) && !_dispatch.Writer.TryWrite(new UpdateDispatchItem(command.Command)))
+            {
+                _queuedUpdateKeys.Remove(command.Command);
+                _pendingUpdates.Remove(command.Command);
+                throw new InvalidOperationException("Adaptive touch update dispatcher capacity invariant was exceeded.");
+            }
         }
     }
 
