@@ -116,7 +116,7 @@ internal sealed class AdaptiveTouchLanService : IDisposable
     }
 
     // The IPv4 address of a working network interface, one with a gateway first.
-    internal static IPAddress? FindLanAddress()
+    private static IPAddress? FindLanAddress()
     {
         return NetworkInterface.GetAllNetworkInterfaces()
             .Where(network => network.OperationalStatus == OperationalStatus.Up
