@@ -2,6 +2,8 @@
 // logout, diagnostics upload) on 127.0.0.1. It keeps its users and sessions in memory. The code a
 // sign-in needs is returned as previewCode, which the shell shows only for a loopback service.
 // Every account is on the free tier, and no invitation code is accepted: beta access is never granted.
+// Background removal (/v1/background-removal, the picture as base64 PNG in "image") answers the cut-out
+// (BackgroundCutout) and the free tier's remaining removals today, and refuses past its daily quota.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -17,6 +19,7 @@ public sealed class AccountServer : LoopbackHttpServer
     private readonly Dictionary<string, string> _pendingCodes = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _users = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _sessions = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Day, int Used)> _removals = new(StringComparer.OrdinalIgnoreCase);
 
     public AccountServer(int port = 0)
         : base(port)
@@ -84,6 +87,8 @@ public sealed class AccountServer : LoopbackHttpServer
                 case "/site/api/bralefen/operation-diagnostics":
                     DiagnosticsReceived += (body["events"] as JsonArray)?.Count ?? 0;
                     return new JsonObject { ["ok"] = true };
+                case "/v1/background-removal":
+                    return RemoveBackground(email, body, ref status);
             }
         }
         status = 404;
@@ -120,6 +125,30 @@ public sealed class AccountServer : LoopbackHttpServer
         var token = RandomDigits(32);
         _sessions[token] = email;
         return Session(email, token, isNewUser);
+    }
+
+    private JsonObject RemoveBackground(string email, JsonObject body, ref int status)
+    {
+        const int freeDailyQuota = 3;
+        var day = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var used = _removals.TryGetValue(email, out var removals) && removals.Day == day ? removals.Used : 0;
+        if (used >= freeDailyQuota)
+        {
+            status = 429;
+            return Error("background_removal_quota_exceeded", "今日扣图次数已用完");
+        }
+        byte[] cutout;
+        try
+        {
+            cutout = BackgroundCutout.Cut(Convert.FromBase64String(body["image"]?.GetValue<string>() ?? string.Empty));
+        }
+        catch (Exception exception) when (exception is FormatException or ArgumentException or InvalidOperationException)
+        {
+            status = 400;
+            return Error("invalid_image", "图片无法读取");
+        }
+        _removals[email] = (day, used + 1);
+        return new JsonObject { ["ok"] = true, ["image"] = Convert.ToBase64String(cutout), ["remainingToday"] = freeDailyQuota - used - 1 };
     }
 
     private static JsonObject Session(string email, string token, bool isNewUser) => new()
