@@ -20,19 +20,25 @@ internal sealed record BackgroundRemovalResult(
     int? RemainingToday,
     bool ShouldUseNativeFallback);
 
-// The cloud cut-out for pictures: it needs a signed-in account. The cloud service has no address in
-// this build, so each request fails with ShouldUseNativeFallback, and MainForm then starts
-// PowerPoint's own background removal for a single picture.
+// The cloud cut-out for pictures: the account service removes the background for the signed-in account
+// and counts it against the account's daily quota; the local cap of FeatureAccessService is checked first
+// and consumed with each cut-out. When the service itself fails, ShouldUseNativeFallback asks MainForm to
+// start PowerPoint's own background removal for a single picture.
 internal sealed class BackgroundRemovalService
 {
+    private const string DisplayName = "通用扣图";
     private readonly object _sync = new();
     private readonly AppSettings _settings;
+    private readonly BralefenAccountService _account;
+    private readonly FeatureAccessService _featureAccess;
     private readonly Action _stateChanged;
     private BackgroundRemovalClientState _state = new(false, false, false, string.Empty, string.Empty, 0, 0, 0, null);
 
-    public BackgroundRemovalService(AppSettings settings, Action stateChanged)
+    public BackgroundRemovalService(AppSettings settings, BralefenAccountService account, FeatureAccessService featureAccess, Action stateChanged)
     {
         _settings = settings;
+        _account = account;
+        _featureAccess = featureAccess;
         _stateChanged = stateChanged;
         Directory.CreateDirectory(TempDirectory);
     }
@@ -86,11 +92,36 @@ internal sealed class BackgroundRemovalService
 
     public void CompleteWorkspaceSync() => Update(state => state with { Busy = false, Status = "扣图结果已载入图片处理", LastError = string.Empty });
 
-    public Task<BackgroundRemovalResult> ProcessAsync(string sourcePath, int index, int total, CancellationToken cancellationToken)
+    public async Task<BackgroundRemovalResult> ProcessAsync(string sourcePath, int index, int total, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         ReportProgress(index, total);
-        return Task.FromResult(new BackgroundRemovalResult(false, "云端扣图服务暂不可用", string.Empty, null, true));
+        if (!_featureAccess.CanConsumeUsage(FeatureIds.BackgroundRemoval, DisplayName, 1, out var refusal))
+        {
+            return new BackgroundRemovalResult(false, refusal, string.Empty, null, false);
+        }
+        try
+        {
+            var cutout = await _account.RemoveBackgroundAsync(File.ReadAllBytes(sourcePath), cancellationToken).ConfigureAwait(true);
+            var resultPath = Path.Combine(TempDirectory, "cutout-" + Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(resultPath, cutout.Picture);
+            _featureAccess.TryConsumeUsage(FeatureIds.BackgroundRemoval, DisplayName, 1, out _);
+            Update(state => state with { RemainingToday = cutout.RemainingToday });
+            return new BackgroundRemovalResult(true, string.Empty, resultPath, cutout.RemainingToday, false);
+        }
+        catch (BralefenApiException exception) when (exception.ErrorCode == BralefenAccountService.BackgroundRemovalQuotaExceeded)
+        {
+            Update(state => state with { RemainingToday = 0 });
+            return new BackgroundRemovalResult(false, exception.Message, string.Empty, 0, false);
+        }
+        catch (InvalidOperationException exception) when (!_settings.BralefenAccount.SignedIn)
+        {
+            return new BackgroundRemovalResult(false, exception.Message, string.Empty, null, false);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            return new BackgroundRemovalResult(false, "云端扣图服务暂不可用：" + exception.Message, string.Empty, null, true);
+        }
     }
 
     public async Task ProcessFileAsync(string sourcePath, bool removeAfterSuccess, bool repeat)

@@ -14,6 +14,7 @@ namespace SyvaRix.Services;
 
 internal sealed class BralefenAccountService
 {
+    public const string BackgroundRemovalQuotaExceeded = "background_removal_quota_exceeded";
     private static readonly HttpClient SharedHttp = new()
     {
         Timeout = TimeSpan.FromSeconds(18),
@@ -247,6 +248,41 @@ internal sealed class BralefenAccountService
                 string.IsNullOrWhiteSpace(account.BetaAccessMessage) ? "内测资格已绑定到当前账号" : account.BetaAccessMessage,
                 account.BetaAccessStatus,
                 account.BetaAccessScopes);
+        }
+        catch (BralefenApiException ex) when (IsInvalidSession(ex.ErrorCode))
+        {
+            ClearLocalSession(ex.Message);
+            throw;
+        }
+    }
+
+    // The cloud cut-out of a PNG picture for the signed-in account: the service counts it against the
+    // account's daily quota and answers with the cut-out PNG and what is left of the quota today.
+    public async Task<BralefenBackgroundRemovalResult> RemoveBackgroundAsync(byte[] picture, CancellationToken cancellationToken = default)
+    {
+        var account = _settings.BralefenAccount;
+        account.Normalize();
+        if (!account.SignedIn || string.IsNullOrWhiteSpace(account.SessionToken))
+        {
+            throw new InvalidOperationException("请先在设置面板登录账号");
+        }
+
+        try
+        {
+            var json = await PostJsonAsync(
+                "/v1/background-removal",
+                new
+                {
+                    image = Convert.ToBase64String(picture),
+                    channel = "bralefen",
+                    deviceId = "bralefen-desktop",
+                    product = "ppt-plugin",
+                },
+                cancellationToken,
+                account.SessionToken).ConfigureAwait(false);
+            return new BralefenBackgroundRemovalResult(
+                Convert.FromBase64String(ReadString(json, "image")),
+                json.TryGetProperty("remainingToday", out _) ? ReadInt(json, "remainingToday") : null);
         }
         catch (BralefenApiException ex) when (IsInvalidSession(ex.ErrorCode))
         {
@@ -616,6 +652,7 @@ internal sealed class BralefenAccountService
             "beta_invite_disabled" => "内测邀请码已停用",
             "beta_invite_account_mismatch" => "该邀请码不能绑定到当前账号",
             "beta_invite_already_bound" => "该邀请码已绑定到其他账号",
+            BackgroundRemovalQuotaExceeded => "今日云端扣图次数已用完",
             _ => value,
         };
     }

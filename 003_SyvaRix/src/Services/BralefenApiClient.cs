@@ -14,6 +14,8 @@ internal sealed record BralefenAccountSyncResult(bool Ok, string Message);
 
 internal sealed record BralefenBetaInviteResult(bool Ok, string Message, string Status, IReadOnlyList<string> Scopes);
 
+internal sealed record BralefenBackgroundRemovalResult(byte[] Picture, int? RemainingToday);
+
 internal sealed class BralefenApiException : InvalidOperationException
 {
     public BralefenApiException(string errorCode, string message, int statusCode)
