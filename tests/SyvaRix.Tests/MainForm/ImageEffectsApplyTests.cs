@@ -1,0 +1,56 @@
+using System.Drawing;
+using System.Text.Json;
+using AlvoMex.Presentation;
+using SyvaRix.Tests.AddIn;
+using SyvaRix.Tests.PowerPointService;
+using Xunit;
+using static SyvaRix.Tests.MainForm.WebSurfaceHarness;
+
+namespace SyvaRix.Tests.MainForm;
+
+[Collection(nameof(WebSurfaceCollection))]
+public sealed class ImageEffectsApplyTests
+{
+    // The session's image-effects panel on the PowerPoint stand-in with the add-in: the selected picture is
+    // loaded and its preview reaches the page; a fading mask is previewed and applied, and the full-size
+    // result takes the picture's place (a new shape under its name, at its bounds, fading from the left).
+    [Fact]
+    public void AnAppliedEffectReplacesThePictureItWasLoadedFrom()
+    {
+        var deck = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        var state = deck + ".state.json";
+        File.WriteAllText(deck, "{\"slides\":[" + StandInDeck.Slide1(StandInDeck.Picture(2, "Photo", 100, 80, 400, 200), StandInDeck.Box(3, "Caption", 100, 300, 400, 40)) + "],\"selection\":[2]}");
+        var host = PowerPointHostRunTests.StartHost(deck, state);
+        try
+        {
+            PowerPointHostRunTests.SendWhenListening(PresentationHosts.GetInstancePipeName(PresentationHostKind.PowerPoint, host.Id), "ping");
+            RunOnUiThread(() =>
+            {
+                using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint, host.Id);
+                form.OpenSessionSurface("imageEffects", IntPtr.Zero);
+                string? page = null;
+                Pump(() => (page = FindPage("imageEffects")) is not null && Scripts(page).Contains("\"previewFileUri\":\"file:"), "preview state");
+
+                Post(page!, "1", "{\"type\":\"feature\",\"key\":\"imageEffects\",\"action\":\"image-effects-preview\",\"maskLayers\":[{\"type\":\"linear\",\"startX\":0,\"startY\":50,\"endX\":100,\"endY\":50}]}");
+                Pump(() => Scripts(page!).Contains("\"maskLayers\":[{"), "masked preview");
+                Post(page!, "2", "{\"type\":\"feature\",\"key\":\"imageEffects\",\"action\":\"image-effects-apply\"}");
+                Pump(() => Scripts(page!).Contains(JsonSerializer.Serialize("已加载到本页")), "apply");
+            });
+
+            Assert.True(PowerPointHostRunTests.WaitForSavedShape(state, 4, shape =>
+                shape.GetProperty("name").GetString() == "Photo" && shape.GetProperty("left").GetSingle() == 100f && shape.GetProperty("width").GetSingle() == 400f));
+            using var saved = JsonDocument.Parse(File.ReadAllText(state));
+            var shapes = saved.RootElement.GetProperty("slides")[0].GetProperty("shapes").EnumerateArray().ToList();
+            Assert.Equal(new[] { 4, 3 }, shapes.Select(shape => shape.GetProperty("id").GetInt32()));
+            using var picture = new Bitmap(new MemoryStream(Convert.FromBase64String(shapes[0].GetProperty("picture").GetString()!)));
+            Assert.True(picture.GetPixel(0, picture.Height / 2).A < picture.GetPixel(picture.Width - 1, picture.Height / 2).A);
+        }
+        finally
+        {
+            if (!host.HasExited) host.Kill();
+            host.WaitForExit(5000);
+            File.Delete(deck);
+            File.Delete(state);
+        }
+    }
+}
