@@ -19,8 +19,8 @@ public sealed class ImageEffectsApplyTests
     {
         var deck = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
         var state = deck + ".state.json";
-        File.WriteAllText(deck, "{\"slides\":[" + StandInDeck.Slide1(StandInDeck.Picture(2, "Photo", 100, 80, 400, 200), StandInDeck.Box(3, "Caption", 100, 300, 400, 40)) + "],\"selection\":[2]}");
-        var host = PowerPointHostRunTests.StartHost(deck, state);
+        var host = PowerPointHostRunTests.StartHost(deck, state,
+            "{\"slides\":[" + StandInDeck.Slide1(StandInDeck.Picture(2, "Photo", 100, 80, 400, 200), StandInDeck.Box(3, "Caption", 100, 300, 400, 40)) + "],\"selection\":[2]}");
         try
         {
             PowerPointHostRunTests.SendWhenListening(PresentationHosts.GetInstancePipeName(PresentationHostKind.PowerPoint, host.Id), "ping");
