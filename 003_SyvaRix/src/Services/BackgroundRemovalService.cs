@@ -32,10 +32,15 @@ internal sealed class BackgroundRemovalService
     private readonly BralefenAccountService _account;
     private readonly FeatureAccessService _featureAccess;
     private readonly Action _stateChanged;
+    private readonly Func<BackgroundRemovalResult, Task<bool>> _fileResultReady;
     private BackgroundRemovalClientState _state = new(false, false, false, string.Empty, string.Empty, 0, 0, 0, null);
 
-    public BackgroundRemovalService(AppSettings settings, BralefenAccountService account, FeatureAccessService featureAccess, Action stateChanged)
+    // fileResultReady takes the result of a file handed over by ProcessFileAsync (the image-effects picture)
+    // and answers whether the cut-out was loaded back into its workspace.
+    public BackgroundRemovalService(AppSettings settings, BralefenAccountService account, FeatureAccessService featureAccess, Action stateChanged,
+        Func<BackgroundRemovalResult, Task<bool>> fileResultReady)
     {
+        _fileResultReady = fileResultReady;
         _settings = settings;
         _account = account;
         _featureAccess = featureAccess;
@@ -128,11 +133,23 @@ internal sealed class BackgroundRemovalService
     {
         Begin(1);
         var result = await ProcessAsync(sourcePath, 1, 1, CancellationToken.None).ConfigureAwait(true);
-        if (result.Success && removeAfterSuccess)
+        try
         {
-            TryDelete(sourcePath);
+            if (!await _fileResultReady(result).ConfigureAwait(true))
+            {
+                Complete(1, 0, result.Success ? "扣图结果未能载入，请重试" : result.Error);
+                return;
+            }
+            if (removeAfterSuccess)
+            {
+                TryDelete(sourcePath);
+            }
+            CompleteWorkspaceSync();
         }
-        Complete(1, result.Success ? 1 : 0, result.Error);
+        finally
+        {
+            TryDelete(result.ResultPath);
+        }
     }
 
     private void Update(Func<BackgroundRemovalClientState, BackgroundRemovalClientState> change)

@@ -22,7 +22,7 @@ public sealed class BackgroundRemovalServiceTests
         var account = new BralefenAccountService(settings, () => { });
         var code = await account.SendLoginCodeAsync("person@example.org");
         await account.VerifyLoginCodeAsync("person@example.org", code.PreviewCode);
-        var removal = new BackgroundRemovalService(settings, account, new FeatureAccessService(settings, () => { }, PresentationHostKind.PowerPoint), () => { });
+        var removal = new BackgroundRemovalService(settings, account, new FeatureAccessService(settings, () => { }, PresentationHostKind.PowerPoint), () => { }, _ => Task.FromResult(false));
         var picture = Path.Combine(removal.TempDirectory, "test-source-" + Guid.NewGuid().ToString("N") + ".png");
         using (var bitmap = new Bitmap(60, 40))
         using (var graphics = Graphics.FromImage(bitmap))
