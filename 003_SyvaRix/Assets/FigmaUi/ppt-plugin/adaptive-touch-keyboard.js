@@ -82,6 +82,13 @@
 
   P.onUi(function (ui) {
     if (!keyboardState) drawColors(!ui.settings || ui.settings.adaptiveTouchColorWheel !== false, null);
+    // The phone's way in: the LAN address, its QR code and the devices connected.
+    var lan = ui.adaptiveTouchLan;
+    $('lan').hidden = !(lan && lan.running);
+    if (!lan || !lan.running) return;
+    $('lan-qr').src = lan.qrDataUrl || '';
+    $('lan-address').textContent = lan.address || '';
+    $('lan-devices').textContent = t('已连接设备 ', 'Devices connected ') + (lan.connectedDevices || 0);
   });
 
   // ---- Controls -------------------------------------------------------------------------------
