@@ -77,7 +77,7 @@ public sealed class AccountServer : LoopbackHttpServer
                     return new JsonObject { ["ok"] = true, ["tier"] = "free", ["status"] = "free", ["betaAccess"] = NoBetaAccess() };
                 case "/site/api/beta-access/redeem":
                     status = 400;
-                    return Error("invitation_invalid", "内测邀请码无效或已被使用");
+                    return Error("beta_invite_invalid", "内测邀请码无效或已被使用");
                 case "/site/api/auth/logout":
                     _sessions.Remove(bearer);
                     return new JsonObject { ["ok"] = true };

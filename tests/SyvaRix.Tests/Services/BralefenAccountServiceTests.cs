@@ -25,7 +25,7 @@ public sealed class BralefenAccountServiceTests
         Assert.Equal("none", settings.BralefenAccount.BetaAccessStatus);
         Assert.False(UserPanelStateService.CanUseExperimentalFeatures(settings.BralefenAccount));
         var invite = await Assert.ThrowsAsync<BralefenApiException>(() => account.RedeemBetaInviteAsync("BETA-2026-ALPHA"));
-        Assert.Equal("invitation_invalid", invite.ErrorCode);
+        Assert.Equal("内测邀请码无效", invite.Message);
         Assert.True(saves > 0);
     }
 
