@@ -301,6 +301,34 @@ public sealed partial class MainForm
         }
     }
 
+    // The settings page's sign-in (posted, so no dialog runs inside the page's message): the login form,
+    // owned by the settings window, sends and checks the code; once signed in the session is refreshed.
+    private void ShowAccountLoginForm()
+    {
+        using var form = new BralefenLoginForm(_account, _settings.BralefenAccount.Email);
+        if (form.ShowDialog(_settingsForm is { IsDisposed: false } owner ? owner : null) == DialogResult.OK)
+        {
+            RunAccountOperation(async token => (await _account.RefreshSessionAsync(token)).Message);
+        }
+    }
+
+    // An account request of the settings page: its answer or the client's refusal goes to the status line,
+    // and the state refresh that carries it carries the account too.
+    private async void RunAccountOperation(Func<CancellationToken, Task<string>> operation)
+    {
+        try
+        {
+            SetStatus(await operation(_pauseCancellationTokenSource.Token).ConfigureAwait(true));
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception)
+        {
+            SetStatus(exception.Message);
+        }
+    }
+
     internal void UpdateSessionHostWindowBinding(IntPtr ownerWindow)
     {
         if (!_sessionMode)

@@ -34,6 +34,28 @@ public sealed class MainFormSessionTests
         });
     }
 
+    // The settings page's account actions while signed out: the invite is refused with the client's reason
+    // and the sign-out answers; both reach the page on the status line, with the account signed out.
+    [Fact]
+    public void AccountActionsAnswerThePageOnTheStatusLine()
+    {
+        RunOnUiThread(() =>
+        {
+            using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint);
+            form.OpenSessionSurface("similar", IntPtr.Zero);
+            string? page = null;
+            Pump(() => (page = FindPage("similar")) is not null && Scripts(page).Contains("setUiState("), "panel state");
+
+            Post(page!, "1", "{\"type\":\"feature\",\"action\":\"account-redeem-invite\",\"code\":\"BETA-2026-ALPHA\"}");
+            Pump(() => Scripts(page!).Contains(System.Text.Json.JsonSerializer.Serialize("请先登录账号，再兑换内测邀请码")), "refused invite");
+            Post(page!, "2", "{\"type\":\"feature\",\"action\":\"account-logout\"}");
+            Pump(() => Scripts(page!).Contains(System.Text.Json.JsonSerializer.Serialize("已退出登录")), "sign-out");
+
+            var scripts = Scripts(page!);
+            Assert.Contains("\"signedIn\":false", scripts.Substring(scripts.LastIndexOf("setUiState(", StringComparison.Ordinal)));
+        });
+    }
+
     // Dreamina is experimental: without a signed-in account whose beta grant the service confirmed,
     // the session refuses to open it and says why.
     [Fact]
