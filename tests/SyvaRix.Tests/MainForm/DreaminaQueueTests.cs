@@ -67,7 +67,7 @@ public sealed class DreaminaQueueTests : IClassFixture<ConnectedAddIn>
     }
 
     // A session form on the add-in's pipe whose Dreamina panel is opened directly, with a fresh stand-in
-    // tool first on PATH; the panel's page folder is removed afterwards (the gate tests look for none).
+    // tool first on PATH.
     private static void WithPanel(Action<SyvaRix.MainForm, string, string> body)
     {
         var folder = Path.Combine(Path.GetTempPath(), "dreamina-tests-" + Guid.NewGuid().ToString("N"));
@@ -77,11 +77,11 @@ public sealed class DreaminaQueueTests : IClassFixture<ConnectedAddIn>
         Process.Start("chmod", "+x " + tool)!.WaitForExit();
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + path);
-        string? page = null;
         try
         {
             RunOnUiThread(() =>
             {
+                string? page = null;
                 using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint, ConnectedAddIn.Pid);
                 typeof(SyvaRix.MainForm).GetMethod("OpenDreaminaPanel", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
                 Pump(() => (page = FindPage("dreamina")) is not null, "dreamina page");
@@ -93,10 +93,6 @@ public sealed class DreaminaQueueTests : IClassFixture<ConnectedAddIn>
         {
             Environment.SetEnvironmentVariable("PATH", path);
             Directory.Delete(folder, true);
-            if (page is not null)
-            {
-                Directory.Delete(page, true);
-            }
         }
     }
 

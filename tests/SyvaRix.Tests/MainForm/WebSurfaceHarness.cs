@@ -49,6 +49,12 @@ internal static class WebSurfaceHarness
     public static void RunOnUiThread(Action body)
     {
         Environment.SetEnvironmentVariable("DEMO_BRALEFEN_WEBVIEW2_USER_DATA_FOLDER", UserData);
+        // An earlier test's page folders stay behind: FindPage must find this test's own.
+        var pages = Path.Combine(UserData, "FeaturePanels", "Pages");
+        foreach (var folder in Directory.Exists(pages) ? Directory.GetDirectories(pages, Process.GetCurrentProcess().Id + "-*") : [])
+        {
+            Directory.Delete(folder, true);
+        }
         Exception? failure = null;
         var thread = new Thread(() =>
         {
