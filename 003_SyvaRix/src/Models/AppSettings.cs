@@ -34,7 +34,7 @@ public sealed class AppSettings
 
     public List<string> ProtectedFonts { get; set; } = [];
 
-    public bool AltTakeoverEnabled { get; set; }
+    public bool AltTakeoverEnabled { get; set; } = true;
 
     public bool ShortcutLayerEnabled { get; set; } = true;
 
