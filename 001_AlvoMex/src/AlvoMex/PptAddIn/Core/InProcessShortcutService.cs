@@ -259,6 +259,9 @@ namespace AlvoMex.PptAddIn.Core
                     ? ShortcutDecision.PassThrough("no_match")
                     : passThrough ? ShortcutDecision.PassThrough("text_input") : ShortcutDecision.Execute(definition.Id, "hotkey_match");
             }
+            // After the user's emergency stop (SyvaRix.exe --stop-shortcuts) no shortcut runs: the key goes back to PowerPoint.
+            if (decision.Action == ShortcutDecisionAction.ExecuteCommand && ShortcutSessionGate.IsSuspended)
+                decision = ShortcutDecision.PassThrough("user_stopped");
             // A hotkey brings no key-up, so the gesture's press is closed at once.
             cursorRadialGesture.Reset();
             RecordDecision(keyData, decision, now);
