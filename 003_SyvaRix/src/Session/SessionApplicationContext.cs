@@ -833,6 +833,7 @@ internal sealed class SessionApplicationContext : ApplicationContext
             var settings = AppSettings.Load();
             settings.AltTakeoverEnabled = enabled;
             settings.Save();
+            new ShortcutManager().Save(settings.ShortcutLayerEnabled, enabled);
             _addInBridge.SetAltTakeoverEnabled(enabled, 80);
             _shortcutInterceptor?.RequestPriorityRefresh("tray_alt_takeover");
         }

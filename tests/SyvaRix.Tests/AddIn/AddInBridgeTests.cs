@@ -4,9 +4,11 @@ using System.Text.Json;
 using AlvoMex.PptAddIn;
 using AlvoMex.PptAddIn.Bridge;
 using AlvoMex.Presentation;
+using AlvoMex.Shortcuts;
 using Extensibility;
 using Microsoft.Office.Interop.PowerPoint.InMemory;
 using SyvaRix.Services;
+using SyvaRix.Tests.Shortcuts;
 using Xunit;
 using Control = System.Windows.Forms.Control;
 using Form = System.Windows.Forms.Form;
@@ -131,6 +133,59 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
         {
             client.SetShortcutListenerEnabled(true, 2000);
         }
+    }
+
+    [Fact]
+    public void A_binding_and_a_switch_the_shell_saved_reach_the_add_in_with_the_config_reload()
+    {
+        int[] BoundKeys() => JsonDocument.Parse(addIn.Send("shortcutStatus")).RootElement.GetProperty("shortcutStatus")
+            .GetProperty("objectHotKeyDiagnostics").GetProperty("bindings").EnumerateArray().Select(binding => binding.GetProperty("keyData").GetInt32()).ToArray();
+        using var profile = new SharedConfigProfile();
+        var shortcuts = new ShortcutManager();
+        Assert.True(shortcuts.TryBind("align.left", Keys.Control | Keys.Shift | Keys.R, out _));
+        Assert.True(shortcuts.TrySetEnabled("align.right", false, out _));
+        try
+        {
+            Assert.True(shortcuts.Save(true, true));
+            Assert.True(ShortcutRuntimeBootstrapper.Reload(PresentationHostKind.PowerPoint, ConnectedAddIn.Pid));
+
+            var keys = BoundKeys();
+            Assert.Contains((int)(Keys.Control | Keys.Shift | Keys.R), keys);
+            Assert.DoesNotContain((int)Keys.A, keys);
+            Assert.DoesNotContain((int)Keys.D, keys);
+        }
+        finally
+        {
+            ShortcutSharedConfigStore.Save(new ShortcutSharedConfig());
+            ShortcutRuntimeBootstrapper.Reload(PresentationHostKind.PowerPoint, ConnectedAddIn.Pid);
+        }
+    }
+
+    // Mono's named events are process-local, so the emergency stop is set in the add-in's own process.
+    [Fact]
+    public void After_the_emergency_stop_a_shortcut_key_goes_back_to_PowerPoint_instead_of_running()
+    {
+        var service = typeof(Connect).GetField("shortcutService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(addIn.Connect);
+        var onHotKey = (Action<Keys>)Delegate.CreateDelegate(typeof(Action<Keys>), service, "OnHotKey");
+        string Reason() => JsonDocument.Parse(addIn.Send("shortcutStatus")).RootElement.GetProperty("shortcutStatus").GetProperty("lastDecisionReason").GetString();
+
+        ShortcutSessionGate.Suspend();
+        try
+        {
+            addIn.OnUi(() => { onHotKey(Keys.A); return 0; });
+        }
+        finally
+        {
+            ShortcutSessionGate.Resume();
+        }
+        Assert.Equal("user_stopped", Reason());
+        Assert.Equal(400f, addIn.Left(3));
+
+        addIn.OnUi(() => { onHotKey(Keys.A); return 0; });
+        Assert.Equal("hotkey_match", Reason());
+        Assert.Equal(100f, addIn.Left(3));
+        // The key handed back took the hotkeys down (PowerPoint's next foreground puts them back).
+        addIn.Send("shortcuts:on");
     }
 
     [Fact]

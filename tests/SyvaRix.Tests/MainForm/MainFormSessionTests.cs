@@ -1,5 +1,9 @@
+using System.Text.Json;
 using AlvoMex.Presentation;
+using AlvoMex.Shortcuts;
+using SyvaRix.Tests.Shortcuts;
 using Xunit;
+using Keys = System.Windows.Forms.Keys;
 using static SyvaRix.Tests.MainForm.WebSurfaceHarness;
 
 namespace SyvaRix.Tests.MainForm;
@@ -47,6 +51,42 @@ public sealed class MainFormSessionTests
 
             Assert.Equal("会话功能：dreamina：测试资格验证失败：未登录", form.SessionScaleState.Status);
             Assert.Null(FindPage("dreamina"));
+        });
+    }
+
+    // The settings' shortcut messages (posted here through a panel page; both reach MainForm's handler):
+    // a lone modifier waits for its key, a key another shortcut holds is refused with the conflict, a free
+    // chord is taken and shown; it and a shortcut turned off are saved to the shared config.
+    [Fact]
+    public void ARecordedKeyIsCheckedTakenAndSavedToTheSharedShortcutConfig()
+    {
+        using var profile = new SharedConfigProfile();
+        RunOnUiThread(() =>
+        {
+            using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint);
+            form.OpenSessionSurface("similar", IntPtr.Zero);
+            string? page = null;
+            Pump(() => (page = FindPage("similar")) is not null && Scripts(page).Contains("setUiState("), "ui state");
+            JsonElement Settings() => JsonDocument.Parse(Scripts(page!).Split('\n').Last(line => line.Contains("setUiState(")).Split(new[] { "setUiState(" }, 2, StringSplitOptions.None)[1].TrimEnd(';', ')')).RootElement.GetProperty("settings");
+            JsonElement Rectangle() => Settings().GetProperty("shortcuts").EnumerateArray().Single(shortcut => shortcut.GetProperty("id").GetString() == "tool.rectangle");
+            void Send(string name, string fields) => Post(page!, name, "{\"type\":\"feature\",\"action\":" + fields + "}");
+
+            Send("1", "\"shortcut-record-start\",\"shortcutId\":\"tool.rectangle\"");
+            Send("2", "\"shortcut-record-key\",\"keyCode\":17,\"ctrlKey\":true");
+            Send("3", "\"shortcut-record-key\",\"keyCode\":65");
+            Pump(() => Scripts(page!).Contains("\"status\":" + JsonSerializer.Serialize("A（矩形、左对齐）云帆内部重复绑定；请只保留一个功能启用。")), "refusal");
+            Assert.Equal("tool.rectangle", Settings().GetProperty("recordingShortcutId").GetString());
+            Assert.Equal("R", Rectangle().GetProperty("keyText").GetString());
+
+            Send("4", "\"shortcut-record-key\",\"keyCode\":82,\"ctrlKey\":true,\"shiftKey\":true");
+            Send("5", "\"shortcut-enabled\",\"shortcutId\":\"align.left\",\"enabled\":false");
+            Pump(() => ShortcutSharedConfigStore.Load() is { } saved && saved.ShortcutEnabled.ContainsKey("align.left"), "saved config");
+            Pump(() => Settings().GetProperty("recordingShortcutId").ValueKind == JsonValueKind.Null, "binding shown");
+
+            var config = ShortcutSharedConfigStore.Load()!;
+            Assert.Equal((int)(Keys.Control | Keys.Shift | Keys.R), config.ShortcutKeys["tool.rectangle"]);
+            Assert.False(config.ShortcutEnabled["align.left"]);
+            Assert.Equal("Ctrl + Shift + R", Rectangle().GetProperty("keyText").GetString());
         });
     }
 }
