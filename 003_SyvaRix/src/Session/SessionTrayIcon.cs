@@ -27,6 +27,8 @@ internal sealed class SessionTrayIcon : IDisposable
         _menu.Items.Add(new ToolStripMenuItem("退出", null, (_, e) => ExitRequested?.Invoke(this, e)));
         BraleFenTrayMenu.Configure(_menu);
         SetAltTakeoverEnabled(AppSettings.Load().AltTakeoverEnabled);
+        // The settings window changes the Alt takeover as well: the menu shows the saved state when it opens.
+        _menu.Opening += (_, _) => SetAltTakeoverEnabled(AppSettings.Load().AltTakeoverEnabled);
         _icon = new NotifyIcon
         {
             Icon = AppIconLoader.Load(16),
