@@ -3,6 +3,7 @@ using System.Threading;
 using System.Windows.Forms;
 using AlvoMex.Presentation;
 using SyvaRix.Forms;
+using SyvaRix.Models;
 using SyvaRix.Session;
 
 namespace SyvaRix.FeatureHosting;
@@ -16,7 +17,8 @@ internal sealed class SessionFeatureHost : IDisposable
     public SessionFeatureHost(
         CancellationToken sessionLifetime,
         PresentationHostKind hostKind = PresentationHostKind.PowerPoint,
-        int hostProcessId = 0)
+        int hostProcessId = 0,
+        AppSettings? settings = null)
     {
         _uiContext = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         _form = new MainForm(
@@ -25,7 +27,8 @@ internal sealed class SessionFeatureHost : IDisposable
             bootstrapSession: true,
             sessionLifetime: sessionLifetime,
             hostKind: hostKind,
-            hostProcessId: hostProcessId);
+            hostProcessId: hostProcessId,
+            settings: settings);
         _form.SessionSurfaceClosed += HandleSurfaceClosed;
         _form.SessionSurfaceReady += HandleSurfaceReady;
         SessionDiagnostics.Write(

@@ -24,6 +24,9 @@ internal sealed class SessionApplicationContext : ApplicationContext
     private readonly SessionVersionUpdateMonitor? _versionUpdateMonitor;
 
     private readonly SessionStateMachine _session = new();
+    // The session's hosts (settings, feature panels, timeline) share one settings: a sign-in or a switch made in
+    // one is seen by the others, and a save by one keeps what another changed.
+    private readonly AppSettings _settings = AppSettings.Load();
     private Form? _activeForm;
     private SessionCloudieRadialForm? _activeRadialForm;
     private SessionCloudieRadialForm? _radialForm;
@@ -651,7 +654,8 @@ internal sealed class SessionApplicationContext : ApplicationContext
         _runtimeHost = new SessionFeatureHost(
             CancellationToken.None,
             _request.HostKind,
-            _request.HostProcessId);
+            _request.HostProcessId,
+            _settings);
         _runtimeHost.SurfaceClosed += HandleSessionSurfaceClosed;
         _runtimeHost.SurfaceReady += HandleSessionSurfaceReady;
         return _runtimeHost;
@@ -729,7 +733,8 @@ internal sealed class SessionApplicationContext : ApplicationContext
         _timelineHost = new SessionFeatureHost(
             CancellationToken.None,
             _request.HostKind,
-            _request.HostProcessId);
+            _request.HostProcessId,
+            _settings);
         _timelineHost.SurfaceClosed += HandleSessionSurfaceClosed;
         _timelineHost.SurfaceReady += HandleSessionSurfaceReady;
         SessionDiagnostics.Write("timelineHost=created dedicated=true");
@@ -759,7 +764,8 @@ internal sealed class SessionApplicationContext : ApplicationContext
             host = new SessionFeatureHost(
                 CancellationToken.None,
                 _request.HostKind,
-                _request.HostProcessId);
+                _request.HostProcessId,
+                _settings);
             host.SurfaceClosed += HandleSessionSurfaceClosed;
             host.SurfaceReady += HandleSessionSurfaceReady;
             _settingsHost = host;
@@ -830,10 +836,9 @@ internal sealed class SessionApplicationContext : ApplicationContext
         }
         else
         {
-            var settings = AppSettings.Load();
-            settings.AltTakeoverEnabled = enabled;
-            settings.Save();
-            new ShortcutManager().Save(settings.ShortcutLayerEnabled, enabled);
+            _settings.AltTakeoverEnabled = enabled;
+            _settings.Save();
+            new ShortcutManager().Save(_settings.ShortcutLayerEnabled, enabled);
             _addInBridge.SetAltTakeoverEnabled(enabled, 80);
             _shortcutInterceptor?.RequestPriorityRefresh("tray_alt_takeover");
         }

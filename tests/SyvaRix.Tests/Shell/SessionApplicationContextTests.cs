@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Drawing;
 using AlvoMex.Presentation;
 using SyvaRix.Session;
 using SyvaRix.Tests.AddIn;
@@ -70,6 +71,60 @@ public class SessionApplicationContextTests
             host.WaitForExit(5000);
             Directory.Delete(folder, true);
         }
+    }
+
+    // The settings window and the feature panels are hosts of their own; a save by the panels' host, made before the
+    // settings changed, must keep what the settings window saved (as it must keep a sign-in made there).
+    [Fact]
+    public void A_save_by_the_feature_panels_host_keeps_what_the_settings_window_changed()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "syvarix-hosts-" + Guid.NewGuid().ToString("N"));
+        using var host = HostProcessTests.StartPowerPointStandIn(folder);
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "SyvaRix.exe")}\" --surface tray --host powerpoint --host-pid {host.Id}") { UseShellExecute = false };
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = folder;
+        start.EnvironmentVariables["XDG_DATA_HOME"] = folder;
+        start.EnvironmentVariables["DEMO_BRALEFEN_WEBVIEW2_USER_DATA_FOLDER"] = folder;
+        using var shell = Process.Start(start)!;
+        var settings = Path.Combine(folder, "SyvaRix", "settings.json");
+        try
+        {
+            Assert.True(Answers(), "the shell did not answer ping");
+            var panel = Open("feature", "font", host.Id, Path.Combine(folder, "FeaturePanels"));
+            var settingsPage = Open("settings", string.Empty, host.Id, Path.Combine(folder, "Settings"));
+
+            File.WriteAllText(Path.Combine(settingsPage, "inbox", "1.json"), "{\"type\":\"ui-setting\",\"key\":\"wheelSectorsAlwaysVisible\",\"value\":true}");
+            Assert.True(WaitFor(() => File.Exists(settings) && File.ReadAllText(settings).Contains("\"WheelSectorsAlwaysVisible\":true")), "the settings window did not save");
+            Open("feature", "font", host.Id, Path.Combine(folder, "FeaturePanels"));
+            File.WriteAllText(Path.Combine(panel, "inbox", "1.json"), "{\"type\":\"feature\",\"key\":\"font\",\"action\":\"font-apply\",\"protectedFonts\":[\"Calibri\"]}");
+            Assert.True(WaitFor(() => File.ReadAllText(settings).Contains("\"Calibri\"")), "the panels' host did not save");
+
+            Assert.Contains("\"WheelSectorsAlwaysVisible\":true", File.ReadAllText(settings));
+        }
+        finally
+        {
+            if (!shell.HasExited) shell.Kill();
+            host.Kill();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    // Activates the surface and returns the folder of the page it opened (the WebView2 stand-in's).
+    private static string Open(string surface, string feature, int hostId, string userData)
+    {
+        Assert.True(ShellActivationClient.TryActivate(new SessionLaunchRequest(surface, feature, hostId, 0, Point.Empty), 5000), "activation refused: " + surface);
+        var pages = Path.Combine(userData, "Pages");
+        Assert.True(WaitFor(() => Directory.Exists(pages) && Directory.GetDirectories(pages).Length > 0), "no page for " + surface);
+        return Directory.GetDirectories(pages)[0];
+    }
+
+    private static bool WaitFor(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            Thread.Sleep(200);
+        }
+        return done();
     }
 
     private static bool Answers()
