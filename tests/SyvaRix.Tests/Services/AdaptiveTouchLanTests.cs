@@ -62,7 +62,7 @@ public sealed class AdaptiveTouchLanTests
         var end = scheduler.ExecuteOrderedAsync(Command("moveEnd"));
         first.Set();
 
-        Assert.True(end.Wait(TimeSpan.FromSeconds(10)) && begin.IsCompleted);
+        Assert.True(Task.WaitAll(new Task[] { begin, end }, TimeSpan.FromSeconds(10)));
         Assert.Equal(new[] { "moveBegin 0", "moveObject 0.9", "ringBy 5", "moveEnd 0" }, run);
     }
 
