@@ -57,16 +57,6 @@ public sealed partial class MainForm : DisplayAwareForm
             return;
         }
 
-        if (!_featureAccess.CanConsumeUsage(BackgroundRemovalFeatureId, "通用扣图", export.ExportedObjects, out var quotaError))
-        {
-            foreach (var source in export.Sources)
-            {
-                BackgroundRemovalService.TryDelete(source.FilePath);
-            }
-            _backgroundRemoval.Complete(export.ExportedObjects, 0, quotaError);
-            return;
-        }
-
         _backgroundRemoval.Begin(export.ExportedObjects);
         var insertedCount = 0;
         var failures = new List<string>();

@@ -153,13 +153,9 @@ public static class Program
         {
             ["submit_id"] = id,
             ["prompt"] = prompt,
-            ["mode"] = Option(options, "mode"),
             ["ratio"] = ratio,
             ["resolution"] = Option(options, "resolution"),
-            ["model"] = Option(options, "model"),
             ["count"] = count,
-            ["duration"] = Option(options, "duration"),
-            ["images"] = images.Count,
             ["queries"] = 0
         });
         return new JsonObject { ["submit_id"] = id };

@@ -11,9 +11,8 @@ namespace SyvaRix.Services
         public static string CacheRoot => Path.Combine(Path.GetTempPath(), "AlvoMex", "update");
 
         // Removes every cache folder under cacheRoot but keepFolder; returns the warnings, or "" when none.
-        public static string RemoveStaleFolders(string cacheRoot, string keepFolder, ControlledCacheSnapshotReader? readSnapshot = null)
+        public static string RemoveStaleFolders(string cacheRoot, string keepFolder)
         {
-            readSnapshot ??= ReadSnapshot;
             if (!Directory.Exists(cacheRoot))
             {
                 return string.Empty;
@@ -28,7 +27,7 @@ namespace SyvaRix.Services
             {
                 if (Guid.TryParseExact(Path.GetFileName(folder), "N", out _)
                     && !string.Equals(Path.GetFullPath(folder), keep, StringComparison.OrdinalIgnoreCase)
-                    && !TryRemoveFolder(boundary, folder, readSnapshot, out warning))
+                    && !TryRemoveFolder(boundary, folder, ReadSnapshot, out warning))
                 {
                     warnings.Add(warning);
                 }

@@ -85,7 +85,7 @@ internal sealed class SessionApplicationContext : ApplicationContext
             $"radialWarmupPolicy={3}");
         if (!startupProbe)
         {
-            _trayIcon = new SessionTrayIcon();
+            _trayIcon = new SessionTrayIcon(_settings);
             _trayIcon.OpenSettingsRequested += HandleTrayOpenSettings;
             _trayIcon.OpenRadialRequested += HandleTrayOpenRadial;
             _trayIcon.RestartRequested += HandleTrayRestart;

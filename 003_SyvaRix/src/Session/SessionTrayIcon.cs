@@ -11,7 +11,7 @@ internal sealed class SessionTrayIcon : IDisposable
     private readonly ContextMenuStrip _menu;
     private readonly ToolStripMenuItem _altTakeoverItem;
 
-    public SessionTrayIcon()
+    public SessionTrayIcon(AppSettings settings)
     {
         _menu = new ContextMenuStrip();
         _menu.Items.Add(new ToolStripMenuItem(ProductInfo.PluginTitle) { Enabled = false, Tag = "brand" });
@@ -26,9 +26,9 @@ internal sealed class SessionTrayIcon : IDisposable
         _menu.Items.Add(new ToolStripMenuItem("重启演示云帆", null, (_, e) => RestartRequested?.Invoke(this, e)));
         _menu.Items.Add(new ToolStripMenuItem("退出", null, (_, e) => ExitRequested?.Invoke(this, e)));
         BraleFenTrayMenu.Configure(_menu);
-        SetAltTakeoverEnabled(AppSettings.Load().AltTakeoverEnabled);
-        // The settings window changes the Alt takeover as well: the menu shows the saved state when it opens.
-        _menu.Opening += (_, _) => SetAltTakeoverEnabled(AppSettings.Load().AltTakeoverEnabled);
+        SetAltTakeoverEnabled(settings.AltTakeoverEnabled);
+        // The settings window changes the Alt takeover as well (the session's shared settings): the menu shows it when it opens.
+        _menu.Opening += (_, _) => SetAltTakeoverEnabled(settings.AltTakeoverEnabled);
         _icon = new NotifyIcon
         {
             Icon = AppIconLoader.Load(16),

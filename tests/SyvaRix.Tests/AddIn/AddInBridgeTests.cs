@@ -18,6 +18,7 @@ namespace SyvaRix.Tests.AddIn;
 
 // The add-in connected to the Office stand-in's Application on a UI thread of its own, as PowerPoint
 // connects it; the tests are the shell's side of the pipe AlvoMex.PptAddIn.v1.<this process>.
+[Collection(nameof(SharedConfigCollection))]
 public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
 {
     private readonly ConnectedAddIn addIn;

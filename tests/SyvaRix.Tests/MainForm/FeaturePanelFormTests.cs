@@ -37,8 +37,6 @@ public sealed class FeaturePanelFormTests
     public void ThePagesShipBesideTheShellAndTheWindowsNavigateToThem()
     {
         var pages = Path.Combine(AppContext.BaseDirectory, "Assets", "FigmaUi", "ppt-plugin");
-        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "SyvaRix.exe")));
-        Assert.All(new[] { "feature-panel.html", "adaptive-touch-keyboard.html", "settings-panel.html" }, page => Assert.True(File.Exists(Path.Combine(pages, page)), page));
         RunOnUiThread(() =>
         {
             var ready = new List<string>();

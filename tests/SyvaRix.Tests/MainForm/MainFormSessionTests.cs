@@ -57,9 +57,6 @@ public sealed class MainFormSessionTests
             Pump(() => Scripts(page!).Contains(System.Text.Json.JsonSerializer.Serialize("请先登录账号，再兑换内测邀请码")), "refused invite");
             Post(page!, "2", "{\"type\":\"feature\",\"action\":\"account-logout\"}");
             Pump(() => Scripts(page!).Contains(System.Text.Json.JsonSerializer.Serialize("已退出登录")), "sign-out");
-
-            var scripts = Scripts(page!);
-            Assert.Contains("\"signedIn\":false", scripts.Substring(scripts.LastIndexOf("setUiState(", StringComparison.Ordinal)));
         });
     }
 

@@ -103,10 +103,14 @@ public class PowerPointServiceContentTests
     public void Page_snapshot_copies_the_slide_to_the_clipboard_at_3840_pixels_wide()
     {
         var deck = new StandInDeck(StandInDeck.Slide1(StandInDeck.Box(2, "Box", 10, 10, 100, 50)));
+        var dib = Path.Combine(Path.GetTempPath(), "stubs-win32", "clipboard", "8");
+        File.Delete(dib);
 
         var result = deck.Service.CopyCurrentSlideSnapshotToClipboard();
 
         Assert.True(result.Success, result.Error);
         Assert.Equal((3840, 2160), (result.Width, result.Height));
+        // The clipboard's bitmap (CF_DIB) carries the width in its header.
+        Assert.Equal(3840, BitConverter.ToInt32(File.ReadAllBytes(dib), 4));
     }
 }

@@ -57,12 +57,7 @@ public class SessionApplicationContextTests
 
             Assert.Contains("\"ok\":true", PowerPointHostRunTests.Send(pipe, "execute:ui.cursorRadialPanel"));
             var log = Path.Combine(folder, "AlvoMex", "Logs", "session.log");
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!(File.Exists(log) && File.ReadAllText(log).Contains("state=Radial")) && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.Contains("state=Radial", File.ReadAllText(log));
+            Assert.True(WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("state=Radial")), "the radial did not open");
         }
         finally
         {

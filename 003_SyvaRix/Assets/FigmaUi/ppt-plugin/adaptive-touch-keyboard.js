@@ -1,4 +1,4 @@
-// The adaptive touch keyboard's controls. Every control posts
+// The adaptive touch keyboard's controls. Every key posts
 // {type:'feature', key:'adaptiveTouchKeyboard', action:'adaptive-touch-command', command, value, value2, text}
 // (MainForm.HandleFeatureMessage -> ExecuteAdaptiveTouchCommandFromLan). Without chrome.webview (the
 // page served to a phone) the same object goes by POST to api/command, and api/state is polled for
@@ -27,15 +27,6 @@
     if (text) $('status').textContent = text;
   }
 
-  // A state object from the listener may come with PascalCase names; the page reads camelCase.
-  function camel(value) {
-    if (Array.isArray(value)) return value.map(camel);
-    if (!value || typeof value !== 'object') return value;
-    var result = {};
-    Object.keys(value).forEach(function (name) { result[name.charAt(0).toLowerCase() + name.slice(1)] = camel(value[name]); });
-    return result;
-  }
-
   function startLan() {
     P.fallbackSend = function (message) {
       fetch('api/command', { method: 'POST', headers: { 'Content-Type': 'application/json' }, body: JSON.stringify(message) })
@@ -50,7 +41,7 @@
     var poll = function () {
       fetch('api/state', { cache: 'no-store' })
         .then(function (response) { return response.ok ? response.json() : null; })
-        .then(function (state) { if (state) drawState(camel(state)); })
+        .then(function (state) { if (state) drawState(state); })
         .catch(function () { })
         .then(function () { setTimeout(poll, 1000); });
     };

@@ -51,7 +51,8 @@
     $('font-used').replaceChildren.apply($('font-used'), (scan.used || []).map(function (name) {
       return h('label', { class: 'check' }, h('input', { type: 'checkbox', value: name, checked: protectedFonts.indexOf(name) >= 0 }), h('span', { text: name }));
     }));
-    note('font-note', scan.error, !!scan.error);
+    // A rescan after an apply keeps the apply's result; it clears only an earlier error.
+    if (scan.error || $('font-note').classList.contains('error')) note('font-note', scan.error, !!scan.error);
   };
 
   B.setFontApplyBusy = function (busy) {
@@ -106,7 +107,7 @@
       themeColors[slot.key] = slot.color;
       return themeSlot(slot);
     }));
-    note('theme-note', state.error, !!state.error);
+    if (state.error || $('theme-note').classList.contains('error')) note('theme-note', state.error, !!state.error);
   };
 
   B.setThemeApplyResult = function (result) { note('theme-note', (result || {}).message); };

@@ -160,14 +160,13 @@
       Panel.h('button', {
         class: 'primary',
         text: prompt.primaryText || Panel.t('下载并安装', 'Download and install'),
-        onclick: function () { Panel.send({ type: 'feature', key: Panel.key, action: 'version-update-install' }); }
+        onclick: function () { Panel.feature('version-update-install'); }
       }),
       prompt.force ? null : closeButton(prompt.secondaryText));
   };
 
   bridge.setVersionUpdateState = function (state) {
     state = state || {};
-    Panel.versionState = state;
     var progress = typeof state.progressPercent === 'number' ? ' (' + state.progressPercent + '%)' : '';
     var version = Panel.$('version-state');
     if (version) {

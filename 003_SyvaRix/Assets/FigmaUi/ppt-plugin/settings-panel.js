@@ -10,11 +10,11 @@
   var modules = [
     ['fontReplace', '字体替换', 'Replace Fonts'], ['themeReplace', '主题色替换', 'Theme Colors'],
     ['similarSelect', '相似选中', 'Similar Select'], ['swapObjects', '对象置换', 'Swap Objects'],
-    ['splitParagraphs', '段落拆分', 'Split Paragraphs'], ['visibility', '显示与隐藏', 'Visibility'],
+    ['splitParagraphs', '段落拆分', 'Split Paragraphs'],
     ['uniformSize', '统一大小', 'Same Size'], ['cropExtra', '裁剪多余', 'Crop to Slide'],
     ['snapshot', '页面快照', 'Slide Snapshot'], ['imageTextExtract', '图文提取', 'Extract Text'],
     ['backgroundRemoval', '通用扣图', 'Remove Background'], ['imageEffects', '图片处理', 'Image Tools'],
-    ['animationTimeline', '动画时间轴', 'Animation Timeline'], ['scale', '缩放', 'Scale'],
+    ['animationTimeline', '动画时间轴', 'Animation Timeline'],
     ['dreamina', '即梦创作', 'Dreamina'], ['adaptiveTouchKeyboard', '自适应触控键盘', 'Touch Keyboard'],
     ['materialExpress', '素材快递', 'Material Express']
   ];
