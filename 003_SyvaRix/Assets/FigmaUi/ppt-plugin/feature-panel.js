@@ -225,7 +225,11 @@
     });
   });
   document.querySelectorAll('[data-selection]').forEach(function (button) {
-    button.addEventListener('click', function () { P.feature(button.dataset.selection, effectSelection()); });
+    button.addEventListener('click', function () {
+      P.feature(button.dataset.selection, effectSelection());
+      // The copied rows are no paste target: the paste goes to what is selected next.
+      if (button.dataset.selection === 'timeline-copy') { checkedEffects = {}; B.setAnimationTimelineState(timeline); }
+    });
   });
   $('timeline-select-shapes').addEventListener('click', function () {
     P.feature('timeline-select-shapes', { shapeIds: effectSelection().shapeIds });
