@@ -2,7 +2,7 @@
 // {type:'feature', key:'adaptiveTouchKeyboard', action:'adaptive-touch-command', command, value, value2, text}
 // (MainForm.HandleFeatureMessage -> ExecuteAdaptiveTouchCommandFromLan). Without chrome.webview (the
 // page served to a phone) the same object goes by POST to api/command, and api/state is polled for
-// the keyboard's state (AdaptiveTouchKeyboardState).
+// the keyboard's state (AdaptiveTouchKeyboardState); in the shell's panel it comes with setUiState's adaptiveTouchState.
 (function () {
   'use strict';
   var P = window.Panel;
@@ -72,6 +72,7 @@
   }
 
   P.onUi(function (ui) {
+    if (ui.adaptiveTouchState) drawState(ui.adaptiveTouchState);
     if (!keyboardState) drawColors(!ui.settings || ui.settings.adaptiveTouchColorWheel !== false, null);
     // The phone's way in: the LAN address, its QR code and the devices connected.
     var lan = ui.adaptiveTouchLan;
