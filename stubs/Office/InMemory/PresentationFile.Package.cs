@@ -1,8 +1,8 @@
 // Stand-in for PowerPoint opening a .pptx package: it reads the slide size, the slides in order, their
-// shapes (p:sp: position, size, rotation, solid fill and line, text with its first run's size and colour)
-// and each slide's main animation sequence into the description the JSON form fills. Pictures, groups,
-// connectors, tables, layouts and masters it does not read; a shape geometry or effect preset it does not
-// know refuses the open.
+// shapes (p:sp: position, size, rotation, solid fill and line, text with its first run's size and colour),
+// their pictures (p:pic: the embedded image part, cropped by a:srcRect) and each slide's main animation
+// sequence into the description the JSON form fills. Groups, connectors, tables, backgrounds, layouts and
+// masters it does not read; a shape geometry or effect preset it does not know refuses the open.
 using System.IO.Compression;
 using System.Xml.Linq;
 
@@ -36,10 +36,22 @@ public static partial class PresentationFile
     private static PresentationData ReadPackage(string path)
     {
         using var package = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read);
+        Stream Open(string name) => (package.GetEntry(name) ?? throw new InvalidDataException("The package has no part " + name + ".")).Open();
         XElement Part(string name)
         {
-            using var stream = (package.GetEntry(name) ?? throw new InvalidDataException("The package has no part " + name + ".")).Open();
+            using var stream = Open(name);
             return XDocument.Load(stream).Root;
+        }
+        string Resolve(string part, string target) => new Uri(new Uri("http://package/" + part), target).AbsolutePath.TrimStart('/');
+        // The part a relationship of the slide part names (its target is relative to the slide's folder).
+        byte[] Image(string slidePart, string relationshipId)
+        {
+            var relationships = Part(Resolve(slidePart, "_rels/" + Path.GetFileName(slidePart) + ".rels"));
+            string target = (string)relationships.Elements(Relationships + "Relationship").Single(relationship => (string)relationship.Attribute("Id") == relationshipId).Attribute("Target");
+            using var stream = Open(Resolve(slidePart, target));
+            using var bytes = new MemoryStream();
+            stream.CopyTo(bytes);
+            return bytes.ToArray();
         }
 
         var presentation = Part("ppt/presentation.xml");
@@ -50,11 +62,13 @@ public static partial class PresentationFile
         foreach (var slideId in presentation.Element(P + "sldIdLst")?.Elements(P + "sldId") ?? Enumerable.Empty<XElement>())
         {
             string target = targets[(string)slideId.Attribute(R + "id")];
-            var slide = Part(target.StartsWith("/") ? target.Substring(1) : "ppt/" + target);
+            string slidePart = target.StartsWith("/") ? target.Substring(1) : "ppt/" + target;
+            var slide = Part(slidePart);
             data.Slides.Add(new SlideData
             {
                 Id = (int)slideId.Attribute("id"),
-                Shapes = slide.Descendants(P + "spTree").Elements(P + "sp").Select(ReadPackageShape).ToList(),
+                Shapes = slide.Descendants(P + "spTree").Elements().Where(shape => shape.Name == P + "sp" || shape.Name == P + "pic")
+                    .Select(shape => ReadPackageShape(shape, relationshipId => Image(slidePart, relationshipId))).ToList(),
                 Animations = slide.Descendants(P + "cTn").Where(node => (string)node.Attribute("nodeType") == "mainSeq")
                     .SelectMany(sequence => sequence.Descendants(P + "cTn").Where(node => node.Attribute("presetClass") != null))
                     .Select(ReadPackageEffect)
@@ -64,9 +78,9 @@ public static partial class PresentationFile
         return data;
     }
 
-    private static ShapeData ReadPackageShape(XElement shape)
+    private static ShapeData ReadPackageShape(XElement shape, Func<string, byte[]> image)
     {
-        var properties = shape.Element(P + "nvSpPr");
+        var properties = shape.Element(P + "nvSpPr") ?? shape.Element(P + "nvPicPr");
         var info = properties.Element(P + "cNvPr");
         var spPr = shape.Element(P + "spPr");
         var xfrm = spPr.Element(A + "xfrm");
@@ -74,11 +88,12 @@ public static partial class PresentationFile
         var line = spPr.Element(A + "ln");
         var paragraphs = shape.Element(P + "txBody")?.Elements(A + "p").Select(paragraph => string.Concat(paragraph.Descendants(A + "t").Select(text => text.Value))).ToList();
         var run = shape.Element(P + "txBody")?.Descendants(A + "rPr").FirstOrDefault();
-        return new ShapeData
+        var data = new ShapeData
         {
             Id = (int)info.Attribute("id"),
             Name = (string)info.Attribute("name"),
-            Type = (bool?)properties.Element(P + "cNvSpPr")?.Attribute("txBox") == true ? "textbox"
+            Type = shape.Name == P + "pic" ? "picture"
+                : (bool?)properties.Element(P + "cNvSpPr")?.Attribute("txBox") == true ? "textbox"
                 : Geometries.TryGetValue(geometry, out var kind) ? kind : throw new InvalidDataException("Unknown shape geometry: " + geometry),
             Left = Emu(xfrm?.Element(A + "off"), "x"),
             Top = Emu(xfrm?.Element(A + "off"), "y"),
@@ -92,6 +107,20 @@ public static partial class PresentationFile
             FontSize = (float?)run?.Attribute("sz") / 100f ?? 18f,
             FontColor = SolidColor(run)
         };
+        var blipFill = shape.Element(P + "blipFill");
+        if (blipFill != null)
+        {
+            // a:srcRect cuts thousandths of a percent of the image off each side; the rest is stretched over the frame.
+            var crop = blipFill.Element(A + "srcRect");
+            float Cut(string side) => ((float?)crop?.Attribute(side) ?? 0f) / 100000f;
+            data.Picture = Convert.ToBase64String(image((string)blipFill.Element(A + "blip")?.Attribute(R + "embed")
+                ?? throw new InvalidDataException("A picture without an embedded image: " + data.Name)));
+            data.PictureWidth = data.Width / (1 - Cut("l") - Cut("r"));
+            data.PictureHeight = data.Height / (1 - Cut("t") - Cut("b"));
+            data.PictureOffsetX = data.PictureWidth.Value * (Cut("r") - Cut("l")) / 2;
+            data.PictureOffsetY = data.PictureHeight.Value * (Cut("b") - Cut("t")) / 2;
+        }
+        return data;
     }
 
     private static EffectData ReadPackageEffect(XElement node)

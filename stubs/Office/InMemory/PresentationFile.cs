@@ -1,6 +1,7 @@
 // Stand-in for opening and saving a presentation: a small JSON description of slides, shapes, theme,
 // animations and the window's selection, read by the stand-in host and written back as its state
-// (a .pptx package is read into the same description: PresentationFile.Package.cs).
+// (a .pptx package is read into the same description: PresentationFile.Package.cs, and the presentation
+// then has the package's FullName).
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Office.Core;
@@ -36,6 +37,10 @@ public static partial class PresentationFile
         var presentation = application.Presentations.Add();
         presentation.Name = Path.GetFileNameWithoutExtension(path);
         Read(presentation, application.ActiveWindow, data);
+        if (IsPackage(path))
+        {
+            presentation.Path = Path.GetDirectoryName(Path.GetFullPath(path));
+        }
         return presentation;
     }
 
