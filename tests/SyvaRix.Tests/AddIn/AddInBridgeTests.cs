@@ -99,6 +99,71 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
         Assert.Equal(0f, radius);
     }
 
+    // Both read the saved package; the clipboard's bitmap (CF_DIB, stubs/win32's clipboard) carries its size in its header.
+    [Fact]
+    public void Copy_original_image_puts_the_selected_pictures_whole_embedded_image_on_the_clipboard_not_its_crop()
+    {
+        var package = WritePicturePackage();
+        addIn.OnUi(() => { PresentationFile.Open(addIn.Application, package).Slides.Item(1).Shapes.Item("Photo").Select(); return 0; });
+
+        var reply = addIn.Send("execute:efficiency.copyOriginalImage");
+        File.Delete(package);
+        Assert.Contains("\"ok\":true", reply);
+        Assert.Equal((40, 20), ClipboardBitmapSize());
+    }
+
+    [Fact]
+    public void Copy_background_image_puts_the_picture_background_of_the_slide_shown_on_the_clipboard()
+    {
+        var package = WritePicturePackage();
+        addIn.OnUi(() => { PresentationFile.Open(addIn.Application, package); addIn.Application.ActiveWindow.View.GotoSlide(2); return 0; });
+
+        var reply = addIn.Send("execute:efficiency.copyBackgroundImage");
+        File.Delete(package);
+        Assert.Contains("\"ok\":true", reply);
+        Assert.Equal((64, 36), ClipboardBitmapSize());
+    }
+
+    private static (int Width, int Height) ClipboardBitmapSize()
+    {
+        var dib = File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "stubs-win32", "clipboard", "8"));
+        return (BitConverter.ToInt32(dib, 4), Math.Abs(BitConverter.ToInt32(dib, 8)));
+    }
+
+    /// <summary>A saved package: slide 1 shows the middle half of a 40×20 picture (a:srcRect), slide 2 has a 64×36 picture background.</summary>
+    private static string WritePicturePackage()
+    {
+        const string Namespaces = "xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" "
+            + "xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"";
+        string Relationships(params string[] targets) => "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
+            + string.Concat(targets.Select((target, i) => $"<Relationship Id=\"rId{i + 1}\" Target=\"{target}\"/>")) + "</Relationships>";
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pptx");
+        using var package = new System.IO.Compression.ZipArchive(File.Create(path), System.IO.Compression.ZipArchiveMode.Create);
+        void Part(string name, string xml)
+        {
+            using var writer = new StreamWriter(package.CreateEntry(name).Open());
+            writer.Write(xml);
+        }
+        void Png(string name, int width, int height)
+        {
+            using var bitmap = new System.Drawing.Bitmap(width, height);
+            using var stream = package.CreateEntry(name).Open();
+            bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+        }
+        Part("ppt/presentation.xml", $"<p:presentation {Namespaces}><p:sldIdLst><p:sldId id=\"256\" r:id=\"rId1\"/><p:sldId id=\"257\" r:id=\"rId2\"/></p:sldIdLst>"
+            + "<p:sldSz cx=\"12192000\" cy=\"6858000\"/></p:presentation>");
+        Part("ppt/_rels/presentation.xml.rels", Relationships("slides/slide1.xml", "slides/slide2.xml"));
+        Part("ppt/slides/slide1.xml", $"<p:sld {Namespaces}><p:cSld><p:spTree><p:pic><p:nvPicPr><p:cNvPr id=\"3\" name=\"Photo\"/></p:nvPicPr>"
+            + "<p:blipFill><a:blip r:embed=\"rId1\"/><a:srcRect l=\"25000\" r=\"25000\"/></p:blipFill>"
+            + "<p:spPr><a:xfrm><a:off x=\"1270000\" y=\"1270000\"/><a:ext cx=\"2540000\" cy=\"2540000\"/></a:xfrm></p:spPr></p:pic></p:spTree></p:cSld></p:sld>");
+        Part("ppt/slides/_rels/slide1.xml.rels", Relationships("../media/image1.png"));
+        Part("ppt/slides/slide2.xml", $"<p:sld {Namespaces}><p:cSld><p:bg><p:bgPr><a:blipFill><a:blip r:embed=\"rId1\"/></a:blipFill></p:bgPr></p:bg><p:spTree/></p:cSld></p:sld>");
+        Part("ppt/slides/_rels/slide2.xml.rels", Relationships("../media/image2.png"));
+        Png("ppt/media/image1.png", 40, 20);
+        Png("ppt/media/image2.png", 64, 36);
+        return path;
+    }
+
     [Fact]
     public void Shortcut_switches_and_bindings_change_the_live_shortcut_table()
     {

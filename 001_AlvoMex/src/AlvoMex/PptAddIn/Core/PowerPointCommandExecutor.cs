@@ -106,6 +106,8 @@ namespace AlvoMex.PptAddIn.Core
                 case "tool.textEyedropper": return ExecuteScreenEyedropper(true);
                 case "format.themePalette": return ShellProcessLauncher.ShowThemePalette();
                 case "efficiency.imageStamp": return CopyCurrentSlidePreviewToClipboard();
+                case "efficiency.copyOriginalImage": return ReportOriginalImageCopy(commandId, new PowerPointService(app).CopySelectedPictureOriginalToClipboard());
+                case "efficiency.copyBackgroundImage": return ReportOriginalImageCopy(commandId, new PowerPointService(app).CopyCurrentSlideBackgroundImageToClipboard());
                 case "efficiency.similarSelect": return similarSelect.Apply("auto", true).Success;
                 case "align.left": Align("left"); return true;
                 case "align.right": Align("right"); return true;
@@ -218,6 +220,14 @@ namespace AlvoMex.PptAddIn.Core
                     try { File.Delete(snapshotPath); } catch { }
                 }
             }
+        }
+
+        // ----- Original image: the picture or slide background as stored in the saved file -----
+        private static bool ReportOriginalImageCopy(string commandId, OriginalPictureClipboardResult result)
+        {
+            if (!result.Success)
+                AddInLog.Write(commandId + " failed. error=" + result.Error);
+            return result.Success;
         }
 
         private static void SetClipboardImage(Image image)
