@@ -30,7 +30,12 @@ internal static class SessionRestartCoordinator
         try
         {
             using var process = Process.GetProcessById(predecessor);
-            var exited = process.WaitForExit(timeoutMilliseconds);
+            var watch = Stopwatch.StartNew();
+            while (!process.HasExited && watch.ElapsedMilliseconds < timeoutMilliseconds)
+            {
+                Thread.Sleep(50);
+            }
+            var exited = process.HasExited;
             SessionDiagnostics.Write($"restart predecessor={predecessor} exited={exited}");
             return exited;
         }

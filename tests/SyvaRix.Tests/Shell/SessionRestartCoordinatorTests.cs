@@ -45,4 +45,19 @@ public class SessionRestartCoordinatorTests
         Assert.False(SessionRestartCoordinator.WaitForPredecessor(args, 100));
         Assert.True(SessionRestartCoordinator.WaitForPredecessor(args, 5000));
     }
+
+    [Fact]
+    public void The_successor_waits_for_a_predecessor_that_is_not_its_child()
+    {
+        // sh's sleep is not this process's child: a restarted session's predecessor is its parent, not its child.
+        using var shell = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 2 >/dev/null & echo $!; wait\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true
+        })!;
+        var predecessor = int.Parse(shell.StandardOutput.ReadLine()!);
+
+        Assert.True(SessionRestartCoordinator.WaitForPredecessor(["--restart-after", predecessor.ToString()], 10000));
+        Assert.Throws<ArgumentException>(() => Process.GetProcessById(predecessor));
+    }
 }
