@@ -58,14 +58,14 @@ public sealed class AppSettings
             settings = null;
         }
         settings ??= new AppSettings();
-        settings.Normalize();
+        settings.BralefenAccount ??= new BralefenAccountState();
         var account = settings.BralefenAccount;
         if (!string.IsNullOrWhiteSpace(account.SessionTokenProtected)
             && LocalDataProtector.TryUnprotectFromBase64(account.SessionTokenProtected, out var token))
         {
             account.SessionToken = token;
         }
-        account.Normalize();
+        settings.Normalize();
         return settings;
     }
 
