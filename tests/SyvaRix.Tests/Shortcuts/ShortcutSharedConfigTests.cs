@@ -3,8 +3,24 @@ using Xunit;
 
 namespace SyvaRix.Tests.Shortcuts;
 
+[Collection(nameof(SharedConfigCollection))]
 public class ShortcutSharedConfigTests
 {
+    // A first start imports the settings.json the README has a user write: the fields it leaves out keep
+    // the legacy settings' defaults, the shortcut layer and the Alt takeover on.
+    [Fact]
+    public void A_settings_json_with_only_the_update_server_imports_with_shortcuts_and_Alt_takeover_on()
+    {
+        using var profile = new SharedConfigProfile();
+        Directory.CreateDirectory(ShortcutSharedConfigStore.ConfigDirectory);
+        File.WriteAllText(Path.Combine(ShortcutSharedConfigStore.ConfigDirectory, "settings.json"), "{\"UpdateServerUrl\":\"http://127.0.0.1:5123/\"}");
+
+        var config = ShortcutSharedConfigStore.Load()!;
+
+        Assert.True(config.ShortcutLayerEnabled);
+        Assert.True(config.AltTakeoverEnabled);
+    }
+
     [Fact]
     public void A_saved_file_loads_with_case_insensitive_bindings_without_theme_palettes_and_unbinds_scale_k()
     {

@@ -185,6 +185,16 @@ namespace AlvoMex.Shortcuts
                 ShortcutEnabled = new Dictionary<string, bool>();
                 ShortcutKeys = new Dictionary<string, int>();
             }
+
+            // DataContractJsonSerializer runs no constructor: the fields a settings.json leaves out keep its defaults.
+            [OnDeserializing]
+            private void KeepDefaults(StreamingContext context)
+            {
+                ShortcutLayerEnabled = true;
+                AltTakeoverEnabled = true;
+                ShortcutEnabled = new Dictionary<string, bool>();
+                ShortcutKeys = new Dictionary<string, int>();
+            }
         }
 
         private static ShortcutSharedConfig TryMigrateLegacySettings()
