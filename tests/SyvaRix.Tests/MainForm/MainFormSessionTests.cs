@@ -60,6 +60,25 @@ public sealed class MainFormSessionTests
         });
     }
 
+    // The session's panel opened for the font is switched to the similar select: the page gets the UI state
+    // after the switch, as a panel opened for it does.
+    [Fact]
+    public void APanelSwitchedToAnotherFeatureGetsItsUiState()
+    {
+        RunOnUiThread(() =>
+        {
+            using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint);
+            form.OpenSessionSurface("font", IntPtr.Zero);
+            string? page = null;
+            Pump(() => (page = FindPage("font")) is not null && Scripts(page).Contains("setUiState("), "font state");
+
+            form.OpenSessionSurface("similar", IntPtr.Zero);
+
+            var scripts = Scripts(page!);
+            Assert.Contains("setUiState(", scripts.Substring(scripts.IndexOf("switchFeature(\"similar\")", StringComparison.Ordinal)));
+        });
+    }
+
     // Dreamina is experimental: without a signed-in account whose beta grant the service confirmed,
     // the session refuses to open it and says why.
     [Fact]
