@@ -57,7 +57,7 @@ public sealed partial class MainForm
                     CreatedAtUtc = DateTime.UtcNow
                 });
                 _dreaminaTaskQueue.Enqueue(new DreaminaGenerationJob(taskId, request, placement));
-                // Only the first job replaces a selected picture; the later ones go to its place beside it.
+                // Only the first job replaces a selected picture; the later ones go on its rectangle, over it.
                 placement = placement.SnapshotForInsert();
                 placement.ReplaceTarget = false;
                 placement.ReplacePictureFill = false;
