@@ -1,7 +1,8 @@
 // Stand-in for PowerPoint's main window: draws the shown slide (or the running slide show's), keeps the
 // selection from clicks (Shift adds, double-click edits text, PageUp/PageDown change slide, Escape clears
-// or ends the show) and connects the add-in, then hands it the task-pane factory as Office does. It announces
-// itself to stubs/win32 as PowerPoint's frame window (FrameWindowRecord).
+// or ends the show; a chord an add-in holds as a hotkey goes to it first) and connects the add-in, then hands it the
+// task-pane factory as Office does. It announces itself to stubs/win32 as PowerPoint's frame window (FrameWindowRecord)
+// and delivers the messages posted to its process's windows (WindowMessages).
 using System.Drawing;
 using System.Windows.Forms;
 using Extensibility;
@@ -33,6 +34,7 @@ internal sealed class HostForm : Form
         stateTimer.Tick += (sender, args) => CheckState();
         application.PresentationChanged += (sender, args) => OnPresentationChanged();
         FrameWindowRecord.Announce(this);
+        WindowMessages.PostThrough(this);
     }
 
     protected override void OnLoad(EventArgs e)
@@ -115,6 +117,12 @@ internal sealed class HostForm : Form
         {
             hit.Select((ModifierKeys & Keys.Shift) != 0 ? 0 : -1);
         }
+    }
+
+    /// <summary>As Windows does before a window sees a key: a chord a hotkey holds goes to its window as WM_HOTKEY.</summary>
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+    {
+        return WindowMessages.PressHotKey(keyData) || base.ProcessCmdKey(ref msg, keyData);
     }
 
     protected override void OnKeyDown(KeyEventArgs e)

@@ -192,13 +192,31 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
     [Fact]
     public void A_hotkey_the_system_refuses_is_reported_as_a_registration_failure()
     {
-        // The stand-in user32 registers no hotkey, as Windows does for a key another program holds.
-        using var status = JsonDocument.Parse(addIn.Send("shortcutStatus"));
-        var bindings = status.RootElement.GetProperty("shortcutStatus").GetProperty("objectHotKeyDiagnostics").GetProperty("bindings");
+        // Windows refuses a chord another registration holds, as one another program holds: A is held while the add-in registers.
+        addIn.Send("shortcuts:off");
+        addIn.OnUi(() => RegisterHotKey(IntPtr.Zero, 1, 0, (uint)Keys.A));
+        try
+        {
+            addIn.Send("shortcuts:on");
+            using var status = JsonDocument.Parse(addIn.Send("shortcutStatus"));
+            var bindings = status.RootElement.GetProperty("shortcutStatus").GetProperty("objectHotKeyDiagnostics").GetProperty("bindings");
 
-        var alignLeft = bindings.EnumerateArray().Single(binding => binding.GetProperty("keyData").GetInt32() == (int)Keys.A);
-        Assert.Equal(-1, alignLeft.GetProperty("errorCode").GetInt32());
+            var alignLeft = bindings.EnumerateArray().Single(binding => binding.GetProperty("keyData").GetInt32() == (int)Keys.A);
+            Assert.Equal(-1, alignLeft.GetProperty("errorCode").GetInt32());
+        }
+        finally
+        {
+            addIn.OnUi(() => UnregisterHotKey(IntPtr.Zero, 1));
+            addIn.Send("shortcuts:off");
+            addIn.Send("shortcuts:on");
+        }
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint virtualKey);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool UnregisterHotKey(IntPtr window, int id);
 
     [Fact]
     public void UniformSize_gives_the_selection_the_size_of_the_shape_selected_last()
