@@ -753,7 +753,10 @@ public sealed partial class MainForm : DisplayAwareForm
             return;
         }
 
+        // The session panel's switch keeps the image-effects session (picture, place): the cut-out comes back into it.
+        _imageEffectsHandingOver = true;
         OpenBackgroundRemovalPanel();
+        _imageEffectsHandingOver = false;
         _imageEffects.ReportStatus("正在交给专用抠图服务处理");
         bool repeat = _imageEffects.InputMatchesLastCompletedBackgroundRemovalSignature();
         await _backgroundRemoval.ProcessFileAsync(sourcePath, removeAfterSuccess: true, repeat);

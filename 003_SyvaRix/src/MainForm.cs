@@ -83,6 +83,7 @@ public sealed partial class MainForm : DisplayAwareForm
     private ImageEffectsService _imageEffectsValue;
     private PptPicturePlacement _imageEffectsPlacement;
     private bool _imageEffectsHasSyncedBackgroundResult;
+    private bool _imageEffectsHandingOver;
     private VersionUpdateService _versionUpdateValue;
     private VerifiedInstallerUpdateService _verifiedInstallerUpdateValue;
     private readonly UserPanelStateService _userPanel;

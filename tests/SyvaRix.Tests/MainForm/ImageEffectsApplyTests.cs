@@ -1,6 +1,9 @@
 using System.Drawing;
 using System.Text.Json;
+using AccountServiceStandIn;
 using AlvoMex.Presentation;
+using SyvaRix.Models;
+using SyvaRix.Services;
 using SyvaRix.Tests.AddIn;
 using SyvaRix.Tests.PowerPointService;
 using Xunit;
@@ -44,6 +47,54 @@ public sealed class ImageEffectsApplyTests
             Assert.Equal(new[] { 4, 3 }, shapes.Select(shape => shape.GetProperty("id").GetInt32()));
             using var picture = new Bitmap(new MemoryStream(Convert.FromBase64String(shapes[0].GetProperty("picture").GetString()!)));
             Assert.True(picture.GetPixel(0, picture.Height / 2).A < picture.GetPixel(picture.Width - 1, picture.Height / 2).A);
+        }
+        finally
+        {
+            if (!host.HasExited) host.Kill();
+            host.WaitForExit(5000);
+            File.Delete(deck);
+            File.Delete(state);
+        }
+    }
+
+    // Signed in on the account stand-in, the session panel's 通用扣图 hands the loaded picture to the cut-out
+    // service: the panel switches to background removal, the cut-out comes back into the image-effects
+    // workspace, and once image effects is open again 加载到本页 puts it in the picture's place.
+    [Fact]
+    public async Task TheCutOutOfTheHandedOverPictureReplacesItOnTheSlide()
+    {
+        using var server = new AccountServer();
+        var settings = new AppSettings { BralefenAccount = new BralefenAccountState { ApiBaseUrl = server.BaseUrl } };
+        var account = new BralefenAccountService(settings, () => { });
+        await account.VerifyLoginCodeAsync("person@example.org", (await account.SendLoginCodeAsync("person@example.org")).PreviewCode);
+        var deck = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        var state = deck + ".state.json";
+        var host = PowerPointHostRunTests.StartHost(deck, state,
+            "{\"slides\":[" + StandInDeck.Slide1(StandInDeck.Picture(2, "Photo", 100, 80, 400, 200)) + "],\"selection\":[2]}");
+        try
+        {
+            PowerPointHostRunTests.SendWhenListening(PresentationHosts.GetInstancePipeName(PresentationHostKind.PowerPoint, host.Id), "ping");
+            RunOnUiThread(() =>
+            {
+                using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint, host.Id, settings);
+                form.OpenSessionSurface("imageEffects", IntPtr.Zero);
+                string? page = null;
+                Pump(() => (page = FindPage("imageEffects")) is not null && Scripts(page).Contains("\"previewFileUri\":\"file:"), "preview state");
+
+                Post(page!, "1", "{\"type\":\"feature\",\"key\":\"imageEffects\",\"action\":\"image-effects-remove-background\"}");
+                Pump(() => Scripts(page!).Contains(JsonSerializer.Serialize("扣图结果已载入图片处理")), "cut-out");
+                form.OpenSessionSurface("imageEffects", IntPtr.Zero);
+                Pump(() => Scripts(page!).Contains("\"sourceName\":" + JsonSerializer.Serialize("通用扣图透明结果.png")), "cut-out in image effects");
+                Post(page!, "2", "{\"type\":\"feature\",\"key\":\"imageEffects\",\"action\":\"image-effects-apply\"}");
+                Pump(() => Scripts(page!).Contains(JsonSerializer.Serialize("已加载到本页")), "apply");
+            });
+
+            Assert.True(PowerPointHostRunTests.WaitForSavedShape(state, 3, shape =>
+                shape.GetProperty("name").GetString() == "Photo" && shape.GetProperty("left").GetSingle() == 100f && shape.GetProperty("width").GetSingle() == 400f));
+            using var saved = JsonDocument.Parse(File.ReadAllText(state));
+            var shapes = saved.RootElement.GetProperty("slides")[0].GetProperty("shapes").EnumerateArray().ToList();
+            using var picture = new Bitmap(new MemoryStream(Convert.FromBase64String(shapes.Single().GetProperty("picture").GetString()!)));
+            Assert.Equal(0, picture.GetPixel(0, 0).A);
         }
         finally
         {
