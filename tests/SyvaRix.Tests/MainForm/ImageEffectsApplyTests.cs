@@ -63,6 +63,7 @@ public sealed class ImageEffectsApplyTests
     [Fact]
     public async Task TheCutOutOfTheHandedOverPictureReplacesItOnTheSlide()
     {
+        using var settingsFile = new SyvaRix.Tests.Settings.SavedSettingsFile();
         using var server = new AccountServer();
         var settings = new AppSettings { BralefenAccount = new BralefenAccountState { ApiBaseUrl = server.BaseUrl } };
         var account = new BralefenAccountService(settings, () => { });

@@ -13,20 +13,28 @@ public sealed class AppSettingsTests
     [Fact]
     public void A_saved_sign_in_is_still_signed_in_after_a_restart()
     {
-        var path = (string)typeof(AppSettings).GetField("SettingsPath", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        try
-        {
-            new AppSettings { BralefenAccount = { SignedIn = true, Email = "person@example.org", SessionToken = "session-token" } }.Save();
+        using var saved = new SavedSettingsFile();
+        Directory.CreateDirectory(Path.GetDirectoryName(SavedSettingsFile.FilePath)!);
+        new AppSettings { BralefenAccount = { SignedIn = true, Email = "person@example.org", SessionToken = "session-token" } }.Save();
 
-            var account = AppSettings.Load().BralefenAccount;
+        var account = AppSettings.Load().BralefenAccount;
 
-            Assert.True(account.SignedIn);
-            Assert.Equal("session-token", account.SessionToken);
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+        Assert.True(account.SignedIn);
+        Assert.Equal("session-token", account.SessionToken);
+    }
+}
+
+// The shell's settings.json (its path is fixed at AppSettings' first use) is put back as it was before a test
+// that saves it, so no sign-in or usage count reaches the tests after it.
+internal sealed class SavedSettingsFile : IDisposable
+{
+    public static readonly string FilePath = (string)typeof(AppSettings).GetField("SettingsPath", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+
+    private readonly string? before = File.Exists(FilePath) ? File.ReadAllText(FilePath) : null;
+
+    public void Dispose()
+    {
+        if (before is null) File.Delete(FilePath);
+        else File.WriteAllText(FilePath, before);
     }
 }
