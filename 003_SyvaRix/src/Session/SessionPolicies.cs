@@ -70,7 +70,8 @@ internal static class SessionShortcutInputStatePolicy
 /// <summary>
 /// When the shell re-enables the add-in's shortcut listener while PowerPoint is in front.
 /// Add-ins before reliability policy 4 drop the listener state on their own and need a keep-alive;
-/// newer ones are refreshed only when their listener went off or the bound PowerPoint changed.
+/// newer ones keep a listener the shell turned off, and are refreshed only when their hook was lost,
+/// they are not ready or the bound PowerPoint changed.
 /// </summary>
 internal static class ShortcutStateRecoveryPolicy
 {
@@ -94,12 +95,12 @@ internal static class ShortcutStateRecoveryPolicy
         bool switchedPowerPoint,
         long cooldownElapsedMilliseconds)
     {
-        if (!status.Available || !powerPointForeground || !string.IsNullOrEmpty(status.SafetyStopReason))
+        if (!status.Available || !enabled || !powerPointForeground || !string.IsNullOrEmpty(status.SafetyStopReason))
         {
             return false;
         }
 
-        var broken = !enabled || !status.HookInstalled || !status.Ready;
+        var broken = !status.HookInstalled || !status.Ready;
         if (!broken && !switchedPowerPoint)
         {
             return false;

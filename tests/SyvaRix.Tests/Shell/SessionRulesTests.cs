@@ -56,16 +56,17 @@ public class SessionRulesTests
     }
 
     [Theory]
-    [InlineData(true, true, false, false, 0, false)]
-    [InlineData(false, true, true, false, 0, true)]
-    [InlineData(false, true, false, false, 500, false)]
-    [InlineData(false, true, false, false, 5000, true)]
-    [InlineData(true, true, false, true, 0, true)]
-    [InlineData(false, false, true, false, 0, false)]
-    public void A_lost_shortcut_listener_is_recovered_when_powerpoint_comes_forward_or_after_the_cooldown(
-        bool enabled, bool foreground, bool activated, bool switched, long cooldownElapsed, bool recover)
+    [InlineData(true, true, true, false, false, 0, false)]
+    [InlineData(true, false, true, true, false, 0, true)]
+    [InlineData(true, false, true, false, false, 500, false)]
+    [InlineData(true, false, true, false, false, 5000, true)]
+    [InlineData(true, true, true, false, true, 0, true)]
+    [InlineData(true, false, false, true, false, 0, false)]
+    [InlineData(false, false, true, true, true, 5000, false)]
+    public void A_lost_shortcut_listener_is_recovered_when_powerpoint_comes_forward_or_after_the_cooldown_and_one_turned_off_stays_off(
+        bool enabled, bool hookInstalled, bool foreground, bool activated, bool switched, long cooldownElapsed, bool recover)
     {
-        var status = AddInShortcutRuntimeStatus.Unavailable with { Available = true, HookInstalled = true, Ready = true, ReliabilityPolicyVersion = 4 };
+        var status = AddInShortcutRuntimeStatus.Unavailable with { Available = true, HookInstalled = hookInstalled, Ready = true, ReliabilityPolicyVersion = 4 };
 
         Assert.Equal(recover, ShortcutStateRecoveryPolicy.ShouldRecover(status, enabled, foreground, activated, switched, cooldownElapsed));
         Assert.False(ShortcutStateRecoveryPolicy.RequiresLegacyStateKeepAlive(status, false, true));
