@@ -67,7 +67,7 @@ public static partial class PresentationFile
         }
         presentation.SlideMaster.Theme.ThemeFontScheme.MajorFont.Item(1).Name = data.MajorFont ?? "Calibri Light";
         presentation.SlideMaster.Theme.ThemeFontScheme.MinorFont.Item(1).Name = data.MinorFont ?? "Calibri";
-        var shapesById = new Dictionary<int, PptShape>();
+        var shapesById = new Dictionary<(PptSlide Slide, int Id), PptShape>();
         foreach (var slideData in data.Slides)
         {
             var slide = new PptSlide(presentation, slideData.Id, presentation.Designs.Item(1)) { Name = slideData.Name ?? "Slide" + slideData.Id };
@@ -82,13 +82,13 @@ public static partial class PresentationFile
             }
             foreach (var effectData in slideData.Animations ?? new())
             {
-                var effect = slide.TimeLine.MainSequence.AddEffect(shapesById[effectData.Shape], effectData.Effect, 0, effectData.Trigger);
+                var effect = slide.TimeLine.MainSequence.AddEffect(shapesById[(slide, effectData.Shape)], effectData.Effect, 0, effectData.Trigger);
                 effect.Exit = effectData.Exit ? -1 : 0;
                 effect.Timing.TriggerDelayTime = effectData.Delay;
                 effect.Timing.Duration = effectData.Duration;
             }
         }
-        presentation.SetNextIds(data.Slides.Select(slide => slide.Id).DefaultIfEmpty(255).Max() + 1, shapesById.Keys.DefaultIfEmpty(1).Max() + 1);
+        presentation.SetNextIds(data.Slides.Select(slide => slide.Id).DefaultIfEmpty(255).Max() + 1, shapesById.Keys.Select(key => key.Id).DefaultIfEmpty(1).Max() + 1);
         window.ViewType = data.ViewType;
         if (presentation.Slides.Count > 0)
         {
@@ -96,11 +96,11 @@ public static partial class PresentationFile
         }
         foreach (int id in data.Selection ?? Array.Empty<int>())
         {
-            shapesById[id].Select(0);
+            shapesById[(window.View.Slide, id)].Select(0);
         }
         if (data.TextSelection.HasValue)
         {
-            shapesById[data.TextSelection.Value].TextFrame.TextRange.Select();
+            shapesById[(window.View.Slide, data.TextSelection.Value)].TextFrame.TextRange.Select();
         }
     }
 
@@ -140,11 +140,11 @@ public static partial class PresentationFile
         return JsonSerializer.Serialize(data, Options);
     }
 
-    private static PptShape ReadShape(PptSlide slide, PptShape group, ShapeData data, Dictionary<int, PptShape> shapesById)
+    private static PptShape ReadShape(PptSlide slide, PptShape group, ShapeData data, Dictionary<(PptSlide Slide, int Id), PptShape> shapesById)
     {
         var (type, autoShape) = Kinds.TryGetValue(data.Type ?? "rectangle", out var kind) ? kind : throw new InvalidDataException("Unknown shape type: " + data.Type);
         var shape = new PptShape(slide, data.Id, type, autoShape);
-        shapesById.Add(data.Id, shape);
+        shapesById.Add((slide, data.Id), shape);
         shape.SetBounds(data.Left, data.Top, data.Width, data.Height);
         if (data.Name != null)
         {

@@ -124,19 +124,21 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
         Assert.Equal((64, 36), ClipboardBitmapSize());
     }
 
-    private static (int Width, int Height) ClipboardBitmapSize()
+    internal static (int Width, int Height) ClipboardBitmapSize()
     {
         var dib = File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "stubs-win32", "clipboard", "8"));
         return (BitConverter.ToInt32(dib, 4), Math.Abs(BitConverter.ToInt32(dib, 8)));
     }
 
-    /// <summary>A saved package: slide 1 shows the middle half of a 40×20 picture (a:srcRect), slide 2 has a 64×36 picture background.</summary>
-    private static string WritePicturePackage()
+    /// <summary>A saved package: slide 1 shows the middle half of a 40×20 picture (a:srcRect), slide 2 has a 64×36 picture background and
+    /// the same picture over the whole slide; each slide numbers its own shapes 2 and 3, as PowerPoint saves them.</summary>
+    internal static string WritePicturePackage()
     {
         const string Namespaces = "xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" "
             + "xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"";
         string Relationships(params string[] targets) => "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
             + string.Concat(targets.Select((target, i) => $"<Relationship Id=\"rId{i + 1}\" Target=\"{target}\"/>")) + "</Relationships>";
+        const string Box = "<p:sp><p:nvSpPr><p:cNvPr id=\"2\" name=\"Box\"/></p:nvSpPr><p:spPr/></p:sp>";
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pptx");
         using var package = new System.IO.Compression.ZipArchive(File.Create(path), System.IO.Compression.ZipArchiveMode.Create);
         void Part(string name, string xml)
@@ -153,11 +155,12 @@ public sealed class AddInBridgeTests : IClassFixture<ConnectedAddIn>
         Part("ppt/presentation.xml", $"<p:presentation {Namespaces}><p:sldIdLst><p:sldId id=\"256\" r:id=\"rId1\"/><p:sldId id=\"257\" r:id=\"rId2\"/></p:sldIdLst>"
             + "<p:sldSz cx=\"12192000\" cy=\"6858000\"/></p:presentation>");
         Part("ppt/_rels/presentation.xml.rels", Relationships("slides/slide1.xml", "slides/slide2.xml"));
-        Part("ppt/slides/slide1.xml", $"<p:sld {Namespaces}><p:cSld><p:spTree><p:pic><p:nvPicPr><p:cNvPr id=\"3\" name=\"Photo\"/></p:nvPicPr>"
+        Part("ppt/slides/slide1.xml", $"<p:sld {Namespaces}><p:cSld><p:spTree>{Box}<p:pic><p:nvPicPr><p:cNvPr id=\"3\" name=\"Photo\"/></p:nvPicPr>"
             + "<p:blipFill><a:blip r:embed=\"rId1\"/><a:srcRect l=\"25000\" r=\"25000\"/></p:blipFill>"
             + "<p:spPr><a:xfrm><a:off x=\"1270000\" y=\"1270000\"/><a:ext cx=\"2540000\" cy=\"2540000\"/></a:xfrm></p:spPr></p:pic></p:spTree></p:cSld></p:sld>");
         Part("ppt/slides/_rels/slide1.xml.rels", Relationships("../media/image1.png"));
-        Part("ppt/slides/slide2.xml", $"<p:sld {Namespaces}><p:cSld><p:bg><p:bgPr><a:blipFill><a:blip r:embed=\"rId1\"/></a:blipFill></p:bgPr></p:bg><p:spTree/></p:cSld></p:sld>");
+        Part("ppt/slides/slide2.xml", $"<p:sld {Namespaces}><p:cSld><p:bg><p:bgPr><a:blipFill><a:blip r:embed=\"rId1\"/></a:blipFill></p:bgPr></p:bg><p:spTree>{Box}<p:pic><p:nvPicPr><p:cNvPr id=\"3\" name=\"Backdrop\"/></p:nvPicPr>"
+            + "<p:blipFill><a:blip r:embed=\"rId1\"/></p:blipFill><p:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"12192000\" cy=\"6858000\"/></a:xfrm></p:spPr></p:pic></p:spTree></p:cSld></p:sld>");
         Part("ppt/slides/_rels/slide2.xml.rels", Relationships("../media/image2.png"));
         Png("ppt/media/image1.png", 40, 20);
         Png("ppt/media/image2.png", 64, 36);
