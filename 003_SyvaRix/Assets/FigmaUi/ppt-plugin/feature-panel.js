@@ -154,7 +154,7 @@
     var bar = h('div');
     bar.style.left = (100 * (Number(item.DisplayStart) || 0) / span) + '%';
     bar.style.width = (100 * ((Number(item.DisplayEnd) || 0) - (Number(item.DisplayStart) || 0)) / span) + '%';
-    var reorder = function (target) { P.feature('timeline-reorder-effect', { effectIndex: item.EffectIndex, targetIndex: target }); };
+    var reorder = function (target) { P.feature('timeline-reorder-effect', { effectIndex: item.EffectIndex, targetIndex: target }); checkedEffects = {}; B.setAnimationTimelineState(timeline); };
     return h('div', { class: 'effect' + (item.IsExit ? ' exit' : '') },
       h('input', { type: 'checkbox', checked: !!checkedEffects[item.EffectIndex], onchange: function (event) { checkedEffects[item.EffectIndex] = event.target.checked; } }),
       h('span', { class: 'muted', text: item.EffectIndex }),
@@ -227,8 +227,9 @@
   document.querySelectorAll('[data-selection]').forEach(function (button) {
     button.addEventListener('click', function () {
       P.feature(button.dataset.selection, effectSelection());
-      // The copied rows are no paste target: the paste goes to what is selected next.
-      if (button.dataset.selection === 'timeline-copy') { checkedEffects = {}; B.setAnimationTimelineState(timeline); }
+      // The copied rows are no paste target: the paste goes to what is selected next; after a delete
+      // (and a move) the ticked numbers belong to other effects.
+      if (/^timeline-(copy|delete)$/.test(button.dataset.selection)) { checkedEffects = {}; B.setAnimationTimelineState(timeline); }
     });
   });
   $('timeline-select-shapes').addEventListener('click', function () {
