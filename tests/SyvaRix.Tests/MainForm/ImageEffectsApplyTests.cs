@@ -105,4 +105,45 @@ public sealed class ImageEffectsApplyTests
             File.Delete(state);
         }
     }
+
+    // With the cut-out service stopped, the handed-over picture's failed cut-out is reported in image effects,
+    // which keeps its picture (it still read 正在交给专用抠图服务处理).
+    [Fact]
+    public async Task AFailedCutOutOfTheHandedOverPictureShowsTheServicesErrorInImageEffects()
+    {
+        using var settingsFile = new SyvaRix.Tests.Settings.SavedSettingsFile();
+        var server = new AccountServer();
+        var settings = new AppSettings { BralefenAccount = new BralefenAccountState { ApiBaseUrl = server.BaseUrl } };
+        var account = new BralefenAccountService(settings, () => { });
+        await account.VerifyLoginCodeAsync("person@example.org", (await account.SendLoginCodeAsync("person@example.org")).PreviewCode);
+        server.Dispose();
+        var deck = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        var host = PowerPointHostRunTests.StartHost(deck, deck + ".state.json",
+            "{\"slides\":[" + StandInDeck.Slide1(StandInDeck.Picture(2, "Photo", 100, 80, 400, 200)) + "],\"selection\":[2]}");
+        try
+        {
+            PowerPointHostRunTests.SendWhenListening(PresentationHosts.GetInstancePipeName(PresentationHostKind.PowerPoint, host.Id), "ping");
+            RunOnUiThread(() =>
+            {
+                using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint, host.Id, settings);
+                form.OpenSessionSurface("imageEffects", IntPtr.Zero);
+                string? page = null;
+                Pump(() => (page = FindPage("imageEffects")) is not null && Scripts(page).Contains("\"previewFileUri\":\"file:"), "preview state");
+
+                Post(page!, "1", "{\"type\":\"feature\",\"key\":\"imageEffects\",\"action\":\"image-effects-remove-background\"}");
+                var error = JsonSerializer.Serialize("云端扣图服务暂不可用：").TrimEnd('"');
+                Pump(() => Scripts(page!).Contains(error), "failed cut-out");
+                form.OpenSessionSurface("imageEffects", IntPtr.Zero);
+                Pump(() => Scripts(page!).Split('\n').Last(line => line.Contains("setImageEffectsState")) is var last &&
+                    last.Contains("\"lastError\":" + error) && last.Contains("\"loaded\":true"), "error in image effects");
+            });
+        }
+        finally
+        {
+            if (!host.HasExited) host.Kill();
+            host.WaitForExit(5000);
+            File.Delete(deck);
+            File.Delete(deck + ".state.json");
+        }
+    }
 }
