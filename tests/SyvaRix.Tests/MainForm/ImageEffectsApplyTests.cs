@@ -63,11 +63,50 @@ public sealed class ImageEffectsApplyTests
     [Fact]
     public async Task TheCutOutOfTheHandedOverPictureReplacesItOnTheSlide()
     {
+        await WithTheSelectedPictureHandedToTheCutOutAsync(false, (form, page) =>
+        {
+            Pump(() => Scripts(page).Contains(JsonSerializer.Serialize("扣图结果已载入图片处理")), "cut-out");
+            form.OpenSessionSurface("imageEffects", IntPtr.Zero);
+            Pump(() => Scripts(page).Contains("\"sourceName\":" + JsonSerializer.Serialize("通用扣图透明结果.png")), "cut-out in image effects");
+            Post(page, "2", "{\"type\":\"feature\",\"key\":\"imageEffects\",\"action\":\"image-effects-apply\"}");
+            Pump(() => Scripts(page).Contains(JsonSerializer.Serialize("已加载到本页")), "apply");
+        }, state =>
+        {
+            Assert.True(PowerPointHostRunTests.WaitForSavedShape(state, 3, shape =>
+                shape.GetProperty("name").GetString() == "Photo" && shape.GetProperty("left").GetSingle() == 100f && shape.GetProperty("width").GetSingle() == 400f));
+            using var saved = JsonDocument.Parse(File.ReadAllText(state));
+            var shapes = saved.RootElement.GetProperty("slides")[0].GetProperty("shapes").EnumerateArray().ToList();
+            using var picture = new Bitmap(new MemoryStream(Convert.FromBase64String(shapes.Single().GetProperty("picture").GetString()!)));
+            Assert.Equal(0, picture.GetPixel(0, 0).A);
+        });
+    }
+
+    // With the cut-out service stopped, the handed-over picture's failed cut-out is reported in image effects,
+    // which keeps its picture (it still read 正在交给专用抠图服务处理).
+    [Fact]
+    public async Task AFailedCutOutOfTheHandedOverPictureShowsTheServicesErrorInImageEffects()
+    {
+        await WithTheSelectedPictureHandedToTheCutOutAsync(true, (form, page) =>
+        {
+            var error = JsonSerializer.Serialize("云端扣图服务暂不可用：").TrimEnd('"');
+            Pump(() => Scripts(page).Contains(error), "failed cut-out");
+            form.OpenSessionSurface("imageEffects", IntPtr.Zero);
+            Pump(() => Scripts(page).Split('\n').Last(line => line.Contains("setImageEffectsState")) is var last &&
+                last.Contains("\"lastError\":" + error) && last.Contains("\"loaded\":true"), "error in image effects");
+        });
+    }
+
+    /// <summary>Signs in on the account stand-in (stopped again when <paramref name="stopTheService"/>), opens the session's
+    /// image effects on the stand-in host with one selected picture, posts its 通用扣图 and runs the rest on the UI thread,
+    /// then the check of the host's state file; settings.json is put back afterwards.</summary>
+    private static async Task WithTheSelectedPictureHandedToTheCutOutAsync(bool stopTheService, Action<SyvaRix.MainForm, string> then, Action<string>? afterwards = null)
+    {
         using var settingsFile = new SyvaRix.Tests.Settings.SavedSettingsFile();
         using var server = new AccountServer();
         var settings = new AppSettings { BralefenAccount = new BralefenAccountState { ApiBaseUrl = server.BaseUrl } };
         var account = new BralefenAccountService(settings, () => { });
         await account.VerifyLoginCodeAsync("person@example.org", (await account.SendLoginCodeAsync("person@example.org")).PreviewCode);
+        if (stopTheService) server.Dispose();
         var deck = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
         var state = deck + ".state.json";
         var host = PowerPointHostRunTests.StartHost(deck, state,
@@ -81,21 +120,10 @@ public sealed class ImageEffectsApplyTests
                 form.OpenSessionSurface("imageEffects", IntPtr.Zero);
                 string? page = null;
                 Pump(() => (page = FindPage("imageEffects")) is not null && Scripts(page).Contains("\"previewFileUri\":\"file:"), "preview state");
-
                 Post(page!, "1", "{\"type\":\"feature\",\"key\":\"imageEffects\",\"action\":\"image-effects-remove-background\"}");
-                Pump(() => Scripts(page!).Contains(JsonSerializer.Serialize("扣图结果已载入图片处理")), "cut-out");
-                form.OpenSessionSurface("imageEffects", IntPtr.Zero);
-                Pump(() => Scripts(page!).Contains("\"sourceName\":" + JsonSerializer.Serialize("通用扣图透明结果.png")), "cut-out in image effects");
-                Post(page!, "2", "{\"type\":\"feature\",\"key\":\"imageEffects\",\"action\":\"image-effects-apply\"}");
-                Pump(() => Scripts(page!).Contains(JsonSerializer.Serialize("已加载到本页")), "apply");
+                then(form, page!);
             });
-
-            Assert.True(PowerPointHostRunTests.WaitForSavedShape(state, 3, shape =>
-                shape.GetProperty("name").GetString() == "Photo" && shape.GetProperty("left").GetSingle() == 100f && shape.GetProperty("width").GetSingle() == 400f));
-            using var saved = JsonDocument.Parse(File.ReadAllText(state));
-            var shapes = saved.RootElement.GetProperty("slides")[0].GetProperty("shapes").EnumerateArray().ToList();
-            using var picture = new Bitmap(new MemoryStream(Convert.FromBase64String(shapes.Single().GetProperty("picture").GetString()!)));
-            Assert.Equal(0, picture.GetPixel(0, 0).A);
+            afterwards?.Invoke(state);
         }
         finally
         {
@@ -103,47 +131,6 @@ public sealed class ImageEffectsApplyTests
             host.WaitForExit(5000);
             File.Delete(deck);
             File.Delete(state);
-        }
-    }
-
-    // With the cut-out service stopped, the handed-over picture's failed cut-out is reported in image effects,
-    // which keeps its picture (it still read 正在交给专用抠图服务处理).
-    [Fact]
-    public async Task AFailedCutOutOfTheHandedOverPictureShowsTheServicesErrorInImageEffects()
-    {
-        using var settingsFile = new SyvaRix.Tests.Settings.SavedSettingsFile();
-        var server = new AccountServer();
-        var settings = new AppSettings { BralefenAccount = new BralefenAccountState { ApiBaseUrl = server.BaseUrl } };
-        var account = new BralefenAccountService(settings, () => { });
-        await account.VerifyLoginCodeAsync("person@example.org", (await account.SendLoginCodeAsync("person@example.org")).PreviewCode);
-        server.Dispose();
-        var deck = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
-        var host = PowerPointHostRunTests.StartHost(deck, deck + ".state.json",
-            "{\"slides\":[" + StandInDeck.Slide1(StandInDeck.Picture(2, "Photo", 100, 80, 400, 200)) + "],\"selection\":[2]}");
-        try
-        {
-            PowerPointHostRunTests.SendWhenListening(PresentationHosts.GetInstancePipeName(PresentationHostKind.PowerPoint, host.Id), "ping");
-            RunOnUiThread(() =>
-            {
-                using var form = new SyvaRix.MainForm(false, false, true, CancellationToken.None, PresentationHostKind.PowerPoint, host.Id, settings);
-                form.OpenSessionSurface("imageEffects", IntPtr.Zero);
-                string? page = null;
-                Pump(() => (page = FindPage("imageEffects")) is not null && Scripts(page).Contains("\"previewFileUri\":\"file:"), "preview state");
-
-                Post(page!, "1", "{\"type\":\"feature\",\"key\":\"imageEffects\",\"action\":\"image-effects-remove-background\"}");
-                var error = JsonSerializer.Serialize("云端扣图服务暂不可用：").TrimEnd('"');
-                Pump(() => Scripts(page!).Contains(error), "failed cut-out");
-                form.OpenSessionSurface("imageEffects", IntPtr.Zero);
-                Pump(() => Scripts(page!).Split('\n').Last(line => line.Contains("setImageEffectsState")) is var last &&
-                    last.Contains("\"lastError\":" + error) && last.Contains("\"loaded\":true"), "error in image effects");
-            });
-        }
-        finally
-        {
-            if (!host.HasExited) host.Kill();
-            host.WaitForExit(5000);
-            File.Delete(deck);
-            File.Delete(deck + ".state.json");
         }
     }
 }
