@@ -425,7 +425,9 @@ namespace AlvoMex.PptAddIn
                     CreateNoWindow = false,
                     WindowStyle = ProcessWindowStyle.Normal
                 };
-                Process.Start(info);
+                using (Process.Start(info))
+                {
+                }
                 AddInLog.Write("boundless runtime launch started. executable=" + executable);
             }
             catch (Exception error)
