@@ -192,6 +192,26 @@ public sealed class BoundlessTaskPaneControlTests : IDisposable
     }
 
     [Fact]
+    public void A_new_preview_from_a_status_poll_shows_on_the_reference_card()
+    {
+        var first = Image("page-1.png", 200, 120);
+        var second = Image("page-2.png", 300, 150);
+        using var runtime = new RuntimeServer();
+        Ask(runtime, "api/sync", "{\"referencePreviewPath\":\"" + second + "\"}");
+        WebSurfaceHarness.RunOnUiThread(() =>
+        {
+            using var pane = NewPane();
+            Call(pane, "ApplyReferenceProgress", "deck.pdf", "读取页面", 1, 2, first);
+            Call(pane, "ShowConversationSection");
+
+            var refresh = (Task)Call(pane, "ShowRuntimeStatusAsync", false);
+            WebSurfaceHarness.Pump(() => refresh.IsCompleted, "status");
+
+            Assert.Equal(new Size(300, 150), ((PictureBox)pane.Controls.Find("ReferenceProgressPreview", true).Single()).Image.Size);
+        });
+    }
+
+    [Fact]
     public void The_quick_prompt_chips_show_on_request_and_write_their_instruction_into_the_prompt()
     {
         OnUiThread(() =>

@@ -213,7 +213,8 @@ namespace AlvoMex.PptAddIn
             menu.AccessibleName = "对话菜单";
             menu.Click += delegate
             {
-                var actions = new ContextMenuStrip { Font = new Font(TitleFont, 9F) };
+                var menuFont = new Font(TitleFont, 9F);
+                var actions = new ContextMenuStrip { Font = menuFont };
                 // The prompt is cleared and the chat redrawn only when the runtime accepts the new
                 // conversation. Its transcript then replaces the local list.
                 actions.Items.Add("开始新对话", null, async delegate
@@ -241,8 +242,17 @@ namespace AlvoMex.PptAddIn
                     }
                     attachments.Clear();
                     RefreshPromptAttachmentStrip();
+                    ApplyPromptCueBanner();
                     ShowConversationSection();
                 });
+                actions.Closed += delegate
+                {
+                    BeginInvoke((Action)delegate
+                    {
+                        actions.Dispose();
+                        menuFont.Dispose();
+                    });
+                };
                 actions.Show(menu, new Point(0, menu.Height));
             };
             table.Controls.Add(menu, 2, 0);
@@ -1540,13 +1550,13 @@ namespace AlvoMex.PptAddIn
         /// </summary>
         private async Task ExecuteAsync()
         {
-            // The check of activeRun comes before the lease await, so a double click or a repeated
-            // Enter cannot start two runs.
+            // activeRun is checked before and again after the lease await, so a double click or a
+            // repeated Enter cannot start two runs.
             if (activeRun != null || string.IsNullOrWhiteSpace(prompt.Text))
             {
                 return;
             }
-            if (!await EnsureEntitlementLeaseAsync())
+            if (!await EnsureEntitlementLeaseAsync() || activeRun != null)
             {
                 return;
             }
@@ -1645,7 +1655,14 @@ namespace AlvoMex.PptAddIn
                 progressValue = 1;
                 progressMessage = "已完成可编辑写入";
                 history.Add(new HistoryItem(DateTime.Now, instruction, true));
-                BoundlessRuntimeStatus done = await runtime.GetStatusAsync();
+                BoundlessRuntimeStatus done = null;
+                try
+                {
+                    done = await runtime.GetStatusAsync();
+                }
+                catch
+                {
+                }
                 if (done != null)
                 {
                     SyncConversation(done.Conversation);
@@ -1790,6 +1807,7 @@ namespace AlvoMex.PptAddIn
                     status.ReferencePageIndex,
                     status.ReferencePageCount,
                     status.ReferencePreviewPath);
+                UpdateReferenceProgressCard();
                 bool conversationChanged = SyncConversation(status.Conversation);
                 connectionLabel.Text = status.CodexReady ? "● " + NormalizeProviderLabel(status.ActiveProvider) + " 已连接" : "● 模型未连接";
                 connectionLabel.ForeColor = status.CodexReady ? Success : TextSecondary;
@@ -2296,13 +2314,13 @@ namespace AlvoMex.PptAddIn
             headerLayout.ColumnStyles[1].Width = narrow ? 60F : compact ? 94F : 112F;
             headerLayout.ColumnStyles[2].SizeType = SizeType.Absolute;
             headerLayout.ColumnStyles[2].Width = narrow ? 28F : 34F;
-            headerTitleLabel.Font = new Font(TitleFont, narrow ? 11F : 12F, FontStyle.Bold);
-            connectionLabel.Font = new Font(TitleFont, narrow ? 8.2F : 9F, FontStyle.Bold);
+            SetFont(headerTitleLabel, TitleFont, narrow ? 11F : 12F, FontStyle.Bold);
+            SetFont(connectionLabel, TitleFont, narrow ? 8.2F : 9F, FontStyle.Bold);
             // The text is shortened in place but never expanded again. After the pane widens, the
             // full connection text returns only on the next status refresh.
             connectionLabel.Text = compact ? CompactConnectionText(connectionLabel.Text) : connectionLabel.Text;
             connectionLabel.Margin = new Padding(0, narrow ? 10 : 9, narrow ? 2 : 6, 0);
-            menuButton.Font = new Font(TitleFont, narrow ? 9F : 10F, FontStyle.Bold);
+            SetFont(menuButton, TitleFont, narrow ? 9F : 10F, FontStyle.Bold);
 
             tabsLayout.Padding = new Padding(sidePadding, 0, sidePadding, 0);
             contextLayout.Padding = new Padding(sidePadding, 0, sidePadding, 2);
@@ -2322,21 +2340,36 @@ namespace AlvoMex.PptAddIn
             quickActionButton.Text = narrow ? "快捷" : "快捷";
             executeButton.Text = narrow ? "发送" : "发送";
             cancelButton.Text = narrow ? "停止" : "停止";
-            attachmentActionButton.Font = new Font(
+            SetFont(attachmentActionButton,
                 TitleFont, narrow ? 9.2F : 8.8F, FontStyle.Regular);
-            quickActionButton.Font = new Font(
+            SetFont(quickActionButton,
                 TitleFont, narrow ? 8.2F : 8.8F, FontStyle.Regular);
-            executeButton.Font = new Font(
+            SetFont(executeButton,
                 TitleFont, narrow ? 8.4F : 8.8F, FontStyle.Bold);
 
             statusLayout.Padding = new Padding(narrow ? 8 : 14, 0, narrow ? 8 : 14, 0);
             statusLayout.ColumnStyles[0].Width = narrow ? 48F : 55F;
             statusLayout.ColumnStyles[1].Width = narrow ? 30F : 25F;
             statusLayout.ColumnStyles[2].Width = narrow ? 22F : 20F;
-            documentLabel.Font = new Font(BodyFont, narrow ? 8.2F : 9F, FontStyle.Regular);
-            pageLabel.Font = new Font(BodyFont, narrow ? 8F : 8.5F, FontStyle.Regular);
-            elapsedLabel.Font = new Font(BodyFont, narrow ? 8F : 8.5F, FontStyle.Regular);
+            SetFont(documentLabel, BodyFont, narrow ? 8.2F : 9F, FontStyle.Regular);
+            SetFont(pageLabel, BodyFont, narrow ? 8F : 8.5F, FontStyle.Regular);
+            SetFont(elapsedLabel, BodyFont, narrow ? 8F : 8.5F, FontStyle.Regular);
             ResizeFlowChildren();
+        }
+
+        private static void SetFont(Control control, string family, float size, FontStyle style)
+        {
+            Font old = control.Font;
+            Font font = new Font(family, size, style);
+            // The Font setter keeps the current font when the new one equals it (a substituted
+            // family never matches by name), so that font stays in use and the new one goes.
+            if (font.Equals(old))
+            {
+                font.Dispose();
+                return;
+            }
+            control.Font = font;
+            old.Dispose();
         }
 
         /// <summary>
