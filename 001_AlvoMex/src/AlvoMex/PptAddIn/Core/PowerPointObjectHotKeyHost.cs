@@ -613,6 +613,7 @@ namespace AlvoMex.PptAddIn.Core
                     }
                     keyDataById.Clear();
                     requestedKeyData.Clear();
+                    lastAttemptedKeyData.Clear();
                     nextMasks = new int[256];
                     registeredIds.Clear();
                 }
@@ -727,7 +728,9 @@ namespace AlvoMex.PptAddIn.Core
                     {
                         VirtualKey = key,
                         Flags = keyUp ? KeyEventKeyUp : 0,
-                        ExtraInfo = new UIntPtr(ReplayMarker)
+                        ExtraInfo = UIntPtr.Size == 8
+                            ? new UIntPtr(ReplayMarker)
+                            : new UIntPtr(unchecked((uint)ReplayMarker))
                     }
                 }
             };
