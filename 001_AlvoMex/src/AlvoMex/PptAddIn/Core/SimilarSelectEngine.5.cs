@@ -35,7 +35,19 @@ namespace AlvoMex.PptAddIn.Core {
                 // early with only identity, kind and bounds filled in.
                 feature.Kind = ReadKind(nativeType, feature.HasText);
                 feature.NativeShapeType = nativeType == 1 ? ReadInt(delegate { return shape.AutoShapeType; }, 0) : 0;
-                feature.PlaceholderRole = nativeType == TypePlaceholder ? ReadInt(delegate { return shape.PlaceholderFormat.Type; }, 0) : 0;
+                feature.PlaceholderRole = 0;
+                if (nativeType == TypePlaceholder) {
+                    dynamic placeholderFormat = null;
+                    try {
+                        placeholderFormat = shape.PlaceholderFormat;
+                        feature.PlaceholderRole = ReadInt(delegate { return placeholderFormat.Type; }, 0);
+                    }
+                    catch {
+                    }
+                    finally {
+                        ReleaseCom(placeholderFormat);
+                    }
+                }
                 feature.Left = ReadDouble(delegate { return shape.Left; }, 0);
                 feature.Top = ReadDouble(delegate { return shape.Top; }, 0);
                 feature.Width = ReadDouble(delegate { return shape.Width; }, 0);
