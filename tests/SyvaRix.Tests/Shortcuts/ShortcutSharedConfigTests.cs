@@ -22,6 +22,18 @@ public class ShortcutSharedConfigTests
     }
 
     [Fact]
+    public void An_unreadable_saved_file_is_not_overwritten_by_the_legacy_settings()
+    {
+        using var profile = new SharedConfigProfile();
+        Directory.CreateDirectory(ShortcutSharedConfigStore.ConfigDirectory);
+        File.WriteAllText(ShortcutSharedConfigStore.ConfigPath, "not json");
+        File.WriteAllText(Path.Combine(ShortcutSharedConfigStore.ConfigDirectory, "settings.json"), "{\"ShortcutLayerEnabled\":false}");
+
+        Assert.Null(ShortcutSharedConfigStore.Load());
+        Assert.Equal("not json", File.ReadAllText(ShortcutSharedConfigStore.ConfigPath));
+    }
+
+    [Fact]
     public void A_saved_file_loads_with_case_insensitive_bindings_without_theme_palettes_and_unbinds_scale_k()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");

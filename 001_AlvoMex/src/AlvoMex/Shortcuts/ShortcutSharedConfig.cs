@@ -98,7 +98,7 @@ namespace AlvoMex.Shortcuts
         public static ShortcutSharedConfig Load()
         {
             ShortcutSharedConfig config = TryRead(ConfigPath);
-            if (config == null)
+            if (config == null && !File.Exists(ConfigPath))
             {
                 config = TryMigrateLegacySettings();
                 if (config != null)
@@ -288,6 +288,13 @@ namespace AlvoMex.Shortcuts
                 AltTakeoverEnabled = true;
                 ShortcutEnabled = new Dictionary<string, bool>();
                 ShortcutKeys = new Dictionary<string, int>();
+            }
+
+            [OnDeserializing]
+            private void OnDeserializing(StreamingContext context)
+            {
+                ShortcutLayerEnabled = true;
+                AltTakeoverEnabled = true;
             }
         }
     }

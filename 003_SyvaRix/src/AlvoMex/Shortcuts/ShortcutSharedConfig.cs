@@ -88,7 +88,7 @@ namespace AlvoMex.Shortcuts
         public static ShortcutSharedConfig Load()
         {
             ShortcutSharedConfig config = TryRead(ConfigPath);
-            if (config == null)
+            if (config == null && !File.Exists(ConfigPath))
             {
                 config = TryMigrateLegacySettings();
                 if (config != null)
