@@ -48,7 +48,10 @@ namespace SyvaRix.Services
                 {
                     // A fresh Bitmap copy goes on the clipboard and the second argument keeps the
                     // data after the add-in exits, so the caller may dispose the source image.
-                    NativeClipboard.SetDataObject(new Bitmap(image), true);
+                    using (var copy = new Bitmap(image))
+                    {
+                        NativeClipboard.SetDataObject(copy, true);
+                    }
                     return;
                 }
                 catch (Exception error)
