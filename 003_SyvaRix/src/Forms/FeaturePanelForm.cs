@@ -475,6 +475,7 @@ internal sealed class FeaturePanelForm : DisplayAwareForm {
       "font" => "Replace Fonts",
       "theme" => "Theme Colors",
       "timeline" => "Animation Timeline",
+      "animationLibrary" => "Animation Library",
       "dreamina" => "Dreamina",
       "ocr" => "Extract Text",
       "backgroundRemoval" => "Remove Background",
