@@ -311,7 +311,7 @@ public sealed partial class MainForm : DisplayAwareForm
                         if (!string.IsNullOrWhiteSpace(insert.Error) || insert.FailedTextBlocks > 0)
                         {
                             failedPictures += 1;
-                            failures.Add(FormatOcrFailure(target, insert.Error ?? "文本框创建失败"));
+                            failures.Add(FormatOcrFailure(target, string.IsNullOrWhiteSpace(insert.Error) ? "文本框创建失败" : insert.Error));
                         }
                         else
                         {
