@@ -13,8 +13,9 @@ internal sealed partial class AdaptiveTouchKeyboardService
             dynamic shape = shapes.Item(index);
             var centerX = Convert.ToSingle(shape.Left) + (Convert.ToSingle(shape.Width) / 2f);
             var centerY = Convert.ToSingle(shape.Top) + (Convert.ToSingle(shape.Height) / 2f);
+            var originalHeight = Convert.ToSingle(shape.Height);
             shape.Width = Math.Max(1f, Convert.ToSingle(shape.Width) * factor);
-            shape.Height = Math.Max(1f, Convert.ToSingle(shape.Height) * factor);
+            shape.Height = Math.Max(1f, originalHeight * factor);
             shape.Left = centerX - (Convert.ToSingle(shape.Width) / 2f);
             shape.Top = centerY - (Convert.ToSingle(shape.Height) / 2f);
         }

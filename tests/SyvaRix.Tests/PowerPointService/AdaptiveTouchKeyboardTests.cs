@@ -23,4 +23,14 @@ public class AdaptiveTouchKeyboardTests
         Assert.Equal(6, (int)deck.Shape("A").Fill.ForeColor.ObjectThemeColor);
         Assert.Equal(deck.App.ActivePresentation.SlideMaster.Theme.ThemeColorScheme.Colors(6).RGB, deck.Service.ReadSelectedObjectColor());
     }
+
+    [Fact]
+    public void The_ring_resizes_a_shape_with_a_locked_aspect_ratio_by_one_step()
+    {
+        var deck = new StandInDeck(StandInDeck.Slide1(StandInDeck.Box(2, "A", 100, 80, 200, 100, ",\"lockAspectRatio\":true")), "[2]");
+
+        new AdaptiveTouchKeyboardService(deck.Service).Execute("ring", 1);
+
+        Assert.Equal((205f, 102.5f), ((float)deck.Shape("A").Width, (float)deck.Shape("A").Height));
+    }
 }
