@@ -178,6 +178,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
     private string EndContinuousGesture(string key)
     {
         if (!ContinuousGestureActive) return string.Empty;
+        if (!string.IsNullOrEmpty(key) && !string.Equals(_continuousGestureKey, key, StringComparison.Ordinal)) return string.Empty;
         EndContinuousGestureCore();
         return string.Empty;
     }
