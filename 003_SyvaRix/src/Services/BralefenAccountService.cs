@@ -76,7 +76,7 @@ internal sealed class BralefenAccountService
         }
         catch (BralefenApiException ex) when (IsInvalidSession(ex.ErrorCode))
         {
-            ClearLocalSession(ex.ErrorCode);
+            ClearLocalSession(ex.Message);
             return false;
         }
         catch
