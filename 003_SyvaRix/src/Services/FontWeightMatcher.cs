@@ -74,10 +74,10 @@ internal static class FontWeightMatcher
         ("中黑", 500),
         ("中粗", 600),
         ("半粗", 600),
-        ("粗体", 700),
-        ("粗", 700),
         ("特粗", 800),
-        ("超粗", 900)
+        ("超粗", 900),
+        ("粗体", 700),
+        ("粗", 700)
     ];
 
     private static readonly Lazy<FontCatalog> Catalog = new(LoadCatalog, LazyThreadSafetyMode.ExecutionAndPublication);
