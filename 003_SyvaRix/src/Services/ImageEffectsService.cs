@@ -145,6 +145,9 @@ internal sealed partial class ImageEffectsService
                 Busy = true,
                 SourceName = string.IsNullOrWhiteSpace(sourceName) ? Path.GetFileName(sourcePath) : sourceName.Trim(),
                 SourceFileUri = ToFileUri(sourcePath),
+                PreviewFileUri = string.Empty,
+                Width = 0,
+                Height = 0,
                 Status = "正在生成图片处理预览",
                 LastError = string.Empty,
                 Parameters = parameters

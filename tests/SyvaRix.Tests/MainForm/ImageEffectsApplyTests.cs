@@ -96,6 +96,25 @@ public sealed class ImageEffectsApplyTests
         });
     }
 
+    // A second picture whose preview fails is not shown with the first picture's preview and size.
+    [Fact]
+    public async Task AFailedPreviewOfANewPictureDropsTheLastPicturesPreview()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        var (first, second) = (Path.Combine(folder, "first.png"), Path.Combine(folder, "second.png"));
+        File.WriteAllText(first, "");
+        File.WriteAllText(second, "");
+        var service = new ImageEffectsService((source, output, parameters, maximum, token) =>
+            source == second ? throw new IOException("unreadable") : new Size(40, 20), folder);
+
+        await service.LoadSourceAsync(first);
+        await service.LoadSourceAsync(second);
+
+        var state = service.GetClientState();
+        Assert.Equal((string.Empty, 0, 0), (state.PreviewFileUri, state.Width, state.Height));
+        Directory.Delete(folder, true);
+    }
+
     /// <summary>Signs in on the account stand-in (stopped again when <paramref name="stopTheService"/>), opens the session's
     /// image effects on the stand-in host with one selected picture, posts its 通用扣图 and runs the rest on the UI thread,
     /// then the check of the host's state file; settings.json is put back afterwards.</summary>
