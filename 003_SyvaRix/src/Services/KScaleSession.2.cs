@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 
 namespace SyvaRix.Services;
 
@@ -93,11 +92,6 @@ public sealed partial class KScaleSession
         try
         {
             double nextOffset = _roundedCornerOffset + sign * RoundedCornerStep;
-            double baseRatio = Clamp(
-                _snapshots.Where(s => s.Adjustment1.HasValue).Select(s => s.Adjustment1!.Value).FirstOrDefault() + nextOffset,
-                0,
-                1);
-
             int affected = 0;
             double resultTotal = 0;
             foreach (var snap in _snapshots)
@@ -109,10 +103,11 @@ public sealed partial class KScaleSession
 
                 try
                 {
+                    double ratio = Clamp(snap.Adjustment1.Value + nextOffset, 0, 1);
                     dynamic adjustments = snap.Shape.Adjustments;
-                    adjustments[1] = baseRatio;
+                    adjustments[1] = ratio;
                     affected++;
-                    resultTotal += baseRatio * 100;
+                    resultTotal += ratio * 100;
                 }
                 catch (Exception)
                 {
