@@ -764,7 +764,7 @@ internal sealed class PowerPointFeatureBridgeClient
             timeoutMs,
             responseTimeoutMs)
             ? result
-            : fallback;
+            : localFallback();
     }
 
     private bool TryRequest<T>(string operation, object arguments, T fallback, out T result, out string error, int timeoutMs = 1500, int responseTimeoutMs = 120000)

@@ -43,6 +43,19 @@ public class PowerPointServiceContentTests
     }
 
     [Fact]
+    public void In_rpc_mode_a_timeline_the_add_in_cannot_give_is_read_by_the_local_service()
+    {
+        var deck = new StandInDeck("{\"id\":256,\"shapes\":[" + StandInDeck.Box(3, "A", 80, 150, 160, 100) +
+            "],\"animations\":[{\"shape\":3,\"effect\":10,\"trigger\":1,\"duration\":0.5}]}");
+        var bridge = new PowerPointFeatureBridgeClient(true, deck.Service, hostProcessId: int.MaxValue);
+
+        var timeline = bridge.GetAnimationTimeline();
+
+        Assert.True(timeline.Success, timeline.Error);
+        Assert.Equal(3, Assert.Single(timeline.Items).ShapeId);
+    }
+
+    [Fact]
     public void Ocr_scan_finds_the_selected_picture_and_text_boxes_land_just_above_it_replacing_earlier_ones()
     {
         var deck = new StandInDeck(StandInDeck.Slide1(
