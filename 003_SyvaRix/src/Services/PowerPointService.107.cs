@@ -102,6 +102,12 @@ public sealed partial class PowerPointService
             var imageSources = new List<PptOcrImageSource>();
             var errors = new List<string>();
             var scan = ScanOcrTargets(OcrScope.SelectedPictures);
+            if (!string.IsNullOrEmpty(scan.Error))
+            {
+                ocrResult.Error = scan.Error;
+                return ocrResult;
+            }
+
             ocrResult.SelectedObjects = scan.Targets.Count;
             for (var index = 0; index < scan.Targets.Count; index++)
             {
