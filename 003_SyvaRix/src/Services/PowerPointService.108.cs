@@ -34,6 +34,7 @@ public sealed partial class PowerPointService
 
                 foreach (dynamic shape in GetSelectedShapes())
                 {
+                    if (!IsOcrImageCandidate(shape)) continue;
                     AddOcrTarget(targets, seen, presentationPath, presentationName, slide, shape);
                 }
             }
