@@ -12,6 +12,7 @@ public sealed partial class PowerPointService
         try
         {
             var count = Convert.ToInt32(((dynamic)slide).Shapes.Count);
+            object nameMatch = null;
             for (var i = 1; i <= count; i++)
             {
                 var shape = ((dynamic)slide).Shapes.Item(i);
@@ -27,15 +28,16 @@ public sealed partial class PowerPointService
                 }
                 try
                 {
-                    if (!string.IsNullOrWhiteSpace(shapeName) && string.Equals(Convert.ToString(shape.Name), shapeName, StringComparison.Ordinal))
+                    if (nameMatch is null && !string.IsNullOrWhiteSpace(shapeName) && string.Equals(Convert.ToString(shape.Name), shapeName, StringComparison.Ordinal))
                     {
-                        return shape;
+                        nameMatch = shape;
                     }
                 }
                 catch
                 {
                 }
             }
+            return nameMatch;
         }
         catch
         {

@@ -89,6 +89,26 @@ public class PowerPointServiceContentTests
     }
 
     [Fact]
+    public void Ocr_export_takes_its_picture_by_id_when_an_earlier_picture_has_the_same_name()
+    {
+        var deck = new StandInDeck(StandInDeck.Slide1(
+            StandInDeck.Picture(2, "Scan", 40, 40, 100, 50),
+            StandInDeck.Picture(3, "Scan", 300, 100, 400, 200)), "[3]");
+        var target = deck.Service.ScanOcrTargets(OcrScope.SelectedPictures).Targets.Single(item => item.ShapeId == 3);
+        var directory = Path.Combine(Path.GetTempPath(), "pptservice-ocr-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var source = Assert.Single(deck.Service.ExportOcrTarget(target, directory).Sources);
+
+            Assert.Equal((300d, 100d), (source.Left, source.Top));
+        }
+        finally
+        {
+            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
     public void Selected_picture_exports_as_a_png_with_its_slide_bounds()
     {
         var deck = new StandInDeck(StandInDeck.Slide1(StandInDeck.Picture(3, "Photo", 100, 80, 400, 200)), "[3]");
