@@ -73,6 +73,8 @@ public sealed partial class PowerPointService
 
             if (!TryDeleteShape(shape))
             {
+                TryDeleteShape(clipped);
+                clipped = null;
                 return false;
             }
 
