@@ -31,8 +31,16 @@ public sealed partial class PowerPointService
                 int pageLimit = Math.Min(available, AnimationTimelineLayerEffectLimit);
                 for (int index = 1; index <= pageLimit; index++)
                 {
-                    dynamic effect = GetSequenceEffect(sequence, index);
-                    int shapeId = ReadIntProperty(effect.Shape, "Id", 0);
+                    int shapeId = 0;
+                    try
+                    {
+                        dynamic effect = GetSequenceEffect(sequence, index);
+                        shapeId = ReadIntProperty(effect.Shape, "Id", 0);
+                    }
+                    catch
+                    {
+                        result.Truncated = true;
+                    }
                     if (shapeId > 0)
                     {
                         effectCounts.TryGetValue(shapeId, out int count);
@@ -48,6 +56,7 @@ public sealed partial class PowerPointService
             }
             catch
             {
+                result.Truncated = true;
             }
 
             dynamic shapes = slide.Shapes;
