@@ -39,11 +39,30 @@ public sealed partial class PowerPointService
                 }
             }
 
+            int remaining = Convert.ToInt32(stops.Count);
+            int reused = 0;
             foreach (GradientColorStop stop in definition.Stops.OrderBy(stop => stop.Position))
             {
                 int color = stop.Color.R | (stop.Color.G << 8) | (stop.Color.B << 16);
                 float position = Clamp(stop.Position, 0f, 1f);
                 float transparency = 1f - Clamp(stop.Opacity, 0f, 1f);
+                if (reused < remaining)
+                {
+                    reused++;
+                    dynamic existing = stops.Item(reused);
+                    existing.Color.RGB = color;
+                    existing.Position = position;
+                    try
+                    {
+                        existing.Transparency = transparency;
+                    }
+                    catch
+                    {
+                    }
+
+                    continue;
+                }
+
                 try
                 {
                     stops.Insert(color, position, transparency);

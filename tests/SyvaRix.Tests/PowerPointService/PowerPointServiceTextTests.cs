@@ -49,6 +49,27 @@ public class PowerPointServiceTextTests
         Assert.Equal(deck.App.ActivePresentation.SlideMaster.Theme.ThemeColorScheme.Colors(6).RGB, fill.ForeColor.RGB);
     }
 
+    [Fact]
+    public void Gradient_fill_gives_the_shape_exactly_the_stops_asked_for()
+    {
+        var deck = new StandInDeck(StandInDeck.Slide1(StandInDeck.Box(2, "A", 100, 50, 80, 40)), "[2]");
+
+        var result = deck.Service.ApplyGradientToSelection(new SyvaRix.Models.GradientFillDefinition
+        {
+            Stops = new[]
+            {
+                new SyvaRix.Models.GradientColorStop(System.Drawing.Color.Red, 0f, 1f),
+                new SyvaRix.Models.GradientColorStop(System.Drawing.Color.Lime, 0.5f, 1f),
+                new SyvaRix.Models.GradientColorStop(System.Drawing.Color.Blue, 1f, 1f)
+            }
+        });
+
+        Assert.Equal(1, result.UpdatedObjects);
+        Assert.Equal(
+            new[] { (0x0000FF, 0f), (0x00FF00, 0.5f), (0xFF0000, 1f) },
+            deck.Shape("A").Fill.GradientStops.Cast<Microsoft.Office.Interop.PowerPoint.InMemory.PptGradientStop>().Select(stop => (stop.Color.RGB, (float)stop.Position)));
+    }
+
     [Theory]
     [InlineData("rectangle", true)]
     [InlineData("line", false)]
