@@ -65,6 +65,11 @@ namespace SyvaRix.Services
                             {
                                 themeColor = colorScheme.Colors(pair.Key);
                                 var rgb = Convert.ToInt32(themeColor.RGB);
+                                if (index == referenceIndex)
+                                {
+                                    originalMap[pair.Key] = rgb;
+                                }
+
                                 if (rgb == pair.Value)
                                 {
                                     continue;
