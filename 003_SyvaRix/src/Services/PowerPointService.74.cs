@@ -9,9 +9,13 @@ public sealed partial class PowerPointService
         if (preferActiveSlide)
         {
             dynamic? activeWindow = null;
+            dynamic? window = null;
+            dynamic? view = null;
             try
             {
-                activeWindow = Application.ActiveWindow.View.Slide;
+                window = Application.ActiveWindow;
+                view = window.View;
+                activeWindow = view.Slide;
                 if (activeWindow != null)
                 {
                     return activeWindow.Design;
@@ -23,6 +27,8 @@ public sealed partial class PowerPointService
             finally
             {
                 ReleaseComReference(activeWindow);
+                ReleaseComReference(view);
+                ReleaseComReference(window);
             }
         }
 
