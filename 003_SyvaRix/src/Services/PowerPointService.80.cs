@@ -17,6 +17,10 @@ public sealed partial class PowerPointService
             return;
         }
 
+        dynamic? table = null;
+        dynamic? tableRows = null;
+        dynamic? tableColumns = null;
+
         try
         {
             if (Convert.ToInt32(shape.HasTable) == 0)
@@ -24,9 +28,11 @@ public sealed partial class PowerPointService
                 return;
             }
 
-            dynamic table = shape.Table;
-            int rows = Convert.ToInt32(table.Rows.Count);
-            int columns = Convert.ToInt32(table.Columns.Count);
+            table = shape.Table;
+            tableRows = table.Rows;
+            tableColumns = table.Columns;
+            int rows = Convert.ToInt32(tableRows.Count);
+            int columns = Convert.ToInt32(tableColumns.Count);
 
             for (int row = 1; row <= rows && gradients.Count < maximum; row++)
             {
@@ -65,6 +71,12 @@ public sealed partial class PowerPointService
         catch
         {
             // 表格对象也可能来自无法访问的旧引用。
+        }
+        finally
+        {
+            ReleaseComReference(tableColumns);
+            ReleaseComReference(tableRows);
+            ReleaseComReference(table);
         }
     }
     #endregion
