@@ -130,13 +130,13 @@ namespace SyvaRix.Services
             return new ThemeFontDefaults
             {
                 ChineseTitleFont = FirstUsableThemeFontName(
-                    fallback.ChineseTitleFont,
                     ReadSupplementalFontName(document, namespaces, "majorFont", scripts),
-                    ReadThemeTypeface(document, namespaces, "majorFont", "ea")),
+                    ReadThemeTypeface(document, namespaces, "majorFont", "ea"),
+                    fallback.ChineseTitleFont),
                 ChineseBodyFont = FirstUsableThemeFontName(
-                    fallback.ChineseBodyFont,
                     ReadSupplementalFontName(document, namespaces, "minorFont", scripts),
-                    ReadThemeTypeface(document, namespaces, "minorFont", "ea")),
+                    ReadThemeTypeface(document, namespaces, "minorFont", "ea"),
+                    fallback.ChineseBodyFont),
                 EnglishTitleFont = FirstUsableThemeFontName(
                     fallback.EnglishTitleFont,
                     ReadThemeTypeface(document, namespaces, "majorFont", "latin")),
