@@ -249,6 +249,11 @@ internal sealed class SessionApplicationContext : ApplicationContext
         }
 
         var previousRequest = _request;
+        request = request with
+        {
+            HostKind = _request.HostKind,
+            PowerPointProcessId = _request.PowerPointProcessId
+        };
         _request = request;
         UpdateRuntimeBinding(request);
         CancellationToken surfaceLifetime;
@@ -1144,6 +1149,12 @@ internal sealed class SessionApplicationContext : ApplicationContext
         var replacementProcessId = FindReplacementPowerPointProcess(
             exitedProcessId,
             _request.HostKind);
+        RebindHostIfNeeded(_request with
+        {
+            PowerPointProcessId = replacementProcessId,
+            OwnerWindow = 0,
+            UiProcessId = 0
+        });
         _request = _request with
         {
             PowerPointProcessId = replacementProcessId,

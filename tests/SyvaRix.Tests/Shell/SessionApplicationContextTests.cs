@@ -68,6 +68,33 @@ public class SessionApplicationContextTests
         }
     }
 
+    // A start from elsewhere (no host pid) must not unbind the shell: the next activation from the host then rebinds it.
+    [Fact]
+    public void An_activation_without_a_host_pid_keeps_the_shell_bound_to_its_host()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "syvarix-bind-" + Guid.NewGuid().ToString("N"));
+        using var host = HostProcessTests.StartPowerPointStandIn(folder);
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "SyvaRix.exe")}\" --surface tray --host powerpoint --host-pid {host.Id}") { UseShellExecute = false };
+        start.EnvironmentVariables["XDG_DATA_HOME"] = folder;
+        using var shell = Process.Start(start)!;
+        try
+        {
+            Assert.True(Answers(), "the shell did not answer ping");
+            Assert.True(ShellActivationClient.TryActivate(new SessionLaunchRequest("tray", string.Empty, 0, 0, Point.Empty), 5000));
+            Assert.True(ShellActivationClient.TryActivate(new SessionLaunchRequest("tray", string.Empty, host.Id, 0, Point.Empty), 5000));
+
+            var log = Path.Combine(folder, "AlvoMex", "Logs", "session.log");
+            Assert.True(WaitFor(() => File.Exists(log) && File.ReadAllLines(log).Count(line => line.Contains("activation source=pipe")) == 2), "the activations were not logged");
+            Assert.DoesNotContain("hostBinding=", File.ReadAllText(log));
+        }
+        finally
+        {
+            if (!shell.HasExited) shell.Kill();
+            host.Kill();
+            Directory.Delete(folder, true);
+        }
+    }
+
     // The settings window and the feature panels are hosts of their own; a save by the panels' host, made before the
     // settings changed, must keep what the settings window saved (as it must keep a sign-in made there).
     [Fact]
