@@ -43,6 +43,19 @@ public class PowerPointServiceContentTests
     }
 
     [Fact]
+    public void In_rpc_mode_a_timeline_the_add_in_cannot_give_is_read_by_the_local_service()
+    {
+        var deck = new StandInDeck("{\"id\":256,\"shapes\":[" + StandInDeck.Box(3, "A", 80, 150, 160, 100) +
+            "],\"animations\":[{\"shape\":3,\"effect\":10,\"trigger\":1,\"duration\":0.5}]}");
+        var bridge = new PowerPointFeatureBridgeClient(true, deck.Service, hostProcessId: int.MaxValue);
+
+        var timeline = bridge.GetAnimationTimeline();
+
+        Assert.True(timeline.Success, timeline.Error);
+        Assert.Equal(3, Assert.Single(timeline.Items).ShapeId);
+    }
+
+    [Fact]
     public void Ocr_scan_finds_the_selected_picture_and_text_boxes_land_just_above_it_replacing_earlier_ones()
     {
         var deck = new StandInDeck(StandInDeck.Slide1(
@@ -73,6 +86,26 @@ public class PowerPointServiceContentTests
             new[] { "Back", "Scan", "World", "Hello", "Front" },
             deck.Shapes.Select(shape => shape.HasTextFrame != 0 && shape.TextFrame.HasText != 0 ? shape.TextFrame.TextRange.Text : shape.Name));
         Assert.All(deck.Shapes.Skip(2).Take(2), shape => Assert.Equal("256:3", shape.Tags.Item("TORBETRA_OCR_SOURCE")));
+    }
+
+    [Fact]
+    public void Ocr_export_takes_its_picture_by_id_when_an_earlier_picture_has_the_same_name()
+    {
+        var deck = new StandInDeck(StandInDeck.Slide1(
+            StandInDeck.Picture(2, "Scan", 40, 40, 100, 50),
+            StandInDeck.Picture(3, "Scan", 300, 100, 400, 200)), "[3]");
+        var target = deck.Service.ScanOcrTargets(OcrScope.SelectedPictures).Targets.Single(item => item.ShapeId == 3);
+        var directory = Path.Combine(Path.GetTempPath(), "pptservice-ocr-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var source = Assert.Single(deck.Service.ExportOcrTarget(target, directory).Sources);
+
+            Assert.Equal((300d, 100d), (source.Left, source.Top));
+        }
+        finally
+        {
+            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+        }
     }
 
     [Fact]
