@@ -31,8 +31,8 @@ namespace AlvoMex.PptAddIn
         private readonly TextBox prompt = new TextBox();
         private readonly Button executeButton = new Button();
         private readonly Button cancelButton = new Button();
-        private readonly Button designTab = new Button();
-        private readonly Button assetsTab = new Button();
+        private readonly Button chatTab = new Button();
+        private readonly Button createTab = new Button();
         private readonly Button historyTab = new Button();
         private readonly Button testingTab = new Button();
         private readonly Button preserveButton = new Button();
@@ -315,20 +315,20 @@ namespace AlvoMex.PptAddIn
             tabsLayout = table;
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            StyleTab(designTab, "对话", true);
-            StyleTab(assetsTab, "创作", false);
-            designTab.BackColor = Color.White;
-            assetsTab.BackColor = Canvas;
-            designTab.Click += delegate
+            StyleTab(chatTab, "对话", true);
+            StyleTab(createTab, "创作", false);
+            chatTab.BackColor = Color.White;
+            createTab.BackColor = Canvas;
+            chatTab.Click += delegate
             {
                 SwitchSection("chat");
             };
-            assetsTab.Click += delegate
+            createTab.Click += delegate
             {
                 SwitchSection("create");
             };
-            table.Controls.Add(designTab, 0, 0);
-            table.Controls.Add(assetsTab, 1, 0);
+            table.Controls.Add(chatTab, 0, 0);
+            table.Controls.Add(createTab, 1, 0);
             return table;
         }
 
@@ -544,10 +544,10 @@ namespace AlvoMex.PptAddIn
         private void SwitchSection(string section)
         {
             activeSection = section;
-            StyleTab(designTab, "对话", section == "chat");
-            StyleTab(assetsTab, "创作", section == "create");
-            designTab.BackColor = section == "chat" ? Color.White : Canvas;
-            assetsTab.BackColor = section == "create" ? Color.White : Canvas;
+            StyleTab(chatTab, "对话", section == "chat");
+            StyleTab(createTab, "创作", section == "create");
+            chatTab.BackColor = section == "chat" ? Color.White : Canvas;
+            createTab.BackColor = section == "create" ? Color.White : Canvas;
             ApplyPromptCueBanner();
             ShowConversationSection();
         }
@@ -2233,8 +2233,7 @@ namespace AlvoMex.PptAddIn
             int contentWidth = contentHost == null || contentHost.ClientSize.Width <= 0
                 ? contentFlow.ClientSize.Width - contentFlow.Padding.Horizontal
                 : contentHost.ClientSize.Width - contentHost.Padding.Horizontal - contentFlow.Padding.Horizontal;
-            int clientWidth = contentWidth;
-            int width = Math.Max(120, clientWidth - SystemInformation.VerticalScrollBarWidth - 2);
+            int width = Math.Max(120, contentWidth - SystemInformation.VerticalScrollBarWidth - 2);
             foreach (Control child in contentFlow.Controls)
             {
                 child.Width = Math.Max(120, width - child.Margin.Horizontal);
@@ -2530,8 +2529,8 @@ namespace AlvoMex.PptAddIn
             }
             // Any difference in count, role, message or timestamp causes a full replace. The list
             // is never patched item by item.
-            var comparison = next.Count != conversation.Count;
-            if (!comparison)
+            var changed = next.Count != conversation.Count;
+            if (!changed)
             {
                 for (int index = 0; index < next.Count; index++)
                 {
@@ -2539,12 +2538,12 @@ namespace AlvoMex.PptAddIn
                         || !string.Equals(next[index].Message, conversation[index].Message, StringComparison.Ordinal)
                         || next[index].At != conversation[index].At)
                     {
-                        comparison = true;
+                        changed = true;
                         break;
                     }
                 }
             }
-            if (!comparison)
+            if (!changed)
             {
                 return false;
             }

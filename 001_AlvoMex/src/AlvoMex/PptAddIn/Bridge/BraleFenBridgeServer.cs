@@ -98,7 +98,7 @@ namespace AlvoMex.PptAddIn.Bridge
   IDictionary<string,object> payload=ReadDictionary(envelope,"payload");
   // Rejects envelopes meant for another host or process. A missing or non-numeric protocolVersion
   // or hostProcessId reads as 0, so it always fails here.
-  if(ReadInt(envelope,"protocolVersion")!=1||!string.Equals(ReadString(payload,"hostKind"),"powerpoint",StringComparison.Ordinal)||ReadInt(payload,"hostProcessId")!=HostProcessId){response=Error("host_identity_mismatch");return true;}
+  if(ReadInt(envelope,"protocolVersion")!=PresentationHosts.BridgeCommandProtocolVersion||!string.Equals(ReadString(payload,"hostKind"),"powerpoint",StringComparison.Ordinal)||ReadInt(payload,"hostProcessId")!=HostProcessId){response=Error("host_identity_mismatch");return true;}
   command=ReadString(payload,"command");if(string.IsNullOrWhiteSpace(command)){response=Error("empty_command");}return true;
  }
 
@@ -119,8 +119,7 @@ namespace AlvoMex.PptAddIn.Bridge
   object raw;
   if(source==null||!source.TryGetValue(name,out raw))
   {
-   IDictionary<string,object> dictionary=new Dictionary<string,object>();
-   return dictionary;
+   return new Dictionary<string,object>();
   }
   // A key that is missing or holds a non-object value yields an empty dictionary, so the reads
   // that follow return their defaults.

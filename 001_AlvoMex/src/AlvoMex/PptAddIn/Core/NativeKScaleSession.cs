@@ -530,8 +530,7 @@ namespace AlvoMex.PptAddIn.Core
                 }
 
                 // The font never goes below 1 pt. Example: 20 pt at scale 1.1 becomes 22 pt.
-                var size = Math.Max(1f, FontSize * scale);
-                ApplySize(size);
+                ApplySize(Math.Max(1f, FontSize * scale));
             }
 
             public void ApplyOffset(float offset)

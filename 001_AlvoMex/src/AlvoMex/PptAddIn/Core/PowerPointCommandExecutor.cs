@@ -963,15 +963,15 @@ namespace AlvoMex.PptAddIn.Core
             if (shapes.Count == 0)
                 return;
 
-            MsoTriState append = MsoTriState.msoTrue;
+            MsoTriState replace = MsoTriState.msoTrue;
             bool selected = false;
             foreach (var shape in shapes)
             {
                 try
                 {
-                    shape.Select(append);
+                    shape.Select(replace);
                     selected = true;
-                    append = MsoTriState.msoFalse;
+                    replace = MsoTriState.msoFalse;
                 }
                 catch { }
             }
@@ -1224,16 +1224,16 @@ namespace AlvoMex.PptAddIn.Core
 
         private void ScheduleFormatPaneAutomation(FormatPaneAutomationAction action)
         {
-            IntPtr populatedWindow;
-            try { populatedWindow = new IntPtr(app.HWND); }
+            IntPtr powerPointWindow;
+            try { powerPointWindow = new IntPtr(app.HWND); }
             catch { return; }
-            if (populatedWindow == IntPtr.Zero)
+            if (powerPointWindow == IntPtr.Zero)
                 return;
 
             lock (formatPaneAutomationSync)
             {
                 pendingFormatPaneAction = action;
-                pendingFormatPaneWindow = populatedWindow;
+                pendingFormatPaneWindow = powerPointWindow;
                 formatPaneAutomationTimer.Change(FormatPaneAutomationDelayMs, Timeout.Infinite);
             }
         }
@@ -1251,7 +1251,7 @@ namespace AlvoMex.PptAddIn.Core
         private void HandleFormatPaneAutomationTimer(object state)
         {
             FormatPaneAutomationAction action;
-            IntPtr populatedWindow;
+            IntPtr powerPointWindow;
             int preferredCategory;
             lock (formatPaneAutomationSync)
             {
@@ -1261,9 +1261,9 @@ namespace AlvoMex.PptAddIn.Core
                     return;
                 }
                 action = pendingFormatPaneAction;
-                populatedWindow = pendingFormatPaneWindow;
+                powerPointWindow = pendingFormatPaneWindow;
                 preferredCategory = formatPaneMajorCategoryIndex;
-                if (action == FormatPaneAutomationAction.None || populatedWindow == IntPtr.Zero)
+                if (action == FormatPaneAutomationAction.None || powerPointWindow == IntPtr.Zero)
                     return;
                 pendingFormatPaneAction = FormatPaneAutomationAction.None;
                 pendingFormatPaneWindow = IntPtr.Zero;
@@ -1278,15 +1278,15 @@ namespace AlvoMex.PptAddIn.Core
                 switch (action)
                 {
                     case FormatPaneAutomationAction.ExpandCurrent:
-                        success = ObjectFormatPaneAutomation.TryExpandCurrentCategory(populatedWindow, out expandedCount);
+                        success = ObjectFormatPaneAutomation.TryExpandCurrentCategory(powerPointWindow, out expandedCount);
                         break;
                     case FormatPaneAutomationAction.SelectFirstCategory:
                         success = ObjectFormatPaneAutomation.TrySelectFirstCategory(
-                            populatedWindow, out selectedCategory, out expandedCount);
+                            powerPointWindow, out selectedCategory, out expandedCount);
                         break;
                     case FormatPaneAutomationAction.CycleCategory:
                         success = ObjectFormatPaneAutomation.TryCycleCategory(
-                            populatedWindow, preferredCategory, out selectedCategory, out expandedCount);
+                            powerPointWindow, preferredCategory, out selectedCategory, out expandedCount);
                         break;
                 }
             }

@@ -61,11 +61,11 @@ namespace AlvoMex.PptAddIn.Core
                 return;
             }
 
-            timer.Change(1000, 1000);
+            timer.Change(ShellWatchdogPolicy.ProbeIntervalMilliseconds, ShellWatchdogPolicy.ProbeIntervalMilliseconds);
             AddInLog.Write(
-                "shell watchdog started. policy=" + 4
-                + " intervalMs=" + 1000
-                + " failureThreshold=" + 6);
+                "shell watchdog started. policy=" + ShellWatchdogPolicy.Version
+                + " intervalMs=" + ShellWatchdogPolicy.ProbeIntervalMilliseconds
+                + " failureThreshold=" + ShellWatchdogPolicy.ConsecutiveFailureThreshold);
         }
 
         internal void Probe()
@@ -83,7 +83,7 @@ namespace AlvoMex.PptAddIn.Core
                     var recoveredAfter = Interlocked.Exchange(ref consecutiveFailures, 0);
                     // Logs only after a streak of at least 6 failures. Shorter failure streaks
                     // clear silently.
-                    if (recoveredAfter >= 6)
+                    if (recoveredAfter >= ShellWatchdogPolicy.ConsecutiveFailureThreshold)
                     {
                         AddInLog.Write("shell watchdog healthy after failures=" + recoveredAfter);
                     }

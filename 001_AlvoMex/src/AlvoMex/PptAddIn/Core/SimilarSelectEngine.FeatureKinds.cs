@@ -33,21 +33,21 @@ namespace AlvoMex.PptAddIn.Core
             private static bool IsKnownType(int type)
             {
                 return type == TypeGraphic
-                    || type == 5
-                    || type == 9
-                    || type == 6
-                    || type == 3
-                    || type == 1
-                    || type == 17
-                    || type == 13
-                    || type == 11
-                    || type == 14
-                    || type == 19;
+                    || type == TypeFreeform
+                    || type == TypeLine
+                    || type == TypeGroup
+                    || type == TypeChart
+                    || type == TypeAutoShape
+                    || type == TypeTextBox
+                    || type == TypePicture
+                    || type == TypeLinkedPicture
+                    || type == TypePlaceholder
+                    || type == TypeTable;
             }
 
             public SimilarShapeDescriptor ToDescriptor()
             {
-                var descriptor = new SimilarShapeDescriptor
+                return new SimilarShapeDescriptor
                 {
                     Family = ReadFamily(Kind),
                     NativeShapeType = NativeShapeType,
@@ -76,7 +76,6 @@ namespace AlvoMex.PptAddIn.Core
                     ChildCount = ChildCount,
                     StructureSignature = Structure ?? string.Empty
                 };
-                return descriptor;
             }
 
             private static SimilarShapeFamily ReadFamily(string kind)
@@ -105,12 +104,12 @@ namespace AlvoMex.PptAddIn.Core
                 if (type == TypePicture || type == TypeLinkedPicture) return "image";
                 // Graphics and type 5 both map to "svg", and IsKnownType lists the same codes, so
                 // any code added here should be added there too.
-                if (type == TypeGraphic || type == 5) return "svg";
-                if (type == 9) return "line";
-                if (type == 6) return "group";
+                if (type == TypeGraphic || type == TypeFreeform) return "svg";
+                if (type == TypeLine) return "line";
+                if (type == TypeGroup) return "group";
                 if (type == TypeTable) return "table";
-                if (type == 3) return "chart";
-                if (type == 1) return "shape";
+                if (type == TypeChart) return "chart";
+                if (type == TypeAutoShape) return "shape";
                 // Unlisted types fall back on whether the shape has text, so an unknown type with
                 // text is read as "text".
                 return hasText ? "text" : "shape";

@@ -34,7 +34,7 @@ namespace AlvoMex.PptAddIn.Core {
                 // Kind is settled before the requiredKind check so a mismatching shape can return
                 // early with only identity, kind and bounds filled in.
                 feature.Kind = ReadKind(nativeType, feature.HasText);
-                feature.NativeShapeType = nativeType == 1 ? ReadInt(delegate { return shape.AutoShapeType; }, 0) : 0;
+                feature.NativeShapeType = nativeType == TypeAutoShape ? ReadInt(delegate { return shape.AutoShapeType; }, 0) : 0;
                 feature.PlaceholderRole = 0;
                 if (nativeType == TypePlaceholder) {
                     dynamic placeholderFormat = null;
@@ -111,7 +111,7 @@ namespace AlvoMex.PptAddIn.Core {
                         ReleaseCom(pictureFormat);
                     }
                 }
-                if (HasFeature(readFeatures, ShapeReadFeatures.Radius) && nativeType == 1) {
+                if (HasFeature(readFeatures, ShapeReadFeatures.Radius) && nativeType == TypeAutoShape) {
                     dynamic adjustments = null;
                     try {
                         adjustments = shape.Adjustments;
@@ -187,7 +187,7 @@ namespace AlvoMex.PptAddIn.Core {
                         ReleaseCom(shadow);
                     }
                 }
-                if (HasFeature(readFeatures, ShapeReadFeatures.Structure) && nativeType == 6) {
+                if (HasFeature(readFeatures, ShapeReadFeatures.Structure) && nativeType == TypeGroup) {
                     dynamic groupItems = null;
                     try {
                         groupItems = shape.GroupItems;
