@@ -76,8 +76,7 @@ namespace SyvaRix.Services
                     }
                 }
                 // The count is clamped to 1..2000, so whitespace-only units still count 1.
-                int count = Math.Max(1, Math.Min(2000, unitCount));
-                build.Count = count;
+                build.Count = Math.Max(1, Math.Min(2000, unitCount));
                 build.IsText = true;
                 build.TextUnitEffect = textUnitEffect;
                 build.Paragraph = paragraph;

@@ -76,7 +76,7 @@ namespace SyvaRix.Services
                         throw new System.InvalidOperationException("识别文字位置无效");
                     }
 
-                    dynamic textbox = slide.Shapes.AddTextbox(1, placement.Left, placement.Top, Math.Max(1, placement.Width), Math.Max(1, placement.Height));
+                    dynamic textbox = slide.Shapes.AddTextbox(msoTextOrientationHorizontal, placement.Left, placement.Top, Math.Max(1, placement.Width), Math.Max(1, placement.Height));
                     // Tracked right after creation so that the catch can delete it even if a later
                     // step throws.
                     inserted.Add(textbox);
@@ -86,12 +86,12 @@ namespace SyvaRix.Services
                     try { textbox.TextFrame.MarginRight = 0; } catch { }
                     try { textbox.TextFrame.MarginTop = 0; } catch { }
                     try { textbox.TextFrame.MarginBottom = 0; } catch { }
-                    try { textbox.TextFrame.WordWrap = 0; } catch { }
+                    try { textbox.TextFrame.WordWrap = msoFalse; } catch { }
                     try { textbox.TextFrame.AutoSize = 0; } catch { }
-                    try { textbox.TextFrame2.WordWrap = 0; } catch { }
+                    try { textbox.TextFrame2.WordWrap = msoFalse; } catch { }
                     try { textbox.TextFrame2.AutoSize = 0; } catch { }
-                    try { textbox.Fill.Visible = 0; } catch { }
-                    try { textbox.Line.Visible = 0; } catch { }
+                    try { textbox.Fill.Visible = msoFalse; } catch { }
+                    try { textbox.Line.Visible = msoFalse; } catch { }
                     ApplyOcrFont(textbox, placement);
                     FitOcrTextToBox(textbox, placement);
                     try { textbox.Rotation = placement.Rotation; } catch { }

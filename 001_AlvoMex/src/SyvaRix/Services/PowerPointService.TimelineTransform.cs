@@ -100,7 +100,7 @@ namespace SyvaRix.Services
                         : RoundTimelineSeconds(duration * playRatio);
                     // Trigger 2 measures its delay from the start of the last effect that was not
                     // trigger 2, not from the end of the effect just before it.
-                    double previousDisplayEnd = item.Trigger == 2
+                    double previousDisplayEnd = item.Trigger == msoAnimTriggerWithPrevious
                         ? previousClickDisplayEnd
                         : currentDisplayEnd;
                     // Delay is the gap from the reference point to the requested start. Example:
@@ -119,7 +119,7 @@ namespace SyvaRix.Services
                         Delay = delay,
                         Duration = requested == null ? (double?)null : duration
                     });
-                    if (item.Trigger != 2)
+                    if (item.Trigger != msoAnimTriggerWithPrevious)
                     {
                         previousClickDisplayEnd = displayStart;
                     }

@@ -30,7 +30,7 @@ namespace SyvaRix.Services
                     // Each call moves the shape back one level, so the loop stops once it reaches
                     // or passes the recorded position, when the attempt limit runs out, or when
                     // the shape stops responding.
-                    shape.ZOrder(3);
+                    shape.ZOrder(msoSendBackward);
                 }
                 catch
                 {

@@ -150,9 +150,7 @@ namespace SyvaRix.Utilities
                 return false;
             }
 
-            string normalizedClassName = className.ToString();
-
-            return profile.IsFrameClass(normalizedClassName);
+            return profile.IsFrameClass(className.ToString());
         }
 
         /// <summary>
