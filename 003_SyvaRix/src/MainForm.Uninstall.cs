@@ -222,7 +222,7 @@ public sealed partial class MainForm
         {
             try
             {
-                await Task.Delay(1850).ConfigureAwait(false);
+                await Task.Delay(SessionLifetimeMonitor.ShutdownFailSafeMilliseconds).ConfigureAwait(false);
                 Environment.Exit(0);
             }
             catch

@@ -166,12 +166,12 @@ internal static class Program
                 "SyvaRix");
             Directory.CreateDirectory(directory);
             var path = Path.Combine(directory, "startup.log");
-            var builder = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] {message}";
+            var entry = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] {message}";
             if (exception is not null)
             {
-                builder += Environment.NewLine + exception;
+                entry += Environment.NewLine + exception;
             }
-            File.AppendAllText(path, builder + Environment.NewLine);
+            File.AppendAllText(path, entry + Environment.NewLine);
         }
         catch
         {

@@ -442,10 +442,10 @@ internal sealed class FeaturePanelForm : DisplayAwareForm {
           "AlvoMex",
           "WebView2");
       }
-      var feature = Path.Combine(baseFolder, "FeaturePanels");
-      Directory.CreateDirectory(feature);
-      SessionDiagnostics.Write($"featureWebView=environment folder={SanitizeDiagnostic(feature)}");
-      return _webEnvironmentTask = CoreWebView2Environment.CreateAsync(null, feature);
+      var featureFolder = Path.Combine(baseFolder, "FeaturePanels");
+      Directory.CreateDirectory(featureFolder);
+      SessionDiagnostics.Write($"featureWebView=environment folder={SanitizeDiagnostic(featureFolder)}");
+      return _webEnvironmentTask = CoreWebView2Environment.CreateAsync(null, featureFolder);
     }
   }
 

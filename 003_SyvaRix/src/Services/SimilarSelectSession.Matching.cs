@@ -8,30 +8,30 @@ public sealed partial class SimilarSelectSession
 {
     private List<object> FindMatches(SimilarSelectMode mode)
     {
-        List<object> references2 = [];
+        List<object> matches = [];
         try
         {
-            dynamic references = _ppt.GetActiveSlide();
+            dynamic slide = _ppt.GetActiveSlide();
             object? sample = _sample;
-            if (references == null || sample == null)
+            if (slide == null || sample == null)
             {
-                return references2;
+                return matches;
             }
 
             FeatureModel referenceFeature = FeatureModel.FromShape(sample);
-            dynamic shapes = references.Shapes;
+            dynamic shapes = slide.Shapes;
             for (int index = 1; index <= Convert.ToInt32(shapes.Count); index++)
             {
                 object shape = shapes.Item(index);
                 if (Matches(referenceFeature, FeatureModel.FromShape(shape), mode))
-                    references2.Add(shape);
+                    matches.Add(shape);
             }
         }
         catch
         {
         }
 
-        return references2;
+        return matches;
     }
 
     private static bool Matches(FeatureModel reference, FeatureModel target, SimilarSelectMode mode)
@@ -210,12 +210,12 @@ public sealed partial class SimilarSelectSession
     {
         return SameRow(reference, target) ||
                SameColumn(reference, target) ||
-               CloseAbsolute(reference.Left, target.Left, tolerance: 3) ||
-               CloseAbsolute(reference.Right, target.Right, tolerance: 3) ||
-               CloseAbsolute(reference.Top, target.Top, tolerance: 3) ||
-               CloseAbsolute(reference.Bottom, target.Bottom, tolerance: 3) ||
-               CloseAbsolute(reference.CenterX, target.CenterX, tolerance: 3) ||
-               CloseAbsolute(reference.CenterY, target.CenterY, tolerance: 3);
+               CloseAbsolute(reference.Left, target.Left, tolerance: PositionTolerance) ||
+               CloseAbsolute(reference.Right, target.Right, tolerance: PositionTolerance) ||
+               CloseAbsolute(reference.Top, target.Top, tolerance: PositionTolerance) ||
+               CloseAbsolute(reference.Bottom, target.Bottom, tolerance: PositionTolerance) ||
+               CloseAbsolute(reference.CenterX, target.CenterX, tolerance: PositionTolerance) ||
+               CloseAbsolute(reference.CenterY, target.CenterY, tolerance: PositionTolerance);
     }
 
     private static bool SameStructure(FeatureModel reference, FeatureModel target)

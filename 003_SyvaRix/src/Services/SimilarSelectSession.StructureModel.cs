@@ -27,7 +27,7 @@ public sealed partial class SimilarSelectSession
         {
             try
             {
-                if (ReadInt(() => shape.Type, 0) != 6)
+                if (ReadInt(() => shape.Type, 0) != MsoGroup)
                 {
                     return Empty;
                 }

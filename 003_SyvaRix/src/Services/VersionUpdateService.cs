@@ -157,10 +157,10 @@ internal sealed class VersionUpdateService
 
     private async Task<VersionUpdateInfo> FetchManifestAsync(CancellationToken cancellationToken)
     {
-        var ticks = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var url = OnUpdateServer(ProductInfo.UpdateManifestUrl).ToString();
         var separator = url.Contains('?') ? "&" : "?";
-        url = $"{url}{separator}t={ticks}";
+        url = $"{url}{separator}t={timestamp}";
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.TryAddWithoutValidation("Cache-Control", "no-cache");
         request.Headers.TryAddWithoutValidation("Pragma", "no-cache");
@@ -186,16 +186,16 @@ internal sealed class VersionUpdateService
         {
             throw new InvalidOperationException("版本清单缺少 latestVersion");
         }
-        var url0 = ReadString(root, "downloadUrl");
-        if (string.IsNullOrWhiteSpace(url0))
+        var downloadUrl = ReadString(root, "downloadUrl");
+        if (string.IsNullOrWhiteSpace(downloadUrl))
         {
-            url0 = ReadString(root, "installerUrl");
+            downloadUrl = ReadString(root, "installerUrl");
         }
-        if (string.IsNullOrWhiteSpace(url0))
+        if (string.IsNullOrWhiteSpace(downloadUrl))
         {
-            url0 = ReadString(root, "url");
+            downloadUrl = ReadString(root, "url");
         }
-        url0 = NormalizeDownloadUrl(url0);
+        downloadUrl = NormalizeDownloadUrl(downloadUrl);
         var copy = ReadString(root, "copy");
         if (string.IsNullOrWhiteSpace(copy))
         {
@@ -214,7 +214,7 @@ internal sealed class VersionUpdateService
             copy,
             ReadString(root, "versionText", "最新版本：" + latestVersion.Trim()),
             "verified-installer",
-            url0,
+            downloadUrl,
             ReadString(root, "installerSha256"),
             ReadInt64(root, "installerSize"),
             ReadString(root, "primaryText", "下载并安装"),

@@ -429,7 +429,7 @@ internal sealed class SessionApplicationContext : ApplicationContext
             return;
         }
 
-        SessionCloudieRadialForm.WarmWebViewEnvironment();
+        SessionCloudieRadialForm.WarmLabelFont();
         SessionDiagnostics.Write(
             $"radial prewarm=queued trigger=ppt_binding source={source} " +
             $"pptPid={request.HostProcessId} policy={3}");
@@ -917,7 +917,7 @@ internal sealed class SessionApplicationContext : ApplicationContext
 
             if (!activatedPowerPointForeground &&
                 cachedPolicyVersion > 0 &&
-                cachedPolicyVersion < 4)
+                cachedPolicyVersion < ShortcutStateRecoveryPolicy.CurrentReliabilityPolicyVersion)
             {
                 if (_addInBridge.SetShortcutListenerEnabled(true, 120))
                 {
@@ -937,7 +937,7 @@ internal sealed class SessionApplicationContext : ApplicationContext
                 }
             }
             else if (!activatedPowerPointForeground &&
-                cachedPolicyVersion >= 4 &&
+                cachedPolicyVersion >= ShortcutStateRecoveryPolicy.CurrentReliabilityPolicyVersion &&
                 sequence % 4 != 0)
             {
                 return;

@@ -62,7 +62,7 @@ internal sealed class SessionCloudieRadialForm : Form
     public bool IsSurfaceReady => _ready && !_shutdown;
 
     /// <summary>Builds the shared label font off the UI thread before the first radial is drawn.</summary>
-    public static void WarmWebViewEnvironment()
+    public static void WarmLabelFont()
     {
         ThreadPool.QueueUserWorkItem(_ => _ = LabelFont.Value);
     }
