@@ -11,8 +11,8 @@ namespace SyvaRix.Services
         {
             dynamic? selectedRange = GetSelectedTextRange();
             dynamic font = selectedRange.Font;
-            font.Bold = Convert.ToInt32(font.Bold) == -1 ? 0 : -1;
-            if (Convert.ToInt32(font.Bold) == -1)
+            font.Bold = Convert.ToInt32(font.Bold) == MsoTrue ? 0 : MsoTrue;
+            if (Convert.ToInt32(font.Bold) == MsoTrue)
             {
                 return "已加粗";
             }

@@ -24,7 +24,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         dynamic? shape = null;
         dynamic? text = null;
         try { shape = selection.ShapeRange.Item(1); } catch { }
-        try { text = type == 3 ? selection.TextRange2 : shape?.TextFrame2.HasText != 0 ? shape?.TextFrame2.TextRange : null; } catch { }
+        try { text = type == SelectionText ? selection.TextRange2 : shape?.TextFrame2.HasText != 0 ? shape?.TextFrame2.TextRange : null; } catch { }
         if (shape is null && text is null) return null;
 
         var fill = ReadFillProperties(() => shape!.Fill);

@@ -91,7 +91,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
     {
         var enabled = value >= 0.5;
         _ppt.StartNewUndoEntry();
-        var count = ForEachSelectedShape((dynamic shape) => shape.Line.Visible = enabled ? -1 : 0);
+        var count = ForEachSelectedShape((dynamic shape) => shape.Line.Visible = enabled ? MsoTrue : 0);
         Interlocked.Increment(ref _revision);
         return count <= 0 ? "请先选择形状" : enabled ? "线条已开启" : "线条已关闭";
     }
@@ -104,7 +104,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         var count = ForEachSelectedShape((dynamic shape) =>
         {
             var line = shape.Line;
-            line.Visible = -1;
+            line.Visible = MsoTrue;
             line.ForeColor.RGB = office;
         });
         Interlocked.Increment(ref _revision);
@@ -118,7 +118,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         var count = ForEachSelectedShape((dynamic shape) =>
         {
             var line = shape.Line;
-            line.Visible = -1;
+            line.Visible = MsoTrue;
             line.Transparency = percent / 100.0;
         });
         Interlocked.Increment(ref _revision);
@@ -132,7 +132,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         var count = ForEachSelectedShape((dynamic shape) =>
         {
             var line = shape.Line;
-            line.Visible = -1;
+            line.Visible = MsoTrue;
             line.Weight = weight;
         });
         Interlocked.Increment(ref _revision);

@@ -57,7 +57,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
             if (string.Equals(command, "ringBy", StringComparison.Ordinal)) return ExecuteRingSteps(value);
             if (string.Equals(command, "zoomBy", StringComparison.Ordinal)) return ExecuteQuickZoomSteps(value);
             if (string.Equals(command, "inputText", StringComparison.Ordinal)) return InputText(text);
-            if (string.Equals(command, "backspace", StringComparison.Ordinal)) return SendInputKey(8, "已发送退格");
+            if (string.Equals(command, "backspace", StringComparison.Ordinal)) return SendInputKey(VirtualKeyBackspace, "已发送退格");
             if (string.Equals(command, "ring", StringComparison.Ordinal)) return ExecuteRing(CaptureState(), value);
 
             return command switch
@@ -92,7 +92,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
                 "alignCenter" => SetTextAlignment(2, "已居中"),
                 "alignRight" => SetTextAlignment(3, "已右对齐"),
                 "alignJustify" => SetTextAlignment(4, "已两端对齐"),
-                "enter" => SendInputKey(ShapePicture, "已发送回车"),
+                "enter" => SendInputKey(VirtualKeyEnter, "已发送回车"),
                 "colorRefresh" => RefreshColorData(),
                 "applyColor" => ApplyPackedColor(value),
                 "applyThemeColor" => ApplyThemeColor(value),

@@ -48,7 +48,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         var changed = ForEachSelectedShape(shape =>
         {
             dynamic fill = shape.Fill;
-            try { fill.Visible = -1; } catch { }
+            try { fill.Visible = MsoTrue; } catch { }
             try { fill.Transparency = percent / 100.0; } catch { }
             try
             {

@@ -22,7 +22,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         switch (property)
         {
             case "lineSpacing":
-                selection.ParagraphFormat.LineRuleWithin = -1;
+                selection.ParagraphFormat.LineRuleWithin = MsoTrue;
                 selection.ParagraphFormat.SpaceWithin = Math.Clamp(value, 0.5, 3);
                 break;
             case "characterSpacing":
@@ -41,8 +41,8 @@ internal sealed partial class AdaptiveTouchKeyboardService
 
     private string ActivatePresentationInk(string keys, string message)
     {
-        dynamic ppt = _ppt.Application;
-        dynamic windows = ppt.SlideShowWindows;
+        dynamic application = _ppt.Application;
+        dynamic windows = application.SlideShowWindows;
         if (Convert.ToInt32(windows.Count) < 1) return "请先开始放映";
         dynamic window = windows.Item(1);
         var hwnd = (nint)Convert.ToInt64(window.HWND);

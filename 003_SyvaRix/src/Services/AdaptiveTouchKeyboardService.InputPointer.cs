@@ -13,14 +13,14 @@ namespace SyvaRix.Services
         private dynamic GetSelectedTextRange2()
         {
             dynamic selection = _ppt.Application.ActiveWindow.Selection;
-            if (Convert.ToInt32(selection.Type) == 3) return selection.TextRange2;
-            if (Convert.ToInt32(selection.Type) == 2)
+            if (Convert.ToInt32(selection.Type) == SelectionText) return selection.TextRange2;
+            if (Convert.ToInt32(selection.Type) == SelectionShapes)
             {
                 dynamic shapes = selection.ShapeRange;
                 if (Convert.ToInt32(shapes.Count) == 1)
                 {
                     dynamic shape = shapes.Item(1);
-                    if (Convert.ToInt32(shape.HasTextFrame) == -1) return shape.TextFrame2.TextRange;
+                    if (Convert.ToInt32(shape.HasTextFrame) == MsoTrue) return shape.TextFrame2.TextRange;
                 }
             }
             throw new InvalidOperationException("当前选择不包含可编辑文字");

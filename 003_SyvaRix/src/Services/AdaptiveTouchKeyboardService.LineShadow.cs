@@ -12,7 +12,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         var count = ForEachSelectedShape((dynamic shape) =>
         {
             var line = shape.Line;
-            line.Visible = -1;
+            line.Visible = MsoTrue;
             line.DashStyle = dashStyle;
         });
         Interlocked.Increment(ref _revision);
@@ -26,7 +26,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         var count = ForEachSelectedShape((dynamic shape) =>
         {
             var line = shape.Line;
-            line.Visible = -1;
+            line.Visible = MsoTrue;
             if (begin)
             {
                 line.BeginArrowheadStyle = arrowheadStyle;
@@ -44,7 +44,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
     {
         var enabled = value >= 0.5;
         _ppt.StartNewUndoEntry();
-        var count = ForEachSelectedShape((dynamic shape) => shape.Shadow.Visible = enabled ? -1 : 0);
+        var count = ForEachSelectedShape((dynamic shape) => shape.Shadow.Visible = enabled ? MsoTrue : 0);
         Interlocked.Increment(ref _revision);
         return count > 0 ? enabled ? "阴影已开启" : "阴影已关闭" : "请先选择形状";
     }
@@ -56,7 +56,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         StartUndoEntryForContinuousChange();
         var count = ForEachSelectedShape((dynamic shape) =>
         {
-            shape.Shadow.Visible = -1;
+            shape.Shadow.Visible = MsoTrue;
             shape.Shadow.ForeColor.RGB = rgb;
         });
         Interlocked.Increment(ref _revision);
@@ -76,7 +76,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         var count = ForEachSelectedShape((dynamic shape) =>
         {
             var shadow = shape.Shadow;
-            shadow.Visible = -1;
+            shadow.Visible = MsoTrue;
             switch (property)
             {
                 case "transparency":

@@ -22,7 +22,7 @@ internal sealed partial class AdaptiveTouchKeyboardService {
             return "PPT 窗口已切换，请重新操作";
         }
         var selection = activeWindow.Selection;
-        if (Convert.ToInt32(selection.Type) != 2) {
+        if (Convert.ToInt32(selection.Type) != SelectionShapes) {
             _objectMoveSession = null;
             return "选中对象已改变";
         }

@@ -12,7 +12,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
         object activeWindow = app.ActiveWindow;
         object activePresentation = app.ActivePresentation;
         dynamic selection = ((dynamic)activeWindow).Selection;
-        if (Convert.ToInt32(selection.Type) != 2)
+        if (Convert.ToInt32(selection.Type) != SelectionShapes)
         {
             return "请先选择要移动的对象";
         }

@@ -18,9 +18,9 @@ namespace SyvaRix.Services
                 return direction > 0 ? "下一页" : "上一页";
             }
 
-            dynamic active = app.ActivePresentation;
+            dynamic presentation = app.ActivePresentation;
             dynamic window = app.ActiveWindow;
-            int count = Convert.ToInt32(active.Slides.Count);
+            int count = Convert.ToInt32(presentation.Slides.Count);
             int current = Convert.ToInt32(window.View.Slide.SlideIndex);
             dynamic target = Math.Clamp(current + direction, 1, Math.Max(1, count));
             window.View.GotoSlide(target);

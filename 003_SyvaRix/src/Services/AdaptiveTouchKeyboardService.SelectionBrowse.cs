@@ -19,7 +19,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
                 now - _lastSelectionItemsProbeTick < 800)
             {
                 dynamic selection = _ppt.Application.ActiveWindow.Selection;
-                if (Convert.ToInt32(selection.Type) == 2)
+                if (Convert.ToInt32(selection.Type) == SelectionShapes)
                 {
                     dynamic shapeRange = selection.ShapeRange;
                     if (Convert.ToInt32(shapeRange.Count) == 1)

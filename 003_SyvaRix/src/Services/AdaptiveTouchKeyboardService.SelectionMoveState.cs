@@ -14,14 +14,14 @@ internal sealed partial class AdaptiveTouchKeyboardService
             var result = new List<AdaptiveTouchMoveObject>(count);
             for (var index = 1; index <= count; index++)
             {
-                dynamic manipulated = collection.Item(index);
+                dynamic shape = collection.Item(index);
                 result.Add(new AdaptiveTouchMoveObject(
-                    Convert.ToInt32(manipulated.Id),
-                    Convert.ToDouble(manipulated.Left),
-                    Convert.ToDouble(manipulated.Top),
-                    Convert.ToDouble(manipulated.Width),
-                    Convert.ToDouble(manipulated.Height),
-                    Convert.ToDouble(manipulated.Rotation)));
+                    Convert.ToInt32(shape.Id),
+                    Convert.ToDouble(shape.Left),
+                    Convert.ToDouble(shape.Top),
+                    Convert.ToDouble(shape.Width),
+                    Convert.ToDouble(shape.Height),
+                    Convert.ToDouble(shape.Rotation)));
             }
 
             return result;

@@ -20,8 +20,8 @@ internal sealed partial class AdaptiveTouchKeyboardService
             return "当前没有放映";
         }
 
-        dynamic show = windows.Item(1).View;
-        show.Exit();
+        dynamic view = windows.Item(1).View;
+        view.Exit();
         return "已退出放映";
     }
 }

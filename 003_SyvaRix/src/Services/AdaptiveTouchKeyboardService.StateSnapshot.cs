@@ -52,7 +52,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
             dynamic selection = window.Selection;
             int type = Convert.ToInt32(selection.Type);
             int selectedCount = 0;
-            if (type == 3)
+            if (type == SelectionText)
             {
                 EnsureColorData(presentation);
                 _currentObjectProperties = CaptureObjectProperties(selection, type);
@@ -60,7 +60,7 @@ internal sealed partial class AdaptiveTouchKeyboardService
                 int textLineCount = ReadSelectedTextBoxLineCount(selection);
                 return State("text", "文本编辑", "fontSize", "旋转调字号", true, false, slideIndex, slideCountEdit, zoomEdit, 1, "文本工具已就绪", textSelectionKey, textLineCount);
             }
-            if (type == 2)
+            if (type == SelectionShapes)
             {
                 dynamic objectSelection = selection.ShapeRange;
                 _currentObjectMoveState = CaptureObjectMoveState(objectSelection, metrics);
@@ -84,8 +84,8 @@ internal sealed partial class AdaptiveTouchKeyboardService
                     {
                         try
                         {
-                            bool hasText = Convert.ToInt32(item.HasTextFrame) == -1
-                                && Convert.ToInt32(item.TextFrame2.HasText) == -1;
+                            bool hasText = Convert.ToInt32(item.HasTextFrame) == MsoTrue
+                                && Convert.ToInt32(item.TextFrame2.HasText) == MsoTrue;
                             if (hasText || shapeType == ShapeTextBox)
                             {
                                 mode = "textBox";

@@ -23,17 +23,17 @@ internal sealed partial class AdaptiveTouchKeyboardService
         StartUndoEntryForContinuousChange();
         int count = ForEachSelectedShape(shape =>
         {
-            dynamic s = ((dynamic)shape).Shadow;
-            s.Visible = -1;
-            double ox = TryReadDouble(() => Convert.ToDouble(s.OffsetX), 8);
-            double oy = TryReadDouble(() => Convert.ToDouble(s.OffsetY), 8);
+            dynamic shadow = ((dynamic)shape).Shadow;
+            shadow.Visible = MsoTrue;
+            double ox = TryReadDouble(() => Convert.ToDouble(shadow.OffsetX), 8);
+            double oy = TryReadDouble(() => Convert.ToDouble(shadow.OffsetY), 8);
             double currentDistance = Math.Sqrt(ox * ox + oy * oy);
             double currentAngle = ((Math.Atan2(oy, ox) * 180d / Math.PI) + 360d) % 360d;
             double targetAngle = ((angle ?? currentAngle) % 360d + 360d) % 360d;
             double targetDistance = Math.Clamp(distance ?? currentDistance, 0d, 100d);
             double rad = targetAngle * Math.PI / 180d;
-            s.OffsetX = Math.Cos(rad) * targetDistance;
-            s.OffsetY = Math.Sin(rad) * targetDistance;
+            shadow.OffsetX = Math.Cos(rad) * targetDistance;
+            shadow.OffsetY = Math.Sin(rad) * targetDistance;
         });
         Interlocked.Increment(ref _revision);
         return count > 0 ? "阴影方向已更新" : "请先选择形状";

@@ -28,23 +28,23 @@ public sealed partial class KScaleSession
                 try
                 {
                     dynamic line = snapshot.Shape.Line;
-                    var isVisible = Convert.ToInt32(line.Visible) != 0;
+                    var isVisible = Convert.ToInt32(line.Visible) != msoFalse;
                     var currentWeight = isVisible ? Math.Max(0, Convert.ToDouble(line.Weight)) : 0;
-                    var newWeight = isVisible ? currentWeight + step * LineWeightStep : (step > 0 ? 1d : 0d);
+                    var newWeight = isVisible ? currentWeight + step * LineWeightStep : (step > 0 ? DefaultLineWeight : 0d);
 
                     if (newWeight <= 0)
                     {
-                        line.Visible = 0;
+                        line.Visible = msoFalse;
                     }
                     else
                     {
                         if (!isVisible)
                         {
-                            line.ForeColor.ObjectThemeColor = 5;
+                            line.ForeColor.ObjectThemeColor = msoThemeAccent1;
                             line.ForeColor.Brightness = 0f;
                         }
 
-                        line.Visible = -1;
+                        line.Visible = msoTrue;
                         line.Weight = Math.Min(1584, newWeight);
                         appliedWeight += newWeight;
                     }

@@ -23,7 +23,7 @@ public sealed partial class KScaleSession
         _isScaling = true;
         try
         {
-            double nextOffset = _fontSizeOffset + sign * 1.0;
+            double nextOffset = _fontSizeOffset + sign * FontSizeStep;
             int affected = 0;
             double resultTotal = 0;
             foreach (var snap in _snapshots)

@@ -9,7 +9,7 @@ public sealed partial class KScaleSession
     {
         private static void CaptureTextScaleTargets(dynamic shape, List<TextScaleTarget> targets)
         {
-            if (ReadShapeType(shape) == 6)
+            if (ReadShapeType(shape) == msoGroup)
             {
                 try
                 {

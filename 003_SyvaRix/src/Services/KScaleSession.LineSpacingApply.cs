@@ -72,7 +72,7 @@ public sealed partial class KScaleSession
             dynamic paragraphFormat = shapePath.TextFrame2.TextRange.ParagraphFormat;
             try
             {
-                paragraphFormat.LineRuleWithin = -1;
+                paragraphFormat.LineRuleWithin = msoTrue;
             }
             catch
             {
@@ -94,7 +94,7 @@ public sealed partial class KScaleSession
             dynamic paragraphFormat = shapePath.TextFrame.TextRange.ParagraphFormat;
             try
             {
-                paragraphFormat.LineRuleWithin = -1;
+                paragraphFormat.LineRuleWithin = msoTrue;
             }
             catch
             {

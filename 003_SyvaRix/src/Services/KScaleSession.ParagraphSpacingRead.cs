@@ -52,7 +52,7 @@ namespace SyvaRix.Services
                 {
                 }
 
-                value = rule != 0 && spacing <= 10
+                value = rule != msoFalse && spacing <= 10
                     ? spacing
                     : spacing / Math.Max(1, fontSize);
                 value = Clamp(value, 0.5, 4);
@@ -80,7 +80,7 @@ namespace SyvaRix.Services
                 {
                 }
 
-                value = rule != 0 && spacing <= 10
+                value = rule != msoFalse && spacing <= 10
                     ? Math.Max(1, fontSize * spacing)
                     : spacing;
                 return true;
@@ -88,16 +88,16 @@ namespace SyvaRix.Services
 
             private static double ReadParagraphAfterSpacing(dynamic shape)
             {
-                if (TryReadDouble(() => shape.TextFrame.TextRange.ParagraphFormat.SpaceAfter, out var paragraph)
-                    && paragraph >= 0)
+                if (TryReadDouble(() => shape.TextFrame.TextRange.ParagraphFormat.SpaceAfter, out var spaceAfter)
+                    && spaceAfter >= 0)
                 {
-                    return paragraph;
+                    return spaceAfter;
                 }
 
-                if (TryReadDouble(() => shape.TextFrame2.TextRange.ParagraphFormat.SpaceAfter, out paragraph)
-                    && paragraph >= 0)
+                if (TryReadDouble(() => shape.TextFrame2.TextRange.ParagraphFormat.SpaceAfter, out spaceAfter)
+                    && spaceAfter >= 0)
                 {
-                    return paragraph;
+                    return spaceAfter;
                 }
 
                 return 0;

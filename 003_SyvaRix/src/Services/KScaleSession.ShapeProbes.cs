@@ -18,7 +18,7 @@ public sealed partial class KScaleSession
         {
             try
             {
-                return Convert.ToInt32(shape.AutoShapeType) == 5;
+                return Convert.ToInt32(shape.AutoShapeType) == msoShapeRoundedRectangle;
             }
             catch
             {
@@ -42,7 +42,7 @@ public sealed partial class KScaleSession
         {
             try
             {
-                if (Convert.ToInt32(shape.HasTextFrame) != 0)
+                if (Convert.ToInt32(shape.HasTextFrame) != msoFalse)
                     return true;
             }
             catch

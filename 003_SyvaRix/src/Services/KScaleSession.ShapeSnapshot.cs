@@ -59,7 +59,7 @@ namespace SyvaRix.Services
 
         internal static bool ShouldUseTextOnlyScaling(int shapeType, bool hasTextFrame, bool hasText, bool hasVisibleFill)
         {
-            return shapeType != 6 && hasTextFrame && hasText && !hasVisibleFill;
+            return shapeType != msoGroup && hasTextFrame && hasText && !hasVisibleFill;
         }
 
         private sealed partial class ShapeSnapshot

@@ -7,45 +7,45 @@ namespace SyvaRix.Services
     {
         private sealed partial class ShapeSnapshot
         {
-            public static ShapeSnapshot FromShape(dynamic s)
+            public static ShapeSnapshot FromShape(dynamic shape)
             {
                 double fontSize = 0;
-                dynamic tf = ReadShapeType(s);
-                dynamic isGroup = tf == 6;
-                dynamic hasTextFrame = !isGroup && HasAnyTextFrame(s);
-                dynamic hasText = !isGroup && HasAnyText(s);
-                dynamic textTargets = CaptureTextScaleTargets(s);
+                dynamic shapeType = ReadShapeType(shape);
+                dynamic isGroup = shapeType == msoGroup;
+                dynamic hasTextFrame = !isGroup && HasAnyTextFrame(shape);
+                dynamic hasText = !isGroup && HasAnyText(shape);
+                dynamic textTargets = CaptureTextScaleTargets(shape);
 
                 try
                 {
                     if (hasText)
-                        fontSize = s.TextFrame.TextRange.Font.Size;
+                        fontSize = shape.TextFrame.TextRange.Font.Size;
                 }
                 catch { }
 
                 if (fontSize <= 0 && hasText)
                 {
-                    try { fontSize = s.TextFrame2.TextRange.Font.Size; }
+                    try { fontSize = shape.TextFrame2.TextRange.Font.Size; }
                     catch { }
                 }
 
                 if (fontSize <= 0)
                     fontSize = 18;
 
-                dynamic isTextBox = tf != 6 && hasTextFrame && hasText;
-                dynamic useTextOnly = ShouldUseTextOnlyScaling(tf, hasTextFrame, hasText, HasVisibleFill(s));
-                dynamic isRounded = IsRoundedRectangleShape(s);
+                dynamic isTextBox = shapeType != msoGroup && hasTextFrame && hasText;
+                dynamic useTextOnly = ShouldUseTextOnlyScaling(shapeType, hasTextFrame, hasText, HasVisibleFill(shape));
+                dynamic isRounded = IsRoundedRectangleShape(shape);
 
                 double? adj1 = null;
-                try { adj1 = (double)s.Adjustments.Item(1); } catch { }
+                try { adj1 = (double)shape.Adjustments.Item(1); } catch { }
 
                 return new ShapeSnapshot
                 {
-                    Shape = s,
-                    Left = (s.Left),
-                    Top = (s.Top),
-                    Width = (s.Width),
-                    Height = (s.Height),
+                    Shape = shape,
+                    Left = (shape.Left),
+                    Top = (shape.Top),
+                    Width = (shape.Width),
+                    Height = (shape.Height),
                     HasText = hasText,
                     IsGroup = isGroup,
                     IsTextBox = isTextBox,
@@ -53,10 +53,10 @@ namespace SyvaRix.Services
                     IsRoundedRectangle = isRounded,
                     FontSize = fontSize,
                     TextScaleTargets = textTargets,
-                    CharacterSpacing = (ReadCharacterSpacing(s)),
-                    LineSpacing = (ReadLineSpacing(s, fontSize)),
-                    LineSpacingMultiple = (ReadLineSpacingMultiple(s, fontSize)),
-                    ParagraphAfterSpacing = (ReadParagraphAfterSpacing(s)),
+                    CharacterSpacing = (ReadCharacterSpacing(shape)),
+                    LineSpacing = (ReadLineSpacing(shape, fontSize)),
+                    LineSpacingMultiple = (ReadLineSpacingMultiple(shape, fontSize)),
+                    ParagraphAfterSpacing = (ReadParagraphAfterSpacing(shape)),
                     Adjustment1 = adj1
                 };
             }

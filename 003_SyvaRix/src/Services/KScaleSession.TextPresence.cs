@@ -10,7 +10,7 @@ public sealed partial class KScaleSession
         {
             try
             {
-                if (Convert.ToInt32(shape.TextFrame.HasText) != 0)
+                if (Convert.ToInt32(shape.TextFrame.HasText) != msoFalse)
                 {
                     return true;
                 }
@@ -21,7 +21,7 @@ public sealed partial class KScaleSession
 
             try
             {
-                if (Convert.ToInt32(shape.TextFrame2.HasText) != 0)
+                if (Convert.ToInt32(shape.TextFrame2.HasText) != msoFalse)
                 {
                     return true;
                 }

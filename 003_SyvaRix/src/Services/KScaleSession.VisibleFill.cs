@@ -7,7 +7,7 @@ public sealed partial class KScaleSession {
         private static bool HasVisibleFill(dynamic shape) {
             try {
                 dynamic fill = shape.Fill;
-                if (Convert.ToInt32(fill.Visible) == 0) {
+                if (Convert.ToInt32(fill.Visible) == msoFalse) {
                     return false;
                 }
                 try {

@@ -125,8 +125,8 @@ public sealed partial class KScaleSession
                     snap.Shape.Left = centerX - actualWidth / 2.0;
                     snap.Shape.Top = centerY - actualHeight / 2.0;
 
-                    foreach (var tf in snap.TextScaleTargets)
-                        ApplyFontSize(tf.Shape, Math.Max(1.0, tf.FontSize * factor));
+                    foreach (var target in snap.TextScaleTargets)
+                        ApplyFontSize(target.Shape, Math.Max(1.0, target.FontSize * factor));
 
                     if (snap.Adjustment1.HasValue)
                     {
