@@ -23,7 +23,7 @@ public sealed partial class PowerPointService
         timing.TriggerType = NormalizeTimelineTrigger(template.Trigger);
         timing.TriggerDelayTime = ClampTimelineSeconds(template.Delay, -60, 600);
         timing.Duration = ClampTimelineSeconds(template.Duration, 0.01, 600);
-        try { effect.Exit = template.IsExit ? -1 : 0; } catch { }
+        try { effect.Exit = template.IsExit ? msoTrue : msoFalse; } catch { }
         if (template.Direction != 0)
         {
             try { effect.EffectParameters.Direction = template.Direction; } catch { }
@@ -39,7 +39,7 @@ public sealed partial class PowerPointService
             dynamic shapeRange;
             try { shapeRange = selection.ShapeRange; }
             catch { shapeRange = selection.ChildShapeRange; }
-            int count = Math.Min((int)Convert.ToInt32(shapeRange.Count, CultureInfo.InvariantCulture), AnimationTimelineBatchSelectionLimit);
+            int count = Math.Min(Convert.ToInt32(shapeRange.Count, CultureInfo.InvariantCulture), AnimationTimelineBatchSelectionLimit);
             for (int index = 1; index <= count; index++) result.Add(shapeRange[index]);
         }
         catch { }

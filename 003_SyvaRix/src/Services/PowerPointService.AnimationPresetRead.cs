@@ -11,7 +11,7 @@ public sealed partial class PowerPointService
     private static AnimationLibraryPreset ReadAnimationPreset(dynamic effect, dynamic timing, dynamic shape, int slideNumber, string presentationName)
     {
         var effectType = ReadIntProperty(effect, "EffectType", 0);
-        var trigger = NormalizeTimelineTrigger(ReadIntProperty(timing, "TriggerType", 1));
+        var trigger = NormalizeTimelineTrigger(ReadIntProperty(timing, "TriggerType", msoAnimTriggerOnPageClick));
         var delay = RoundTimelineSeconds(ReadDoubleProperty(timing, "TriggerDelayTime", 0d));
         var duration = Math.Max(0.01, RoundTimelineSeconds(ReadDoubleProperty(timing, "Duration", 0.5)));
         var exit = ReadIntProperty(effect, "Exit", 0) != 0;

@@ -40,7 +40,7 @@ public sealed partial class PowerPointService
         }
 
         int count = Convert.ToInt32(sequence.Count, System.Globalization.CultureInfo.InvariantCulture);
-        if (count > 1500)
+        if (count > AnimationReplaceScanEffectLimit)
         {
             error = "当前页动画过多，为保证 PowerPoint 稳定性，覆盖应用最多检查 1500 个动画";
             return targets;

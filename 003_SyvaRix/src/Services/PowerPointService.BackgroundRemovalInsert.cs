@@ -56,12 +56,12 @@ public sealed partial class PowerPointService
             var zIndex = source.ZOrderPosition;
             try { zIndex = Convert.ToInt32(original.ZOrderPosition); } catch { }
 
-            var inserted = slide.Shapes.AddPicture(imagePath, 0, -1, source.Left, source.Top, Math.Max(1, source.Width), Math.Max(1, source.Height));
+            var inserted = slide.Shapes.AddPicture(imagePath, msoFalse, msoTrue, source.Left, source.Top, Math.Max(1, source.Width), Math.Max(1, source.Height));
             try { inserted.Name = UniqueShapeName(slide, "通用扣图"); } catch { }
             MoveShapeNearOriginalZOrder(inserted, Math.Max(1, zIndex + 1));
-            try { inserted.Select(0); } catch { }
+            try { inserted.Select(msoFalse); } catch { }
             result.Success = true;
-            result.InsertedName = (string)TryGetShapeName(inserted);
+            result.InsertedName = TryGetShapeName(inserted);
         }
         catch (Exception ex)
         {

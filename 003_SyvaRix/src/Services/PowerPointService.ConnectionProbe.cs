@@ -108,8 +108,7 @@ public sealed partial class PowerPointService
                 return false;
 
             dynamic powerPoint = Application!;
-            var selectionType = powerPoint.ActiveWindow.Selection.Type;
-            _ = selectionType;
+            _ = powerPoint.ActiveWindow.Selection.Type;
             return true;
         }
         catch
@@ -157,8 +156,7 @@ public sealed partial class PowerPointService
             if (activeWindow == null)
                 return false;
 
-            var selectionType = activeWindow.Selection.Type;
-            _ = selectionType;
+            _ = activeWindow.Selection.Type;
             return true;
         }
         catch

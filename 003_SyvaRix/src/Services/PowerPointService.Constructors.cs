@@ -77,9 +77,9 @@ public sealed partial class PowerPointService
     {
         return trigger switch
         {
-            2 => "与上一动画同时",
-            3 => "上一动画之后",
-            4 => "单击对象时",
+            msoAnimTriggerWithPrevious => "与上一动画同时",
+            msoAnimTriggerAfterPrevious => "上一动画之后",
+            msoAnimTriggerOnShapeClick => "单击对象时",
             _ => "单击时"
         };
     }

@@ -40,10 +40,10 @@ public sealed partial class PowerPointService
         }
     }
 
-    public void LayerToFront() => ZOrder(0);
-    public void LayerToBack() => ZOrder(1);
-    public void LayerBringForward() => ZOrder(2);
-    public void LayerSendBackward() => ZOrder(3);
+    public void LayerToFront() => ZOrder(msoBringToFront);
+    public void LayerToBack() => ZOrder(msoSendToBack);
+    public void LayerBringForward() => ZOrder(msoBringForward);
+    public void LayerSendBackward() => ZOrder(msoSendBackward);
 
     private void ZOrder(int cmd)
     {

@@ -27,7 +27,7 @@ public sealed partial class PowerPointService
             var presentationLimit = Math.Min(state.PresentationCount, AnimationDocumentScanPresentationLimit);
             for (var presentationIndex = 1; presentationIndex <= presentationLimit; presentationIndex++)
             {
-                if (stopwatch.ElapsedMilliseconds >= 1500L || state.TotalEffects >= 1500 || state.SlideCount >= 250)
+                if (stopwatch.ElapsedMilliseconds >= AnimationDocumentScanTimeBudgetMs || state.TotalEffects >= AnimationDocumentScanEffectLimit || state.SlideCount >= AnimationDocumentScanSlideLimit)
                 {
                     state.Truncated = true;
                     break;
@@ -41,7 +41,7 @@ public sealed partial class PowerPointService
                     state.ScannedPresentationCount++;
                     for (var slideIndex = 1; slideIndex <= slideCount; slideIndex++)
                     {
-                        if (stopwatch.ElapsedMilliseconds >= 1500L || state.TotalEffects >= 1500 || state.SlideCount >= 250)
+                        if (stopwatch.ElapsedMilliseconds >= AnimationDocumentScanTimeBudgetMs || state.TotalEffects >= AnimationDocumentScanEffectLimit || state.SlideCount >= AnimationDocumentScanSlideLimit)
                         {
                             state.Truncated = true;
                             break;
@@ -54,7 +54,7 @@ public sealed partial class PowerPointService
                             var effectCount = Convert.ToInt32(sequence.Count, CultureInfo.InvariantCulture);
                             for (var effectIndex = 1; effectIndex <= effectCount; effectIndex++)
                             {
-                                if (stopwatch.ElapsedMilliseconds >= 1500L || state.TotalEffects >= 1500)
+                                if (stopwatch.ElapsedMilliseconds >= AnimationDocumentScanTimeBudgetMs || state.TotalEffects >= AnimationDocumentScanEffectLimit)
                                 {
                                     state.Truncated = true;
                                     break;

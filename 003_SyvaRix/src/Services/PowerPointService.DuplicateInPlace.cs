@@ -50,7 +50,7 @@ public sealed partial class PowerPointService
                     return;
                 }
 
-                duplicate.ZOrder(current > target ? 3 : 2);
+                duplicate.ZOrder(current > target ? msoSendBackward : msoBringForward);
             }
         }
         catch

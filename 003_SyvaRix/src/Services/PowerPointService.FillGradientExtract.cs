@@ -21,8 +21,6 @@ public sealed partial class PowerPointService
         dynamic? stops = null;
         try
         {
-            int msoFalse = 0;
-            int msoFillGradient = 3;
             if (Convert.ToInt32(fill.Visible) == msoFalse || Convert.ToInt32(fill.Type) != msoFillGradient)
             {
                 return;
@@ -71,10 +69,10 @@ public sealed partial class PowerPointService
                 return;
             }
 
-            int fillType = 1;
+            int gradientStyle = msoGradientHorizontal;
             try
             {
-                fillType = Convert.ToInt32(fill.GradientStyle);
+                gradientStyle = Convert.ToInt32(fill.GradientStyle);
             }
             catch
             {
@@ -93,7 +91,7 @@ public sealed partial class PowerPointService
 
             definition = new GradientFillDefinition
                 {
-                    Type = fillType is 5 or 6 or 7 ? "radial" : "linear",
+                    Type = gradientStyle is 5 or 6 or 7 ? "radial" : "linear",
                     Angle = ((angle % 360) + 360) % 360,
                     Stops = list.OrderBy(item => item.Position).ToArray(),
                 }

@@ -96,8 +96,8 @@ public sealed partial class PowerPointService
             TargetEncodesWeight(targetEnName, resolvedEn);
         if (sourceWeight >= 600 && request.NearestWeight && !encodesWeightInName)
         {
-            resolved = ResolveTargetFont(targetName, AnimationReplaceMutationLimit, nearestWeight: true);
-            resolvedEn = ResolveTargetFont(targetEnName, AnimationReplaceMutationLimit, nearestWeight: true);
+            resolved = ResolveTargetFont(targetName, 400, nearestWeight: true);
+            resolvedEn = ResolveTargetFont(targetEnName, 400, nearestWeight: true);
         }
         ApplyResolvedFontNames(
             font,
@@ -105,7 +105,7 @@ public sealed partial class PowerPointService
             resolvedEn.Name,
             applyEastAsian: !eastAsianThemeBound,
             applyLatin: !latinThemeBound);
-        try { font.Bold = (sourceWeight >= 600 && !encodesWeightInName) ? -1 : 0; }
+        try { font.Bold = (sourceWeight >= 600 && !encodesWeightInName) ? msoTrue : msoFalse; }
         catch { /* 字体对象能赋名但不接受字形属性时，保留名称替换结果 */ }
         result.ReplacedRuns++;
     }
@@ -115,7 +115,7 @@ public sealed partial class PowerPointService
         if (nearestWeight) return FontWeightMatcher.Resolve(target, sourceWeight);
         var explicitBase = (target ?? string.Empty).Trim();
         var explicitWeight = FontWeightMatcher.DetectExplicitWeight(explicitBase);
-        return new FontWeightResolution(explicitBase, explicitWeight > 0 ? explicitWeight : AnimationReplaceMutationLimit, explicitWeight > 0);
+        return new FontWeightResolution(explicitBase, explicitWeight > 0 ? explicitWeight : 400, explicitWeight > 0);
     }
 
     private static bool TargetEncodesWeight(string target, FontWeightResolution resolution)

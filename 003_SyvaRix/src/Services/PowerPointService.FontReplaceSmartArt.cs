@@ -24,7 +24,7 @@ namespace SyvaRix.Services
                     {
                         node = nodes.Item(index);
                         textFrame = node.TextFrame2;
-                        if (ReadInt(new Func<object>(() => textFrame.HasText), 0) == 0)
+                        if (ReadInt(() => textFrame.HasText, 0) == 0)
                         {
                             continue;
                         }

@@ -31,16 +31,16 @@ namespace SyvaRix.Services
                 }
 
                 // 3) 坐标轴（X/Y/Z，主/次）：标题 + 刻度标签都可能带自定义字体
-                for (int axisGroup = 1; axisGroup <= 3; axisGroup++)
+                for (int axisType = 1; axisType <= 3; axisType++)
                 {
-                    for (int axisType = 1; axisType <= 2; axisType++)
+                    for (int axisGroup = 1; axisGroup <= 2; axisGroup++)
                     {
                         dynamic axis = null;
                         dynamic tickLabels = null;
                         dynamic axisFont = null;
                         try
                         {
-                            axis = chart.Axes(axisGroup, axisType);
+                            axis = chart.Axes(axisType, axisGroup);
                             tickLabels = axis.TickLabels;
                             axisFont = tickLabels.Font;
                             AddFontNames(axisFont, fonts);

@@ -22,8 +22,7 @@ namespace SyvaRix.Services
                 try
                 {
                     runRange = textRange.Runs(index, 1);
-                    object runValue = Convert.ToString(runRange.Text);
-                    if (string.IsNullOrEmpty(Convert.ToString(runValue))) break;
+                    if (string.IsNullOrEmpty(Convert.ToString(runRange.Text))) break;
                     runFont = runRange.Font;
                     AddFontNames(runFont, fonts);
                 }

@@ -27,7 +27,7 @@ public sealed partial class PowerPointService
             try
             {
                 shape = ((dynamic)shapes!).Item(i);
-                if (ReadInt(() => shape.Type, 0) == 6)
+                if (ReadInt(() => shape.Type, 0) == msoGroup)
                 {
                     group = shape.GroupItems;
                     CollectFontSizes(group, sizes);

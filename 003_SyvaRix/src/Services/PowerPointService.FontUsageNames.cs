@@ -10,7 +10,7 @@ public sealed partial class PowerPointService
     {
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         bool bold = false;
-        try { object boldValue = font.Bold; bold = boldValue is bool b ? b : Convert.ToInt32(boldValue) == -1; } catch { }
+        try { object boldValue = font.Bold; bold = boldValue is bool b ? b : Convert.ToInt32(boldValue) == msoTrue; } catch { }
         try { AddUsableFontName(names, Convert.ToString(font.Name)); } catch { }
         try { AddUsableFontName(names, Convert.ToString(font.NameFarEast)); } catch { }
         try { AddUsableFontName(names, Convert.ToString(font.NameAscii)); } catch { }

@@ -12,7 +12,7 @@ public sealed partial class PowerPointService
     {
         try
         {
-            fill.Visible = -1;
+            fill.Visible = msoTrue;
             if (string.Equals(definition.Type, "radial", StringComparison.OrdinalIgnoreCase))
             {
                 const int msoGradientFromCenter = 7;
@@ -103,16 +103,16 @@ public sealed partial class PowerPointService
     {
         return (slotKey ?? string.Empty).Trim().ToLowerInvariant() switch
         {
-            "accent1" => 5,
-            "accent2" => 6,
-            "accent3" => 7,
-            "accent4" => 8,
-            "accent5" => 9,
+            "accent1" => msoThemeAccent1,
+            "accent2" => msoThemeAccent2,
+            "accent3" => msoThemeAccent3,
+            "accent4" => msoThemeAccent4,
+            "accent5" => msoThemeAccent5,
             "accent6" => msoThemeAccent6,
-            "dark1" => 1,
-            "light1" => 2,
-            "dark2" => 3,
-            "light2" => 4,
+            "dark1" => msoThemeDark1,
+            "light1" => msoThemeLight1,
+            "dark2" => msoThemeDark2,
+            "light2" => msoThemeLight2,
             _ => null
         };
     }

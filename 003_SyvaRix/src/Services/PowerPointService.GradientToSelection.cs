@@ -31,7 +31,7 @@ public sealed partial class PowerPointService
 
             // 将文本选区和图形对象选区分开处理
             dynamic selection = Application.ActiveWindow.Selection;
-            if (Convert.ToInt32(selection.Type) == 3) // ppSelectionText
+            if (Convert.ToInt32(selection.Type) == ppSelectionText)
             {
                 result.SelectedObjects = 1;
                 if (TryConfigureGradient(selection.TextRange2.Font.Fill, definition))

@@ -33,7 +33,7 @@ public sealed partial class PowerPointService
 
         try
         {
-            if (Convert.ToInt32(shape.Type) == 9)
+            if (Convert.ToInt32(shape.Type) == msoLine)
             {
                 result.FailedObjects++;
                 return;

@@ -8,7 +8,7 @@ public sealed partial class PowerPointService
     {
         try
         {
-            if (Convert.ToInt32(shape.HasTable) != -1)
+            if (Convert.ToInt32(shape.HasTable) != msoTrue)
             {
                 return false;
             }
@@ -16,7 +16,7 @@ public sealed partial class PowerPointService
             dynamic table = shape.Table;
             int rows = Convert.ToInt32(table.Rows.Count);
             int cols = Convert.ToInt32(table.Columns.Count);
-            var mergedCells = new HashSet<(int row, int col)>();
+            var selectedCells = new HashSet<(int row, int col)>();
 
             for (int row = 1; row <= rows; row++)
             {
@@ -26,7 +26,7 @@ public sealed partial class PowerPointService
                     {
                         if (Convert.ToBoolean(table.Cell(row, col).Selected))
                         {
-                            mergedCells.Add((row, col));
+                            selectedCells.Add((row, col));
                         }
                     }
                     catch
@@ -40,7 +40,7 @@ public sealed partial class PowerPointService
             {
                 for (int col = 1; col <= cols; col++)
                 {
-                    if (mergedCells.Count > 0 && !mergedCells.Contains((row, col)))
+                    if (selectedCells.Count > 0 && !selectedCells.Contains((row, col)))
                     {
                         continue;
                     }

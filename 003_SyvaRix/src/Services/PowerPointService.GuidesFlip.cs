@@ -13,9 +13,9 @@ public sealed partial class PowerPointService
 
         try
         {
-            dynamic slideShow = Application;
-            var guides = Convert.ToInt32(Application.DisplayGuides) != -1;
-            slideShow.DisplayGuides = guides ? -1 : 0;
+            dynamic app = Application;
+            var guides = Convert.ToInt32(Application.DisplayGuides) != msoTrue;
+            app.DisplayGuides = guides ? msoTrue : msoFalse;
             return new GuideToggleResult
             {
                 Success = true,
@@ -30,12 +30,12 @@ public sealed partial class PowerPointService
 
     public bool FlipSelectionHorizontal()
     {
-        return FlipSelection(0); // msoFlipHorizontal
+        return FlipSelection(msoFlipHorizontal);
     }
 
     public bool FlipSelectionVertical()
     {
-        return FlipSelection(1); // msoFlipVertical
+        return FlipSelection(msoFlipVertical);
     }
 
     private bool FlipSelection(int flipCommand)
@@ -48,7 +48,7 @@ public sealed partial class PowerPointService
             }
 
             dynamic selection = Application.ActiveWindow.Selection;
-            if (Convert.ToInt32(selection.Type) != 2)
+            if (Convert.ToInt32(selection.Type) != ppSelectionShapes)
             {
                 return false;
             }

@@ -26,10 +26,10 @@ namespace SyvaRix.Services
                     if (TryExecuteMso("MasterViewClose")) return true;
                 }
 
-                int viewType = master ? 2 : 9;
+                int viewType = master ? ppViewSlideMaster : ppViewNormal;
                 try { window.ViewType = viewType; } catch { }
                 if (IsExpectedMasterViewState(window, master)) return true;
-                return (bool)IsExpectedMasterViewState(window, master);
+                return IsExpectedMasterViewState(window, master);
             }
             catch
             {

@@ -35,7 +35,7 @@ public sealed partial class PowerPointService
             dynamic mediaShape;
             try
             {
-                mediaShape = slide.Shapes.AddMediaObject2(materialPath, 0, -1, defaultMediaLeft, defaultMediaTop, defaultMediaWidth, defaultMediaHeight);
+                mediaShape = slide.Shapes.AddMediaObject2(materialPath, msoFalse, msoTrue, defaultMediaLeft, defaultMediaTop, defaultMediaWidth, defaultMediaHeight);
             }
             catch
             {

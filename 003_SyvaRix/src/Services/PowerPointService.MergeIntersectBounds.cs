@@ -39,7 +39,7 @@ public sealed partial class PowerPointService
         merged = null;
         try
         {
-            merged = ((dynamic)range).MergeShapes(3, primary);
+            merged = ((dynamic)range).MergeShapes(msoMergeIntersect, primary);
             return true;
         }
         catch
@@ -49,7 +49,7 @@ public sealed partial class PowerPointService
         try
         {
             ((dynamic)range).Select();
-            ((dynamic)Application.CommandBars).ExecuteMso("ShapesIntersect");
+            Application.CommandBars.ExecuteMso("ShapesIntersect");
             merged = TryGetFirstSelectedShape();
             return merged != null;
         }

@@ -15,7 +15,7 @@ namespace SyvaRix.Services
             catch { }
             try
             {
-                return Convert.ToInt32(shape.Fill.Type) == 6;
+                return Convert.ToInt32(shape.Fill.Type) == msoFillPicture;
             }
             catch { return false; }
         }

@@ -30,7 +30,7 @@ public sealed partial class PowerPointService
             SlideId = slideId,
             SlideIndex = slideIndex,
             ShapeId = shapeId,
-            ShapeName = (string)shapeName,
+            ShapeName = shapeName,
             SourceKey = key
         });
     }

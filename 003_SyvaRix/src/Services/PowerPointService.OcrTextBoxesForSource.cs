@@ -14,8 +14,7 @@ public sealed partial class PowerPointService
             dynamic? slide = null;
             try
             {
-                dynamic? app = presentation?.Slides.FindBySlideID(source.SlideId);
-                slide = app;
+                slide = presentation?.Slides.FindBySlideID(source.SlideId);
             }
             catch
             {
@@ -31,24 +30,23 @@ public sealed partial class PowerPointService
                 return result;
             }
 
-            dynamic slideShapes = FindOcrTextShapes(slide, source.SourceKey);
+            dynamic previousOcrShapes = FindOcrTextShapes(slide, source.SourceKey);
             if (placements.Count == 0)
             {
-                foreach (dynamic shape in slideShapes)
+                foreach (dynamic shape in previousOcrShapes)
                 {
                     if (TryDeleteShape(shape)) result.ReplacedTextBlocks++;
                 }
                 return result;
             }
 
-            var guid = Guid.NewGuid();
-            string batchId = guid.ToString("N");
+            string batchId = Guid.NewGuid().ToString("N");
             for (int i = 0; i < placements.Count; i++)
             {
                 PptOcrTextPlacement item = placements[i];
                 if (string.IsNullOrWhiteSpace(item.Text) || item.Width <= 0 || item.Height <= 0)
                     throw new InvalidOperationException("识别文字位置无效");
-                dynamic shape = slide.Shapes.AddTextbox(1, item.Left, item.Top, Math.Max(1, item.Width), Math.Max(1, item.Height));
+                dynamic shape = slide.Shapes.AddTextbox(msoTextOrientationHorizontal, item.Left, item.Top, Math.Max(1, item.Width), Math.Max(1, item.Height));
                 inserted.Add(shape);
                 shape.TextFrame.TextRange.Text = item.Text;
                 try { shape.Name = UniqueShapeName(slide, $"图文提取_{source.ShapeId}_{i + 1}"); } catch { }
@@ -56,12 +54,12 @@ public sealed partial class PowerPointService
                 try { shape.TextFrame.MarginRight = 0f; } catch { }
                 try { shape.TextFrame.MarginTop = 0f; } catch { }
                 try { shape.TextFrame.MarginBottom = 0f; } catch { }
-                try { shape.TextFrame.WordWrap = 0; } catch { }
+                try { shape.TextFrame.WordWrap = msoFalse; } catch { }
                 try { shape.TextFrame.AutoSize = 0; } catch { }
-                try { shape.TextFrame2.WordWrap = 0; } catch { }
+                try { shape.TextFrame2.WordWrap = msoFalse; } catch { }
                 try { shape.TextFrame2.AutoSize = 0; } catch { }
-                try { shape.Fill.Visible = 0; } catch { }
-                try { shape.Line.Visible = 0; } catch { }
+                try { shape.Fill.Visible = msoFalse; } catch { }
+                try { shape.Line.Visible = msoFalse; } catch { }
                 ApplyOcrFont(shape, item);
                 FitOcrTextToBox(shape, item);
                 try { shape.Rotation = item.Rotation; } catch { }
@@ -72,7 +70,7 @@ public sealed partial class PowerPointService
             }
 
             // 先添加所有新文字框，再一次性清理旧识别结果，避免失败时产生“半删半插”状态。
-            foreach (dynamic shape in slideShapes)
+            foreach (dynamic shape in previousOcrShapes)
             {
                 if (TryDeleteShape(shape)) result.ReplacedTextBlocks++;
             }

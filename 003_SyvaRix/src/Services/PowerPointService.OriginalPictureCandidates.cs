@@ -26,7 +26,7 @@ public sealed partial class PowerPointService
 
         try
         {
-            if (Convert.ToInt32(shape.Type) == 6)
+            if (Convert.ToInt32(shape.Type) == msoGroup)
             {
                 dynamic groupItems = shape.GroupItems;
                 var childCount = Convert.ToInt32(groupItems.Count);

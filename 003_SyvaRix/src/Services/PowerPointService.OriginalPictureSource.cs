@@ -23,7 +23,7 @@ namespace SyvaRix.Services
                     var currentZ = Convert.ToInt32(shape.ZOrderPosition);
                     if (currentZ <= originalZ.Value)
                         break;
-                    shape.ZOrder(3); // msoSendBackward
+                    shape.ZOrder(msoSendBackward);
                 }
                 catch { break; }
             }
@@ -35,8 +35,7 @@ namespace SyvaRix.Services
             try
             {
                 if (!Connect(false)) return null;
-                string? path = Convert.ToString(Application!.ActivePresentation.FullName)?.Trim();
-                return path;
+                return Convert.ToString(Application!.ActivePresentation.FullName)?.Trim();
             }
             catch { return null; }
         }

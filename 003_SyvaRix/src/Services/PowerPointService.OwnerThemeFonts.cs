@@ -6,24 +6,24 @@ public sealed partial class PowerPointService
 {
     private void UpdateOwnerThemeFonts(dynamic owner, PresentationFontReplaceRequest request, PresentationFontReplaceResult result)
     {
-        dynamic? themeValues = null;
+        dynamic? theme = null;
         dynamic? scheme = null;
         dynamic? majorFonts = null;
         dynamic? minorFonts = null;
 
         try
         {
-            themeValues = owner.Theme;
+            theme = owner.Theme;
 
-            scheme = themeValues.ThemeFontScheme;
+            scheme = theme.ThemeFontScheme;
 
             majorFonts = scheme.MajorFont;
             minorFonts = scheme.MinorFont;
 
-            SetThemeFontName(majorFonts, 3, request.ZhTitle, result);
-            SetThemeFontName(majorFonts, 1, request.EnTitle, result);
-            SetThemeFontName(minorFonts, 3, request.ZhBody, result);
-            SetThemeFontName(minorFonts, 1, request.EnBody, result);
+            SetThemeFontName(majorFonts, msoThemeEastAsian, request.ZhTitle, result);
+            SetThemeFontName(majorFonts, msoThemeLatin, request.EnTitle, result);
+            SetThemeFontName(minorFonts, msoThemeEastAsian, request.ZhBody, result);
+            SetThemeFontName(minorFonts, msoThemeLatin, request.EnBody, result);
             UpdateSupplementalThemeFonts(scheme, request, result);
         }
         finally
@@ -31,7 +31,7 @@ public sealed partial class PowerPointService
             ReleaseComReference(minorFonts);
             ReleaseComReference(majorFonts);
             ReleaseComReference(scheme);
-            ReleaseComReference(themeValues);
+            ReleaseComReference(theme);
         }
     }
 

@@ -21,7 +21,7 @@ public sealed partial class PowerPointService
             }
 
             var bounds = GetCenteredPictureBounds(imagePath);
-            dynamic picture = slide.Shapes.AddPicture(imagePath, 0, -1, bounds.Left, bounds.Top, bounds.Width, bounds.Height);
+            dynamic picture = slide.Shapes.AddPicture(imagePath, msoFalse, msoTrue, bounds.Left, bounds.Top, bounds.Width, bounds.Height);
             SelectShapes(new object[] { picture });
             result.Success = true;
         }
@@ -63,7 +63,7 @@ public sealed partial class PowerPointService
                 return result;
             }
 
-            dynamic picture = slide.Shapes.AddPicture(imagePath, 0, -1, placement.Left, placement.Top, placement.Width, placement.Height);
+            dynamic picture = slide.Shapes.AddPicture(imagePath, msoFalse, msoTrue, placement.Left, placement.Top, placement.Width, placement.Height);
             ApplyPicturePlacement(picture, placement);
             if (target != null)
             {

@@ -5,7 +5,7 @@ public sealed partial class PowerPointService
     private static void ApplyPicturePlacement(object picture, PptPicturePlacement placement)
     {
         dynamic shape = picture;
-        try { shape.LockAspectRatio = 0; } catch { }
+        try { shape.LockAspectRatio = msoFalse; } catch { }
         try { shape.Left = placement.Left; } catch { }
         try { shape.Top = placement.Top; } catch { }
         try { shape.Width = placement.Width; } catch { }

@@ -49,7 +49,7 @@ namespace SyvaRix.Services
                 }
 
                 return !placement.ReplacePictureFill
-                    || Convert.ToInt32(((dynamic)((dynamic)shape).Fill).Type) == 6;
+                    || Convert.ToInt32(((dynamic)shape).Fill.Type) == msoFillPicture;
             }
             catch
             {

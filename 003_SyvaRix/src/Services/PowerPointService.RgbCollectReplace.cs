@@ -53,7 +53,7 @@ public sealed partial class PowerPointService
                 {
                     shape = shapes.Item(i);
                     var shapeType = (int)shape.Type;
-                    if (shapeType == 6)
+                    if (shapeType == msoGroup)
                     {
                         dynamic group = null;
                         try

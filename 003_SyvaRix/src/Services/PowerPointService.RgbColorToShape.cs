@@ -27,21 +27,21 @@ public sealed partial class PowerPointService
         }
         if (contextAware && TryApplyRgbColorToTable(shape, rgb, transparency, result))
             return;
-        bool isPic = false;
+        bool isLine = false;
         if (contextAware)
         {
             try
             {
                 int t = Convert.ToInt32(shape.Type);
-                isPic = t == 9;
+                isLine = t == msoLine;
             }
-            catch { isPic = false; }
+            catch { isLine = false; }
         }
-        if (isPic)
+        if (isLine)
         {
             try
             {
-                shape.Line.Visible = -1;
+                shape.Line.Visible = msoTrue;
                 shape.Line.ForeColor.RGB = rgb;
                 try { shape.Line.Transparency = transparency; } catch { }
                 result.UpdatedObjects++;
@@ -52,7 +52,7 @@ public sealed partial class PowerPointService
         }
         try
         {
-            shape.Fill.Visible = -1;
+            shape.Fill.Visible = msoTrue;
             shape.Fill.ForeColor.RGB = rgb;
             shape.Fill.Transparency = transparency;
             result.UpdatedObjects++;
@@ -62,7 +62,7 @@ public sealed partial class PowerPointService
         {
             try
             {
-                shape.Line.Visible = -1;
+                shape.Line.Visible = msoTrue;
                 shape.Line.ForeColor.RGB = rgb;
                 try { shape.Line.Transparency = transparency; } catch { }
                 result.UpdatedObjects++;

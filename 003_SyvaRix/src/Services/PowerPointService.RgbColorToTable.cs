@@ -9,7 +9,7 @@ public sealed partial class PowerPointService
     {
         try
         {
-            if (Convert.ToInt32(shape.HasTable) != -1) return false;
+            if (Convert.ToInt32(shape.HasTable) != msoTrue) return false;
 
             dynamic table = shape.Table;
             int rows = Convert.ToInt32(table.Rows.Count);
@@ -39,7 +39,7 @@ public sealed partial class PowerPointService
                     try
                     {
                         dynamic fill = table.Cell(r, c).Shape.Fill;
-                        fill.Visible = -1;
+                        fill.Visible = msoTrue;
                         fill.ForeColor.RGB = rgb;
                         fill.Transparency = transparency;
                         result.UpdatedObjects++;

@@ -6,16 +6,16 @@ public sealed partial class PowerPointService
     {
         var result = new ThemeFillResult { SlotKey = "custom" };
         var rgb = color.R | color.G << 8 | color.B << 16;
-        var backColor = 1f - Clamp(opacity, 0f, 1f);
+        var transparency = 1f - Clamp(opacity, 0f, 1f);
 
         try
         {
             if (!Connect(false)) return result;
             var selection = Application.ActiveWindow.Selection;
-            if (contextAware && System.Convert.ToInt32(selection.Type) == 3)
+            if (contextAware && System.Convert.ToInt32(selection.Type) == ppSelectionText)
             {
                 result.SelectedObjects = 1;
-                if (TryApplyRgbColorToTextSelection(selection, rgb, backColor))
+                if (TryApplyRgbColorToTextSelection(selection, rgb, transparency))
                 {
                     result.UpdatedObjects = 1;
                     result.TextObjects = 1;
@@ -34,7 +34,7 @@ public sealed partial class PowerPointService
 
         var shapes = GetSelectedShapes();
         result.SelectedObjects = shapes.Count;
-        foreach (var shape in shapes) ApplyRgbColorToShape(shape, rgb, backColor, contextAware, result);
+        foreach (var shape in shapes) ApplyRgbColorToShape(shape, rgb, transparency, contextAware, result);
         return result;
     }
 }

@@ -21,7 +21,7 @@ public sealed partial class PowerPointService
             var selection = Application.ActiveWindow.Selection;
             var selectionType = (int)Convert.ToInt32(selection.Type);
 
-            result.SelectedObjects = selectionType == 3
+            result.SelectedObjects = selectionType == ppSelectionText
                 ? 1
                 : Convert.ToInt32(selection.ShapeRange.Count);
             if (result.SelectedObjects == 0)
@@ -29,7 +29,7 @@ public sealed partial class PowerPointService
                 return result;
             }
 
-            if (selectionType == 3 &&
+            if (selectionType == ppSelectionText &&
                 TryApplyRgbColorToTextSelection(selection, rgb, transparency))
             {
                 result.UpdatedObjects = 1;

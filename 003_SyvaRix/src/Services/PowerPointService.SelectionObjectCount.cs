@@ -14,13 +14,13 @@ public sealed partial class PowerPointService
             }
 
             dynamic selection = Application.ActiveWindow.Selection;
-            dynamic typeInt = Convert.ToInt32(selection.Type);
-            if (typeInt == 3)
+            dynamic selectionType = Convert.ToInt32(selection.Type);
+            if (selectionType == ppSelectionText)
             {
                 return 1;
             }
 
-            if (typeInt != 2)
+            if (selectionType != ppSelectionShapes)
             {
                 return 0;
             }

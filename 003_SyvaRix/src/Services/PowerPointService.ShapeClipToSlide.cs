@@ -28,7 +28,7 @@ public sealed partial class PowerPointService
             duplicateShape = duplicateRange.Item(1);
             duplicateShape.Left = shape.Left;
             duplicateShape.Top = shape.Top;
-            visibleShape = slide.Shapes.AddShape(1, 0, 0, slideWidth, slideHeight);
+            visibleShape = slide.Shapes.AddShape(msoShapeRectangle, 0, 0, slideWidth, slideHeight);
             try
             {
                 visibleShape.Fill.Transparency = 1.0;
@@ -39,18 +39,18 @@ public sealed partial class PowerPointService
 
             try
             {
-                visibleShape.Line.Visible = 0;
+                visibleShape.Line.Visible = msoFalse;
             }
             catch
             {
             }
 
-            var original = new[]
+            var shapeNames = new[]
             {
                 Convert.ToString(duplicateShape.Name) ?? string.Empty,
                 Convert.ToString(visibleShape.Name) ?? string.Empty
             };
-            var range = slide.Shapes.Range(original);
+            var range = slide.Shapes.Range(shapeNames);
             if (!TryMergeIntersect(range, duplicateShape, out clipped))
             {
                 return false;

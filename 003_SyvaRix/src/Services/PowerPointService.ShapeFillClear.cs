@@ -8,7 +8,7 @@ public sealed partial class PowerPointService
     {
         try
         {
-            if (Convert.ToInt32(shape.Type) == 6)
+            if (Convert.ToInt32(shape.Type) == msoGroup)
             {
                 bool changed = false;
                 dynamic items = shape.GroupItems;
@@ -25,7 +25,7 @@ public sealed partial class PowerPointService
 
         try
         {
-            shape.Fill.Visible = 0;
+            shape.Fill.Visible = msoFalse;
             return true;
         }
         catch

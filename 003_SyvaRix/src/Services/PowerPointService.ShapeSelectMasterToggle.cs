@@ -17,7 +17,7 @@ public sealed partial class PowerPointService
             return false;
         }
 
-        var replaceSelection = -1;
+        var replaceSelection = msoTrue;
         var selected = false;
         foreach (var shape in shapes)
         {
@@ -25,7 +25,7 @@ public sealed partial class PowerPointService
             {
                 shape.Select(replaceSelection);
                 selected = true;
-                replaceSelection = 0;
+                replaceSelection = msoFalse;
             }
             catch
             {

@@ -35,16 +35,15 @@ public sealed partial class PowerPointService
             dynamic window = Application.ActiveWindow;
             if (window == null) return false;
 
-            dynamic handle = window.HWND;
-            windowHandle = Convert.ToInt32(handle);
+            windowHandle = Convert.ToInt32(window.HWND);
             originalZoom = Convert.ToInt32(window.View.Zoom);
             if (originalZoom <= 0) return false;
 
             appliedZoom = Clamp(
                 (int)Math.Round(originalZoom * Clamp(factor, 0.1, 1.0), MidpointRounding.AwayFromZero),
-                msoThemeAccent6,
-                AnimationReplaceMutationLimit);
-            if (appliedZoom >= originalZoom && originalZoom > msoThemeAccent6)
+                10,
+                400);
+            if (appliedZoom >= originalZoom && originalZoom > 10)
             {
                 appliedZoom = originalZoom - 1;
             }

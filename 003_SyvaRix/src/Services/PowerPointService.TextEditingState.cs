@@ -61,7 +61,7 @@ public sealed partial class PowerPointService
 					}
 
 					int selectionType = selection.Type;
-					return CacheTextEditingState(selectionType == 3 ? TextEditingState.Editing : TextEditingState.NotEditing);
+					return CacheTextEditingState(selectionType == ppSelectionText ? TextEditingState.Editing : TextEditingState.NotEditing);
 				} catch {
 					return GetCaretFallbackState(cache: true);
 				}
@@ -85,7 +85,7 @@ public sealed partial class PowerPointService
 					}
 
 					int selectionType = Application.ActiveWindow.Selection.Type;
-					return selectionType == 2;
+					return selectionType == ppSelectionShapes;
 				} catch {
 					return false;
 				}

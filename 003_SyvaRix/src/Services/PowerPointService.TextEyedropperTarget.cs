@@ -16,12 +16,12 @@ public sealed partial class PowerPointService
             dynamic selection = Application.ActiveWindow.Selection;
             int selectionType = Convert.ToInt32(selection.Type);
 
-            if (selectionType == 3)
+            if (selectionType == ppSelectionText)
             {
                 return true;
             }
 
-            if (selectionType != 2)
+            if (selectionType != ppSelectionShapes)
             {
                 return false;
             }

@@ -40,7 +40,7 @@ public sealed partial class PowerPointService
 
         try
         {
-            targetShape.TextFrame.WordWrap = mode == TextSplitMode.Character ? 0 : sourceShape.TextFrame.WordWrap;
+            targetShape.TextFrame.WordWrap = mode == TextSplitMode.Character ? msoFalse : sourceShape.TextFrame.WordWrap;
         }
         catch
         {

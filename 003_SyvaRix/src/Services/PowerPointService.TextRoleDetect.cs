@@ -7,7 +7,7 @@ public sealed partial class PowerPointService
         if (ReadInt(() => shape.Type) == msoPlaceholder)
         {
             var placeholderType = ReadInt(() => shape.PlaceholderFormat.Type);
-            return placeholderType is 1 or 3 or 5
+            return placeholderType is ppPlaceholderTitle or ppPlaceholderCenterTitle or ppPlaceholderVerticalTitle
                 ? PresentationTextRole.Title
                 : PresentationTextRole.Body;
         }

@@ -32,7 +32,7 @@ public sealed partial class PowerPointService
             dynamic sourceShape = sourceShapeObject;
             dynamic sourceTextRange = sourceTextRangeObject;
             var (left, top, width, height) = GetSplitTextBoxBounds(sourceShapeObject, sourceTextRangeObject, part.Range, index, mode);
-            dynamic textBox = slide.Shapes.AddTextbox(1, left, top, width, height);
+            dynamic textBox = slide.Shapes.AddTextbox(msoTextOrientationHorizontal, left, top, width, height);
             textBox.TextFrame.TextRange.Text = part.Text;
             CopyTextFrameStyle(sourceShape, textBox, mode);
             CopyTextRangeStyle(part.Range ?? sourceTextRange, textBox.TextFrame.TextRange);

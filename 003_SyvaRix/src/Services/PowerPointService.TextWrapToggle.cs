@@ -57,7 +57,7 @@ public sealed partial class PowerPointService
             try
             {
                 dynamic groupItems = shape.GroupItems;
-                int itemCount = (int)Convert.ToInt32(groupItems.Count);
+                int itemCount = Convert.ToInt32(groupItems.Count);
                 for (int index = 1; index <= itemCount; index++)
                 {
                     CollectTextWrapCandidates(groupItems.Item(index), candidates);
@@ -81,7 +81,7 @@ public sealed partial class PowerPointService
         dynamic shape = shapeObject;
         try
         {
-            return (bool)(Convert.ToInt32(shape.Type) == msoGroup);
+            return Convert.ToInt32(shape.Type) == msoGroup;
         }
         catch
         {
@@ -109,7 +109,7 @@ public sealed partial class PowerPointService
         const int ppSelectionText = 3;
         try
         {
-            return (bool)(Convert.ToInt32(selection.Type) == ppSelectionText);
+            return Convert.ToInt32(selection.Type) == ppSelectionText;
         }
         catch
         {
@@ -144,7 +144,7 @@ public sealed partial class PowerPointService
     {
         try
         {
-            Application.ActiveWindow.View.PasteSpecial(7);
+            Application.ActiveWindow.View.PasteSpecial(ppPasteText);
             return true;
         }
         catch

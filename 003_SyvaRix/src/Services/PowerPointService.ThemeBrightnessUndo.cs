@@ -27,7 +27,7 @@ public sealed partial class PowerPointService
     {
         try
         {
-            return Convert.ToInt32((dynamic)shape.Type) == 6;
+            return Convert.ToInt32(shape.Type) == msoGroup;
         }
         catch
         {

@@ -15,8 +15,8 @@ namespace SyvaRix.Services
         private ThemeFillResult ApplyThemeFillToSelectionCore(string slotKey, bool cycleBrightness, bool contextAware, float? explicitBrightness)
         {
             ThemeFillResult result = new ThemeFillResult { SlotKey = slotKey, CycleBrightness = cycleBrightness };
-            int? fillType = MapThemeFillSlot(slotKey);
-            if (!fillType.HasValue)
+            int? themeColor = MapThemeFillSlot(slotKey);
+            if (!themeColor.HasValue)
             {
                 return result;
             }
@@ -30,10 +30,10 @@ namespace SyvaRix.Services
                 }
 
                 dynamic selection = Application.ActiveWindow.Selection;
-                if (contextAware && Convert.ToInt32(selection.Type) == 3)
+                if (contextAware && Convert.ToInt32(selection.Type) == ppSelectionText)
                 {
                     result.SelectedObjects = 1;
-                    if (TryApplyThemeColorToTextSelection(selection, fillType.Value, cycleBrightness, explicitBrightness))
+                    if (TryApplyThemeColorToTextSelection(selection, themeColor.Value, cycleBrightness, explicitBrightness))
                     {
                         result.UpdatedObjects = 1;
                         result.TextObjects = 1;
@@ -60,7 +60,7 @@ namespace SyvaRix.Services
 
             foreach (dynamic shape in shapes)
             {
-                ApplyThemeFillToShape(shape, fillType.Value, cycleBrightness, contextAware, result, explicitBrightness);
+                ApplyThemeFillToShape(shape, themeColor.Value, cycleBrightness, contextAware, result, explicitBrightness);
             }
 
             return result;
@@ -79,8 +79,8 @@ namespace SyvaRix.Services
         private ThemeFillResult ApplyThemeTextColorToSelectionCore(string slotKey, float brightness)
         {
             ThemeFillResult result = new ThemeFillResult { SlotKey = slotKey };
-            int? fillType = MapThemeFillSlot(slotKey);
-            if (!fillType.HasValue)
+            int? themeColor = MapThemeFillSlot(slotKey);
+            if (!themeColor.HasValue)
             {
                 return result;
             }
@@ -94,10 +94,10 @@ namespace SyvaRix.Services
                 }
 
                 dynamic selection = Application.ActiveWindow.Selection;
-                if (Convert.ToInt32(selection.Type) == 3)
+                if (Convert.ToInt32(selection.Type) == ppSelectionText)
                 {
                     result.SelectedObjects = 1;
-                    if (TryApplyThemeColorToTextSelection(selection, fillType.Value, cycleBrightness: false, explicitBrightness: brightness))
+                    if (TryApplyThemeColorToTextSelection(selection, themeColor.Value, cycleBrightness: false, explicitBrightness: brightness))
                     {
                         result.UpdatedObjects = 1;
                         result.TextObjects = 1;
@@ -119,7 +119,7 @@ namespace SyvaRix.Services
             result.SelectedObjects = shapes.Count;
             foreach (dynamic shape in shapes)
             {
-                ApplyThemeTextColorToShape(shape, fillType.Value, brightness, result);
+                ApplyThemeTextColorToShape(shape, themeColor.Value, brightness, result);
             }
 
             return result;

@@ -11,7 +11,7 @@ namespace SyvaRix.Services
         {
             try
             {
-                if (shape == null || Convert.ToInt32(shape.HasTable) != -1)
+                if (shape == null || Convert.ToInt32(shape.HasTable) != msoTrue)
                 {
                     return false;
                 }
@@ -51,7 +51,7 @@ namespace SyvaRix.Services
                         {
                             dynamic cellShape = table.Cell(row, column).Shape;
                             dynamic brightness = ResolveThemeBrightness(cycleBrightness, ReadThemeBrightness(cellShape), explicitBrightness);
-                            cellShape.Fill.Visible = -1;
+                            cellShape.Fill.Visible = msoTrue;
                             cellShape.Fill.ForeColor.ObjectThemeColor = themeColor;
                             cellShape.Fill.ForeColor.Brightness = brightness;
                             result.UpdatedObjects++;

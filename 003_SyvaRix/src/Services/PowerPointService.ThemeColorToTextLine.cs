@@ -8,11 +8,11 @@ public sealed partial class PowerPointService
         try
         {
             dynamic range = selection.TextRange;
-            dynamic fillCarrier = range.Font.Color;
-            dynamic currentBrightness = ReadColorBrightness(fillCarrier);
+            dynamic color = range.Font.Color;
+            dynamic currentBrightness = ReadColorBrightness(color);
             dynamic nextBrightness = ResolveThemeBrightness(cycleBrightness, currentBrightness, explicitBrightness);
-            fillCarrier.ObjectThemeColor = themeColor;
-            fillCarrier.Brightness = nextBrightness;
+            color.ObjectThemeColor = themeColor;
+            color.Brightness = nextBrightness;
             return true;
         }
         catch
@@ -23,11 +23,11 @@ public sealed partial class PowerPointService
         try
         {
             dynamic textRange2 = selection.TextRange2;
-            dynamic fillCarrier = textRange2.Font.Fill.ForeColor;
-            dynamic currentBrightness = ReadColorBrightness(fillCarrier);
+            dynamic color = textRange2.Font.Fill.ForeColor;
+            dynamic currentBrightness = ReadColorBrightness(color);
             dynamic nextBrightness = ResolveThemeBrightness(cycleBrightness, currentBrightness, explicitBrightness);
-            fillCarrier.ObjectThemeColor = themeColor;
-            fillCarrier.Brightness = nextBrightness;
+            color.ObjectThemeColor = themeColor;
+            color.Brightness = nextBrightness;
             return true;
         }
         catch
@@ -42,12 +42,12 @@ public sealed partial class PowerPointService
     {
         try
         {
-            shape.Line.Visible = -1;
-            dynamic fillCarrier = shape.Line.ForeColor;
-            dynamic currentBrightness = ReadColorBrightness(fillCarrier);
+            shape.Line.Visible = msoTrue;
+            dynamic color = shape.Line.ForeColor;
+            dynamic currentBrightness = ReadColorBrightness(color);
             dynamic nextBrightness = ResolveThemeBrightness(cycleBrightness, currentBrightness, explicitBrightness);
-            fillCarrier.ObjectThemeColor = themeColor;
-            fillCarrier.Brightness = nextBrightness;
+            color.ObjectThemeColor = themeColor;
+            color.Brightness = nextBrightness;
             return true;
         }
         catch

@@ -13,7 +13,7 @@ public sealed partial class PowerPointService
 
         dynamic? presentation = null;
         dynamic? slides = null;
-        dynamic? activeSlide = null;
+        dynamic? referenceDesign = null;
         dynamic? master = null;
         dynamic? theme = null;
         dynamic? colorScheme = null;
@@ -22,8 +22,8 @@ public sealed partial class PowerPointService
         {
             presentation = Application.ActivePresentation;
             slides = presentation.Slides;
-            activeSlide = GetThemeReferenceDesign(presentation, slides, preferActiveSlide: true);
-            master = activeSlide is null ? presentation.SlideMaster : activeSlide.SlideMaster;
+            referenceDesign = GetThemeReferenceDesign(presentation, slides, preferActiveSlide: true);
+            master = referenceDesign is null ? presentation.SlideMaster : referenceDesign.SlideMaster;
             theme = master.Theme;
             colorScheme = theme.ThemeColorScheme;
 
@@ -52,7 +52,7 @@ public sealed partial class PowerPointService
             ReleaseComReference(colorScheme);
             ReleaseComReference(theme);
             ReleaseComReference(master);
-            ReleaseComReference(activeSlide);
+            ReleaseComReference(referenceDesign);
             ReleaseComReference(slides);
             ReleaseComReference(presentation);
         }

@@ -35,7 +35,7 @@ public sealed partial class PowerPointService
         {
             try
             {
-                if (Convert.ToInt32(shape.Type) == 9)
+                if (Convert.ToInt32(shape.Type) == msoLine)
                 {
                     if (TryApplyThemeColorToLine(shape, themeColor, cycleBrightness, explicitBrightness))
                     {
@@ -57,7 +57,7 @@ public sealed partial class PowerPointService
         var brightness = ResolveThemeBrightness(cycleBrightness, ReadThemeBrightness(shape), explicitBrightness);
         try
         {
-            shape.Fill.Visible = -1;
+            shape.Fill.Visible = msoTrue;
             shape.Fill.ForeColor.ObjectThemeColor = themeColor;
             shape.Fill.ForeColor.Brightness = brightness;
             result.UpdatedObjects++;

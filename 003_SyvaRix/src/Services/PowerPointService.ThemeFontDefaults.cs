@@ -70,10 +70,10 @@ namespace SyvaRix.Services
 
                 var discoveredDefaults = new ThemeFontDefaults
                 {
-                    ChineseTitleFont = ReadThemeFontName(majorFont, 3),
-                    ChineseBodyFont = ReadThemeFontName(minorFont, 3),
-                    EnglishTitleFont = ReadThemeFontName(majorFont, 1),
-                    EnglishBodyFont = ReadThemeFontName(minorFont, 1)
+                    ChineseTitleFont = ReadThemeFontName(majorFont, msoThemeEastAsian),
+                    ChineseBodyFont = ReadThemeFontName(minorFont, msoThemeEastAsian),
+                    EnglishTitleFont = ReadThemeFontName(majorFont, msoThemeLatin),
+                    EnglishBodyFont = ReadThemeFontName(minorFont, msoThemeLatin)
                 };
 
                 defaults = discoveredDefaults;

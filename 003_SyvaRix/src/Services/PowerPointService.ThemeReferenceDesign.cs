@@ -8,17 +8,17 @@ public sealed partial class PowerPointService
     {
         if (preferActiveSlide)
         {
-            dynamic? activeWindow = null;
+            dynamic? activeSlide = null;
             dynamic? window = null;
             dynamic? view = null;
             try
             {
                 window = Application.ActiveWindow;
                 view = window.View;
-                activeWindow = view.Slide;
-                if (activeWindow != null)
+                activeSlide = view.Slide;
+                if (activeSlide != null)
                 {
-                    return activeWindow.Design;
+                    return activeSlide.Design;
                 }
             }
             catch
@@ -26,7 +26,7 @@ public sealed partial class PowerPointService
             }
             finally
             {
-                ReleaseComReference(activeWindow);
+                ReleaseComReference(activeSlide);
                 ReleaseComReference(view);
                 ReleaseComReference(window);
             }

@@ -28,7 +28,7 @@ public sealed partial class PowerPointService
 
         try
         {
-            if (Convert.ToInt32(shape.HasTextFrame) != -1)
+            if (Convert.ToInt32(shape.HasTextFrame) != msoTrue)
             {
                 result.FailedObjects++;
                 return;
@@ -42,7 +42,7 @@ public sealed partial class PowerPointService
 
         try
         {
-            if (Convert.ToInt32(shape.TextFrame2.HasText) == -1)
+            if (Convert.ToInt32(shape.TextFrame2.HasText) == msoTrue)
             {
                 dynamic color = shape.TextFrame2.TextRange.Font.Fill.ForeColor;
                 color.ObjectThemeColor = themeColor;
@@ -58,7 +58,7 @@ public sealed partial class PowerPointService
 
         try
         {
-            if (Convert.ToInt32(shape.TextFrame.HasText) != -1)
+            if (Convert.ToInt32(shape.TextFrame.HasText) != msoTrue)
             {
                 result.FailedObjects++;
                 return;

@@ -60,7 +60,7 @@ namespace SyvaRix.Services
 
             try
             {
-                dynamic slide = ((dynamic)Application).ActiveWindow.View.Slide;
+                dynamic slide = Application.ActiveWindow.View.Slide;
                 dynamic sequence = slide.TimeLine.MainSequence;
                 var sequenceCount = Convert.ToInt32(sequence.Count, CultureInfo.InvariantCulture);
                 if (effectIndices.Any(index => index > sequenceCount))
@@ -131,27 +131,27 @@ namespace SyvaRix.Services
                 var previousPlannedIndex = 0;
                 var previousPlannedStart = 0d;
                 var previousPlannedEnd = 0d;
-                foreach (var group in state.Items.OrderBy(item => item.EffectIndex))
+                foreach (var item in state.Items.OrderBy(item => item.EffectIndex))
                 {
-                    var trigger = group.Trigger;
-                    var delay = group.Delay;
+                    var trigger = item.Trigger;
+                    var delay = item.Delay;
                     double start;
-                    if (targetStarts.TryGetValue(group.EffectIndex, out var targetStart)
-                        && group.EffectIndex != previousEffectIndex)
+                    if (targetStarts.TryGetValue(item.EffectIndex, out var targetStart)
+                        && item.EffectIndex != previousEffectIndex)
                     {
-                        if (mode == "sequence" && previousPlannedIndex == group.EffectIndex - 1)
+                        if (mode == "sequence" && previousPlannedIndex == item.EffectIndex - 1)
                         {
-                            trigger = 3;
+                            trigger = msoAnimTriggerAfterPrevious;
                             delay = 0d;
                             start = previousPlannedEnd;
                         }
                         else
                         {
-                            trigger = 2;
+                            trigger = msoAnimTriggerWithPrevious;
                             delay = targetStart - previousPlannedStart;
                             if (delay < -60d || delay > 600d)
                             {
-                                trigger = 3;
+                                trigger = msoAnimTriggerAfterPrevious;
                                 delay = targetStart - previousPlannedEnd;
                             }
 
@@ -167,26 +167,26 @@ namespace SyvaRix.Services
                         delay = RoundTimelineSeconds(delay);
                         plannedChanges.Add(new AnimationTimelineTimingChange
                         {
-                            EffectIndex = group.EffectIndex,
+                            EffectIndex = item.EffectIndex,
                             Trigger = trigger,
                             Delay = delay
                         });
                     }
                     else
                     {
-                        start = CalculateTimelineStart(group.Trigger, group.Delay, previousPlannedStart, previousPlannedEnd);
+                        start = CalculateTimelineStart(item.Trigger, item.Delay, previousPlannedStart, previousPlannedEnd);
                     }
 
                     start = RoundTimelineSeconds(Math.Max(0, start));
-                    if (trigger != 2)
+                    if (trigger != msoAnimTriggerWithPrevious)
                     {
                         previousPlannedStart = start;
                     }
 
-                    previousPlannedEnd = RoundTimelineSeconds(start + group.EffectiveDuration);
-                    if (effectIndices.Contains(group.EffectIndex))
+                    previousPlannedEnd = RoundTimelineSeconds(start + item.EffectiveDuration);
+                    if (effectIndices.Contains(item.EffectIndex))
                     {
-                        previousPlannedIndex = group.EffectIndex;
+                        previousPlannedIndex = item.EffectIndex;
                     }
                 }
 

@@ -84,7 +84,7 @@ public sealed partial class PowerPointService
                 var effectiveDuration = requested == null
                     ? item.EffectiveDuration
                     : RoundTimelineSeconds(duration * effectiveScale);
-                double previousEnd = item.Trigger == 2 ? previousStart : previousPersistedEnd;
+                double previousEnd = item.Trigger == msoAnimTriggerWithPrevious ? previousStart : previousPersistedEnd;
                 var delay = RoundTimelineSeconds(displayStart - previousEnd);
                 if (delay < -60 || delay > 600)
                 {
@@ -97,7 +97,7 @@ public sealed partial class PowerPointService
                     Delay = delay,
                     Duration = requested == null ? null : duration
                 });
-                if (item.Trigger != 2)
+                if (item.Trigger != msoAnimTriggerWithPrevious)
                 {
                     previousStart = displayStart;
                 }

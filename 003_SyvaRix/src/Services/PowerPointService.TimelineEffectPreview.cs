@@ -71,7 +71,7 @@ namespace SyvaRix.Services
                 dynamic previewEffect = GetSequenceEffect(previewSequence, 1);
                 try
                 {
-                    previewEffect.Timing.TriggerType = 2;
+                    previewEffect.Timing.TriggerType = msoAnimTriggerWithPrevious;
                 }
                 catch
                 {

@@ -46,7 +46,7 @@ public sealed partial class PowerPointService
                         effectCounts.TryGetValue(shapeId, out int count);
                         effectCounts[shapeId] = count + 1;
                     }
-                    if (stopwatch.ElapsedMilliseconds >= 250)
+                    if (stopwatch.ElapsedMilliseconds >= AnimationTimelineLayerScanTimeBudgetMs)
                     {
                         result.Truncated = true;
                         break;
@@ -79,7 +79,7 @@ public sealed partial class PowerPointService
                     AnimationCount = effectCount,
                     Selected = selectedShapeIds.Contains(shapeId)
                 });
-                if (stopwatch.ElapsedMilliseconds >= 250)
+                if (stopwatch.ElapsedMilliseconds >= AnimationTimelineLayerScanTimeBudgetMs)
                 {
                     result.Truncated = true;
                     break;

@@ -16,73 +16,73 @@ public sealed partial class PowerPointService
         }
 
         List<int> shapeIds = NormalizeAnimationTimelineShapeIds(request?.ShapeIds);
-        string text = (request?.BaseName ?? string.Empty).Trim();
-        if (shapeIds.Count == 0 || text.Length == 0)
+        string baseName = (request?.BaseName ?? string.Empty).Trim();
+        if (shapeIds.Count == 0 || baseName.Length == 0)
         {
             result.Error = ((shapeIds.Count == 0) ? "请先选择要命名的对象" : "批量名称不能为空");
         }
         else
         {
-            if (text.Length > 220)
+            if (baseName.Length > 220)
             {
-                text = text.Substring(0, 220);
+                baseName = baseName.Substring(0, 220);
             }
 
-            int num = Math.Max(0, request?.StartNumber ?? 1);
-            int num2 = Math.Max(1, Math.Min(4, request?.Digits ?? 2));
+            int number = Math.Max(0, request?.StartNumber ?? 1);
+            int digits = Math.Max(1, Math.Min(4, request?.Digits ?? 2));
             try
             {
-                dynamic value = Application.ActiveWindow.View.Slide;
-                List<object> list = new List<object>();
-                foreach (int item in shapeIds)
+                dynamic slide = Application.ActiveWindow.View.Slide;
+                List<object> targets = new List<object>();
+                foreach (int shapeId in shapeIds)
                 {
-                    dynamic val = FindShapeById(value.Shapes, item);
-                    if (val != null)
+                    dynamic found = FindShapeById(slide.Shapes, shapeId);
+                    if (found != null)
                     {
-                        list.Add(val);
+                        targets.Add(found);
                     }
                 }
 
-                if (list.Count == 0)
+                if (targets.Count == 0)
                 {
                     result.Error = "未找到对应对象";
                 }
                 else
                 {
-                    HashSet<int> hashSet = new HashSet<int>(shapeIds);
-                    HashSet<string> hashSet2 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    dynamic shapes = value.Shapes;
+                    HashSet<int> targetIds = new HashSet<int>(shapeIds);
+                    HashSet<string> usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    dynamic shapes = slide.Shapes;
                     int count = Convert.ToInt32(shapes.Count, CultureInfo.InvariantCulture);
                     for (int i = 1; i <= Math.Min(count, 1200); i++)
                     {
                         dynamic shape = shapes[i];
-                        if (!hashSet.Contains(ReadIntProperty(shape, "Id", 0)))
+                        if (!targetIds.Contains(ReadIntProperty(shape, "Id", 0)))
                         {
-                            hashSet2.Add(ReadStringProperty(shape, "Name", string.Empty));
+                            usedNames.Add(ReadStringProperty(shape, "Name", string.Empty));
                         }
                     }
 
                     TryStartTimelineUndoEntry();
-                    foreach (dynamic item2 in list)
+                    foreach (dynamic target in targets)
                     {
-                        string text2;
+                        string name;
                         do
                         {
-                            text2 = text + " " + num.ToString("D" + num2, CultureInfo.InvariantCulture);
-                            num++;
+                            name = baseName + " " + number.ToString("D" + digits, CultureInfo.InvariantCulture);
+                            number++;
                         }
-                        while (hashSet2.Contains(text2));
+                        while (usedNames.Contains(name));
 
-                        if (text2.Length > 255)
+                        if (name.Length > 255)
                         {
-                            text2 = text2.Substring(0, 255);
+                            name = name.Substring(0, 255);
                         }
 
-                        item2.Name = text2;
-                        hashSet2.Add(text2);
+                        target.Name = name;
+                        usedNames.Add(name);
                     }
 
-                    ReselectAnimationTimelineShapes(value, shapeIds);
+                    ReselectAnimationTimelineShapes(slide, shapeIds);
                     result.Success = true;
                     result.State = GetAnimationTimelineLayerPane();
                     return result;

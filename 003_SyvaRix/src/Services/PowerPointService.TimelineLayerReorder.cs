@@ -36,14 +36,14 @@ public sealed partial class PowerPointService
         try
         {
             dynamic slide = Application.ActiveWindow.View.Slide;
-            dynamic selection = ReselectAnimationTimelineShapes(slide, shapeIds);
-            if (selection == 0)
+            dynamic selectedCount = ReselectAnimationTimelineShapes(slide, shapeIds);
+            if (selectedCount == 0)
             {
                 result.Error = "未找到对应对象";
                 return result;
             }
             result.Success = true;
-            result.Message = selection + " 个对象已选中";
+            result.Message = selectedCount + " 个对象已选中";
             return result;
         }
         catch (Exception ex)
@@ -64,10 +64,10 @@ public sealed partial class PowerPointService
         string mode = (request?.Mode ?? string.Empty).Trim().ToLowerInvariant();
         int commandMode = mode switch
         {
-            "front" => 0,
-            "back" => 1,
-            "forward" => 2,
-            "backward" => 3,
+            "front" => msoBringToFront,
+            "back" => msoSendToBack,
+            "forward" => msoBringForward,
+            "backward" => msoSendBackward,
             _ => -1
         };
         if (shapeIds.Count == 0 || commandMode < 0)

@@ -21,8 +21,8 @@ public sealed partial class PowerPointService
             var effectiveDuration = CalculateAnimationEffectiveDuration(textBuild.Duration, repeatFactor, repeatDuration, autoReverse, repeatIndefinitely);
             var totalSeconds = repeatIndefinitely ? 2.5 : Math.Min(7d, Math.Max(0.2, effectiveDuration));
             const int minimum = 700;
-            const int gap = 7500;
-            return Math.Max(minimum, Math.Min(gap, (int)Math.Ceiling(totalSeconds * 1000d) + 420));
+            const int maximum = 7500;
+            return Math.Max(minimum, Math.Min(maximum, (int)Math.Ceiling(totalSeconds * 1000d) + 420));
         }
         catch
         {

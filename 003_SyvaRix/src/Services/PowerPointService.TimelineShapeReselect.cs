@@ -79,7 +79,7 @@ public sealed partial class PowerPointService
                 }
                 else
                 {
-                    shape.Select(0);
+                    shape.Select(msoFalse);
                 }
 
                 selected++;

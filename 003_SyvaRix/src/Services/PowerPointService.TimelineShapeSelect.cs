@@ -105,7 +105,7 @@ try
             }
             else
             {
-                shape.Select(0);
+                shape.Select(msoFalse);
             }
 
             selected++;

@@ -137,8 +137,8 @@ public sealed partial class PowerPointService
             // advancing the animation timeline. "With previous" and "after
             // previous" must share the same timeline click, otherwise a later
             // single effect ends up after several independent clicks.
-            if (triggerType == 1 ||
-                triggerType == 4)
+            if (triggerType == msoAnimTriggerOnPageClick ||
+                triggerType == msoAnimTriggerOnShapeClick)
             {
                 clickIndex++;
             }

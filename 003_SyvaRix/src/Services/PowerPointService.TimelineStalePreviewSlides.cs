@@ -41,7 +41,7 @@ public sealed partial class PowerPointService
             var currentSlideId = 0;
             try
             {
-                currentSlideId = (int)ReadIntProperty(app.ActiveWindow.View.Slide, "SlideID", 0);
+                currentSlideId = ReadIntProperty(app.ActiveWindow.View.Slide, "SlideID", 0);
             }
             catch
             {

@@ -39,7 +39,7 @@ public sealed partial class PowerPointService
                 dynamic effect = GetSequenceEffect(effects, index);
                 dynamic timing = effect.Timing;
                 dynamic shape = effect.Shape;
-                int trigger = ReadIntProperty(timing, "TriggerType", 1);
+                int trigger = ReadIntProperty(timing, "TriggerType", msoAnimTriggerOnPageClick);
                 double triggerDelay = RoundTimelineSeconds(ReadDoubleProperty(timing, "TriggerDelayTime", 0d));
                 double durationSeconds = System.Math.Max(0.01, RoundTimelineSeconds(ReadDoubleProperty(timing, "Duration", 0.5)));
                 dynamic textBuild = ReadAnimationTextBuild(effect, shape, durationSeconds);
@@ -53,14 +53,14 @@ public sealed partial class PowerPointService
                 double start;
                 switch (trigger)
                 {
-                    case 2:
+                    case msoAnimTriggerWithPrevious:
                         start = lastClickStart + triggerDelay;
                         break;
-                    case 3:
+                    case msoAnimTriggerAfterPrevious:
                         start = cursor + triggerDelay;
                         break;
-                    case 1:
-                    case 4:
+                    case msoAnimTriggerOnPageClick:
+                    case msoAnimTriggerOnShapeClick:
                         clickGroup++;
                         start = cursor + triggerDelay;
                         break;
@@ -109,7 +109,7 @@ public sealed partial class PowerPointService
 
                 state.Items.Add(item);
                 state.TotalDuration = System.Math.Max(state.TotalDuration, item.DisplayEnd);
-                if (trigger != 2)
+                if (trigger != msoAnimTriggerWithPrevious)
                 {
                     lastClickStart = start;
                 }

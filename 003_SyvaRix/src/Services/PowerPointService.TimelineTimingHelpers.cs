@@ -111,7 +111,7 @@ public sealed partial class PowerPointService
 
     private static int NormalizeTimelineTrigger(int trigger)
     {
-        return trigger is 2 or 3 or 4 ? trigger : 1;
+        return trigger is msoAnimTriggerWithPrevious or msoAnimTriggerAfterPrevious or msoAnimTriggerOnShapeClick ? trigger : msoAnimTriggerOnPageClick;
     }
 
     private static double ClampTimelineSeconds(double value, double minimum, double maximum)
@@ -132,7 +132,7 @@ public sealed partial class PowerPointService
         double triggerAnchorStart,
         double previousEnd)
     {
-        if (trigger == 2)
+        if (trigger == msoAnimTriggerWithPrevious)
             return triggerAnchorStart + delay;
         return previousEnd + delay;
     }
@@ -164,9 +164,9 @@ public sealed partial class PowerPointService
         double triggerAnchorStart = 0;
         foreach (var item in items)
         {
-            double previousForDelay = item.Trigger == 2 ? triggerAnchorStart : previousEnd;
+            double previousForDelay = item.Trigger == msoAnimTriggerWithPrevious ? triggerAnchorStart : previousEnd;
             item.Delay = RoundTimelineSeconds(item.DisplayStart - previousForDelay);
-            if (item.Trigger != 2)
+            if (item.Trigger != msoAnimTriggerWithPrevious)
                 triggerAnchorStart = item.DisplayStart;
             previousEnd = RoundTimelineSeconds(item.DisplayStart + item.EffectiveDuration);
         }

@@ -29,7 +29,7 @@ public sealed partial class PowerPointService
                     originalLockAspectRatio = Convert.ToInt32(shape.LockAspectRatio);
                     if (originalLockAspectRatio != 0)
                     {
-                        shape.LockAspectRatio = 0;
+                        shape.LockAspectRatio = msoFalse;
                         lockWasEnabled = true;
                         aspectRatioUnlocked = true;
                     }

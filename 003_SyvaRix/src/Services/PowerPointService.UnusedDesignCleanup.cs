@@ -42,7 +42,7 @@ public sealed partial class PowerPointService
                 design = designs.Item(index);
                 try
                 {
-                    design.Preserved = 0;
+                    design.Preserved = msoFalse;
                 }
                 catch
                 {

@@ -17,7 +17,7 @@ public sealed partial class PowerPointService
                 try
                 {
                     shape = shapes.Item(index);
-                    if (Convert.ToInt32(shape.Type) == 6)
+                    if (Convert.ToInt32(shape.Type) == msoGroup)
                     {
                         dynamic? groupItems = null;
                         try

@@ -14,14 +14,14 @@ namespace SyvaRix.Services
             if (gradients.Count >= maximum) return;
             try
             {
-                int count = Convert.ToInt32((dynamic)shapes.Count);
+                int count = Convert.ToInt32(shapes.Count);
                 for (int index = 1; index <= count && gradients.Count < maximum; index++)
                 {
                     dynamic? shape = null;
                     try
                     {
                         shape = shapes.Item(index);
-                        if (Convert.ToInt32((dynamic)shape.Type) == 6)
+                        if (Convert.ToInt32(shape.Type) == msoGroup)
                         {
                             dynamic? groupItems = null;
                             try
@@ -34,7 +34,7 @@ namespace SyvaRix.Services
                             continue;
                         }
                         try { CollectGradient(shape.Fill, gradients, signatures, maximum); } catch { }
-                        try { if (Convert.ToInt32((dynamic)shape.HasTextFrame) != 0 && Convert.ToInt32((dynamic)shape.TextFrame.HasText) != 0) CollectGradient(shape.TextFrame2.TextRange.Font.Fill, gradients, signatures, maximum); } catch { }
+                        try { if (Convert.ToInt32(shape.HasTextFrame) != 0 && Convert.ToInt32(shape.TextFrame.HasText) != 0) CollectGradient(shape.TextFrame2.TextRange.Font.Fill, gradients, signatures, maximum); } catch { }
                         CollectUsedGradientsFromTable(shape, gradients, signatures, maximum);
                     }
                     catch

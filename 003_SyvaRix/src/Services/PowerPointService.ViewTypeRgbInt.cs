@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Reflection;
+using Microsoft.Office.Interop.PowerPoint;
 namespace SyvaRix.Services
 {
 public sealed partial class PowerPointService
@@ -19,7 +20,7 @@ public sealed partial class PowerPointService
         }
         catch { return -1; }
     }
-    private static bool IsPowerPointMasterView(int viewType) => viewType == 2 || viewType == 4 || viewType == 5 || viewType == 8 || viewType == 12;
+    private static bool IsPowerPointMasterView(int viewType) => viewType == ppViewSlideMaster || viewType == (int)PpViewType.ppViewHandoutMaster || viewType == (int)PpViewType.ppViewNotesMaster || viewType == (int)PpViewType.ppViewTitleMaster || viewType == (int)PpViewType.ppViewMasterThumbnails;
     public int RgbInt(string hex) { var color = ColorTranslator.FromHtml(hex.StartsWith("#", StringComparison.Ordinal) ? hex : "#" + hex); return color.R | (color.G << 8) | (color.B << 16); }
 }
 

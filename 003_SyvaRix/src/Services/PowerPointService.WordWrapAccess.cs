@@ -62,7 +62,7 @@ public sealed partial class PowerPointService
     private static bool TrySetWordWrap(object shapeObject, bool enabled)
     {
         dynamic shape = shapeObject;
-        int wordWrapValue = enabled ? -1 : 0;
+        int wordWrapValue = enabled ? msoTrue : msoFalse;
         bool applied = false;
         try
         {
