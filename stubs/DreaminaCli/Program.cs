@@ -1,5 +1,5 @@
 // Stand-in for the Dreamina (即梦) command-line tool that the shell's DreaminaCliService
-// (003_SyvaRix/src/Services/DreaminaCliService.cs) runs, started through the script `dreamina` beside this
+// (SyvaRix/src/Services/DreaminaCliService.cs) runs, started through the script `dreamina` beside this
 // file. Its argument syntax is the service's, one command a run:
 //   dreamina version                              {"version":"…"}
 //   dreamina login                                {"verification_uri":"…","user_code":"…","device_code":"…","interval":<s>,"expires_in":<s>}
