@@ -77,6 +77,7 @@ internal sealed class SessionApplicationContext : ApplicationContext
                 window,
                 processId,
                 _request));
+        _shortcutInterceptor = new SessionShortcutInterceptor();
         _activationServer.Start();
         _lifetimeMonitor.Start();
         SessionDiagnostics.Write(

@@ -86,6 +86,9 @@ public class SessionApplicationContextTests
             var log = Path.Combine(folder, "AlvoMex", "Logs", "session.log");
             Assert.True(WaitFor(() => File.Exists(log) && File.ReadAllLines(log).Count(line => line.Contains("activation source=pipe")) == 2), "the activations were not logged");
             Assert.DoesNotContain("hostBinding=", File.ReadAllText(log));
+
+            Assert.True(ShellActivationClient.TryActivate(new SessionLaunchRequest("command", "shortcutPriorityRefresh", host.Id, 0, Point.Empty), 5000));
+            Assert.True(WaitFor(() => File.ReadAllText(log).Contains("id=shortcutPriorityRefresh executed=True")), "the add-in's command was not executed");
         }
         finally
         {
