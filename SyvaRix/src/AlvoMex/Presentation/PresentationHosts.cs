@@ -136,7 +136,7 @@ namespace AlvoMex.Presentation
         {
             switch (maturity)
             {
-                case PresentationFeatureMaturity.Stable:
+                case PresentationFeatureMaturity.Production:
                     return true;
                 case PresentationFeatureMaturity.Experimental:
                     return includeExperimental;
