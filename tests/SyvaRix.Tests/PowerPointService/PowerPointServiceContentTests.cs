@@ -61,7 +61,7 @@ public class PowerPointServiceContentTests
         var deck = new StandInDeck(StandInDeck.Slide1(
             StandInDeck.Box(2, "Back", 0, 0, 960, 540),
             StandInDeck.Picture(3, "Scan", 100, 100, 400, 200),
-            StandInDeck.Box(4, "Front", 600, 300, 100, 100)), "[3]");
+            StandInDeck.Box(4, "Front", 600, 300, 100, 100)), "[3,4]");
 
         var scan = deck.Service.ScanOcrTargets(OcrScope.SelectedPictures);
 
